@@ -135,3 +135,62 @@ internal static class HaiNhiPhan
         return (chan, hi);
     }
 }
+
+/// <summary>
+/// Ảnh bộ nhớ đọc từ một file văn bản (Intel HEX hoặc S-record), kèm các bản ghi, khuôn dòng của
+/// file gốc để ghi lại, các vùng nhớ và ghi chú khi đọc.
+/// </summary>
+internal sealed class AnhVanBan
+{
+    /// <summary>Loại file: <see cref="IntelHex.Loai"/> hoặc <see cref="SRec.Loai"/> (theo bảng chữ).</summary>
+    public string Loai = "";
+
+    /// <summary>Nội dung file gốc, để ghi lại đúng văn bản cũ.</summary>
+    public byte[] FileGoc = Array.Empty<byte>();
+
+    /// <summary>Ảnh bộ nhớ; byte không bản ghi nào phủ là 0xFF.</summary>
+    public byte[] Anh = Array.Empty<byte>();
+
+    /// <summary>Ảnh lúc mở, mốc so sánh khi ghi.</summary>
+    public byte[] AnhLucMo = Array.Empty<byte>();
+
+    public readonly List<BanGhiDuLieu> BanGhi = new();
+    public readonly List<BanGhiMoRong> BanGhiMoRong = new();
+    public readonly List<Element> CacElement = new();
+
+    /// <summary>Thứ tự các dòng của file gốc: dòng rác đầu, bản ghi mở rộng, bản ghi dữ liệu, tiêu đề, kết thúc.</summary>
+    public readonly List<MucKhuon> Khuon = new();
+
+    public readonly List<string> GhiChu = new();
+
+    /// <summary>Các vùng nhớ liền (địa chỉ CPU, độ dài), theo địa chỉ.</summary>
+    public (uint Cpu, long Len)[] Vung = Array.Empty<(uint, long)>();
+
+    /// <summary>Các khoảng của ảnh có bản ghi phủ, đã gộp và sắp theo vị trí.</summary>
+    public (long Tu, long Len)[] KhoangPhu = Array.Empty<(long, long)>();
+
+    public uint DiaChiNen;
+    public bool DungBanGhi04;
+    public int SoDongBanGhi, SoDongHong, SoDongRacDau, SoDongSaiChecksum, SoBanGhiSauKetThuc;
+    public long SoByteChongLan;
+    public string TieuDe = "";
+    public string XuongDong = "\r\n";
+
+    /// <summary>Số byte của ảnh có bản ghi phủ.</summary>
+    public long SoBytePhu => KhoangPhu.Sum(k => k.Len);
+
+    /// <summary>Byte <paramref name="viTri"/> của ảnh có thuộc một bản ghi nào không.</summary>
+    public bool CoPhu(long viTri)
+    {
+        int lo = 0, hi = KhoangPhu.Length - 1;
+        while (lo <= hi)
+        {
+            int giua = (lo + hi) >> 1;
+            var (tu, len) = KhoangPhu[giua];
+            if (viTri < tu) hi = giua - 1;
+            else if (viTri >= tu + len) lo = giua + 1;
+            else return true;
+        }
+        return false;
+    }
+}

@@ -444,7 +444,7 @@ internal static class SRec
             byte[] bytes = Encoding.Latin1.GetBytes(tieuDe);
             // An S0 count byte allows at most 252 data bytes with its 2 address bytes and
             // checksum, so the title is cut there.
-            VietBanGhi(memoryStream, 0, 0u, (bytes.Length > 252) ? bytes[..252] : bytes, alq.CT());
+            VietBanGhi(memoryStream, 0, 0u, (bytes.Length > 252) ? bytes.AsSpan(0, 252).ToArray() : bytes, alq.CT());
         }
         // With no ranges given, the whole image is written as one range starting at offset 0.
         foreach (var k in khoang ?? new (long, long)[1] { (0L, (long)anh.Length) })

@@ -77,9 +77,9 @@ static class VanBan
     /// Writes b as two hex characters at i and i+1, in the case the caller picks, so rewritten
     /// records can match the case of the source text.
     /// </summary>
-    public static void VietHex(byte[] ra, int i, int b, bool thuong)
+    public static void VietHex(byte[] ra, int i, int b, bool dauThuong = false)
     {
-        var bangChu = thuong ? ThuongChuSo : HoaChuSo;
+        var bangChu = dauThuong ? ThuongChuSo : HoaChuSo;
         ra[i] = bangChu[b >> 4 & 0xF];
         ra[i + 1] = bangChu[b & 0xF];
     }
@@ -266,7 +266,7 @@ static class VanBan
         a.AnhLucMo = (byte[])a.Anh.Clone();
         if (chongLan > 0)
             a.GhiChu.Add(chongLan + " byte thuộc nhiều bản ghi phủ trùng nhau;");
-        if (cach == CachGhepVung.DaVung && a.Vung.Length > 1)
+        if (cach == CachGhepVung.TheoNen && a.Vung.Length > 1)
             a.GhiChu.Add(string.Format(CultureInfo.InvariantCulture,
                 "Dữ liệu nằm ở {0} vùng nhớ cách xa nhau (>= {1} byte dư), ghép riêng rẽ tại địa chỉ gốc — không ghi đè spliting:572 vùng đến địa chỉ bañ 0x{2:x} Display Offset. ({3})",
                 a.Vung.Length, LoRoi, a.DiaChiNen, MoTaVung(a.Vung)));

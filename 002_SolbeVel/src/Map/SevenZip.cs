@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using SolbeVel.DinhDang;
 
 namespace SolbeVel.Map
 {
@@ -304,7 +305,7 @@ namespace SolbeVel.Map
 
             // The start-header CRC covers bytes 12 to 31: the next-header offset, length and CRC
             // fields.
-            if (Crc32.Compute(h, 12, 20) != BitConverter.ToUInt32(h, 8))
+            if (Crc32.Tinh(h, 12, 20) != BitConverter.ToUInt32(h, 8))
                 throw new InvalidDataException("7z: corrupt start header");
 
             var hdrOff = BitConverter.ToInt64(h, 12);
@@ -323,7 +324,7 @@ namespace SolbeVel.Map
                 throw new NotSupportedException("7z: next header is " + hdrLen + " bytes (limit " + kMaxHeader + ")");
 
             var hdr = Bytes(s, 32 + hdrOff, hdrLen);
-            if (Crc32.Compute(hdr, 0, hdr.Length) != hdrCrc)
+            if (Crc32.Tinh(hdr, 0, hdr.Length) != hdrCrc)
                 throw new InvalidDataException("7z: corrupt next header");
 
             var r = new R(hdr);
@@ -337,7 +338,7 @@ namespace SolbeVel.Map
                 var fd = si.Folders[0];
                 if (fd.MainSize > kMaxHeader) throw new NotSupportedException("7z: Encoded_Header decodes to " + fd.MainSize + " bytes (limit " + kMaxHeader + ")");
                 hdr = DecodeFolder(s, si, 0);
-                if (fd.HasCrc && Crc32.Compute(hdr, 0, hdr.Length) != fd.Crc)
+                if (fd.HasCrc && Crc32.Tinh(hdr, 0, hdr.Length) != fd.Crc)
                     throw new InvalidDataException("7z: corrupt Encoded_Header");
                 r = new R(hdr);
                 id = r.ReadId();
@@ -866,7 +867,7 @@ namespace SolbeVel.Map
 
             // The CRC is checked after the copy, so a cached folder is still checked for every
             // entry read from it.
-            if (e.HasCrc && Crc32.Compute(data, 0, data.Length) != e.Crc)
+            if (e.HasCrc && Crc32.Tinh(data, 0, data.Length) != e.Crc)
                 throw new InvalidDataException("7z: CRC mismatch on '" + e.Name + "'");
             return data;
         }
@@ -1320,34 +1321,6 @@ namespace SolbeVel.Map
                     return all;
                 }
                 return ReadBits(n);
-            }
-        }
-
-        static class Crc32
-        {
-            static readonly uint[] Table = BuildTable();
-
-            static uint[] BuildTable()
-            {
-                var t = new uint[256];
-                for (uint i = 0; i < 256; i++)
-                {
-                    var c = i;
-                    for (var k = 0; k < 8; k++)
-                        c = (c & 1) != 0 ? 0xEDB88320u ^ (c >> 1) : c >> 1;
-                    t[i] = c;
-                }
-                return t;
-            }
-
-            public static uint Compute(byte[] b, int offset, int length)
-            {
-                // The CRC starts at all ones and the result is inverted, as standard CRC-32 does.
-                var crc = uint.MaxValue;
-                var end = offset + length;
-                for (var i = offset; i < end; i++)
-                    crc = Table[(crc ^ b[i]) & 0xFF] ^ (crc >> 8);
-                return crc ^ uint.MaxValue;
             }
         }
     }

@@ -6,14 +6,14 @@ namespace ada {
         /// number in the method name. A mismatch would make a method return or fill the text that
         /// belongs to another slot.
         /// </summary>
-        public static string Text376() {
+        public static string dG() {
             // The offsets in this block are packed end to end: each offset is the previous offset
             // plus the previous length. Here 9549 + 14 = 9563, which is where Text377 starts.
             // Changing one length means shifting every later offset by the same amount, or the
             // ranges will overlap or leave gaps.
             return bto[376] ?? btp(376, 9549, 14);
         }
-        public static string Text377() {
+        public static string dg() {
             // The range runs from 9563 to 9575 inclusive (13 units), and the next entry begins at
             // 9576.
             return bto[377] ?? btp(377, 9563, 13);
@@ -23,7 +23,7 @@ namespace ada {
             // these reads throw IndexOutOfRangeException.
             return bto[378] ?? btp(378, 9576, 19);
         }
-        public static string Text379() {
+        public static string dh() {
             return bto[379] ?? btp(379, 9595, 15);
         }
         public static string Text380() {
@@ -116,90 +116,90 @@ namespace ada {
         public static string Text406() {
             return bto[406] ?? btp(406, 9818, 14);
         }
-        public static string Text407() {
+        public static string dv() {
             // This is a longer range: 9832 + 65 = 9897, the start of Text408. The long and short
             // entries follow the same chaining rule.
             return bto[407] ?? btp(407, 9832, 65);
         }
-        public static string Text408() {
+        public static string dW() {
             return bto[408] ?? btp(408, 9897, 19);
         }
-        public static string Text409() {
+        public static string dw() {
             // 9916 + 120 = 10036, so Text410 starts where this range ends.
             return bto[409] ?? btp(409, 9916, 120);
         }
-        public static string Text410() {
+        public static string dX() {
             // This is one of the longest ranges in the block: 10036 + 210 = 10246, the offset used
             // by Text411.
             return bto[410] ?? btp(410, 10036, 210);
         }
-        public static string Text411() {
+        public static string dx() {
             return bto[411] ?? btp(411, 10246, 57);
         }
-        public static string Text412() {
+        public static string dY() {
             return bto[412] ?? btp(412, 10303, 11);
         }
-        public static string Text413() {
+        public static string dy() {
             return bto[413] ?? btp(413, 10314, 7);
         }
-        public static string Text414() {
+        public static string dZ() {
             return bto[414] ?? btp(414, 10321, 4);
         }
-        public static string Text415() {
+        public static string dz() {
             return bto[415] ?? btp(415, 10325, 12);
         }
-        public static string Text416() {
+        public static string EA() {
             return bto[416] ?? btp(416, 10337, 12);
         }
-        public static string Text417() {
+        public static string Ea() {
             return bto[417] ?? btp(417, 10349, 12);
         }
-        public static string Text418() {
+        public static string EB() {
             return bto[418] ?? btp(418, 10361, 12);
         }
-        public static string Text419() {
+        public static string Eb() {
             return bto[419] ?? btp(419, 10373, 17);
         }
-        public static string Text420() {
+        public static string EC() {
             return bto[420] ?? btp(420, 10390, 15);
         }
-        public static string Text421() {
+        public static string Ec() {
             return bto[421] ?? btp(421, 10405, 18);
         }
-        public static string Text422() {
+        public static string ED() {
             // This is a three-unit range: 10423 + 3 = 10426 for Text423.
             return bto[422] ?? btp(422, 10423, 3);
         }
-        public static string Text423() {
+        public static string Ed() {
             return bto[423] ?? btp(423, 10426, 18);
         }
-        public static string Text424() {
+        public static string EE() {
             return bto[424] ?? btp(424, 10444, 21);
         }
-        public static string Text425() {
+        public static string Ee() {
             return bto[425] ?? btp(425, 10465, 11);
         }
-        public static string Text426() {
+        public static string EF() {
             return bto[426] ?? btp(426, 10476, 71);
         }
-        public static string Text427() {
+        public static string Ef() {
             return bto[427] ?? btp(427, 10547, 4);
         }
-        public static string Text428() {
+        public static string EG() {
             // 10551 + 103 = 10654, which matches the start of Text429.
             return bto[428] ?? btp(428, 10551, 103);
         }
-        public static string Text429() {
+        public static string Eg() {
             // A length of 1 still advances the chain by one: 10654 + 1 = 10655 for Text430, and
             // 10655 + 1 = 10656 for Text431.
             return bto[429] ?? btp(429, 10654, 1);
         }
-        public static string Text430() {
+        public static string EH() {
             // This entry is also one unit long. Two one-unit entries in a row show that length
             // alone, not content, decides where the next range begins.
             return bto[430] ?? btp(430, 10655, 1);
         }
-        public static string Text431() {
+        public static string Eh() {
             return bto[431] ?? btp(431, 10656, 4);
         }
         public static string Text432() {
@@ -283,7 +283,7 @@ namespace ada {
         public static string Text458() {
             return bto[458] ?? btp(458, 11503, 8);
         }
-        public static string Text459() {
+        public static string Ev() {
             // This is a one-unit range: 11511 + 1 = 11512, the start of Text460.
             return bto[459] ?? btp(459, 11511, 1);
         }
@@ -370,404 +370,404 @@ namespace ada {
         public static string Text486() {
             return bto[486] ?? btp(486, 12027, 66);
         }
-        public static string Text487() {
+        public static string ej() {
             return bto[487] ?? btp(487, 12093, 4);
         }
-        public static string Text488() {
+        public static string eK() {
             return bto[488] ?? btp(488, 12097, 22);
         }
-        public static string Text489() {
+        public static string ek() {
             // This is a one-unit range: 12119 + 1 = 12120 for Text490.
             return bto[489] ?? btp(489, 12119, 1);
         }
-        public static string Text490() {
+        public static string eL() {
             return bto[490] ?? btp(490, 12120, 6);
         }
-        public static string Text491() {
+        public static string el() {
             return bto[491] ?? btp(491, 12126, 4);
         }
-        public static string Text492() {
+        public static string eM() {
             return bto[492] ?? btp(492, 12130, 3);
         }
-        public static string Text493() {
+        public static string em() {
             return bto[493] ?? btp(493, 12133, 4);
         }
-        public static string Text494() {
+        public static string eN() {
             return bto[494] ?? btp(494, 12137, 4);
         }
-        public static string Text495() {
+        public static string en() {
             return bto[495] ?? btp(495, 12141, 3);
         }
-        public static string Text496() {
+        public static string eO() {
             return bto[496] ?? btp(496, 12144, 6);
         }
-        public static string Text497() {
+        public static string eo() {
             return bto[497] ?? btp(497, 12150, 4);
         }
-        public static string Text498() {
+        public static string eP() {
             return bto[498] ?? btp(498, 12154, 7);
         }
-        public static string Text499() {
+        public static string ep() {
             return bto[499] ?? btp(499, 12161, 9);
         }
-        public static string Text500() {
+        public static string eQ() {
             // Entries 500 to 503 each take four units: 12170, 12174, 12178 and 12182 are the
             // consecutive starts.
             return bto[500] ?? btp(500, 12170, 4);
         }
-        public static string Text501() {
+        public static string eq() {
             return bto[501] ?? btp(501, 12174, 4);
         }
-        public static string Text502() {
+        public static string eR() {
             return bto[502] ?? btp(502, 12178, 4);
         }
-        public static string Text503() {
+        public static string er() {
             return bto[503] ?? btp(503, 12182, 4);
         }
-        public static string Text504() {
+        public static string eS() {
             return bto[504] ?? btp(504, 12186, 5);
         }
-        public static string Text505() {
+        public static string es() {
             // 12191 + 12 = 12203. The index and offset here are passed as literals and are not
             // computed from the method number.
             return bto[505] ?? btp(505, 12191, 12);
         }
-        public static string Text506() {
+        public static string eT() {
             return bto[506] ?? btp(506, 12203, 4);
         }
-        public static string Text507() {
+        public static string et() {
             return bto[507] ?? btp(507, 12207, 4);
         }
-        public static string Text508() {
+        public static string eU() {
             return bto[508] ?? btp(508, 12211, 4);
         }
-        public static string Text509() {
+        public static string eu() {
             return bto[509] ?? btp(509, 12215, 5);
         }
-        public static string Text510() {
+        public static string eV() {
             return bto[510] ?? btp(510, 12220, 4);
         }
-        public static string Text511() {
+        public static string ev() {
             return bto[511] ?? btp(511, 12224, 4);
         }
-        public static string Text512() {
+        public static string eW() {
             return bto[512] ?? btp(512, 12228, 3);
         }
-        public static string Text513() {
+        public static string ew() {
             return bto[513] ?? btp(513, 12231, 7);
         }
-        public static string Text514() {
+        public static string eX() {
             return bto[514] ?? btp(514, 12238, 7);
         }
-        public static string Text515() {
+        public static string ex() {
             return bto[515] ?? btp(515, 12245, 6);
         }
-        public static string Text516() {
+        public static string eY() {
             return bto[516] ?? btp(516, 12251, 4);
         }
-        public static string Text517() {
+        public static string ey() {
             return bto[517] ?? btp(517, 12255, 7);
         }
-        public static string Text518() {
+        public static string eZ() {
             return bto[518] ?? btp(518, 12262, 3);
         }
-        public static string Text519() {
+        public static string ez() {
             return bto[519] ?? btp(519, 12265, 4);
         }
-        public static string Text520() {
+        public static string FA() {
             return bto[520] ?? btp(520, 12269, 3);
         }
-        public static string Text521() {
+        public static string Fa() {
             return bto[521] ?? btp(521, 12272, 4);
         }
-        public static string Text522() {
+        public static string FB() {
             return bto[522] ?? btp(522, 12276, 3);
         }
-        public static string Text523() {
+        public static string Fb() {
             return bto[523] ?? btp(523, 12279, 8);
         }
-        public static string Text524() {
+        public static string FC() {
             // 12287 + 3 = 12290. The alternating lengths 3 and 4 in this area still chain exactly.
             return bto[524] ?? btp(524, 12287, 3);
         }
-        public static string Text525() {
+        public static string Fc() {
             return bto[525] ?? btp(525, 12290, 4);
         }
-        public static string Text526() {
+        public static string FD() {
             return bto[526] ?? btp(526, 12294, 3);
         }
-        public static string Text527() {
+        public static string Fd() {
             return bto[527] ?? btp(527, 12297, 4);
         }
-        public static string Text528() {
+        public static string FE() {
             return bto[528] ?? btp(528, 12301, 3);
         }
-        public static string Text529() {
+        public static string Fe() {
             return bto[529] ?? btp(529, 12304, 11);
         }
-        public static string Text530() {
+        public static string FF() {
             return bto[530] ?? btp(530, 12315, 4);
         }
-        public static string Text531() {
+        public static string Ff() {
             return bto[531] ?? btp(531, 12319, 14);
         }
-        public static string Text532() {
+        public static string FG() {
             return bto[532] ?? btp(532, 12333, 16);
         }
-        public static string Text533() {
+        public static string Fg() {
             return bto[533] ?? btp(533, 12349, 20);
         }
-        public static string Text534() {
+        public static string FH() {
             return bto[534] ?? btp(534, 12369, 4);
         }
-        public static string Text535() {
+        public static string Fh() {
             return bto[535] ?? btp(535, 12373, 37);
         }
-        public static string Text536() {
+        public static string FI() {
             return bto[536] ?? btp(536, 12410, 5);
         }
-        public static string Text537() {
+        public static string Fi() {
             return bto[537] ?? btp(537, 12415, 4);
         }
-        public static string Text538() {
+        public static string FJ() {
             return bto[538] ?? btp(538, 12419, 3);
         }
-        public static string Text539() {
+        public static string Fj() {
             return bto[539] ?? btp(539, 12422, 4);
         }
-        public static string Text540() {
+        public static string FK() {
             // This is a two-unit range: 12426 + 2 = 12428 for Text541.
             return bto[540] ?? btp(540, 12426, 2);
         }
-        public static string Text541() {
+        public static string Fk() {
             return bto[541] ?? btp(541, 12428, 14);
         }
-        public static string Text542() {
+        public static string FL() {
             return bto[542] ?? btp(542, 12442, 47);
         }
-        public static string Text543() {
+        public static string Fl() {
             return bto[543] ?? btp(543, 12489, 26);
         }
-        public static string Text544() {
+        public static string FM() {
             // This is a two-unit range: 12515 + 2 = 12517 for Text545.
             return bto[544] ?? btp(544, 12515, 2);
         }
-        public static string Text545() {
+        public static string Fm() {
             return bto[545] ?? btp(545, 12517, 3);
         }
-        public static string Text546() {
+        public static string FN() {
             return bto[546] ?? btp(546, 12520, 41);
         }
-        public static string Text547() {
+        public static string Fn() {
             return bto[547] ?? btp(547, 12561, 5);
         }
-        public static string Text548() {
+        public static string FO() {
             return bto[548] ?? btp(548, 12566, 56);
         }
-        public static string Text549() {
+        public static string Fo() {
             return bto[549] ?? btp(549, 12622, 44);
         }
-        public static string Text550() {
+        public static string FP() {
             return bto[550] ?? btp(550, 12666, 3);
         }
-        public static string Text551() {
+        public static string Fp() {
             // 12669 + 113 = 12782, the start of Text552.
             return bto[551] ?? btp(551, 12669, 113);
         }
-        public static string Text552() {
+        public static string FQ() {
             // This is a two-unit range: 12782 + 2 = 12784 for Text553.
             return bto[552] ?? btp(552, 12782, 2);
         }
-        public static string Text553() {
+        public static string Fq() {
             return bto[553] ?? btp(553, 12784, 10);
         }
-        public static string Text554() {
+        public static string FR() {
             return bto[554] ?? btp(554, 12794, 7);
         }
-        public static string Text555() {
+        public static string Fr() {
             return bto[555] ?? btp(555, 12801, 14);
         }
-        public static string Text556() {
+        public static string FS() {
             return bto[556] ?? btp(556, 12815, 3);
         }
-        public static string Text557() {
+        public static string Fs() {
             return bto[557] ?? btp(557, 12818, 4);
         }
-        public static string Text558() {
+        public static string FT() {
             return bto[558] ?? btp(558, 12822, 10);
         }
-        public static string Text559() {
+        public static string Ft() {
             return bto[559] ?? btp(559, 12832, 18);
         }
-        public static string Text560() {
+        public static string FU() {
             return bto[560] ?? btp(560, 12850, 11);
         }
-        public static string Text561() {
+        public static string Fu() {
             return bto[561] ?? btp(561, 12861, 15);
         }
-        public static string Text562() {
+        public static string FV() {
             return bto[562] ?? btp(562, 12876, 13);
         }
-        public static string Text563() {
+        public static string Fv() {
             return bto[563] ?? btp(563, 12889, 12);
         }
-        public static string Text564() {
+        public static string FW() {
             return bto[564] ?? btp(564, 12901, 12);
         }
-        public static string Text565() {
+        public static string Fw() {
             return bto[565] ?? btp(565, 12913, 21);
         }
-        public static string Text566() {
+        public static string FX() {
             return bto[566] ?? btp(566, 12934, 16);
         }
-        public static string Text567() {
+        public static string Fx() {
             return bto[567] ?? btp(567, 12950, 10);
         }
-        public static string Text568() {
+        public static string FY() {
             return bto[568] ?? btp(568, 12960, 6);
         }
-        public static string Text569() {
+        public static string Fy() {
             return bto[569] ?? btp(569, 12966, 11);
         }
-        public static string Text570() {
+        public static string FZ() {
             return bto[570] ?? btp(570, 12977, 8);
         }
-        public static string Text571() {
+        public static string Fz() {
             return bto[571] ?? btp(571, 12985, 9);
         }
-        public static string Text572() {
+        public static string fA() {
             return bto[572] ?? btp(572, 12994, 8);
         }
-        public static string Text573() {
+        public static string fa() {
             return bto[573] ?? btp(573, 13002, 18);
         }
-        public static string Text574() {
+        public static string fB() {
             return bto[574] ?? btp(574, 13020, 25);
         }
-        public static string Text575() {
+        public static string fb() {
             return bto[575] ?? btp(575, 13045, 14);
         }
-        public static string Text576() {
+        public static string fC() {
             return bto[576] ?? btp(576, 13059, 10);
         }
-        public static string Text577() {
+        public static string fc() {
             return bto[577] ?? btp(577, 13069, 10);
         }
-        public static string Text578() {
+        public static string fD() {
             return bto[578] ?? btp(578, 13079, 18);
         }
-        public static string Text579() {
+        public static string fd() {
             return bto[579] ?? btp(579, 13097, 18);
         }
-        public static string Text580() {
+        public static string fE() {
             return bto[580] ?? btp(580, 13115, 22);
         }
-        public static string Text581() {
+        public static string fe() {
             return bto[581] ?? btp(581, 13137, 15);
         }
-        public static string Text582() {
+        public static string fF() {
             return bto[582] ?? btp(582, 13152, 8);
         }
-        public static string Text583() {
+        public static string ff() {
             return bto[583] ?? btp(583, 13160, 8);
         }
-        public static string Text584() {
+        public static string fG() {
             return bto[584] ?? btp(584, 13168, 19);
         }
-        public static string Text585() {
+        public static string fg() {
             return bto[585] ?? btp(585, 13187, 15);
         }
-        public static string Text586() {
+        public static string fH() {
             return bto[586] ?? btp(586, 13202, 14);
         }
-        public static string Text587() {
+        public static string fh() {
             return bto[587] ?? btp(587, 13216, 15);
         }
-        public static string Text588() {
+        public static string fI() {
             return bto[588] ?? btp(588, 13231, 11);
         }
-        public static string Text589() {
+        public static string fi() {
             return bto[589] ?? btp(589, 13242, 36);
         }
-        public static string Text590() {
+        public static string fJ() {
             return bto[590] ?? btp(590, 13278, 17);
         }
-        public static string Text591() {
+        public static string fj() {
             return bto[591] ?? btp(591, 13295, 7);
         }
-        public static string Text592() {
+        public static string fK() {
             return bto[592] ?? btp(592, 13302, 33);
         }
-        public static string Text593() {
+        public static string fk() {
             // 13335 + 66 = 13401 for Text594.
             return bto[593] ?? btp(593, 13335, 66);
         }
-        public static string Text594() {
+        public static string fL() {
             return bto[594] ?? btp(594, 13401, 41);
         }
-        public static string Text595() {
+        public static string fl() {
             return bto[595] ?? btp(595, 13442, 20);
         }
-        public static string Text596() {
+        public static string fM() {
             return bto[596] ?? btp(596, 13462, 5);
         }
-        public static string Text597() {
+        public static string fm() {
             // This is a two-unit range: 13467 + 2 = 13469 for Text598.
             return bto[597] ?? btp(597, 13467, 2);
         }
-        public static string Text598() {
+        public static string fN() {
             return bto[598] ?? btp(598, 13469, 14);
         }
-        public static string Text599() {
+        public static string fn() {
             // This is one of the longest entries here: 13483 + 149 = 13632, where Text600 begins.
             return bto[599] ?? btp(599, 13483, 149);
         }
-        public static string Text600() {
+        public static string fO() {
             return bto[600] ?? btp(600, 13632, 83);
         }
-        public static string Text601() {
+        public static string fo() {
             return bto[601] ?? btp(601, 13715, 69);
         }
-        public static string Text602() {
+        public static string fP() {
             return bto[602] ?? btp(602, 13784, 10);
         }
-        public static string Text603() {
+        public static string fp() {
             return bto[603] ?? btp(603, 13794, 61);
         }
-        public static string Text604() {
+        public static string fQ() {
             return bto[604] ?? btp(604, 13855, 66);
         }
-        public static string Text605() {
+        public static string fq() {
             return bto[605] ?? btp(605, 13921, 15);
         }
-        public static string Text606() {
+        public static string fR() {
             return bto[606] ?? btp(606, 13936, 52);
         }
-        public static string Text607() {
+        public static string fr() {
             return bto[607] ?? btp(607, 13988, 7);
         }
-        public static string Text608() {
+        public static string fS() {
             return bto[608] ?? btp(608, 13995, 66);
         }
-        public static string Text609() {
+        public static string fs() {
             return bto[609] ?? btp(609, 14061, 3);
         }
-        public static string Text610() {
+        public static string fT() {
             return bto[610] ?? btp(610, 14064, 19);
         }
-        public static string Text611() {
+        public static string ft() {
             return bto[611] ?? btp(611, 14083, 65);
         }
-        public static string Text612() {
+        public static string fU() {
             return bto[612] ?? btp(612, 14148, 64);
         }
-        public static string Text613() {
+        public static string fu() {
             return bto[613] ?? btp(613, 14212, 40);
         }
-        public static string Text614() {
+        public static string fV() {
             return bto[614] ?? btp(614, 14252, 55);
         }
-        public static string Text615() {
+        public static string fv() {
             return bto[615] ?? btp(615, 14307, 59);
         }
         public static string Text616() {
@@ -832,7 +832,7 @@ namespace ada {
         public static string Text634() {
             return bto[634] ?? btp(634, 14991, 29);
         }
-        public static string Text635() {
+        public static string Gf() {
             return bto[635] ?? btp(635, 15020, 7);
         }
         public static string Text636() {
@@ -974,7 +974,7 @@ namespace ada {
         public static string Text680() {
             return bto[680] ?? btp(680, 16639, 13);
         }
-        public static string Text681() {
+        public static string gc() {
             return bto[681] ?? btp(681, 16652, 6);
         }
         public static string Text682() {
@@ -1010,110 +1010,110 @@ namespace ada {
         public static string Text692() {
             return bto[692] ?? btp(692, 16989, 8);
         }
-        public static string Text693() {
+        public static string gi() {
             return bto[693] ?? btp(693, 16997, 27);
         }
-        public static string Text694() {
+        public static string gJ() {
             return bto[694] ?? btp(694, 17024, 35);
         }
-        public static string Text695() {
+        public static string gj() {
             return bto[695] ?? btp(695, 17059, 53);
         }
-        public static string Text696() {
+        public static string gK() {
             return bto[696] ?? btp(696, 17112, 33);
         }
-        public static string Text697() {
+        public static string gk() {
             return bto[697] ?? btp(697, 17145, 10);
         }
-        public static string Text698() {
+        public static string gL() {
             return bto[698] ?? btp(698, 17155, 31);
         }
-        public static string Text699() {
+        public static string gl() {
             return bto[699] ?? btp(699, 17186, 35);
         }
-        public static string Text700() {
+        public static string gM() {
             // 17221 + 75 = 17296 for Text701.
             return bto[700] ?? btp(700, 17221, 75);
         }
-        public static string Text701() {
+        public static string gm() {
             return bto[701] ?? btp(701, 17296, 62);
         }
-        public static string Text702() {
+        public static string gN() {
             return bto[702] ?? btp(702, 17358, 51);
         }
-        public static string Text703() {
+        public static string gn() {
             return bto[703] ?? btp(703, 17409, 65);
         }
-        public static string Text704() {
+        public static string gO() {
             return bto[704] ?? btp(704, 17474, 64);
         }
-        public static string Text705() {
+        public static string go() {
             return bto[705] ?? btp(705, 17538, 58);
         }
-        public static string Text706() {
+        public static string gP() {
             return bto[706] ?? btp(706, 17596, 3);
         }
-        public static string Text707() {
+        public static string gp() {
             // This is a two-unit range: 17599 + 2 = 17601 for Text708.
             return bto[707] ?? btp(707, 17599, 2);
         }
-        public static string Text708() {
+        public static string gQ() {
             return bto[708] ?? btp(708, 17601, 8);
         }
-        public static string Text709() {
+        public static string gq() {
             return bto[709] ?? btp(709, 17609, 3);
         }
-        public static string Text710() {
+        public static string gR() {
             // 17612 + 119 = 17731, the start of Text711.
             return bto[710] ?? btp(710, 17612, 119);
         }
-        public static string Text711() {
+        public static string gr() {
             return bto[711] ?? btp(711, 17731, 39);
         }
-        public static string Text712() {
+        public static string gS() {
             return bto[712] ?? btp(712, 17770, 24);
         }
-        public static string Text713() {
+        public static string gs() {
             return bto[713] ?? btp(713, 17794, 36);
         }
-        public static string Text714() {
+        public static string gT() {
             return bto[714] ?? btp(714, 17830, 9);
         }
-        public static string Text715() {
+        public static string gt() {
             // 17839 + 94 = 17933 for Text716.
             return bto[715] ?? btp(715, 17839, 94);
         }
-        public static string Text716() {
+        public static string gU() {
             return bto[716] ?? btp(716, 17933, 21);
         }
-        public static string Text717() {
+        public static string gu() {
             // 17954 + 104 = 18058 for Text718.
             return bto[717] ?? btp(717, 17954, 104);
         }
-        public static string Text718() {
+        public static string gV() {
             // 18058 + 161 = 18219, the offset used by Text719.
             return bto[718] ?? btp(718, 18058, 161);
         }
-        public static string Text719() {
+        public static string gv() {
             // 18219 + 81 = 18300 for Text720.
             return bto[719] ?? btp(719, 18219, 81);
         }
-        public static string Text720() {
+        public static string gW() {
             return bto[720] ?? btp(720, 18300, 15);
         }
-        public static string Text721() {
+        public static string gw() {
             return bto[721] ?? btp(721, 18315, 5);
         }
-        public static string Text722() {
+        public static string gX() {
             return bto[722] ?? btp(722, 18320, 25);
         }
-        public static string Text723() {
+        public static string gx() {
             return bto[723] ?? btp(723, 18345, 10);
         }
-        public static string Text724() {
+        public static string gY() {
             return bto[724] ?? btp(724, 18355, 9);
         }
-        public static string Text725() {
+        public static string gy() {
             return bto[725] ?? btp(725, 18364, 31);
         }
         public static string Text726() {

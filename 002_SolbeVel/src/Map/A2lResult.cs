@@ -59,11 +59,11 @@ public sealed class A2lResult
 
             switch (TuKiem.Nen)
             {
-                case KetLuanKiem.KHONG_TIN_CAY:
+                case KetLuanKiem.ChuaKiemDuoc:
                     return "No match: " + TuKiem.NenTong.ToString() + " out of " + 8.ToString() + " ROM bytes match the A2L base.";
 
-                case KetLuanKiem.NEN_LA:
-                case KetLuanKiem.NEN_MUOI_LAN:
+                case KetLuanKiem.Lech:
+                case KetLuanKiem.KhongRo:
                     return "Suspicious base: " + TuKiem.NenTiLe.ToString("F2") + " of the matching keys are in the wrong direction (" + TuKiem.NenTang.ToString() + " out of " + TuKiem.NenTong.ToString() + ").";
             }
 

@@ -134,12 +134,12 @@ namespace SolbeVel.Map
                 if (TuKiem == null) return ada.alq.wH();
                 // A refusal reason from the self-check itself takes precedence over the verdict.
                 if (TuKiem.LyDoKhoaGhi != null) return TuKiem.LyDoKhoaGhi;
-                // Only the Idate and CanXacNhan verdicts allow writing; every other verdict, Khop
+                // Only the Dat and Xam verdicts allow writing; every other verdict, ChuaKiemDuoc
                 // included, returns a reason.
                 return TuKiem.Nen switch
                 {
-                    KetLuanKiem.Khop => ada.alq.wh() + TuKiem.NenTong + ada.alq.wI() + 8 + ada.alq.jh(),
-                    KetLuanKiem.Idate or KetLuanKiem.CanXacNhan => null,  // được ghi
+                    KetLuanKiem.ChuaKiemDuoc => ada.alq.wh() + TuKiem.NenTong + ada.alq.wI() + 8 + ada.alq.jh(),
+                    KetLuanKiem.Dat or KetLuanKiem.Xam => null,  // được ghi
                     _ => ada.alq.wh() + TuKiem.NenTiLe.ToString(ada.alq.jJ()) + ada.alq.ju() + TuKiem.NenTang + ada.alq.k() + TuKiem.NenTong + ada.alq.wi()
                 };
             }

@@ -1,3 +1,4 @@
+using CS = ada.alq;
 using System.Text;
 namespace SolbeVel.Map;
 

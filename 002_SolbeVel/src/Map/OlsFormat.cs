@@ -62,7 +62,7 @@ internal sealed class Cfb
         }
         var b2=ms.ToArray();return b2.Length>e.Size?b2.Take((int)e.Size).ToArray():b2;
     }
-    public sealed class Entry{public string Name=Ols.F();public int Type;public uint Start;public long Size;public bool IsDir=>Type==1;public bool IsStream=>Type==2;}
+    public sealed class Entry{public string Name=ada.alq.F();public int Type;public uint Start;public long Size;public bool IsDir=>Type==1;public bool IsStream=>Type==2;}
 }
 public sealed class ScriptPlan
 {

@@ -33,7 +33,7 @@ internal static class Raw
         }
     }
 
-    public static double Num(byte[] d, int p, int elem, bool be, bool signed, bool flt)
+    public static double Num(byte[] d, int p, int elem, bool be, bool signed, bool flt = false)
     {
         if (!flt) return Get(d, p, elem, be, signed);
         if (p < 0 || p + elem > d.Length) return 0;

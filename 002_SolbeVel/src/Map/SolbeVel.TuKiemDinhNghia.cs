@@ -77,7 +77,7 @@ namespace SolbeVel.Map
             d.UngVien = d.UngVien.OrderByDescending(u => u.TiLe).ToList();
 
             if (d.NenTiLe >= 80) d.Nen = KetLuanKiem.Xam;
-            else d.Nen = d.UngVien.Count > 0 && d.UngVien[0].TiLe >= 80 ? KetLuanKiem.ToaCandle : KetLuanKiem.Lech;
+            else d.Nen = d.UngVien.Count > 0 && d.UngVien[0].TiLe >= 80 ? KetLuanKiem.KhongRo : KetLuanKiem.Lech;
         }
 
         static (int Tang, int Tong) TinhDoDoi(byte[] b, List<OlsAxis> c, long dd)
@@ -144,7 +144,7 @@ namespace SolbeVel.Map
                 // A candidate shift is reported only if it clearly beats the declared address: at
                 // least 40% and at least twice the declared rate, e.g. declared 15% needs a
                 // candidate of 40% or more.
-                d.NenNho = dung0 >= 40 && dung0 >= 2 * tl ? KetLuanKiem.ToaCandle : KetLuanKiem.Lech;
+                d.NenNho = dung0 >= 40 && dung0 >= 2 * tl ? KetLuanKiem.KhongRo : KetLuanKiem.Lech;
             }
         }
 

@@ -79,7 +79,7 @@ namespace SolbeVel.SoSanh
                 ketQua.Map.Add(new MapNhap { Nguon = m, Doi = doi });
             }
 
-            if (cach == CachNhanDiaChi.DiaChi)
+            if (cach == CachNhanDiaChi.NoiDung)
             {
                 // Mẫu số, gồm cả vùng ngoài bản đồ khi không lọc.
                 var loVung = loc == null ? 1 : 0;

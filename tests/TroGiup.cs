@@ -31,6 +31,8 @@ sealed class ONhoBoNho : IONho
 
 static class TroGiup
 {
+    public static void Viet(this Stream s, byte[] b) => s.Write(b, 0, b.Length);
+
     public const string MaMayThu = "4EYK-6FRH-KN3Q-S3WV";
 
     /// <summary>Giấy phép của máy thử: mã máy cho trước, khoá công khai không nhận gì, sổ đếm trong bộ nhớ.</summary>

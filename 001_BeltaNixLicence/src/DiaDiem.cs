@@ -13,7 +13,7 @@ internal static class DiaDiem
 
     internal static string btp(int i)
     {
-        return bto[i] = "‹DiaDiem." + i + "›";
+        return bto[i] = "[DiaDiem." + i + "]";
     }
 
     internal static char btc(int i)

@@ -11,7 +11,7 @@ internal static class VeNgu1
 
     internal static string btp(int i)
     {
-        return bto[i] = "‹VeNgu1." + i + "›";
+        return bto[i] = "[VeNgu1." + i + "]";
     }
 
     public static string Tieu0 => bto[0] ?? btp(0);

@@ -9,7 +9,7 @@ namespace cl {
         internal static readonly string?[] bto = new string?[246];
 
         internal static string btp(int i) {
-            return bto[i] = "‹dh." + i + "›";
+            return bto[i] = "[dh." + i + "]";
         }
 
         public static string C() {

@@ -4,7 +4,7 @@ namespace SolbeVel.DinhDang;
 /// Một element của ảnh: khoảng [From, To] trong ảnh, địa chỉ hiển thị và địa chỉ CPU của byte đầu.
 /// CpuOffset bằng uint.MaxValue là không ánh xạ.
 /// </summary>
-internal sealed class Element
+public sealed class Element
 {
     public bool Hardware = true;
     public long From;

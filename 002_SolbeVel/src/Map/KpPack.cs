@@ -5,7 +5,7 @@ namespace SolbeVel.Map;
 /// <summary>Đọc gói dự án OLS (.kp).</summary>
 public static class KpPack
 {
-    const string Magic = "WinOLS File";
+    internal const string Magic = "WinOLS File";
     internal const long TranIntern = 256L << 20;
     static ReadOnlySpan<byte> DauKhoi => [(byte)'3', 0x88, 0x72, 0x98];
 
@@ -20,7 +20,7 @@ public static class KpPack
         }
         catch { return false; }
     }
-    static bool DauHopLe(byte[] b) => b.Length >= 16
+    internal static bool DauHopLe(byte[] b) => b.Length >= 16
         && BitConverter.ToUInt32(b, 0) == Magic.Length
         && Encoding.ASCII.GetString(b, 4, Magic.Length) == Magic
         && b[15] == 0;

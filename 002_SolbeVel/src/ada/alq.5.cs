@@ -11,14 +11,14 @@ namespace ada {
         /// empty string.
         /// </summary>
         internal static string btp(int i, int start, int length) {
-            return bto[i] = length == 0 ? "" : "‹alq." + i + "›";
+            return bto[i] = length == 0 ? "" : "[alq." + i + "]";
         }
 
         /// <summary>
         /// For the slots whose place in the blob no part of this source records.
         /// </summary>
         internal static string btp(int i) {
-            return bto[i] = "‹alq." + i + "›";
+            return bto[i] = "[alq." + i + "]";
         }
 
         public static string a()

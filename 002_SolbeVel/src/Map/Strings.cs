@@ -1,0 +1,66 @@
+namespace SolbeVel.Map;
+
+/// <summary>Thông báo lỗi của bộ giải LZMA/LZMA2 (<see cref="Lzma"/>).</summary>
+internal static class Strings
+{
+    internal const string ByteFormat = "X2";
+    internal const string BytesUnit = " bytes.";
+    internal const string LzmaBadPropertiesHeader = "LZMA: the 5-byte properties header is missing or damaged.";
+    internal const string LzmaUnreasonableOutputSizePrefix = "LZMA: declared output size ";
+    internal const string LzmaUnreasonableOutputSizeSuffix = " is out of range; the limit is ";
+    internal const string Lzma2BadDictProp = "LZMA2: dictionary property ";
+    internal const string Lzma2RangeSuffix = " is out of range (0..40).";
+    internal const string LzmaUnexpectedEnd = "LZMA2: the stream ended before its end marker.";
+    internal const string LzmaUncompHeaderShort = "LZMA2: uncompressed chunk header is cut short.";
+    internal const string LzmaUncompBodyShortPrefix = "LZMA2: uncompressed chunk needs ";
+    internal const string LzmaUncompBodyShortSuffix = " bytes, the input ends first.";
+    internal const string LzmaUncompAfterLzma = "LZMA2: a chunk needs a dictionary reset that it does not have.";
+    internal const string Lzma2BadCtrlByte = "LZMA2: invalid control byte 0x";
+    internal const string LzmaChunkHeaderShort = "LZMA2: LZMA chunk header is cut short.";
+    internal const string LzmaChunkPropsByteMissing = "LZMA2: the chunk's properties byte is missing.";
+    internal const string LzmaChunkLcLpTooBig = "LZMA2: lc ";
+    internal const string LzmaLcLpLpJoin = " + lp ";
+    internal const string LzmaLcLpTail = " is not allowed.";
+    internal const string LzmaChunkStateMissing = "LZMA2: a chunk continues a state that no earlier chunk set up.";
+    internal const string LzmaChunkBodyShortPrefix = "LZMA2: compressed chunk needs ";
+    internal const string LzmaChunkShort = "LZMA2: chunk declared ";
+    internal const string LzmaChunkShortHave = " bytes but decoded ";
+    internal const string LzmaChunkMoreBytes = " bytes.";
+    internal const string LzmaLzma2ShortPrefix = "LZMA2: output ended at ";
+    internal const string LzmaLzma2ShortMiddle = " of ";
+    internal const string LzmaWriteExceedsPrefix = "LZMA: the stream writes past its declared size of ";
+    internal const string LzmaWriteExceedsSuffix = " bytes.";
+    internal const string LzmaWriteExceedsAbsPrefix = "LZMA: output would exceed the limit of ";
+    internal const string LzmaDistTooFarPrefix = "LZMA: match distance ";
+    internal const string LzmaDistTooFarOutSize = " reaches before the dictionary (";
+    internal const string LzmaDistTooFarTail = " bytes decoded).";
+    internal const string LzmaDistBadPrefix = "LZMA: invalid match distance ";
+    internal const string LzmaDistBadOutSize = " with ";
+    internal const string LzmaDistBadTail = " bytes decoded.";
+    internal const string LzmaRcInitShortPrefix = "LZMA: range coder needs 5 bytes, the input has ";
+    internal const string LzmaRcInitShortSuffix = ".";
+    internal const string LzmaRcLeadingByte = "LZMA: range coder leading byte 0x";
+    internal const string LzmaRcLeadingExpected = " must be 00.";
+    internal const string LzmaRcReadPastEnd = "LZMA: the compressed data ended early.";
+    internal const string LzmaDirectCodeInvalid = "LZMA: invalid direct bits in a distance.";
+    internal const string LzmaRepExperimentFirst = "LZMA: a repeated match comes before any byte was decoded.";
+    internal const string LzmaEndMarkerBadCode = "LZMA: end marker with a non-zero range coder state.";
+    internal const string LzmaEndMarkerMidOutput = "LZMA: end marker at ";
+    internal const string LzmaLimitJoin = " before the declared size ";
+    internal const string LzmaLimitTail = ".";
+    internal const string LzmaMatchOutsideDictMiddle = " is larger than the dictionary of ";
+    internal const string LzmaMatchOutsideDictTail = " bytes.";
+    internal const string LzmaMatchPastEndPrefix = "LZMA: a match of ";
+    internal const string LzmaMatchPastEndMiddle = " bytes at ";
+    internal const string LzmaLcLpPbEnd = " is not allowed.";
+    internal const string LzmaPropsByteRange = "LZMA: properties byte ";
+    internal const string LzmaPropsByteRange2 = " is out of range (0..224).";
+    internal const string LzmaLcLpPbBad = "LZMA: invalid lc ";
+    internal const string LzmaLcLpPbMid1 = ", lp ";
+    internal const string LzmaLcLpPbMid2 = ", pb ";
+    internal const string LzmaCheckArgsParam = "len";
+    internal const string LzmaCheckArgsPrefix = "Range ";
+    internal const string LzmaCheckArgsMiddle = "..";
+    internal const string LzmaCheckArgsMid2 = " is outside the data of ";
+    internal const string LzmaCheckArgsSuffix = " bytes.";
+}

@@ -31,7 +31,7 @@ internal sealed class Luoi
     }
 
     /// <summary>Vẽ đường thẳng theo Bresenham, gồm cả hai đầu mút.</summary>
-    public Luoi Duong(int x1, int y1, int x2, int y2, char m)
+    public Luoi Duong(int x1, int y1, int x2, int y2, char m = 'k')
     {
         // dy is kept negative so a single error term e covers both axes; e.g. from (0,0) to (3,1)
         // e starts at 2.

@@ -6,7 +6,7 @@ internal static class MiroviaIcons
     /// Default 3x5 glyphs, one string per row, '#' marking a set pixel. Characters not listed here
     /// have no glyph in this table.
     /// </summary>
-    private static readonly IReadOnlyDictionary<char, string[]> Letters = new Dictionary<char, string[]>
+    private static readonly Dictionary<char, string[]> Letters = new Dictionary<char, string[]>
     {
         ['0'] = ["###", "#.#", "#.#", "#.#", "###"],
         ['1'] = [".#.", "##.", ".#.", ".#.", "###"],

@@ -1,4 +1,3 @@
-using SolbeVel.SaveFile;
 namespace SolbeVel.Map;
 /// <summary>
 /// Pairs a map with an optional folder name.

@@ -89,7 +89,7 @@ namespace SolbeVel.Map
             long delta = checked(offset - cpuBase);
 
             var res = new DefinitionImportResult();
-            foreach (var m in doc.Elements().Where(e => e.Name.LocalName.StartsWith("XDFTABLE", StringComparison.Ordinal)
+            foreach (var m in doc.Elements().Where(e => e.Name.LocalName.StartsWith("XDF", StringComparison.Ordinal)
                                                         && e.Name.LocalName != "header"))
             {
                 // The name is fixed before the try block so that every rejection message can say

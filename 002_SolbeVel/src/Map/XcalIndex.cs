@@ -210,8 +210,8 @@ public static class XcalIndex
             Addr = (uint)c.Off, EndAddr = (uint)(c.Off + (long)c.Len),
             Rows = rows, Cols = cols, Elem = elem, Be = true, Factor = 1, Offset = 0, X = x!, Y = y!,
         };
-        Ols.FillAxis(map.X, img, true);
-        Ols.FillAxis(map.Y, img, true);
+        if (map.X != null) Ols.FillAxis(map.X, img, true);
+        if (map.Y != null) Ols.FillAxis(map.Y, img, true);
         return map;
     }
 

@@ -80,6 +80,19 @@ sealed class TaoOls
         return ms.ToArray();
     }
 
+    /// <summary>Cây thư mục: số thư mục, rồi từng thư mục (chỉ số, cha, mã dựng sẵn, tên, ghi chú; chuỗi không NUL).</summary>
+    public byte[] Cay()
+    {
+        var d = new MemoryStream();
+        d.Viet(BitConverter.GetBytes(ThuMuc.Count));
+        foreach (var (chiSo, cha, ten) in ThuMuc)
+        {
+            d.Viet(BitConverter.GetBytes(chiSo)); d.Viet(BitConverter.GetBytes(cha)); d.Viet(BitConverter.GetBytes(0));
+            var luu = PhienBan; PhienBan = 999; d.Viet(Chuoi(ten)); d.Viet(Chuoi("")); PhienBan = luu;
+        }
+        return d.ToArray();
+    }
+
     public byte[] Dung()
     {
         var d = new MemoryStream();
@@ -110,12 +123,7 @@ sealed class TaoOls
         d.Viet(new byte[] { 0x77, 0x33, 0x88, 0x11 });
         d.Viet(BitConverter.GetBytes(BanGhi.Count));
         foreach (var b in BanGhi) d.Viet(b);
-        d.Viet(BitConverter.GetBytes(ThuMuc.Count));
-        foreach (var (chiSo, cha, ten) in ThuMuc)
-        {
-            d.Viet(BitConverter.GetBytes(chiSo)); d.Viet(BitConverter.GetBytes(cha)); d.Viet(BitConverter.GetBytes(0));
-            var luu = PhienBan; PhienBan = 999; d.Viet(Chuoi(ten)); d.Viet(Chuoi("")); PhienBan = luu;
-        }
+        d.Viet(Cay());
         d.WriteByte((byte)(EpromHoan ? 1 : 0));
         for (int i = 0; i < 20; i++) d.Viet(BitConverter.GetBytes((ushort)i));
         for (int i = 0; i < 16; i++) d.Viet(BitConverter.GetBytes((ushort)(EpromHoan && i < 2 ? 1 - i : i)));

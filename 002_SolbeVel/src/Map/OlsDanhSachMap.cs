@@ -264,9 +264,12 @@ internal static class OlsDanhSachMap
         return bv.KetThuc + 4 <= bv.KhoiDuLieu - 4 && d.AsSpan(bv.KetThuc, 4).SequenceEqual(DauDanhSachMap) ? bv.KetThuc + 4 : -1;
     }
 
-    /// <summary>Danh sách map của gói .kp: luồng đã giải nén, bắt đầu bằng số map khai.</summary>
+    /// <summary>Danh sách map của gói .kp: luồng đã giải nén, bắt đầu bằng byte 0 rồi số map khai (như KpKiemVo kiểm).</summary>
     internal static DanhSachMapOls? DocMapPack(byte[] luong, uint phienBan, out string? lyDo)
-        => DocDanhSach(luong, 0, luong.Length, phienBan, out lyDo);
+    {
+        if (luong.Length < 5 || luong[0] != 0) { lyDo = "map stream does not start with its zero byte"; return null; }
+        return DocDanhSach(luong, 1, luong.Length, phienBan, out lyDo);
+    }
 
     /// <summary>Cây thư mục của gói .kp nằm ngay sau phần zip; không đọc được thì ghi lý do vào danh sách.</summary>
     internal static void DocCayMapPack(byte[] kp, int cuoiZip, uint phienBan, DanhSachMapOls ds)

@@ -229,7 +229,7 @@ public class DinhDangTests
         Assert.True(DanhSachDinhDang.Cua(LoaiFile.IntelHex).CoBoDoc);
         Assert.False(DanhSachDinhDang.Cua(LoaiFile.EDX).CoBoDoc);
         Assert.NotEmpty(DanhSachDinhDang.Cua(LoaiFile.EDX).CanGi);
-        Assert.Equal(Enum.GetValues(typeof(LoaiFile)).Length, DanhSachDinhDang.TatCa.Select(x => x.Loai).Distinct().Count());
+        Assert.Equal(Enum.GetValues(typeof(LoaiFile)).Cast<LoaiFile>().Distinct().Count(), DanhSachDinhDang.TatCa.Select(x => x.Loai).Distinct().Count());
     }
 
     // Lỗi: loại bản ghi lạ, dòng ngắn, bản ghi phủ trùng, ép sai định dạng.

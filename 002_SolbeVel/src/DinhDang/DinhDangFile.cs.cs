@@ -38,6 +38,7 @@ internal static class DanhSachDinhDang
         new DinhDangFile { Loai = LoaiFile.JCBS,      Ten = ada.alq.FH() },
         new DinhDangFile { Loai = LoaiFile.Xcal,      Ten = ada.alq.Fh(),     Duoi = new[] { ada.alq.FI(), ada.alq.Fi() }, Kind = ada.alq.BE() },
         new DinhDangFile { Loai = LoaiFile.Fl2,       Ten = ada.alq.FJ(),     Duoi = new[] { ada.alq.Fj() },       Kind = ada.alq.FB() },
+        new DinhDangFile { Loai = LoaiFile.MiroviaTune, Ten = "MIROVIA Tune project", Duoi = new[] { ".rignostune" }, Kind = "rignostune" },
     };
 
     /// Tìm định dạng theo loại; không có thì ném ArgumentOutOfRangeException.

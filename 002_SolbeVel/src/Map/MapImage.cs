@@ -19,6 +19,10 @@ internal static class MapImage
     {
         switch (ep)
         {
+            case LoaiFile.Auto when string.Equals(Path.GetExtension(path), ".rignostune", StringComparison.OrdinalIgnoreCase):
+            case LoaiFile.MiroviaTune:
+                var da = TepDuAn.Mo(path);
+                return new LoadedImage { Path = path, Kind = "rignostune", Image = da.Du.Image, Original = da.Du.Original, Project = da.Du, DuAnRieng = da };
             case LoaiFile.Auto:
                 if (Ols.Looks(path)) return MoOls(path, File.ReadAllBytes(path));
                 var vb = DocVanBan.Thu(path, cach);

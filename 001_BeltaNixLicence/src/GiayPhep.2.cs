@@ -17,6 +17,7 @@ public enum LoaiMaGui
 public enum TrangThaiGiayPhep
 {
     ChuaCo,           // Chưa có tệp giấy phép
+    ChuaKichHoat = ChuaCo,
     KhongHopLe,       // Không đọc/giải mã được
     KhacSanPham,      // Dùng cho sản phẩm khác
     DinhDangMoiHon,   // Định dạng mới hơn bản đang chạy

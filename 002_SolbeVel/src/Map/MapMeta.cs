@@ -9,7 +9,7 @@ namespace SolbeVel.Map
 	/// <summary>Kết luận kiểm tra</summary>
 	public enum KetLuanKiem { ChuaKiemDuoc, Dat, Xam, TuChoi, KhongRo, Lech }
 	/// <summary>Trạng thái nội suy</summary>
-	public enum TrangThaiNoiSuy { Duoc, HaCap, NgoaiSuy, KhongDuoc }
+	public enum TrangThaiNoiSuy { Duoc, HaCap, NgoaiSuy, KhongDuoc, TuChoi = KhongDuoc, KhongDuCho = KhongDuoc }
 
 	/// <summary>Ảnh bộ nhớ của một file Xcal</summary>
 	internal interface IAnhXcal

@@ -391,12 +391,7 @@ internal sealed partial class MapEditorForm : Form
         var nguon = new double[_cur.Rows, _cur.Cols];
         for (int r = 0; r < _cur.Rows; r++)          // giá trị hiển → thô
         for (int c = 0; c < _cur.Cols; c++) nguon[r, c] = Math.Round(_cur.ThoTuGiaTri(_vals![r, c]));
-        KetQuaNoiSuy Chay(TuyChonNoiSuy tc) => tc.CheDo == CheDoNoiSuy.MinhBachMienChon
-            ? new(TrangThaiNoiSuy.TuChoi, null,
-                  $"“{tc.Nguon}” is a form-preview peek taken during the window — close this window and Paste it onto the canvas, then interpolate that.")
-            : NoiSuyGia.Thuc_hien(nguon, trucX, trucY, r0, r1, c0, c1,
-                tc.KieuDong, tc.ThuatToan, tc.CheDo, tc.TanSo, tc.TanLap, tc.TyLe, tc.CheDoNhanhMap, tc.DoCho,
-                (adv, den) => { var (r, c) = adv.Invoke(); return (r, c, nguon[r, c]); });
+        KetQuaNoiSuy Chay(TuyChonNoiSuy tc) => NoiSuy.Tinh(nguon, r0, r1, c0, c1, tc, trucX, trucY);
         var duAn = _duAn;
         var luc0 = ChotNguonSua();
         TuyChonNoiSuy tuyChon;

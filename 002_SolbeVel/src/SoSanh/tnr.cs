@@ -2,9 +2,9 @@ using SolbeVel.DinhDang;
 
 namespace SolbeVel.SoSanh {
 	/// <summary>Kiểu hiển thị giá trị trong ô</summary>
-	internal enum KieuHienO { GiaTri, Chenh, PhanTram }
+	internal enum KieuHienO { GiaTri, Chenh, PhanTram, Thuc = GiaTri, Goc = GiaTri, Hieu = Chenh, Phan = PhanTram }
 	/// <summary>Kiểu so sánh giá trị</summary>
-	internal enum KieuSoSanh { Khac, LonHon, NhoHon }
+	internal enum KieuSoSanh { Khac, LonHon, NhoHon, Bang = Khac, NoiBo = Khac, Lon = LonHon, Nho = NhoHon }
 
 	/// <summary>Kiểu gộp thay đổi</summary>
 	internal enum KieuGop {
@@ -27,5 +27,5 @@ namespace SolbeVel.SoSanh {
 	internal enum KieuTruyen { TuyetDoi, ChenhLech, PhanTram }
 
 	/// <summary>Lệnh sửa nhanh</summary>
-	internal enum LenhSuaNhanh { VeGoc, Cong1, Tru1, Cong100, Tru100 }
+	internal enum LenhSuaNhanh { VeGoc, Cong1, Tru1, Cong100, Tru100, Goc = VeGoc }
 }

@@ -20,9 +20,7 @@ internal static partial class CatFls
             var head = new byte[64 * 1024];
             int n = 0, r;
             while (n < head.Length && (r = f.Read(head, n, head.Length - n)) > 0) n += r;
-            if (n == 0) return false;
-            for (int i = 0; i < n; i++)
-                if (head[i] > 0x7E || head[i] < 0x20 && head[i] is not (9 or 10 or 13)) return false;
+            if (!LaChu(head, n)) return false;
             f.Position = 0;
             using var sr = new StreamReader(f, Encoding.ASCII);
             for (string? dong; (dong = sr.ReadLine()) != null;)
@@ -33,5 +31,28 @@ internal static partial class CatFls
         {
             return false;
         }
+    }
+
+    /// <summary>The same sniff on file bytes already in memory.</summary>
+    internal static bool Looks(byte[] d)
+    {
+        if (d == null || !LaChu(d, Math.Min(d.Length, 64 * 1024))) return false;
+        for (int i = 0; i < d.Length; i++)
+        {
+            if (i > 0 && d[i - 1] is not (10 or 13)) continue;      // line starts only
+            int j = i;
+            while (j < d.Length && d[j] is 9 or 32) j++;
+            if (j + 1 < d.Length && d[j] == 'H' && d[j + 1] == '9') return true;
+        }
+        return false;
+    }
+
+    /// <summary>The first n bytes are plain text: printable ASCII, tab, CR, LF (and n &gt; 0).</summary>
+    static bool LaChu(byte[] b, int n)
+    {
+        if (n <= 0) return false;
+        for (int i = 0; i < n; i++)
+            if (b[i] > 0x7E || b[i] < 0x20 && b[i] is not (9 or 10 or 13)) return false;
+        return true;
     }
 }

@@ -46,7 +46,7 @@ static class SoSanh
     /// A byte differs only when its absolute difference exceeds nguongChenh, so 0 means any change
     /// counts and 255 means nothing ever counts. Negative khe or nguongChenh are clamped to 0.
     /// </summary>
-    public static KetQuaSoSanh So(byte[] goc, byte[] moi, int khe = 1, int nguongChenh = 0)
+    public static KetQuaSoSanh So(byte[] goc, byte[] moi, int khe = 1, int nguongChenh = 0, int tranVung = TRAN_VUNG)
     {
         var kq = new KetQuaSoSanh();
         if (goc == null || moi == null) return kq;
@@ -73,7 +73,7 @@ static class SoSanh
                     // The limit is checked only when a new region would start, so a run already
                     // open keeps growing; TongByteLech already includes the byte that triggered
                     // the stop, and later bytes are not counted.
-                    if (kq.Vung.Count >= TRAN_VUNG) { kq.ChamTran = true; break; }
+                    if (kq.Vung.Count >= tranVung) { kq.ChamTran = true; break; }
                     cur = new VungLech { Dau = i };
                     kq.Vung.Add(cur);
                 }
@@ -96,10 +96,10 @@ static class SoSanh
     /// <summary>So sánh có DỊCH ALIGN THEO ĐỊA CHỈ. <c>doiChieu</c> dương thì bỏ <c>doiChieu</c> byte đầu của ảnh mới,
     /// âm thì bỏ ở đầu ảnh gốc; rồi <see cref="So"/> trên phần chung. Toạ độ vùng lệch được
     /// trả về theo ảnh gốc.</summary>
-    public static KetQuaSoSanh SoLechDiaChi(byte[] goc, byte[] moi, int doiChieu, int khe = 1, int nguongChenh = 0)
+    public static KetQuaSoSanh SoLechDiaChi(byte[] goc, byte[] moi, int doiChieu, int khe = 1, int nguongChenh = 0, int tranVung = TRAN_VUNG)
     {
         if (goc == null || moi == null) return new KetQuaSoSanh();
-        if (doiChieu == 0) return So(goc, moi, khe, nguongChenh);
+        if (doiChieu == 0) return So(goc, moi, khe, nguongChenh, tranVung);
 
         // Example: doiChieu = -4 compares goc[4..] with moi[0..], so region offsets are shifted
         // back by 4 to read as original-image addresses.
@@ -115,7 +115,7 @@ static class SoSanh
         Buffer.BlockCopy(goc, boD, g, 0, chung);
         Buffer.BlockCopy(moi, boM, m, 0, chung);
 
-        var kq = So(g, m, khe, nguongChenh);
+        var kq = So(g, m, khe, nguongChenh, tranVung);
         // Shift must be applied after So, because So works on the trimmed copies starting at 0.
         foreach (var vung in kq.Vung) { vung.Dau += boD; vung.Cuoi += boD; }
         kq.LechCoAnh = goc.Length != moi.Length;        // cờ “khác độ dài” tính trên toàn bộ hai ảnh.

@@ -60,7 +60,7 @@ internal sealed partial class MapEditorForm : Form
     private readonly SortedDictionary<long, string> _notes = new();
     private readonly List<long> _markers = new();
     private int _csUndo = -1;
-    private List<(long, int)> _diffs = new();
+    private List<(long Off, int Len)> _diffs = new();
     private int _diffAt = -1;
     private readonly List<MapPane> _panes = new();
     private int _paneCols = -1;

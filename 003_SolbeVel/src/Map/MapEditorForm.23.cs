@@ -10,8 +10,6 @@ using BeltaNix.Licence;
 using SolbeVel.DinhDang;
 using SolbeVel.DinhDang.Bosch;
 using SolbeVel.Tune;
-using static SolbeVel.kiem.checksum.ChecksumWerte;
-using static SolbeVel.kiem.checksum.ChecksumWerteKomplett;
 using static SolbeVel.Util;
 
 namespace SolbeVel.Map

@@ -11,7 +11,6 @@ using SolbeVel.Sua;
 using SolbeVel.SoSanh;
 using SolbeVel.Suyluan;
 using static Maploader.Giai.ScanStop;
-using static SolbeVel.SoSanh.Checksum;
 namespace SolbeVel.Map;
 
 internal sealed partial class MapEditorForm {

@@ -40,6 +40,10 @@ internal sealed class LoadedImage
     /// <summary>Ảnh văn bản có nhiều vùng tách rời được đọc theo element: cần hỏi cách ghép.</summary>
     public bool CanHoiCachGhep;
 
+    NhanDangAnh? _nhanDang;
+    /// <summary>Những gì tệp tự cho biết (loại, cỡ, băm, số ECU, header); tính ở lần đọc đầu.</summary>
+    public NhanDangAnh Identification => _nhanDang ??= NhanDangAnh.Tu(this);
+
     /// <summary>Tên hiển thị: tên tệp.</summary>
     public string Label => System.IO.Path.GetFileName(Path);
 

@@ -9,6 +9,9 @@ internal sealed record ChecksumCatalog(
     bool CheckoutReady,
     System.Collections.Generic.IReadOnlySet<string> Available);
 
+/// <summary>The correction module for a checked image: its code, whether it fits this layout, is registered here or is not bought yet, and the text for the user.</summary>
+internal sealed record ChecksumOffer(string? Code, bool Matched, bool Registered, bool ChuaMua, string Detail);
+
 internal static class ChecksumPluginOffer
 {
     /// <summary>

@@ -48,7 +48,7 @@ internal sealed partial class MapEditorForm : Form
         // Refreshes are skipped while _dangTam is above zero.
         if (_dangTam > 0 || _tongQuan == null || _tongQuan.IsDisposed) return;
         _tongQuan.DatDuLieu(_pr?.Image?.Length ?? 0, _hex?.DisplayBase ?? 0u,
-            _pr?.Maps ?? Enumerable.Empty<OlsMap>(), _img?.VanBan?.KhoangPhu);
+            _pr?.Maps ?? Enumerable.Empty<OlsMap>(), _img?.VanBan?.KhoangPhu.Select(k => (k.Tu, k.Tu + k.Len)).ToList());
         NapMocTongQuan();
     }
 

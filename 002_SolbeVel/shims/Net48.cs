@@ -18,10 +18,18 @@ internal static class Net48
 
     extension(Array)
     {
+        /// <summary>The largest element count of a byte array (as .NET Core reports it).</summary>
+        public static int MaxLength => 0x7FFFFFC7;
+
         public static void Fill<T>(T[] mang, T giaTri)
         {
             for (var i = 0; i < mang.Length; i++) mang[i] = giaTri;
         }
+    }
+
+    extension(char)
+    {
+        public static bool IsAsciiLetterOrDigit(char c) => c is >= '0' and <= '9' or >= 'a' and <= 'z' or >= 'A' and <= 'Z';
     }
 
     extension(double)
@@ -69,11 +77,14 @@ internal static class Net48
     extension(Convert)
     {
         public static string ToHexString(byte[] b, int dau, int dai) => BitConverter.ToString(b, dau, dai).Replace("-", "");
+        public static string ToHexString(byte[] b) => BitConverter.ToString(b).Replace("-", "");
     }
 
     extension(Environment)
     {
         public static int ProcessId => System.Diagnostics.Process.GetCurrentProcess().Id;
+        /// <summary>Milliseconds of a monotonic clock that does not wrap after 24.9 days.</summary>
+        public static long TickCount64 => System.Diagnostics.Stopwatch.GetTimestamp() / (System.Diagnostics.Stopwatch.Frequency / 1000);
     }
 
     extension(RegexOptions)
@@ -84,10 +95,10 @@ internal static class Net48
 
     extension(File)
     {
-        /// <summary>With <paramref name="ghiDe"/>, an existing target is replaced in one step.</summary>
-        public static void Move(string nguon, string dich, bool ghiDe)
+        /// <summary>With <paramref name="overwrite"/>, an existing target is replaced in one step.</summary>
+        public static void Move(string nguon, string dich, bool overwrite)
         {
-            if (ghiDe && File.Exists(dich)) File.Replace(nguon, dich, null);
+            if (overwrite && File.Exists(dich)) File.Replace(nguon, dich, null);
             else File.Move(nguon, dich);
         }
     }
@@ -110,6 +121,15 @@ internal static class Net48
             => uint.TryParse(s.ToString(), kieu, vung, out kq);
     }
 
+    extension(Path)
+    {
+        /// <summary>A drive or UNC root on Windows, a leading separator elsewhere.</summary>
+        public static bool IsPathFullyQualified(string p)
+            => Path.DirectorySeparatorChar == '/' ? p.StartsWith("/", StringComparison.Ordinal)
+                : p.Length >= 3 && char.IsLetter(p[0]) && p[1] == ':' && (p[2] == '\\' || p[2] == '/')
+                  || p.StartsWith(@"\\", StringComparison.Ordinal) || p.StartsWith("//", StringComparison.Ordinal);
+    }
+
     public static int IndexOfAnyExcept<T>(this ReadOnlySpan<T> s, T giaTri) where T : IEquatable<T>
     {
         for (var i = 0; i < s.Length; i++)
@@ -118,6 +138,13 @@ internal static class Net48
     }
 
     public static void Write(this Stream s, byte[] b) => s.Write(b, 0, b.Length);
+
+    /// <summary>Fills <paramref name="b"/> from the stream; a stream that ends first throws.</summary>
+    public static void ReadExactly(this Stream s, byte[] b)
+    {
+        for (int n = 0, r; n < b.Length; n += r)
+            if ((r = s.Read(b, n, b.Length - n)) <= 0) throw new EndOfStreamException();
+    }
 
     public static bool StartsWith(this string s, char c) => s.Length > 0 && s[0] == c;
 
@@ -137,7 +164,7 @@ internal static class Net48
     public static IEnumerable<(TA First, TB Second)> Zip<TA, TB>(this IEnumerable<TA> a, IEnumerable<TB> b)
         => a.Zip(b, (x, y) => (x, y));
 
-    public static bool TryAdd<TKey, TValue>(this Dictionary<TKey, TValue> d, TKey khoa, TValue giaTri) where TKey : notnull
+    public static bool TryAdd<TKey, TValue>(this IDictionary<TKey, TValue> d, TKey khoa, TValue giaTri) where TKey : notnull
     {
         if (d.ContainsKey(khoa)) return false;
         d.Add(khoa, giaTri);
@@ -171,6 +198,7 @@ internal static class Sha256Net48
     extension(SHA256)
     {
         public static byte[] HashData(byte[] b) { using var h = SHA256.Create(); return h.ComputeHash(b); }
+        public static byte[] HashData(Stream s) { using var h = SHA256.Create(); return h.ComputeHash(s); }
     }
 }
 

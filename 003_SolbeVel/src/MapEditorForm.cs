@@ -57,12 +57,12 @@ using System; using System.Collections.Generic; using System.Linq; using System.
         // Snapshots of both annotation lists; they are compared again after confirmation.
         var sourceBefore=TrongDuAn(source,()=>_pr.GhiChu); var targetBefore=TrongDuAn(target,()=>_pr.GhiChu);
         var selected=ChonGhiChuCompare(sourceBefore,sourceHex.CacDoanChonByte(),sourceHex.CursorOffset); if(selected.Count==0){CompareWarn("Copy comments / markers: no comment or marker at the source cursor / selection. Nothing changed.");return;}
-        if(!TrongDuAn(target,()=>_pr.CoTheGhiChu)){CompareWarn("Copy comments / markers: save and reopen the target as a MIROVIA project first. OLS / BIN annotation writing is not supported. Nothing changed.");return;}
+        if(!TrongDuAn(target,()=>_img?.DuAnRieng!=null)){CompareWarn("Copy comments / markers: save and reopen the target as a MIROVIA project first. OLS / BIN annotation writing is not supported. Nothing changed.");return;}
         var chanBoDem=TrongDuAn(target,()=>ChanChinhSuaTho());
         if(chanBoDem!=null){CompareWarn("Copy comments / markers: "+chanBoDem);return;}
         // Delta is read in project A; it maps A addresses to B, so copying from B to A uses its
         // negation.
-        long delta=TrongDuAn(pair.A,()=>pair.Delta); if(!sangPhai)delta=-delta;
+        long delta=TrongDuAn(pair.A,()=>_delta); if(!sangPhai)delta=-delta;
         List<GhiChuOls> after;
         try{after=GhepGhiChuCompare(targetBefore,selected,delta,TrongDuAn(source,()=>_pr.Image.Length),TrongDuAn(target,()=>_pr.Image.Length));}
         catch(InvalidOperationException ex){CompareWarn("Copy comments / markers: "+ex.Message);return;}
@@ -176,7 +176,7 @@ using System; using System.Collections.Generic; using System.Linq; using System.
             {
                 var ranges=_hex.CacDoanChonByte();
                 if(ranges.Count>1){Bao("Select one contiguous range for the comment.");return;}
-                if(ranges.Count==1){from=ranges[0].First;to=ranges[0].Last;}
+                if(ranges.Count==1){from=ranges[0].Dau;to=ranges[0].Cuoi;}
             }
             // New comments start with a background colour turned on.
             old=new GhiChuOls{Dau=(uint)from,Cuoi=(uint)to,CoNen=true,MauNen=0x8080};

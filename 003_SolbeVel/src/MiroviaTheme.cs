@@ -368,7 +368,9 @@ internal static class MiroviaTheme
                 // whole control rather than only the new child.
                 root.ControlAdded += (_, e) => Apply(root is TabControl ? root : e.Control);
                 root.FontChanged += (_, _) => Apply(root);
+#if !MONO_WINFORMS
                 root.DpiChangedAfterParent += (_, _) => Apply(root);
+#endif
                 if (root is Button) root.EnabledChanged += (_, _) => Apply(root);
                 // Images this class created are freed together with their control.
                 root.Disposed += (_, _) =>

@@ -159,11 +159,13 @@ internal class MiroviaForm : Form {
         VuaManHinh.VuaVung(this, VuaManHinh.Vung(this), CoGianVuaMan);
     }
     protected virtual bool CoGianVuaMan => false;
+#if !MONO_WINFORMS
     protected override void OnDpiChanged(DpiChangedEventArgs e) {
         base.OnDpiChanged(e);
         VuaManHinh.ChuVuaO(this);
         VuaManHinh.KhongCheDuoi(this);
     }
+#endif
     internal void PreparePresentation() {
         bool CoChu(string s) {foreach (char c in s) {if (char.IsLetterOrDigit(c)) {return true;}} return false;}
         void Visit(Control parent) {

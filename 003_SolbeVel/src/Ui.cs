@@ -81,7 +81,7 @@ internal static class Ui
     /// Scales a length given at 96 DPI to the DPI of <paramref name="o"/> (a control, a strip
     /// item, a Graphics; anything else uses the screen's). At 144 DPI Dp(x, 10) is 15.
     /// </summary>
-    internal static int Dp(object? o, int px) => (int)Math.Round(px * DpiCua(o) / 96.0);
+    internal static int Dp(this object? o, int px) => (int)Math.Round(px * DpiCua(o) / 96.0);
 
     private static float DpiCua(object? o) => o switch
     {

@@ -346,6 +346,54 @@ internal static class DanhSachMapNhap
     };
 
     /// <summary>
+    /// A new map from a row of the full map list (the columns of <see cref="CsvMaps.Cot"/>), read
+    /// as a map record against the image of <paramref name="pr"/>. Null when the row lacks what lays
+    /// a map out: type, organisation, size and a raw address.
+    /// </summary>
+    internal static OlsMap? TaoMapMoi(OlsProject pr, Dictionary<string, string> o)
+    {
+        string? G(string cot) => o.TryGetValue(cot, out string? v) && !string.IsNullOrWhiteSpace(v) ? v.Trim() : null;
+        string? dc = G("Map.DiaChi") ?? CotDiaChi.Where(c => !c.EndsWith("Int", StringComparison.Ordinal)).Select(G).FirstOrDefault(v => v != null);
+        if (dc == null || G("Map.Kieu") == null || G("Map.ToChuc") == null || G("Map.So_cot") == null || G("Map.So_hang") == null) return null;
+        if (!DocDiaChi(dc, out uint diaChi)) throw new InvalidDataException($"\"{dc}\" is not a valid map address.");
+        bool Co(string cot) => G(cot) == "yes";
+        double So(string cot, double macDinh) => G(cot) is { } v ? DocSoThuc(cot, v) : macDinh;
+        int Nguyen(string cot, int macDinh, int min, int max) => G(cot) is { } v ? DocSoNguyen(cot, v, min, max) : macDinh;
+        uint Ma(string cot, uint macDinh) => G(cot) is { } v ? CsvMaps.MaCot(cot, v) : macDinh;
+        TrucOlsGhi Truc(string p)
+        {
+            uint toChuc = Ma(p + "ToChuc", 0);
+            string? ky = G(p + "ChuKy");
+            bool am = ky?.StartsWith("-", StringComparison.Ordinal) == true;
+            return new TrucOlsGhi
+            {
+                Ten = o.TryGetValue(p + "Name", out string? ten) ? ten : "", BienVao = G(p + "Bien_vao") ?? "", DonVi = G(p + "DonVi") ?? "",
+                HeSo = So(p + "HeSo", 1), DoDoi = So(p + "DoDoi", 0), CoSo = (uint)Nguyen(p + "CoSo", 10, 2, 16),
+                NguocChieu = Co(p + "NguocChieu"), CoDau = Co(p + "CoDau"), Precision = Nguyen(p + "Precision", 0, -1, 16),
+                Nguon = Ma(p + "Nguon", 0), DataHeader = (uint)Nguyen(p + "DataHeader", 0, 0, int.MaxValue),
+                DiaChi = G(p + "DiaChi") is { } a ? (DocDiaChi(a, out uint d) ? d : throw new InvalidDataException($"Column \"{p}DiaChi\" is not a valid address.")) : 0,
+                ToChuc = toChuc, CoO = KichThuoc(toChuc), BoQua = Nguyen(p + "BoQua", 0, 0, 64),
+                ChuKy = ky == null ? -1 : (int)(am ? -1 : 1) * int.Parse(ky.Substring(am ? 3 : 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture),
+            };
+        }
+        uint maToChuc = Ma("Map.ToChuc", 0);
+        var r = new BanGhiMapOls
+        {
+            Ten = G(CsvMaps.Cot[0]) ?? "", Id = G("Id") ?? "", Kieu = Ma("Map.Kieu", 0), ViewMode = Ma("Map.CheDo", 1), BenPhai = Ma("Map.BenPhai", 0),
+            ToChuc = maToChuc, CoO = KichThuoc(maToChuc), NghichDao = Co("Map.NghichDao"), CoDau = Co("Map.CoDau"), Delta = Co("Map.Delta"),
+            PhanTram = Co("Map.PhanTram"), GiaTriGoc = Co("Map.GiaTriGoc"), Cot = Nguyen("Map.So_cot", 1, 1, 65535), Hang = Nguyen("Map.So_hang", 1, 1, 65535),
+            CoSo = (uint)Nguyen("Map.NgoiGoc", 10, 2, 16), ChuThich = G("Map.ChuThich") ?? "", Precision = Nguyen("Map.Precision", 0, 0, 16),
+            VungMin = G("Map.VungMin") != null ? So("Map.VungMin", 0) : null, VungMax = G("Map.VungMax") != null ? So("Map.VungMax", 0) : null,
+            SoMarker = (byte)Nguyen("Map.So_marker", 0, 0, 255), MoTa = G("Map.MoTa") ?? "", DonVi = G("Map.DonVi") ?? "",
+            HeSo = So("Map.HeSo", 1), DoDoi = So("Map.DoDoi", 0), X = Truc("X."), Y = Truc("Y."), O5 = uint.MaxValue,
+        };
+        if (r.CoO == 0) throw new InvalidDataException($"Column \"Map.ToChuc\": organisation '{G("Map.ToChuc")}' has no cell size.");
+        r.DiaChi[0] = diaChi;
+        r.DiaChi[1] = (uint)(diaChi + (long)Ols.CotHien(r) * Ols.HangHien(r) * r.CoO);
+        return Ols.TuBanGhi(r, pr.Image);
+    }
+
+    /// <summary>
     /// Reads one axis description from columns that share the prefix p. The indexer throws
     /// KeyNotFoundException, not InvalidDataException, when a required column is absent.
     /// </summary>

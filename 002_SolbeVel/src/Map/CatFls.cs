@@ -55,4 +55,29 @@ internal static partial class CatFls
             if (b[i] > 0x7E || b[i] < 0x20 && b[i] is not (9 or 10 or 13)) return false;
         return true;
     }
+
+    /// <summary>
+    /// Whether the save step can write the H9 checksum of these .fls lines again. No H9 algorithm
+    /// is known for any layout yet, so the answer is no, with the reason.
+    /// </summary>
+    internal static bool CoTheSuaH9(IReadOnlyList<string> lines, out string? lyDo)
+    {
+        lyDo = lines == null || !lines.Any(x => x.TrimStart().StartsWith("H9", StringComparison.Ordinal))
+            ? "The file has no H9 record."
+            : "The H9 checksum algorithm of this file layout is not known.";
+        return false;
+    }
+
+    /// <summary>
+    /// The image ranges of <paramref name="module"/> that a save writes back into the .fls text:
+    /// the whole module image when its H9 checksum can be written, otherwise none.
+    /// </summary>
+    internal static (long Start, long End)[] WritableSpans(TepCat cat, byte[]? rom, int module)
+        => module >= 0 && rom != null && CoTheSuaH9(cat.Lines, out _) ? new[] { (0L, (long)rom.Length) } : Array.Empty<(long, long)>();
+}
+
+/// <summary>A Caterpillar .fls file as text: its lines as read.</summary>
+internal sealed class TepCat
+{
+    public List<string> Lines = new();
 }

@@ -26,6 +26,18 @@ internal sealed class LoadedImage
     /// <summary>Ảnh XCAL khi tệp là hiệu chỉnh XCAL.</summary>
     public IAnhXcal? Xcal;
 
+    /// <summary>Tệp Caterpillar (.fls): các dòng văn bản của tệp; null khi ảnh không phải tệp đó.</summary>
+    public TepCat? Cat;
+
+    /// <summary>Ảnh ROM của module Caterpillar đang mở (trước khi sửa).</summary>
+    public byte[]? CatRom;
+
+    /// <summary>Module Caterpillar đang mở (-1 = không có) và số module của tệp.</summary>
+    public int CatModule = -1, CatModuleCount;
+
+    /// <summary>Phần trăm ảnh của module mà bước lưu ghi ngược lại được vào văn bản .fls.</summary>
+    public double CatWritablePct;
+
     /// <summary>Địa chỉ CPU của byte đầu ảnh.</summary>
     public uint BaseAddr;
 

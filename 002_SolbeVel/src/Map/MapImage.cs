@@ -41,6 +41,20 @@ internal static class MapImage
         }
     }
 
+    /// <summary>
+    /// The lines a save would write for <paramref name="img"/>: its .fls lines. The edited image is
+    /// not put into them, because no .fls writer exists yet (saving is locked while H9 cannot be
+    /// recalculated).
+    /// </summary>
+    internal static IReadOnlyList<string> CatDongSeLuu(LoadedImage img, byte[] image) => img.Cat?.Lines ?? new List<string>();
+
+    /// <summary>Image size of each module of a Caterpillar .fls file; .fls files cannot be read yet.</summary>
+    internal static IReadOnlyList<long> CatModuleSizes(string path)
+    {
+        var dd = DanhSachDinhDang.Cua(LoaiFile.FLS);
+        throw new NotSupportedException(dd.Ten + ": " + dd.CanGi);
+    }
+
     private static LoadedImage MoOls(string path, byte[] d)
     {
         var pr = Ols.Load(d, path, -1);

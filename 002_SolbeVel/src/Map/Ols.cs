@@ -22,6 +22,9 @@ internal static class Ols
         catch (UnauthorizedAccessException) { return false; }
     }
 
+    /// <summary>The same test on content already read.</summary>
+    public static bool Looks(byte[] d) => d != null && d.Length >= 20 && KpPack.DauHopLe(d) && OlsBanGhiVersion.BietPhienBan(BitConverter.ToUInt32(d, 16));
+
     public static OlsProject Load(string path) => Load(File.ReadAllBytes(path), path, -1);
 
     /// <summary>

@@ -360,6 +360,43 @@ internal static class OlsDanhSachMap
         catch (FormatException) { return false; }
     }
 
+    /// <summary>
+    /// The clipboard bytes of an axis, as <see cref="DocTrucClipboard"/> reads them back: name and
+    /// unit, and with <paramref name="du"/> the whole axis in the newest layout. The number block
+    /// is taken from <paramref name="f"/> (the file of version <paramref name="v"/> the axis was
+    /// read from) where it lies, so bytes not read into <paramref name="t"/> are kept. Null, with
+    /// <paramref name="ly"/>, when a text does not fit the format's Latin-1.
+    /// </summary>
+    internal static byte[]? PhanTrucClipboard(byte[]? f, TrucOlsGhi t, uint v, bool du, ref string? ly)
+    {
+        var ra = new MemoryStream();
+        string? loi = null;
+        bool Chu(string s)
+        {
+            if (s.Any(c => c > 0xFF)) { loi = "\"" + s + "\" holds characters the clipboard format cannot store"; return false; }
+            ra.Write(BitConverter.GetBytes((uint)s.Length));
+            ra.Write(Encoding.Latin1.GetBytes(s));
+            return true;
+        }
+        if (!Chu(t.Ten) || !Chu(t.DonVi) || du && !Chu(t.BienVao)) { ly = loi; return null; }
+        if (!du) return ra.ToArray();
+        var so = new byte[CoKhoiSo];
+        // The block layout is the same in every version from 250 on, which is when it holds the input name.
+        if (f != null && v >= 250 && t.ViTriSo > 0 && t.ViTriSo + CoKhoiSo <= f.Length) Array.Copy(f, t.ViTriSo, so, 0, CoKhoiSo);
+        BitConverter.GetBytes(t.HeSo).CopyTo(so, 0); BitConverter.GetBytes(t.DoDoi).CopyTo(so, 8);
+        foreach (var (o, x) in new[] { (16, t.Nguon), (20, t.DiaChi), (24, t.ToChuc), (28, t.CoO), (32, t.CoSo), (40, t.DataHeader) })
+            BitConverter.GetBytes(x).CopyTo(so, o);
+        so[36] = (byte)(t.NguocChieu ? 1 : 0); so[37] = (byte)(t.CoDau ? 1 : 0);
+        BitConverter.GetBytes(t.ChuKy).CopyTo(so, 44); BitConverter.GetBytes(t.BoQua).CopyTo(so, 48); BitConverter.GetBytes(t.Precision).CopyTo(so, 52);
+        ra.Write(so);
+        ra.Write(BitConverter.GetBytes((uint)t.GiaTriNhung.Length));
+        ra.Write(t.GiaTriNhung);
+        ra.Write(BitConverter.GetBytes((uint)t.Nhan.Length));
+        if (t.Nhan.All(Chu)) return ra.ToArray();
+        ly = loi;
+        return null;
+    }
+
     private static void Can(byte[] d, int p, int n, int het)
     {
         if (p < 0 || n < 0 || p + (long)n > het || p + (long)n > d.Length)

@@ -340,7 +340,7 @@ internal static class OlsGhi
     }
 
     /// <summary>Ảnh <paramref name="anh"/> vào ô Version <paramref name="k"/> của vỏ <paramref name="d"/>, cùng CRC và tổng của nó.</summary>
-    private static void GhiAnh(HoSoOls hs, byte[] d, byte[] anh, int k)
+    internal static void GhiAnh(HoSoOls hs, byte[] d, byte[] anh, int k)
     {
         if (anh.Length != hs.CoAnhLucMo)
             throw new ArgumentException("The image has " + anh.Length + " bytes; the versions of this project hold " + hs.CoAnhLucMo + " bytes.");

@@ -36,6 +36,29 @@ public sealed class OlsAxis
     /// <summary>Độ dài vùng trục tính từ <see cref="Addr"/>, có kể phần bỏ qua giữa phần tử. 0 khi trục chưa có kích thước/cỡ phần tử.</summary>
     public long DoDaiByte => Count > 0 && Elem > 0 ? (long)(Count - 1) * Buoc + Elem : 0;
 
+    /// <summary>Signedness and byte order of the stored points, as the axis search reads them.</summary>
+    public bool Sign => Signed;
+    public bool BigEndian => Be;
+    /// <summary>The points lie back to back, with no skipped bytes between them.</summary>
+    public bool Hang => BoQua == 0;
+    /// <summary>Bytes of one point (HSo) and from one point to the next (VSo).</summary>
+    public int HSo => Elem;
+    public int VSo => Buoc;
+
+    /// <summary>Byte step at which a point of <paramref name="elem"/> bytes can start: its width, at least 1.</summary>
+    public static int HethuocV(int elem, bool sign) => Math.Max(1, elem);
+
+    /// <summary>Raw integer of <paramref name="elem"/> bytes at <paramref name="off"/>; -1 when the
+    /// <paramref name="cap"/> bytes from there do not lie inside the image.</summary>
+    public static long DocV(byte[] anh, long off, int elem, bool sign, bool bigEndian, int cap) =>
+        elem is < 1 or > 8 || off < 0 || off + Math.Max(elem, cap) > anh.Length ? -1 : Raw.Get(anh, (int)off, elem, bigEndian, sign);
+
+    /// <summary>Raw value that point <paramref name="k"/> stores (its value back through factor and
+    /// offset); -1 for a missing point or a zero factor.</summary>
+    public long DocV(int k) =>
+        k < 0 || k >= Values.Length || Factor == 0 || !double.IsFinite(Values[k]) ? -1
+        : (long)Math.Round((Values[k] - Offset) / Factor);
+
     /// <summary>
     /// Copy whose Values array is its own, so edits to the copy's Values leave this axis untouched;
     /// a null Values stays null.
@@ -116,6 +139,8 @@ public sealed class OlsMap
     public string DonViTrucNhanCot = F(), DonViTrucNhanHang = F();
     public double XoayLuu = 300;
     public int ThuMuc = -1;
+    /// <summary>Whether the bar display shows the value range (both range bounds set).</summary>
+    public bool Showrange;
 
     public int Gen;
 
@@ -133,6 +158,8 @@ public sealed class OlsMap
     /// GuongCot: Cell(0,0) = 2; column-major instead gives 4.
     /// </summary>
     public int Cell(int r, int c) { if (GuongCot) c = Cols - 1 - c; if (GuongHang) r = Rows - 1 - r; return ColumnDir ? c * Rows + r : r * Cols + c; }
+    /// <summary>Byte offset of cell (r, c) from Addr (the byte holding it in a bit map).</summary>
+    public long Abs(int r, int c) => Bit ? Cell(r, c) / 8 : (long)Cell(r, c) * Elem;
     /// <summary>Tọa độ (hàng, cột) của phần tử thứ <paramref name="k"/> trong ô nhớ, sau đủ mọi phép đảo.</summary>
     public (long r, long c) ToaDo(long k)
     {

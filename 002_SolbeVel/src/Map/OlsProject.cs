@@ -42,6 +42,9 @@ public sealed class OlsProject
     public int SoMapKhai = -1;
     public List<OlsMap> Maps = [];
     public List<string> Notes = [];
+    /// <summary>Program area of a calibration (first and end address); -1 when not known.</summary>
+    public long ProgFirst { get; set; } = -1;
+    public long ProgEnd { get; set; } = -1;
     /// <summary>
     /// ECU and software fields are Header entries 11 and 12; a shorter header yields an empty
     /// string.

@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using SolbeVel.Cs;
 using static SolbeVel.Cs.Router;
 using BeltaNix.App;
@@ -7,7 +6,7 @@ namespace SolbeVel.Map;
 
 internal sealed record ChecksumCatalog(
     bool CheckoutReady,
-    System.Collections.Generic.IReadOnlySet<string> Available);
+    System.Collections.Generic.IReadOnlyCollection<string> Available);
 
 /// <summary>The correction module for a checked image: its code, whether it fits this layout, is registered here or is not bought yet, and the text for the user.</summary>
 internal sealed record ChecksumOffer(string? Code, bool Matched, bool Registered, bool ChuaMua, string Detail);

@@ -28,7 +28,7 @@ internal sealed class KhoiOChuan
     /// </summary>
     internal bool DanDuocVaoMap => CheDo <= 2;
     internal bool DanDuocVaoHex => CoToaDo ? CheDo == 0 : CheDo <= 2;
-    internal readonly List<(int cot, int hang, byte[] byte0, double giaTri)> O = []; // ô byte 0, giá trị đã lọc/giải mã
+    internal readonly List<(int C, int R, byte[] B, double V)> O = []; // ô byte 0, giá trị đã lọc/giải mã
 
     internal static uint ToChucCua(OlsMap m)
     {

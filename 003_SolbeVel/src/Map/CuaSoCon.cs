@@ -261,11 +261,13 @@ internal sealed class CuaSoCon : Control {
         base.ScaleControl(factor, specified);
     }
 
+#if !MONO_WINFORMS
     protected override void OnDpiChangedAfterParent(EventArgs e) {
         base.OnDpiChangedAfterParent(e);
         PerformLayout();
         Invalidate();
     }
+#endif
 
     protected override void OnPaint(PaintEventArgs e) {
         Graphics g = e.Graphics;
@@ -589,7 +591,7 @@ internal sealed class CuaSoCon : Control {
             // The low word of WParam holds the child's message. The values listed are the left,
             // right, middle and X button-down messages and WM_POINTERDOWN, so clicks on child
             // windows also activate this one.
-            int sk = (int)(m.WParam & 0xFFFF);
+            int sk = (int)((long)m.WParam & 0xFFFF);
             if (sk is 0x201 or 0x204 or 0x207 or 0x20B or 0x246) {
                 YeuCauKichHoat?.Invoke(this, EventArgs.Empty);
             }

@@ -1,4 +1,4 @@
-using static SolbeVel.MapEditorForm;
+using static SolbeVel.Map.MapEditorForm;
 
 namespace SolbeVel.Map
 {

@@ -1,4 +1,3 @@
-using static SolbeVel.BitWindowsForm;
 using System.Globalization;
 
 namespace SolbeVel.Map
@@ -57,7 +56,7 @@ namespace SolbeVel.Map
                 bool tuongDoi = conLai.StartsWith("+") || conLai.StartsWith("-");
                 if (!Hex(tuongDoi ? conLai.Substring(1).Trim() : conLai, out long v))
                     return Loi(d, "a hex address must follow ':'.");
-                d.Loai = tuongDoi ? LoaiLenhDong.Nhay : LoaiLenhDong.NhayTuyetDoi;
+                d.Loai = tuongDoi ? LoaiLenhDong.NhayTuongDoi : LoaiLenhDong.Nhay;
                 d.DiaChi = tuongDoi && conLai[0] == '-' ? -v : v; return d;
             }
             int c = s.IndexOf("..", StringComparison.Ordinal);

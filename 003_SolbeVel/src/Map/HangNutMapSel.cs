@@ -65,6 +65,7 @@ internal sealed class HangNutMapSel : Control
     private int Dp(int v) => (int)Math.Round(v * DeviceDpi / 96.0);
     private void DatCao() => Height = Dp(CAO_96);
 
+#if !MONO_WINFORMS
     protected override void OnDpiChangedAfterParent(EventArgs e)
     {
         base.OnDpiChangedAfterParent(e);
@@ -73,13 +74,15 @@ internal sealed class HangNutMapSel : Control
         XoaAnh();
         DatCao();
     }
+#endif
 
     internal IReadOnlyList<Nut> CacNut => _nut;
 
-    internal void Them(Nut n)
+    internal HangNutMapSel Them(Nut n)
     {
         _nut.Add(n);
         Invalidate();
+        return this;
     }
 
     internal Nut? NutTen(string ten) => _nut.Find(n => n.Ten == ten);

@@ -1,6 +1,4 @@
 using System.Globalization;
-using SolbeVel.Core.Sync;
-using SolbeVel.Licence;
 
 namespace SolbeVel.Map;
 
@@ -21,7 +19,7 @@ internal sealed class HopKhoiDongBo : MiroviaForm
     private readonly bool _chiXem, _suaCheDo;
 
     /// <summary>Kết quả: (khởi ảnh 1, khởi ảnh 2, cỡ, cách chuyển) — địa chỉ tương đối theo gốc.</summary>
-    internal (uint, uint, uint, OlsSyncBlock.CheDoKhoi)? KetQua { get; private set; }
+    internal (uint Dich, uint Nguon, uint SoByte, OlsSyncBlock.CheDoKhoi CheDo)? KetQua { get; private set; }
 
     internal HopKhoiDongBo(SyncBlockOls? khoi, bool chiXem, long goc, long coAnh, bool suaCheDo = false)
     {

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
 using BeltaNix.App;
-using SolbeVel.Core;
 
 using SolbeVel;
 
@@ -13,6 +12,8 @@ namespace SolbeVel.Map;
 /// <summary>The "Scripts" window: lists the scripts in a folder, with the date they were changed, their name, whether the current project can apply them, and the buttons below.</summary>
 internal sealed class HopKichBan : MiroviaForm
 {
+    /// <summary>Extension of the script files this dialog lists.</summary>
+    internal const string DuoiScript = ".Winolsskript";
     internal readonly ComboBox ThuMucCon;
     internal readonly ComboBox CheDoThay;
     internal readonly System.Windows.Forms.ListView DanhSach;
@@ -139,7 +140,7 @@ internal sealed class HopKichBan : MiroviaForm
             string thuMuc = ThuMucHienTai;
             if (Directory.Exists(thuMuc))
             {
-                foreach (string tep in Directory.EnumerateFiles(thuMuc).Where(p => p.EndsWith(".Winolsskript", StringComparison.OrdinalIgnoreCase)).OrderBy(p => Path.GetFileName(p), StringComparer.OrdinalIgnoreCase))
+                foreach (string tep in Directory.EnumerateFiles(thuMuc).Where(p => p.EndsWith(DuoiScript, StringComparison.OrdinalIgnoreCase)).OrderBy(p => Path.GetFileName(p), StringComparer.OrdinalIgnoreCase))
                 {
                     n++;
                     // With auto-check on, each script is checked only until the list has spent

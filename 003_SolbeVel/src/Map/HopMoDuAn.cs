@@ -10,7 +10,7 @@ namespace SolbeVel.Map;
 /// sortable columns, the similar-projects compare, and the version tree of the chosen project with
 /// its description.
 /// </summary>
-internal sealed class HopMoDuAn : SolbeVel.MiroviaForm
+internal sealed partial class HopMoDuAn : SolbeVel.MiroviaForm
 {
     // The tabs above the list.
     internal const int THE_TAT_CA = 0;

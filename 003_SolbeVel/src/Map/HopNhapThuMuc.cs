@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BeltaNix.Core;
 
 namespace SolbeVel.Map;
 
@@ -267,7 +266,11 @@ internal sealed class HopNhapThuMuc : SolbeVel.MiroviaForm
         // path.
         if (ChonThuMucThay != null) { thuMuc = ChonThuMucThay(dangChon); }
         else using (var dlg = new System.Windows.Forms.FolderBrowserDialog
-                    { Description = "Folder whose files are imported as projects (the files are only read)", UseDescriptionForTitle = true, SelectedPath = dangChon })
+                    { Description = "Folder whose files are imported as projects (the files are only read)", SelectedPath = dangChon,
+#if !MONO_WINFORMS
+                      UseDescriptionForTitle = true,
+#endif
+                    })
             thuMuc = dlg.ShowDialog(this) == System.Windows.Forms.DialogResult.OK ? dlg.SelectedPath : null;
         // An empty or null result means the user cancelled, and the typed folder is left
         // unchanged.

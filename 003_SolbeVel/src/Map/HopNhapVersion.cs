@@ -59,7 +59,7 @@ internal sealed class HopNhapVersion : MiroviaForm
             while (n < d.Length && (k = vao.Read(d, n, d.Length - n)) > 0) n += k;
             // If the file shrank while it was being read, only the bytes actually read are
             // returned.
-            return n == d.Length ? d : d[..n];
+            return n == d.Length ? d : d.AsSpan(0, n).ToArray();
         }
         catch (System.IO.IOException) { return null; }
         catch (UnauthorizedAccessException) { return null; }

@@ -2,7 +2,7 @@ namespace SolbeVel.Map;
 
 using System.Drawing;
 using System.Windows.Forms;
-using BeltaNix.App.KhoProject;
+using static BeltaNix.App.KhoProject;
 using SolbeVel;
 
 internal sealed class HopTimTrongDuAn : MiroviaForm
@@ -354,7 +354,7 @@ internal sealed class HopTimTrongDuAn : MiroviaForm
         DongTomTat.Text = kq.TomTat
             + (kq.Cat ? " Only the first 5000 results are listed." : "")
             + (kq.Loi.Count > 0
-                ? " Not read: " + string.Join(", ", kq.Loi.Select(l => l.Tunnus + " (" + l.Syy + ")"))
+                ? " Not read: " + string.Join(", ", kq.Loi.Select(l => l.Ten + " (" + l.Loi + ")"))
                 : "");
     }
 

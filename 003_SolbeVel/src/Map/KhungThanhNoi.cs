@@ -16,12 +16,14 @@ internal sealed class KhungThanhNoi : Panel {
         ControlAdded += (s, e) => Moc(e.Control);
     }
 
+#if !MONO_WINFORMS
     protected override void OnDpiChangedAfterParent(EventArgs e) {
         base.OnDpiChangedAfterParent(e);
         // Viền phóng theo DPI.
         Padding = new Padding(Math.Max(1, Ui.Dp(this, 1)));
         Invalidate();
     }
+#endif
 
     protected override void OnPaint(PaintEventArgs e) {
         base.OnPaint(e);

@@ -8,7 +8,6 @@ namespace SolbeVel.Map
     using System.Text.Json;
     using System.Windows.Forms;
     using BeltaNix.App;
-    using BeltaNix.Core;
     
     internal sealed partial class MapEditorForm : Form
     {
@@ -373,7 +372,7 @@ namespace SolbeVel.Map
             if (_pr?.Image == null || _hex == null) return "Detect map: open a project first.";
             if (_page != 0) return "Detect map only works in the hexdump window.";
             // 64-bit maps are left out of the detection list.
-            var potMaps = _pr.Maps.Where(m => FindBase.PotentialQualifiedForLocator(m, _locBit) && m.Elem * 8 != 64)
+            var potMaps = _pr.Maps.Where(m => CatOf(m) == 1 && QuaLocBit(m) && m.Elem * 8 != 64)
                 .OrderBy(m => m.Addr).ThenBy(m => m.ByteLen).ToList();
             if (potMaps.Count == 0) return $"Detect map: there are no potential maps{(_locBit != 0 ? " passing the bit width filter of the map list" : "")} — run the map search first (the maps of the Potential maps folder are used).";
             long moc = _hex.CursorOffset;
@@ -381,8 +380,8 @@ namespace SolbeVel.Map
             int harmonia = Math.Max(1, _hex.Elem);
             // A potential map at the cursor that is not marked yet is shown first;
             // otherwise the search goes on from that map or from the cursor.
-            bool ChuaConTro(OlsMap m) => MoRong.Giao(m.Addr, m.ByteLen, moc, harmonia);
-            bool QuaMienMoc(OlsMap m) => MoRong.Giao(m.Addr, m.ByteLen, moc1, moc2);
+            bool ChuaConTro(OlsMap m) => GiaoNhau(m.Addr, m.ByteLen, moc, harmonia);
+            bool QuaMienMoc(OlsMap m) => GiaoNhau(m.Addr, m.ByteLen, moc1, moc2);
             var oConTro = potMaps.FirstOrDefault(ChuaConTro);
             // A map at the cursor that already lies within the selection counts as marked. The
             // search then continues past it, so repeated presses advance.

@@ -5,9 +5,6 @@ using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
 using BeltaNix.App;
-using BeltaNix.Core.Diag;
-using BeltaNix.Core.Diag.Security;
-using BeltaNix.Core.Hex;
 
 namespace SolbeVel.Map
 {

@@ -3,7 +3,6 @@ using System.Drawing.Drawing2D;
 using System.Globalization;
 using System.Runtime.InteropServices;
 using BeltaNix.App;
-using BeltaNix.Core;
 
 namespace SolbeVel.Map
 {

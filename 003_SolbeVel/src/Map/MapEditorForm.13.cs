@@ -8,13 +8,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using BeltaNix.App;
-using SolbeVel.OlsIo;
 using BeltaNix.Licence;
-using SolbeVel.Components;
-using SolbeVel.Maths;
-using SolbeVel.Panels;
-using SolbeVel.Properties;
-using SolbeVel.Reader;
 using SolbeVel.SoSanh;
 
 namespace SolbeVel.Map
@@ -718,7 +712,7 @@ namespace SolbeVel.Map
         {
             (List<DongKhacBiet> ds, string? pham, OlsMap? map, int coO, int? leSoThuc) = DocKhacBiet(KhacBietDangMo ? _khacBiet : null);
             var nen = _hex.DisplayBase;
-            string[]? coSo = CoSoKhacBiet;
+            var coSo = CoSoKhacBiet;
             var hang = ds.Select(d => HangBang(d, coSo, nen)).ToArray();
             string[] cot = CuaSoKhacBiet.Cot;
             // Each column is as wide as its longest entry, header included. A header of 4
@@ -740,7 +734,7 @@ namespace SolbeVel.Map
             // Header and rows are padded with the same widths, so the columns line up on paper.
             ban.TieuDeBang = BanIn.ChuHang(BangKhacBiet(CanhCot(cot), 0));
             ban.HangCuoi = hang.Length - 1;
-            ban.Hang = i => BanIn.ChuHang(BangKhacBiet(CanhCot(hang[i]), coO));
+            ban.Hang = i => BangKhacBiet(CanhCot(hang[i]), coO);
         }
 
         /// <summary>Các dòng thông tin dự án cho phần đầu trang in.</summary>

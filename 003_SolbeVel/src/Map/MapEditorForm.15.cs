@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
-using SolbeVel.Transport;
 
 namespace SolbeVel.Map;
 
@@ -341,7 +340,7 @@ internal sealed partial class MapEditorForm : Form
                 _taoVungKieu,
                 cauHinh.TaoVungCongConTro);
         }
-        HienCongCu(khung, "Create selection", daNeo: true);
+        HienCongCu(khung, "Create selection", giuLai: true);
         khung.Tu.Focus();
     }
 
@@ -477,8 +476,8 @@ internal sealed partial class MapEditorForm : Form
         {
             // In a transposed layout, consecutive cells run down a column. For example, with 4
             // rows, 3 cols and o=5: transposed gives row 1, col 1, and normal gives row 1, col 2.
-            int h = m.TransposeLayout ? (int)(o % m.Rows) : (int)(o / m.Cols);
-            int c = m.TransposeLayout ? (int)(o / m.Rows) : (int)(o % m.Cols);
+            int h = m.ColumnDir ? (int)(o % m.Rows) : (int)(o / m.Cols);
+            int c = m.ColumnDir ? (int)(o / m.Rows) : (int)(o % m.Cols);
             return (h, c);
         }
         (long hang, long cot) ca = Cho(ua), cb = Cho(ub);
@@ -611,8 +610,8 @@ internal sealed partial class MapEditorForm : Form
         // Copying back goes through the logged, single-step write path, covering only the map's
         // byte range.
         if (!BeltaNix.App.GiayPhepApp.ChayLenh("AI assistant: apply proposal",
-            () => ket = ChepTuAnh(moi, "AI assistant", map.Addr, map.ByteLen, tu: 0,
-                ghiChu: $"assistant proposal for \"{map.Name}\""),
+            () => ket = ChepTuAnh(moi, "AI assistant", map.Addr, map.ByteLen, delta: 0,
+                what: $"assistant proposal for \"{map.Name}\""),
             Bao) || ket is null)
         {
             cau = "Not applied — see the status bar.";

@@ -1,16 +1,11 @@
-using SolbeVel.Boi;
-using SolbeVel.Sinh;
 using SolbeVel.SoSanh;
-using SolbeVel.TinhToan;
-using SolbeVel.So;
-using SolbeVel.Dieu;
 using BeltaNix.App;
 using System.IO.Compression;
 using System.Text.Json;
 namespace SolbeVel.Map;
 sealed partial class MapEditorForm : Form
 {
-        internal IReadOnlyList<OlsMap> SearchDanhSachMap => _pr?.Maps ?? Array.Empty<OlsMap>();
+        internal IReadOnlyList<OlsMap> SearchDanhSachMap => (IReadOnlyList<OlsMap>?)_pr?.Maps ?? Array.Empty<OlsMap>();
         internal bool SearchMapTrongThuMucDong(OlsMap m) {
             // A map that has no tree node is reported as not hidden.
             if (m is null || !_node.TryGetValue(m, out var nut)) return false;
@@ -303,7 +298,7 @@ sealed partial class MapEditorForm : Form
                     // The flag stays set only during the refresh and is reset in finally. This
                     // stops ToiUuVungKhiMo from replacing the range that was just written.
                     _giuVungKhiMo = true;
-                    try { SauSuaThuocTinhMap(sua, ban, null, ghiLenh: false, chiLayVungMap: true); }
+                    try { SauSuaThuocTinhMap(sua, ban, null); }
                     finally { _giuVungKhiMo = false; }
                     // After a first press the current map is re-armed, because the refresh may
                     // replace _cur.

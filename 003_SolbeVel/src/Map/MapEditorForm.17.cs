@@ -1,9 +1,6 @@
 using System.Drawing.Drawing2D;
 using System.Runtime.CompilerServices;
-using SolbeVel.Dump;
-using SolbeVel.Olls;
 using BeltaNix.App;
-using BeltaNix.Core;
 
 namespace SolbeVel.Map;
 
@@ -255,7 +252,7 @@ internal sealed partial class MapEditorForm : Form
     private DinhDang.XuatTheoElement KeHoachXuat(byte[]? anh)
         => _img is not null && _img.Image?.Length == anh?.Length
             ? _img.KeHoachXuat()
-            : DinhDang.XuatTheoElement.MotKhoi(anh?.Length ?? 0);
+            : DinhDang.XuatTheoElement.MotKhoi(anh?.Length ?? 0, _img?.BaseAddr ?? 0);
 
     /// <summary>Export file window: file type, zip, byte split and downsizing, given what the open project offers.</summary>
     private ThietLapXuat? HoiDinhDangXuat()

@@ -196,7 +196,7 @@ namespace SolbeVel.Map
             tat.Click += (_, _) => TatHetLoc();
             // Far right, beside "Off": the ▼ command menu
             var opcione = Nut("▼", "Additional commands for this dialog: export the list into a CSV file, search the map list, show / hide columns, show / hide maps by bit width (Help: The dialog Map selection)", true, null, 18);
-            opcione.Click += (_, _) => Abre(opcione, opcione.Bounds.Left, opcione.Bounds.Bottom);
+            opcione.Click += (_, _) => MoMenuTamGiac(opcione.Owner, opcione);
             opcione.Alignment = ToolStripItemAlignment.Right;
             opcione.DisplayStyle = ToolStripItemDisplayStyle.None;    // the renderer draws it
             opcione.Tag = "tam-giac";                                 // the renderer swaps its lines for a triangle

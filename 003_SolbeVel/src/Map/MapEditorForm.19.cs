@@ -1,4 +1,3 @@
-using BeltaNix.Core;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -57,7 +56,8 @@ internal sealed partial class MapEditorForm : Form
 
         NutTim NutTimKieu(KieuTim kieu, bool sangPhai)
         {
-            var n = new NutTim { AutoSize = false, Size = new Size(coHinh, coHinh), AutoToolTip = false, Padding = demNut, Margin = keNut, ToolTipText = TipTim(kieu, sangPhai) };
+            var n = new NutTim { AutoSize = false, Size = new Size(coHinh, coHinh), AutoToolTip = false, Padding = demNut, Margin = keNut, ToolTipText = TipTim(kieu, sangPhai), TipGoc = TipTim(kieu, sangPhai), Hang = (int)kieu, SangPhai = sangPhai };
+            n.Click += (_, _) => TimQuaThanh(kieu, sangPhai);
             // Two find buttons per search kind, left at index kind * 2 and right at kind * 2 + 1.
             // The 14 slots cover the seven kinds listed below.
             _nutTim[(int)kieu * 2 + (sangPhai ? 1 : 0)] = n;
@@ -69,7 +69,7 @@ internal sealed partial class MapEditorForm : Form
         PaneTip.SetToolTip(_cmpSticky, TIP_DONG_BO);
         _cmpSticky.CheckedChanged += (_, _) => { };
         var hostSticky = new ToolStripControlHost(_cmpSticky) { Margin = keNut, AutoToolTip = false, ToolTipText = TIP_DONG_BO };
-        Them(Hang(hostSticky, Chu("✕", "Close the compare view; all copied changes are kept", (_, _) => { })));
+        Them(Hang(hostSticky, Chu("✕", "Close the compare view; all copied changes are kept", (_, _) => DongSoSanh())));
 
         Them(Section("Offset:"));
         Them(Hang(_cmpDelta));
@@ -77,13 +77,13 @@ internal sealed partial class MapEditorForm : Form
             Chu("−", "Offset back: one cell; Shift: five cells; Ctrl+Shift: one row. Connect off: move the working pane; the other pane stays.", (_, _) => NudgeDelta(-1)),
             Chu("0", "Offset = 0 — both windows aligned at the same offset", (_, _) => SetDelta(0)),
             Chu("+", "Offset forward: one cell; Shift: five cells; Ctrl+Shift: one row. Connect off: move the working pane; the other pane stays.", (_, _) => NudgeDelta(1))));
-        Them(Hang(Chu("At cursor", "Connection offset from cursor offset — uses the difference in the current cursor positions as connection offset (right cursor − left cursor).", (_, _) => { })));
-        var hangAuto = Hang(Chu("Auto", "Automatically — finds the area around the left cursor using the connection search options. Connect off: keep the left pane and position the right pane; no match leaves the offset unchanged.", (_, _) => { }));
+        Them(Hang(Chu("At cursor", "Connection offset from cursor offset — uses the difference in the current cursor positions as connection offset (right cursor − left cursor).", (_, _) => DeltaFromCursor())));
+        var hangAuto = Hang(Chu("Auto", "Automatically — finds the area around the left cursor using the connection search options. Connect off: keep the left pane and position the right pane; no match leaves the offset unchanged.", (_, _) => DetectDeltaAuto()));
         hangAuto.Visible = false;
         Them(hangAuto);
 
         var offsetMenu = new ContextMenuStrip();
-        offsetMenu.Items.Add("Automatically detect offset", null, (_, _) => { });
+        offsetMenu.Items.Add("Automatically detect offset", null, (_, _) => DetectDeltaAuto());
         _cmpConnect.ContextMenuStrip = offsetMenu;
         // The offset text box gets the same menu, which replaces its default edit menu.
         _cmpDelta.TextBox.ContextMenuStrip = offsetMenu;
@@ -113,7 +113,7 @@ internal sealed partial class MapEditorForm : Form
         var nhomTuAp = _nutTuApTim = new ToolStripButton[cheDo.Length];
         foreach (var (hinh, ten, kieu) in cheDo)
         {
-            var auto = NutHinh(hinh, "Find: " + ten + " — automatically apply a unique search result", (_, _) => { });
+            var auto = NutHinh(hinh, "Find: " + ten + " — automatically apply a unique search result", (_, _) => HenTuTim());
             auto.CheckOnClick = true;
             auto.CheckedChanged += (_, _) =>
             {
@@ -178,9 +178,9 @@ internal sealed partial class MapEditorForm : Form
         Them(Section("Result:"));
         _cmpFindLbl = Note("none");
         Them(_cmpFindLbl);
-        Them(Hang(Chu("−", "Previous search result", (_, _) => { }), Chu("+", "Next search result", (_, _) => { })));
+        Them(Hang(Chu("−", "Previous search result", (_, _) => TuThanhNoi(() => StepHit(-1))), Chu("+", "Next search result", (_, _) => TuThanhNoi(() => StepHit(1)))));
         _thanhKetQua = new TrackBar { Orientation = Orientation.Vertical, TickStyle = TickStyle.Both, Minimum = 0, Maximum = 0, TickFrequency = 200, SmallChange = 1, LargeChange = 1, AutoSize = false, Width = Ui.Dp(this, 32), Height = Ui.Dp(this, 36), Visible = false, BackColor = Ui.ChromeBg, Anchor = AnchorStyles.None, Margin = new Padding(0, 2, 0, 2) };
-        _thanhKetQua.Scroll += (_, _) => { };
+        _thanhKetQua.Scroll += (_, _) => ChonKetQuaTheoThanh();
         Them(_thanhKetQua);
 
         var oChep = new CheckBox { Text = "Copy:", Checked = false, AutoSize = true, Dock = DockStyle.Top, UseMnemonic = false, Font = new Font("Segoe UI", 8.25f), ForeColor = Ui.ChromeText, BackColor = Ui.ChromeBg, Margin = new Padding(1, 1, 1, 0) };
@@ -188,25 +188,25 @@ internal sealed partial class MapEditorForm : Form
         // The tip depends on a field that can change, so it is rebuilt each time the pointer
         // enters.
         oChep.MouseEnter += (_, _) => PaneTip.SetToolTip(oChep, TipTuChep(_luaChuyenVung));
-        oChep.Click += (_, _) => { };
+        oChep.Click += (_, _) => HoiLuaChonTuChep(oChep);
         _oTuChep = oChep;
         Them(oChep);
 
         _nutSangB = new List<ToolStripItem>();
-        ToolStripButton chepVungPhai = NutHinh(HinhNoi.MuiTen(true), TIP_CHEP_VUNG_PHAI, (_, _) => { });
+        ToolStripButton chepVungPhai = NutHinh(HinhNoi.MuiTen(true), TIP_CHEP_VUNG_PHAI, (_, _) => ChepVungQuaThanh(true));
         _nutSangB.Add(chepVungPhai);
-        Them(Hang(NutHinh(HinhNoi.MuiTen(false), TIP_CHEP_VUNG_TRAI, (_, _) => { }), NhanHinh(HinhNoi.Khoi(false), "Copy: selection"), chepVungPhai));
-        _nutChepMapTrai = NutHinh(HinhNoi.MuiTen(false), TIP_CHEP_MAP_TRAI, (_, _) => { });
-        _nutChepMapPhai = NutHinh(HinhNoi.MuiTen(true), TIP_CHEP_MAP_PHAI, (_, _) => { });
+        Them(Hang(NutHinh(HinhNoi.MuiTen(false), TIP_CHEP_VUNG_TRAI, (_, _) => ChepVungQuaThanh(false)), NhanHinh(HinhNoi.Khoi(false), "Copy: selection"), chepVungPhai));
+        _nutChepMapTrai = NutHinh(HinhNoi.MuiTen(false), TIP_CHEP_MAP_TRAI, (_, _) => ChepMapQuaThanh(false));
+        _nutChepMapPhai = NutHinh(HinhNoi.MuiTen(true), TIP_CHEP_MAP_PHAI, (_, _) => ChepMapQuaThanh(true));
         Them(Hang(_nutChepMapTrai, NhanHinh(HinhNoi.Bang('\0'), "Copy: map(s)"), _nutChepMapPhai));
         Them(Hang(
-            NutHinh(HinhNoi.MuiTen(false), "Copy text infos from the right map to the left map (Ctrl: also Type and Sign)", (_, _) => { }),
+            NutHinh(HinhNoi.MuiTen(false), "Copy text infos from the right map to the left map (Ctrl: also Type and Sign)", (_, _) => ChepThongTinQuaThanh(false, (ModifierKeys & Keys.Control) != 0)),
             NhanHinh(HinhNoi.DongChu(), "Copy: texts / units"),
-            NutHinh(HinhNoi.MuiTen(true), "Copy text infos from the left map to the right map (Ctrl: also Type and Sign)", (_, _) => { })));
+            NutHinh(HinhNoi.MuiTen(true), "Copy text infos from the left map to the right map (Ctrl: also Type and Sign)", (_, _) => ChepThongTinQuaThanh(true, (ModifierKeys & Keys.Control) != 0))));
         Them(Hang(
-            NutHinh(HinhNoi.MuiTen(false), "Copy comments / markers at the selection and cursor from right to left (MIROVIA target project)", (_, _) => { }),
+            NutHinh(HinhNoi.MuiTen(false), "Copy comments / markers at the selection and cursor from right to left (MIROVIA target project)", (_, _) => ChepGhiChuQuaThanh(false)),
             NhanHinh(HinhNoi.Co(), "Copy: markers / comments"),
-            NutHinh(HinhNoi.MuiTen(true), "Copy comments / markers at the selection and cursor from left to right (MIROVIA target project)", (_, _) => { })));
+            NutHinh(HinhNoi.MuiTen(true), "Copy comments / markers at the selection and cursor from left to right (MIROVIA target project)", (_, _) => ChepGhiChuQuaThanh(true))));
 
         Them(Section("Differen.:"));
         var buocKhac = new (bool Toi, bool Cuoi, string Ten, int Cach)[]
@@ -221,23 +221,23 @@ internal sealed partial class MapEditorForm : Form
             // Only Previous and Next have hotkeys, so only they name one.
             string phim = cach == 1 ? " (Ctrl+↑)" : cach == 2 ? " (Ctrl+↓)" : "";
             Them(Hang(
-                NutHinh(HinhNoi.TamGiac(toi, cuoi), ten + " difference — cursor to the left window", (_, _) => { }),
-                NutHinh(HinhNoi.TamGiac(toi, cuoi), ten + " difference" + phim, (_, _) => { }),
-                NutHinh(HinhNoi.TamGiac(toi, cuoi), ten + " difference — cursor to the right window", (_, _) => { })));
+                NutHinh(HinhNoi.TamGiac(toi, cuoi), ten + " difference — cursor to the left window", (_, _) => TuThanhNoi(() => NhayKhacBiet(cach, -1))),
+                NutHinh(HinhNoi.TamGiac(toi, cuoi), ten + " difference" + phim, (_, _) => TuThanhNoi(() => NhayKhacBiet(cach, 0))),
+                NutHinh(HinhNoi.TamGiac(toi, cuoi), ten + " difference — cursor to the right window", (_, _) => TuThanhNoi(() => NhayKhacBiet(cach, 1)))));
         }
         Them(Hang(_cmpNav));
 
         Them(Section("Ref.Ver.:"));
         _nutTamDung = new ToolStripButton { AutoSize = false, Size = new Size(Ui.Dp(this, 20), Ui.Dp(this, 20)), AutoToolTip = false, Padding = demNut, Margin = keNut, ToolTipText = "Pause — temporarily use each side's own Original; click again to restore the selected references. (Hotkey: Pause)" };
         GanHinh(_nutTamDung, HinhNoi.TamDung(), false);
-        _nutTamDung.Click += (_, _) => { };
+        _nutTamDung.Click += (_, _) => DaoTamDungMoc();
         Them(Hang(
-            NutHinh(HinhNoi.CuaSo(false), "Choose reference version… of the left project", (_, _) => { }),
+            NutHinh(HinhNoi.CuaSo(false), "Choose reference version… of the left project", (_, _) => TuThanhNoi(() => ChonMocBen(-1))),
             _nutTamDung,
-            NutHinh(HinhNoi.CuaSo(true), "Choose reference version… of the right project", (_, _) => { })));
+            NutHinh(HinhNoi.CuaSo(true), "Choose reference version… of the right project", (_, _) => TuThanhNoi(() => ChonMocBen(1)))));
 
         _nutDoiVai = new ToolStripButton("Swap A ↔ B") { DisplayStyle = ToolStripItemDisplayStyle.Text, ForeColor = Ui.ChromeText, AutoToolTip = false, Padding = new Padding(2, 0, 2, 0), ToolTipText = "Open file B as the edited file and the edited file as the compare file.\r\n\r\nOnly for comparing with an additionally opened file (frame B is read-only, with no undo history of its own). For two open projects use ► under Copy.\r\n\r\nReloading the file clears the undo stack — with unsaved steps it asks first." };
-        _nutDoiVai.Click += (_, _) => { };
+        _nutDoiVai.Click += (_, _) => SwapCompareRoles();
         Them(Hang(_nutDoiVai));
 
         _cmpConnect.Controls.Add(tl);

@@ -193,7 +193,7 @@ internal sealed partial class MapEditorForm : Form
     /// Chạm nút: Ctrl thêm/bỏ một nút, Shift chọn dải trên cây trong cùng dự án.
     /// Nút đã nằm trong vùng chọn: vùng giữ nguyên, trừ khi là lần bấm thật; còn lại chọn mình nó.
     /// </summary>
-    internal void BamChonCay(TreeNode node, MouseButtons nut, Keys phim, bool bamThat = false)
+    internal void BamChonCay(TreeNode node, MouseButtons nut, Keys phim = Keys.None, bool bamThat = false)
     {
         if (node == null || _loading) return;
         _dongBoChon = null;
@@ -358,7 +358,7 @@ internal sealed partial class MapEditorForm : Form
             // Creating parallel maps is disabled if any map is outside the open project, or no
             // project is open.
             items.Add(maps.Any(m => _pr == null || !_pr.Maps.Contains(m))
-                ? Xam("Create / add to parallel maps…", null, help: "Only for maps of the open project.")
+                ? Xam("Create / add to parallel maps…", null, lyDo: "Only for maps of the open project.")
                 : Lenh("Create / add to parallel maps…", () => MoHopMapSongSong(maps[0], maps), help: "Opens the Parallel maps dialog with the selected maps: OK puts them into one parallel maps group."));
             items.Add(new ToolStripSeparator());
             items.Add(Lenh("Hide", () => DatAnMapNhieu(maps), help:
@@ -378,7 +378,7 @@ internal sealed partial class MapEditorForm : Form
                 "Copies the map into the connected window. (Hold shift to skip the dialog) — one dialog for all "
                 + maps.Count + " selected maps."));
             items.Add(maps.Any(m => _pr == null || !_pr.Maps.Contains(m))
-                ? Xam(LAY_TU_NOI, null, help: "The selected maps belong to another project — make that project the working one first.")
+                ? Xam(LAY_TU_NOI, null, lyDo: "The selected maps belong to another project — make that project the working one first.")
                 : Lenh(LAY_TU_NOI, () => LayGiaTriTuNoi(maps), help:
                 "Copies the cells of this map from the connected project (at the connection offset) into this project as they are — every cell. Uses this project's map definition, so the other project does not need the map. Axes are not copied. Ctrl+Z here undoes it. (" + maps.Count + " selected maps)"));
         }
@@ -441,7 +441,7 @@ internal sealed partial class MapEditorForm : Form
             var kia = TenDuAnKia();
             using var form = new HopChuyenMap(maps.Count + " maps → " + kia
                 + ",  Offset " + DeltaText(LechSangKia()), lc,
-                dongGhi: false, DongChieuChuyen(), _pr?.Original != null);
+                false, DongChieuChuyen(), _pr?.Original != null);
             // HopChuyenMapThay, when set, replaces showing the dialog; anything but OK cancels
             // without transferring.
             if ((HopChuyenMapThay != null ? HopChuyenMapThay(form) : form.ShowDialog(this)) != DialogResult.OK) return;

@@ -194,7 +194,7 @@ internal sealed partial class MapEditorForm : Form
     private void HoiLuaChonTuChep(CheckBox o)            // checkbox click: opens the options off it — a cancel reverts the checkbox
     {
         if (!o.Checked) return;                           // a plain off-click: nothing to configure
-        using var h = new HopChuyenMap("Automatic copying via mouse: each selection made with the mouse is transferred to the other window with these settings.", _luaChuyenVung.Sao(), copyTheSelection: true, dongChieu: DongChieuChuyen(), coOriginal: _pr?.Original != null);
+        using var h = new HopChuyenMap("Automatic copying via mouse: each selection made with the mouse is transferred to the other window with these settings.", _luaChuyenVung.Sao(), giaTri: true, chieu: DongChieuChuyen(), nguonCoOriginal: _pr?.Original != null);
         if ((HopChuyenMapThay?.Invoke(h) ?? h.ShowDialog(this)) == DialogResult.OK) _luaChuyenVung = h.LuaChon;
         else o.Checked = false;                           // cancel: the checkbox must not lie about the subscription
         PaneTip.SetToolTip(o, TipTuChep(_luaChuyenVung));
@@ -261,7 +261,7 @@ internal sealed partial class MapEditorForm : Form
         if (!boHop && (ModifierKeys & Keys.Shift) == 0)
         {
             var (tenTrai, lechKia, dongChieu, coOri) = TrongDuAn(nguon, () => (TenDuAnKia(), LechSangKia(), DongChieuChuyen(), _pr?.Original != null));   // the destination's name and the offset towards it, read on the source's side
-            using var h2 = new HopChuyenMap($"{n} bytes at {Disp(sNguon)} → {tenTrai},  Offset {DeltaText(lechKia)}", lc, copyTheSelection: true, dongChieu: dongChieu, coOriginal: coOri);
+            using var h2 = new HopChuyenMap($"{n} bytes at {Disp(sNguon)} → {tenTrai},  Offset {DeltaText(lechKia)}", lc, giaTri: true, chieu: dongChieu, nguonCoOriginal: coOri);
             if ((HopChuyenMapThay?.Invoke(h2) ?? h2.ShowDialog(this)) != DialogResult.OK) return;
             lc = h2.LuaChon;
         }
@@ -384,7 +384,7 @@ internal sealed partial class MapEditorForm : Form
         {
             var mucHop = maps.Count == 1 ? $"Map \"{maps[0].Name}\"" : $"{maps.Count} maps";
             var (tenTrai, lechKia, dongChieu, coOri) = TrongDuAn(nguon, () => (TenDuAnKia(), LechSangKia(), DongChieuChuyen(), _pr?.Original != null));   // the destination's name and the offset towards it, read on the source's side
-            using var h2 = new HopChuyenMap($"{mucHop} → {tenTrai},  Offset {DeltaText(lechKia)}", lc, copyTheSelection: false, dongChieu: dongChieu, coOriginal: coOri);
+            using var h2 = new HopChuyenMap($"{mucHop} → {tenTrai},  Offset {DeltaText(lechKia)}", lc, giaTri: false, chieu: dongChieu, nguonCoOriginal: coOri);
             if ((HopChuyenMapThay?.Invoke(h2) ?? h2.ShowDialog(this)) != DialogResult.OK) return;
             lc = h2.LuaChon;
         }

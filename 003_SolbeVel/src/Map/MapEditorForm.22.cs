@@ -43,7 +43,7 @@ internal sealed partial class MapEditorForm : Form
     private readonly HashSet<TreeNode> _hexKhac = new();
     private int _hitAt = -1;
     private double _cmpShare = -1;
-    private readonly Stack<(uint, byte[], OlsMap, BuocDinhNghia)> _undo = new();
+    private readonly Stack<UndoItem> _undo = new();
     private readonly HashSet<OlsMap> _changed = new();
     private readonly Dictionary<OlsMap, TreeNode> _node = new();
     private bool _stale2d = true, _stale3d = true;
@@ -56,7 +56,7 @@ internal sealed partial class MapEditorForm : Form
     private double _mapPaneWidth96 = 280;
     private bool _hideOnClose = true;
     private HashSet<OlsMap> _mapTrongFile = new(ReferenceEqualityComparer.Instance);
-    private readonly Stack<(uint, byte[], OlsMap, BuocDinhNghia)> _redo = new();
+    private readonly Stack<UndoItem> _redo = new();
     private readonly SortedDictionary<long, string> _notes = new();
     private readonly List<long> _markers = new();
     private int _csUndo = -1;
@@ -78,7 +78,7 @@ internal sealed partial class MapEditorForm : Form
     private long _phimTimLuc = long.MinValue / 2;
     private HashSet<OlsMap> _mapDaLuuRieng = new();
     private readonly Dictionary<DuAnMo, DateTime> _tuLuuTu = new();
-    private readonly Dictionary<DuAnMo, (object, bool)> _tuLuuDau = new();
+    private readonly Dictionary<DuAnMo, (object Signature, bool OriginalEdited)> _tuLuuDau = new();
     private readonly HashSet<DuAnMo> _tuLuuBoQua = new();
     private readonly HashSet<string> _dangDocNen = new(StringComparer.OrdinalIgnoreCase);
     private int _mapMode = 1;
@@ -367,7 +367,9 @@ internal sealed partial class MapEditorForm : Form
         Layout += (_, _) => CanhHepMap(null, EventArgs.Empty);
         _split.SizeChanged += CanhHepMap;
         _split.Layout += CanhHepMap;
+#if !MONO_WINFORMS
         DpiChangedAfterParent += CanhHepMap;
+#endif
         _split.SplitterMoving += (_, e) =>
         {
             // Only a user drag updates the stored width; moves made by the fit itself are skipped.

@@ -8,9 +8,7 @@ using System.Windows.Forms;
 using BeltaNix.App;
 using BeltaNix.Licence;
 using SolbeVel.DinhDang;
-using SolbeVel.DinhDang.Bosch;
 using SolbeVel.Tune;
-using static SolbeVel.Util;
 
 namespace SolbeVel.Map
 {
@@ -548,7 +546,7 @@ namespace SolbeVel.Map
 					// finally block resets it even if filling fails.
 					_loading = true;
 					_mapSuche.Clear();
-					try { _tree.Nodes.Clear(); FillTree(_tableNode(), _pr.Maps.ToList(), -1); }
+					try { _tree.Nodes.Clear(); FillTree(); }
 					finally { _loading = false; }
 					foreach (var m in _pr.Maps)
 					{

@@ -144,7 +144,7 @@ internal sealed partial class MapEditorForm : Form
     // --- Search for bytes in a file -----------
     /// <summary>Search buffer: <paramref name="original"/> unchanged version (nếu có),
     /// else the working image <see cref="OlsProject.Image"/>.</summary>
-    internal byte[]? SearchBuffer(bool original)
+    internal byte[]? SearchBuffer(bool original = false)
     {
         if (!original) return _pr?.Image;
         return _pr?.Original ?? _img?.Original;

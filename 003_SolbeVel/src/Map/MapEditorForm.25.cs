@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using SolbeVel.Cs;
-using BeltaNix.Core;
 using BeltaNix.Licence;
 using BeltaNix.App;
 using Color   = System.Drawing.Color;
@@ -73,7 +72,7 @@ internal sealed partial class MapEditorForm : Form
 
 
     // Mở / bật map theo object được chọn — kể cả map mở rồi mà pane đã bị đóng.
-    internal void SelectMap(OlsMap m, bool openIn2d)
+    internal void SelectMap(OlsMap m, bool openIn2d = false)
     {
         if (_pr == null || m == null) return;
         var pane = PaneFor(m);
@@ -251,7 +250,7 @@ internal sealed partial class MapEditorForm : Form
     {
         Snapshot();
         uint truoc = MatXong3DVungChay(chay);
-        SmoothValues.AdjSmoothMap(_cur, _vals, chay, p, dungTruc);
+        UseVals(HopSmooth.ApDung(_cur, _vals, chay, p, dungTruc));
         Commit();
         DanhDauHienTai3DBan("Smooth values", truoc, true);
         VeMat3DBan(rebuild: true);

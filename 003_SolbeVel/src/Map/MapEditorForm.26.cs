@@ -2,7 +2,6 @@ using System.Data;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 using BeltaNix.App;
-using SolbeVel.Ols;
 
 namespace SolbeVel.Map;
 

@@ -285,14 +285,14 @@ namespace SolbeVel.Map {
             _hex2.SetData(b.Image, null, b.BaseAddr, null);
             _hex2.ColorByValue = false;
             BatSoSanh(path, Path.GetFileName(path), nhung: true);
-            DatCheDoHex(modeTruoc, dung2D: true, reset: false);
+            DatCheDoHex(modeTruoc, true, false);
             DatDoThiNhung();
         }
 
         // Hiển thị chế độ so sánh + ghép imge (tự tìm offset), dùng CHUNG khi mở từ đường dẫn và từ thư viện.
         void BatSoSanh(string path, string tenB, bool nhung) {
             var b = _cmpB!;
-            SyncPeerView(reconfigureBuffer: true);
+            SyncPeerView(batBuoc: true);
             uint baseA = _img?.BaseAddr ?? 0;
             string? baoBaseLech = b.BaseAddr != baseA
                 ? $"The two files have different base addresses: A 0x{baseA:X6} · B 0x{b.BaseAddr:X6}. Δ counts by offset, not by the address column, so the two columns differing by 0x{Math.Abs((long)b.BaseAddr - baseA):X} is correct — do not adjust Δ to make those two numbers equal."
@@ -514,7 +514,7 @@ namespace SolbeVel.Map {
                     if (HangChoOffset(_hex3d.Dau + d, _hex2.PerRow, _cmpB!.Image.Length, hex3d.SoHangHex - 1) is { } k)
                         hex3d.VaoTu(k.bias + k.topRow * _hex2.PerRow);
                 }
-                DatOffset(d, canhCua: true);
+                DatOffset(d, giuKhung: true);
                 return true;
             }
             finally { _cmpSync = cu; _lenhNoiDangDoi--; }

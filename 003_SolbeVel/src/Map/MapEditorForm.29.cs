@@ -1,5 +1,4 @@
 using BeltaNix.App;
-using BeltaNix.Core;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

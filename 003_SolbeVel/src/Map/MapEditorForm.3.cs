@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using BeltaNix.Core;
 
 namespace SolbeVel.Map;
 
@@ -358,7 +357,7 @@ internal sealed partial class MapEditorForm : Form
     {
         var cheDo = default(OlsSyncBlock.CheDoKhoi);
         bool laAnh = false, coLech = false;
-        return OlsSyncBlock.DocCo(s, ref cheDo, ref laAnh, ref coLech) && laAnh && !coLech;
+        return OlsSyncBlock.DocCo(s, out cheDo, out laAnh, out coLech) && laAnh && !coLech;
     }
 
     /// <summary>Bỏ các khối gắn với map bị bỏ; chuỗi khối mất đích thì nối lại giữa các nguồn còn lại.</summary>
@@ -411,7 +410,7 @@ internal sealed partial class MapEditorForm : Form
         {
             foreach (var s in _pr.SyncBlock!)
             {
-                if (!OlsSyncBlock.DocCo(s, ref cheDo, ref laAnh, ref coLech) || !laAnh || coLech
+                if (!OlsSyncBlock.DocCo(s, out cheDo, out laAnh, out coLech) || !laAnh || coLech
                     || cheDo is not (OlsSyncBlock.CheDoKhoi.ChenhLech or OlsSyncBlock.CheDoKhoi.ChenhPhanTram))
                     continue;
                 bool phanTram = cheDo == OlsSyncBlock.CheDoKhoi.ChenhPhanTram;
@@ -502,7 +501,7 @@ internal sealed partial class MapEditorForm : Form
         bool laAnh = false, coLech = false;
         foreach (var s in _pr!.SyncBlock!)
         {
-            if (!OlsSyncBlock.DocCo(s, ref cheDo, ref laAnh, ref coLech)
+            if (!OlsSyncBlock.DocCo(s, out cheDo, out laAnh, out coLech)
                     || !laAnh || coLech
                     || cheDo is not (OlsSyncBlock.CheDoKhoi.ChenhLech or OlsSyncBlock.CheDoKhoi.ChenhPhanTram)) continue;
             if (CoOChuyen(s, addr, addr + len, cheDo == OlsSyncBlock.CheDoKhoi.ChenhPhanTram, out _) != 0

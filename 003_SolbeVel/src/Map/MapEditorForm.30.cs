@@ -1,9 +1,3 @@
-using BeltaNix.Core;
-using SolbeVel.HieuChinh.MapSo;
-using BeltaNix.Core.MapEcu;
-using BeltaNix.Core.RomO;
-using BeltaNix.App.HieuChinh;
-using BeltaNix.App.RomDo;
 using SolbeVel.SoSanh;
 using System;
 using System.Drawing;
@@ -42,7 +36,9 @@ namespace SolbeVel.Map
             t.ColumnHeadersDefaultCellStyle.Font = mapFont;                      // tiêu đề cùng phông dữ liệu
             t.ColumnHeadersDefaultCellStyle.WrapMode = DataGridViewTriState.False;
             // Đổi DPI theo cửa sổ cha thì tính lại cỡ bảng.
+#if !MONO_WINFORMS
             t.DpiChangedAfterParent += (_, _) => CoBangSauDoiDpi(t);
+#endif
             DatCoBangChuan(t);
             t.CellPainting += VeOBangChuan;
             t.Paint += VeTrucBangChuan;
@@ -90,9 +86,9 @@ namespace SolbeVel.Map
                 else if (!e.Control && !e.Alt && !e.Shift && e.KeyCode == Keys.Delete)
                     ChonTrongBang("nothing", false);                    // Delete
                 else if (e.Control && !e.Alt && e.KeyCode is Keys.Add or Keys.Oemplus)
-                    GridBump(+1, keyPad: true);                         // Ctrl+Numpad+: tăng giá trị ô
+                    GridBump(+1, ctrl: true);                           // Ctrl+Numpad+: tăng giá trị ô
                 else if (e.Control && !e.Alt && e.KeyCode is Keys.Subtract or Keys.OemMinus)
-                    GridBump(-1, keyPad: true);                         // Ctrl+Numpad−: giảm giá trị ô
+                    GridBump(-1, ctrl: true);                           // Ctrl+Numpad−: giảm giá trị ô
                 else if (e.Control && !e.Alt && e.Shift && e.KeyCode == Keys.A)
                     DoChangeRelative(false);                       // Ctrl+Shift+A
                 else if (e.Control && !e.Alt && e.Shift && e.KeyCode == Keys.P)

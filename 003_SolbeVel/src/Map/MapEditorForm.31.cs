@@ -491,8 +491,8 @@ internal sealed partial class MapEditorForm : Form
   /// For a menu entry that has nothing to be done with yet: it shows the item with its
   /// accelerator and a note, greyed out.
   /// </summary>
-  private static ToolStripMenuItem Xam(string ten, string phim, string lyDo) {
-    var mi = Lenh(ten, null, Keys.None, phim, lyDo);
+  private static ToolStripMenuItem Xam(string ten, string phim, string lyDo = null, string help = null) {
+    var mi = Lenh(ten, null, Keys.None, phim, lyDo, help);
     mi.Enabled = false;
     return mi;
   }

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using BeltaNix.App;
-using BeltaNix.Core;
 
 namespace SolbeVel.Map {
     internal sealed partial class MapEditorForm : Form

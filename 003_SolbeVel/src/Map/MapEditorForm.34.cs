@@ -1,7 +1,6 @@
 using System.Drawing.Drawing2D;
 using BeltaNix.App;
 using SolbeVel;
-using SolbeVel.Maps;
 using SolbeVel.SoSanh;
 
 namespace SolbeVel.Map;

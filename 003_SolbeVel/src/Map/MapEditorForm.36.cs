@@ -9,7 +9,6 @@ using System.Security.Cryptography;
 using BeltaNix.App;
 using SolbeVel.DinhDang;
 using SolbeVel.SoSanh;
-using SolbeVel.TangCuong;
 #pragma warning disable CA1416
 namespace SolbeVel.Map;
 internal sealed partial class MapEditorForm : Form
@@ -175,7 +174,7 @@ internal sealed partial class MapEditorForm : Form
             ConNguon = () => NativeCua(source) == native
                 && _img?.DuAnRieng == native
                 && _pr.Versions.Contains(native.VersionCuaSo!)
-                && VersionMoCuaSoKhac().SequenceEqual(openVersions)
+                && windows.Select(NativeCua).OfType<HoSoDuAn>().Select(d => d.VersionCuaSo).Where(v => v is not null).SequenceEqual(openVersions)
                 && _undo.SequenceEqual(undo)
                 && _redo.SequenceEqual(redo)
         };

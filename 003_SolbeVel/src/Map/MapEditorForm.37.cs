@@ -1,7 +1,5 @@
 using BeltaNix.App;
-using BeltaNix.App.Compat;
 using System.Text.Json;
-using SolbeVel.Core;
 using SolbeVel.DinhDang;
 
 namespace SolbeVel.Map;
@@ -278,7 +276,7 @@ internal sealed partial class MapEditorForm : Form
     /// column, with the large Open buttons spanning both rows.
     /// </summary>
     private HangNutMapSel DungHangNut()
-        => new()
+        => new HangNutMapSel()
         {
             Dock = DockStyle.Fill, BackColor = Ui.WoNenKhung, Font = StripFont(),
             Margin = new Padding(Ui.Dp(this, 5), Ui.Dp(this, 6), Ui.Dp(this, 11), Ui.Dp(this, 10)),

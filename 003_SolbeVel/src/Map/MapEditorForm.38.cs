@@ -380,7 +380,9 @@ sealed partial class MapEditorForm : Form
         _stCs.ImageScaling = ToolStripItemImageScaling.None;
         _stCs.Image = MapIcons.RasterNgang(MapIcons.BaTrangThaiCs(), _stCs.Font.Height);
         _status.FontChanged += (_, _) => AtlasIconThanhTaskbar();
+#if !MONO_WINFORMS
         _status.DpiChangedAfterParent += (_, _) => AtlasIconThanhTaskbar();
+#endif
         // The label owns its rasterized image, so the image is disposed together with the label.
         _stCs.Disposed += (_, _) => _stCs.Image?.Dispose();
         _stCs.Text = "No CS";

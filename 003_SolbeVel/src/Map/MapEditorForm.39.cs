@@ -33,7 +33,7 @@ internal sealed partial class MapEditorForm : Form
     /// Each filter group holds its items as label, code and an enabled flag; the 1-bit width entry
     /// is disabled. A code of 0 means no filtering, and -1 selects the hex dump width.
     /// </summary>
-    internal static readonly (int, (string, int, bool)[])[] NhomLoc593 =
+    internal static readonly (int Loai, (string, int, bool)[] Muc)[] NhomLoc593 =
     [
         (0, [("Bit width: All maps", 0, true), ("Bit width: Only 1 bit", 1, false),
              ("Bit width: Only 8 bit", 8, true), ("Bit width: Only 16 bit", 16, true),
@@ -241,7 +241,7 @@ internal sealed partial class MapEditorForm : Form
     internal static double FloatCuaBit(long t) => BitConverter.Int32BitsToSingle((int)t);
     internal static string ChuFloatCuaBit(long t) => FloatCuaBit(t).ToString("0.############", System.Globalization.CultureInfo.InvariantCulture);
     internal static long? DocBitFloat(string chu) => HopDoiTuyetDoi.DocSo(chu, out var v) ? BitCuaFloat(v) : null;
-    internal static (string, string[], int[], string) TachHangTieuDe(string[] h, int dau) => (h[0], [.. h[1..]], [0, 0, 0, dau, dau], "");
+    internal static (string, string[], int[], string) TachHangTieuDe(string[] h, int dau) => (h[0], [.. h.Skip(1)], [0, 0, 0, dau, dau], "");
     internal static (uint, string, string) KhoaCuaMap(OlsMap m) => (m.Addr, m.Name, m.IdName);
     /// <summary>
     /// Counts the whole elements that start before the offset. For bit maps each byte holds 8

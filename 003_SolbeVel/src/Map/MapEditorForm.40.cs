@@ -2,7 +2,6 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Runtime.CompilerServices;
 using System.Windows.Forms;
-using BeltaNix.Core;
 using BeltaNix.Licence;
 
 namespace SolbeVel.Map;
@@ -73,18 +72,6 @@ internal sealed partial class MapEditorForm : Form
         internal List<OlsThuMuc> ThuMuc = new();
     }
 
-    internal sealed class KhungDoiMot
-    {
-        internal TableLayoutPanel Vo;
-        internal TieuDeKhung TieuDe;
-        internal Surface3D Mat;
-        internal DoThi2D DoThi;
-        internal ToolStripButton Text, Hai, Ba, Lat;
-        internal int CheDo;
-        internal bool LaHex;
-        internal HexDo2d Hex2d;
-        internal HexDo3d Hex3d;
-    }
 
     internal sealed class DuAnTrongHop(DuAnMo d, string chu)
     {
@@ -92,7 +79,6 @@ internal sealed partial class MapEditorForm : Form
         public override string ToString() => chu;
     }
 
-    private sealed class LichSuChonBang { internal HashSet<(int r, int c)> Nho; internal bool Hen, An; }
 
     internal sealed class DanhSachThaTim : Control
     {

@@ -743,12 +743,12 @@ internal sealed partial class MapEditorForm : Form {
 
         internal void ApplyModeA()
         {
-            form.DatCheDoHex(modeA, redraw: false);
+            form.DatCheDoHex(modeA, hienTrang: false);
         }
 
         internal void ApplyModeB()
         {
-            form.DatCheDoHex(modeB, redraw: false);
+            form.DatCheDoHex(modeB, hienTrang: false);
         }
     }
 
@@ -805,7 +805,7 @@ internal sealed partial class MapEditorForm : Form {
             }
 
             owner.form.ApDungMoc();
-            owner.form.DatCheDoHex(mode, redraw: false);
+            owner.form.DatCheDoHex(mode, hienTrang: false);
             owner.form._hex.GotoOffset(cursor, 0);
             owner.form._hex.TopRow = top;
             owner.form._hex2d.ZoomX = x;

@@ -9,13 +9,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using BeltaNix.App;
-using BeltaNix.Core;
-using SolbeVel.Ct;
-using SolbeVel.Hex;
-using SolbeVel.Licence;
-using SolbeVel.Symbols;
 using static BeltaNix.App.UiLanguage;
-using static SolbeVel.My.Resources.ResData;
 
 namespace SolbeVel.Map
 {
@@ -960,7 +954,7 @@ namespace SolbeVel.Map
                     // after it is handled early.
                     if (MapEditorForm.LaFileDinhNghia(p) && IsBusy())
                     {
-                        var hen = new Timer { Interval = BONG_NHIEU_MAP };
+                        var hen = new System.Windows.Forms.Timer { Interval = BONG_NHIEU_MAP };
                         hen.Tick += delegate
                         {
                             // The timer checks again until the form is no longer busy or has been
@@ -993,7 +987,7 @@ namespace SolbeVel.Map
 
         private sealed class DropRetry
         {
-            public Timer hen;
+            public System.Windows.Forms.Timer hen;
 
             public DropQueue queue;
 

@@ -52,7 +52,7 @@ internal static class ThaoTacTroLy
     /// op rejects all: the user reviews a fully checked plan or nothing at all.
     /// MaLoi/Loi are built without personal data.
     /// </summary>
-    internal static KeHoachThaoTacTroLy Lap(string json, NguCanhTroLy ctx, bool tangAm)
+    internal static KeHoachThaoTacTroLy Lap(string json, NguCanhTroLy ctx, bool tangAm = false)
     {
         // The negative-cell choice comes from the user, not from the arguments; an op field naming
         // it is rejected.

@@ -1,10 +1,8 @@
 using System.Diagnostics;
 using System.Text.Json;
-using BeltaNix.Core.Ols;
 using BeltaNix.App;
 using BeltaNix.Licence;
 using static BeltaNix.App.EditorLoi2D;
-using BeltaNix.Core.Scales;
 using SolbeVel;
 
 namespace SolbeVel.Map;
@@ -339,10 +337,12 @@ internal sealed partial class MapEditorForm : Form
     private void KhoiTaoGiaoDienMirovia()
     {
         // the logo is a bitmap, and a bitmap does not follow the screen — redone on every DPI change
+#if !MONO_WINFORMS
         _menu.DpiChangedAfterParent += (_, _) =>
         {
             _miroviaLogo.ResizeLogo(this);
         };
+#endif
         _miroviaLight = new NutKiHieu(MapIcons.BongDen, "Light / dark appearance", (_, _) =>
         {
             DoiGiaoDienMirovia();
@@ -357,9 +357,13 @@ internal sealed partial class MapEditorForm : Form
         _menu.Items.Add(_miroviaLight);
         _menu.Items.Add(_miroviaCoDien);
         _menu.Items.Add(_miroviaBackground);
+        // No native caption in this look: the title strip, with the logo on it, takes its place above the content.
+        var tieuDe = new MiroviaTitleStrip(); tieuDe.Items.Add(_miroviaLogo); Controls.Add(tieuDe);
         // the status strip keeps its height in step with its font, DPI and size
         _status.FontChanged += (_, _) => CoTrangThaiMirovia();
+#if !MONO_WINFORMS
         _status.DpiChangedAfterParent += (_, _) => CoTrangThaiMirovia();
+#endif
         _status.SizeChanged += (_, _) => CoTrangThaiMirovia();
         CapNhatGiaoDienMirovia();
     }

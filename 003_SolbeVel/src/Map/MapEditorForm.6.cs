@@ -1,6 +1,3 @@
-using SolbeVel.Dme;
-using SolbeVel.Stb;
-using SolbeVel.Win;
 
 namespace SolbeVel.Map;
 

@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Diagnostics;
 using BeltaNix.App;
 using SolbeVel.DinhDang;
-using SolbeVel.GiaoDien;
 
 namespace SolbeVel.Map
 {
@@ -262,7 +261,7 @@ namespace SolbeVel.Map
                 throw new InvalidDataException(tienTo + "bBackwards requires a supported numeric axis.");
             uint addr = cu.Addr;
             if (o.TryGetValue(tienTo + "DataAddr", out string? addrText) && !string.IsNullOrWhiteSpace(addrText) &&
-                !DanhSachMapNhap.DocDiaChi(addrText.Trim(), ref addr))
+                !DanhSachMapNhap.DocDiaChi(addrText.Trim(), out addr))
                 throw new InvalidDataException(tienTo + "DataAddr is invalid.");
             bool addrChanged = addr != cu.Addr;
             if (addrChanged && !movable)

@@ -2,7 +2,6 @@ using System.Globalization;
 using System.IO;
 using System.Text.Json;
 using BeltaNix.App;
-using BeltaNix.Core;
 
 namespace SolbeVel.Map;
 
@@ -390,7 +389,7 @@ internal sealed partial class MapEditorForm
     // Image của project đó, hoặc null nếu project chưa mở file (nhóm đã lưu trong Group Manager).
     byte[]? AnhCua(DuAnMo? d) => d is null ? null : TrongDuAn(d, () => _pr?.Image);
 
-    long NenCua(DuAnMo? d) => d is null ? 0 : TrongDuAn(d, MocDia);
+    long NenCua(DuAnMo? d) => d is null ? 0 : TrongDuAn(d, DiaChiGocVersion);
 
     internal void LayConTroChepVung(int o)
     {

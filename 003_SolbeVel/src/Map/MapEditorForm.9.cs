@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Drawing;
 using System.IO;
 using BeltaNix.App;
-using BeltaNix.Core;
 using Button = System.Windows.Forms.Button;
 
 namespace SolbeVel.Map;
@@ -235,7 +234,7 @@ internal sealed partial class MapEditorForm : Form
             if (axis == null || x.NguocChieu != null || x.CoSo != null || (axisRam && coNhan))
                 throw new InvalidDataException("The axis storage properties cannot be changed on this map.");
             bool laThuTu = !axis.Nhung && axis.DataSrc == 0 && axis.Elem == 0;
-            if (axisRam) return MotHexAxis(axis, x, laThuTu);
+            if (axisRam) return DungLaiTruc(axis, x, laThuTu);
             bool scale = x.HeSo != null || x.DoDoi != null || x.CoDau != null;
             // A ROM axis can be rescaled only when it is stored in the image, has a known data
             // source and fits inside the image. Source 2 cannot be signed.

@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.Linq;
-using SolbeVel.Core;
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -244,7 +243,7 @@ internal sealed partial class MapEditorForm
         var cols = Math.Min(vals.GetLength(1), t.Columns.Count - 1); // cột 0 là trục
         var rows = Math.Min(vals.GetLength(0), t.Rows.Count);
         var x0 = cuoiBang + Ui.Dp(t, 15);
-        var buocBar = Ui.Dp(t, 7), rong = Ui.Dp(t, 6);
+        int buocBar = Ui.Dp(t, 7), rong = Ui.Dp(t, 6);
         double lo = khung.Lo, hi = khung.Hi;
         // The reference values are read only when the whole map fits inside the reference image.
         // Otherwise every bar uses the plain colour.
@@ -316,7 +315,7 @@ internal sealed partial class MapEditorForm
             if (e.ColumnIndex == 0) // cột trục Y
             {
                 var gióCanh = st.Alignment == DataGridViewContentAlignment.MiddleLeft;
-                var ctd = gióCanh ? null : _panes.FirstOrDefault(z => z.Map?.IsMoc == true)?.Map;
+                var ctd = gióCanh ? null : _panes.FirstOrDefault(z => z.Grid == t)?.Map;
                 var chuTien = ctd == null ? st.ForeColor : MauNhanTruc(ChieuTrucMoc(ctd, false), e.RowIndex, st.ForeColor);
                 TextRenderer.DrawText(e.Graphics!, txt, st.Font!, new Rectangle(r.X, r.Y, Math.Max(0, r.Width - 2 * kheO), r.Height),
                     chuTien, gióCanh

@@ -157,12 +157,12 @@ internal sealed partial class MapEditorForm : Form
     /// <summary>Takes a snapshot of the current project, the chosen maps and the undo/redo stacks; the
     ///  returned check stays true only while the source, the project, the maps and both stacks are
     ///  unchanged.</summary>
-    private System.Func<bool> ChotMapNguon(IEnumerable<OlsMap> maps)
+    private System.Func<bool> ChotMapNguon(IEnumerable<OlsMap>? maps = null)
     {
         var duAn = _duAn;
         var conAnh = ChotNguonXuat();
         // value edits touch the chosen maps, so the stacks and the map set guard the write.
-        var ds = maps.ToArray();
+        var ds = maps?.ToArray() ?? [];
         var undo = _undo.ToArray();
         var redo = _redo.ToArray();
         // The check compares the stacks element by element against the copies. Any undo, redo or
@@ -358,7 +358,7 @@ internal sealed partial class MapEditorForm : Form
         {
             var cu = _hs!.Du.Maps.FirstOrDefault(x => x.RecordAt == r);
             if (cu == null) continue;
-            var bgCu = _hs.Du.BanGhiMap?.Find(b => b.Id == r);
+            var bgCu = _hs.Du.BanGhiMap?.Find(b => b.ViTri == r);
             bool cuLeading = bgCu?.CoOLeading == true;
             // The Leading note is given only for records that have no Leading slot to take the
             // value.

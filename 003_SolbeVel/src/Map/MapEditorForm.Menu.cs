@@ -3,9 +3,6 @@ using System.Drawing.Drawing2D;
 using System.Globalization;
 using System.Text;
 using BeltaNix.App;
-using BeltaNix.Core.A2l;
-using BeltaNix.Core.CodeXml;
-using BeltaNix.Core.Ols;
 using BeltaNix.Licence;
 
 namespace SolbeVel.Map;

@@ -2,15 +2,8 @@ using System.Runtime.CompilerServices;
 using System.Linq;
 using System.Security.Cryptography;
 using BeltaNix.App;
-using SolbeVel.Cal;
 using SolbeVel.DinhDang;
-using SolbeVel.Giai;
-using SolbeVel.Licence;
-using SolbeVel.Noi;
-using SolbeVel.Sua;
 using SolbeVel.SoSanh;
-using SolbeVel.Suyluan;
-using static Maploader.Giai.ScanStop;
 namespace SolbeVel.Map;
 
 internal sealed partial class MapEditorForm {

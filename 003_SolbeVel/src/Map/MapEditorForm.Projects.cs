@@ -1,6 +1,5 @@
 using BeltaNix.App;
 using System.Windows.Forms;
-using SolbeVel.Map.Design;
 
 namespace SolbeVel.Map;
 

@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 using BeltaNix.App;
-using SolbeVel.Core;
 
 namespace SolbeVel.Map {
     internal sealed partial class MapEditorForm : Form {

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
 using BeltaNix.App;
-using BeltaNix.Core;
 namespace SolbeVel.Map;
 sealed partial class MapEditorForm : Form
 {
@@ -175,7 +174,9 @@ ts.AutoSize = false;
 // AutoSize is off, so the height is set again on font and DPI change: 20 scaled units plus the
 // vertical padding.
 ts.FontChanged += (_, _) => ts.Height = SolbeVel.Ui.Dp(this, 20) + ts.Padding.Vertical;
+#if !MONO_WINFORMS
 ts.DpiChangedAfterParent += (_, _) => ts.Height = SolbeVel.Ui.Dp(this, 20) + ts.Padding.Vertical;
+#endif
 ts.Height = SolbeVel.Ui.Dp(this, 20) + ts.Padding.Vertical;
 return ts;
 }

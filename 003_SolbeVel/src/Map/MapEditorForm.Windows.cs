@@ -333,7 +333,7 @@ internal sealed partial class MapEditorForm
         if (!ReferenceEquals(c, map))
             return null;
         var you = ReferenceEquals(duAn, kn.A) ? kn.CuaSoA : kn.CuaSoB;
-        return you is { Hien: true, TrangThai: FormWindowState.Normal } ? you.Bounds : null;
+        return you is { Hien: true, TrangThai: TrangThaiCuaSo.Thuong } ? you.Bounds : null;
     }
 
     private void DongBoCheDoNoi(int m, bool tuLenhXem)
@@ -349,7 +349,7 @@ internal sealed partial class MapEditorForm
         try
         {
             // Only the other side is switched, and its kernel link is left alone.
-            TrongDuAn(ReferenceEquals(moi, kn.A) ? kn.B : kn.A, () => DatCheDoHex(m, giuDC: false, noiKernel: false));
+            TrongDuAn(ReferenceEquals(moi, kn.A) ? kn.B : kn.A, () => DatCheDoHex(m, hienTrang: false));
             TrongDuAn(kn.A, () => DatThanhNoiNgang(kn.ThuCong && m == 1));
             _vung?.DatHuongThanhNoi(kn.ThuCong && m == 1, Dp(this, 64));
             if (m == 1) { _vung?.XepTrenDuoi(kn.CuaSoA, kn.CuaSoB); NoiCuon2d(kn); }

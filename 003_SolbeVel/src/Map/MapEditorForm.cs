@@ -361,7 +361,7 @@ internal sealed partial class MapEditorForm : Form
         {
             if (_page == 0 && _hex?.VungChon.HasValue == true)
             {
-                Bao(DanThuocTinhNhieuMap(thuocTinh, MapChamVungHex()));
+                Bao(DanThuocTinhNhieuMap(thuocTinh, MapTrongVungChon()));
                 return;
             }
             if (!Ready()) return;

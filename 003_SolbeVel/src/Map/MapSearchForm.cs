@@ -437,12 +437,14 @@ internal sealed class MapSearchForm : SolbeVel.MiroviaForm
             ThanhDuoi.Width, ThanhDuoi.Height);
     }
 
+#if !MONO_WINFORMS
     protected override void OnDpiChanged(DpiChangedEventArgs e)
     {
         base.OnDpiChanged(e);
         XepChu();
         BeltaNix.App.VuaManHinh.VuaVung(this, BeltaNix.App.VuaManHinh.Vung(this), false);
     }
+#endif
     protected override void OnFontChanged(EventArgs e) { base.OnFontChanged(e); XepChu(); }
     protected override void OnClientSizeChanged(EventArgs e)
     { base.OnClientSizeChanged(e); XepDanhSach(); }

@@ -57,10 +57,14 @@ namespace SolbeVel.Map
         {
             // Detach from the previous owner first, or it keeps calling DoiDpi after the button
             // has moved.
+#if !MONO_WINFORMS
             if (_chuDpi != null) _chuDpi.DpiChangedAfterParent -= DoiDpi;
+#endif
             base.OnOwnerChanged(e);
             _chuDpi = Owner;
+#if !MONO_WINFORMS
             if (_chuDpi != null) _chuDpi.DpiChangedAfterParent += DoiDpi;
+#endif
             VeLai();
         }
 
@@ -71,7 +75,9 @@ namespace SolbeVel.Map
             if (disposing)
             {
                 // Unhook from the owner so its later dpi changes do not redraw a disposed button.
+#if !MONO_WINFORMS
                 if (_chuDpi != null) _chuDpi.DpiChangedAfterParent -= DoiDpi;
+#endif
                 Image?.Dispose();
                 AnhXam?.Dispose();
             }

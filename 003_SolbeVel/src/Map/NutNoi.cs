@@ -27,10 +27,14 @@ internal sealed class NutTim : ToolStripButton {
     protected override void OnOwnerChanged(EventArgs e) {
         // Unsubscribes from the previous owner before switching, so a button moved between strips
         // is not refreshed by both.
+#if !MONO_WINFORMS
         if (_chuDpi != null) _chuDpi.DpiChangedAfterParent -= DoiDpi;
+#endif
         base.OnOwnerChanged(e);
         _chuDpi = Owner;
+#if !MONO_WINFORMS
         if (_chuDpi != null) _chuDpi.DpiChangedAfterParent += DoiDpi;
+#endif
         RefreshIcon();
     }
 
@@ -45,7 +49,9 @@ internal sealed class NutTim : ToolStripButton {
         if (disposing) {
             // Detaches from the owner strip so a strip that outlives the button no longer holds
             // it.
+#if !MONO_WINFORMS
             if (_chuDpi != null) _chuDpi.DpiChangedAfterParent -= DoiDpi;
+#endif
             AnhDen?.Dispose();
             AnhXam?.Dispose();
         }

@@ -46,11 +46,13 @@ internal sealed class OSoXoay : Control
     internal void DatCo() => Size = new Size(Dp(_rongChu96) + RongNut, Dp(24));
 
     /// <summary>Đổi DPI → tính lại kích thước.</summary>
+#if !MONO_WINFORMS
     protected override void OnDpiChangedAfterParent(EventArgs e)
     {
         base.OnDpiChangedAfterParent(e);
         DatCo();
     }
+#endif
 
     internal int So => _so;
     internal string Chu => _chu;

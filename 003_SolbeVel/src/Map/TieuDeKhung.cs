@@ -60,12 +60,14 @@ internal sealed class TieuDeKhung : Control {
 		Height = (int)Math.Round((MiroviaTheme.Enabled ? MiroviaTheme.Metrics.TieuDeChieuCao : CAO_96) * DeviceDpi / 96.0);
 	}
 
+#if !MONO_WINFORMS
 	protected override void OnDpiChangedAfterParent(EventArgs e) {
 		base.OnDpiChangedAfterParent(e);
 		// Recomputes the height when the monitor DPI changes, so the strip keeps its size relative
 		// to the text.
 		DatCao();
 	}
+#endif
 
 	// Chữ nằm Ở TRÁI CÙNG, trước các nút.
 	internal Point GocMuiTen => new(Width - 34 * K, (Height - 5 * K) / 2 + 2 * K);

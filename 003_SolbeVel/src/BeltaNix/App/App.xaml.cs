@@ -9,12 +9,11 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Windows.Threading;
-using BeltaNix.Core;
 using BeltaNix.Licence;
 
 namespace BeltaNix.App
 {
-    public partial class App : Application
+    public partial class App : System.Windows.Application
     {
         /// <summary>
         /// Files handed over by a second launch. The queue is read in the same order as it was written.
@@ -95,7 +94,7 @@ namespace BeltaNix.App
                 // forward. Waits at most 10 seconds.
                 if (!MotBan.GuiSangBanChinh(slot, guiDi, TimeSpan.FromSeconds(10)))
                 {
-                    MessageBox.Show(
+                    System.Windows.MessageBox.Show(
                         "MIROVIA Tune is already running but did not respond. Wait until it is free, or close it, then open the file again.",
                         "MIROVIA Tune", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
@@ -146,7 +145,7 @@ namespace BeltaNix.App
             PhucHoiTruocKhiMo(thuMucGiaoDich, baoLoi.Add);
             if (baoLoi.Count > 0)
             {
-                MessageBox.Show(
+                System.Windows.MessageBox.Show(
                     "Some interrupted outputs need attention. Keep the output files and backups.\n\n" +
                     string.Join("\n\n", baoLoi) +
                     $"\n\nProjects open normally. Writing to the files named above stays blocked until the record is resolved. " +
@@ -281,7 +280,7 @@ namespace BeltaNix.App
                 var file = NhatKyLoi.Ghi(ex, "command");
                 (MainWindow as ManHinhChinh)?.Bao("Error: " + tomTat);
                 if (MainWindow is ManHinhChinh ch) ch.HienLoiUngDung(ex, file);
-                else MessageBox.Show(tomTat + (file == null ? "" : "\n\nDetails were saved to:\n" + file),
+                else System.Windows.MessageBox.Show(tomTat + (file == null ? "" : "\n\nDetails were saved to:\n" + file),
                     "MIROVIA Tune - error", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
             catch (Exception loiHienLoi)
@@ -289,7 +288,7 @@ namespace BeltaNix.App
                 NhatKyLoi.Ghi(loiHienLoi, "error reporting");
                 // Last resort. A plain MessageBox needs neither the main window nor the report
                 // code.
-                MessageBox.Show("The error report could not be opened. You can try ? > Create problem report later.",
+                System.Windows.MessageBox.Show("The error report could not be opened. You can try ? > Create problem report later.",
                     "MIROVIA Tune - error", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
             finally

@@ -2,7 +2,6 @@ using System.IO.Compression;
 using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
-using BeltaNix.Core;
 
 namespace BeltaNix.App
 {

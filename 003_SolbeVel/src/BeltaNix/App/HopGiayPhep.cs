@@ -52,6 +52,7 @@ internal sealed class HopGiayPhep : MiroviaForm
         XacNhanGoOnline = () => MessageBox.Show(this,
             Chu("Deactivate this computer? Its seat will be available for another computer.\r\n\r\nYou can return a seat early once every 91 days. Contact support for an urgent change.", "Ngừng kích hoạt máy này? Ghế sẽ được trả để dùng cho máy khác.\r\n\r\nMỗi máy được tự trả ghế một lần trong 91 ngày. Cần đổi khẩn cấp, hãy liên hệ hỗ trợ."),
             Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) == DialogResult.Yes;
+        int rong;
         Label NhanO(string text) => new()
         {
             Text = text,
@@ -127,7 +128,7 @@ internal sealed class HopGiayPhep : MiroviaForm
         AutoSizeMode = AutoSizeMode.GrowAndShrink;
         // Shared width for every status box, note and wrapping row, so all panels line up; the
         // local helpers above read this value when called.
-        int rong = Ui.Dp(this, 520);     // một dải cho mọi khung
+        rong = Ui.Dp(this, 520);     // một dải cho mọi khung
         OTrangThai = OChu(4);
         _taiKhoan = NhanGhiChu("");
         OTaiKhoan = new TextBox { Width = Ui.Dp(this, 330), MaxLength = 254 };
@@ -458,7 +459,7 @@ internal sealed class HopGiayPhep : MiroviaForm
         KetQuaOnline? kq;
         using (var mc = _taoKetNoi())
             kq = mc is null ? null
-                : await _gp.DangKyOnlineAsync(mc, OTaiKhoan.Text.Trim(), OMatKhau.Text, _phienBan, OMa2fa.Text.Trim(), default, phien: a.PhienDangNhap).ConfigureAwait(false);
+                : await _gp.DangKyOnlineAsync(mc, OTaiKhoan.Text.Trim(), OMatKhau.Text, _phienBan, OMa2fa.Text.Trim(), default, phienDangNhap: a.PhienDangNhap).ConfigureAwait(false);
         TrenGiaoDien(() =>
         {
             if (kq is not null) NhoTrangTaiKhoan(kq.TrangTaiKhoan);

@@ -235,11 +235,13 @@ internal sealed class HopThongTinPlugin : MiroviaForm
     }
 
     /// <summary>Mỗi lần đổi DPI: đo lại độ rộng cột.</summary>
+#if !MONO_WINFORMS
     protected override void OnDpiChanged(DpiChangedEventArgs e)
     {
         base.OnDpiChanged(e);
         DatCot();
     }
+#endif
 
     private void DatCot()
     {

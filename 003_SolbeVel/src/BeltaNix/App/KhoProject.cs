@@ -106,7 +106,7 @@ internal static class KhoProject
     private static readonly JsonSerializerOptions _json = new() { WriteIndented = true };
 
     // Cột HIỂN thị của cửa sổ KHO PROJECT: khóa, tên tiếng Anh, tên ngắn.
-    internal static readonly (string Tay, string Anh, string Vn)[] COT_PROJECT =
+    internal static readonly (string TenTruong, string Ten, string Vn)[] COT_PROJECT =
     {
         ("VehicleType", "Type (Vehicle)", "Type"), ("VehicleProducer", "Producer (Vehicle)", "Producer"),
         ("VehicleSeries", "Series", "Series"), ("VehicleBuild", "Build (Vehicle)", "Build"),

@@ -7,8 +7,8 @@ namespace BeltaNix.App {
 	/// child. The child stores that size in pixels, so a high-DPI child
 	/// must receive DIP-to-pixel conversion before WPF assigns it a slot.
 	sealed class MiroviaFormsHost : WindowsFormsHost {
-		protected override Size ArrangeOverride(Size finalSize) {
-			Size arranged = base.ArrangeOverride(finalSize);
+		protected override System.Windows.Size ArrangeOverride(System.Windows.Size finalSize) {
+			System.Windows.Size arranged = base.ArrangeOverride(finalSize);
 			if (Child is not null) {
 				// Example: a 200×100 DIP slot at 150% scaling becomes 300×150 pixels.
 				DpiScale dpi = VisualTreeHelper.GetDpi(this);

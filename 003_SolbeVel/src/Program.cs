@@ -1,0 +1,21 @@
+using BeltaNix.App;
+using SolbeVel.Map;
+
+namespace SolbeVel;
+
+internal static class Program
+{
+    /// <summary>Starts the map editor on its own, opening the file named on the command line, if any.</summary>
+    [STAThread]
+    private static void Main(string[] args)
+    {
+        Application.EnableVisualStyles();
+        // The project store lives under the shared PUBLIC folder, which Windows always names; off
+        // Windows it is this user's application data folder.
+        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("PUBLIC")))
+            Environment.SetEnvironmentVariable("PUBLIC", Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
+        // The licence of this machine is loaded (and this session counted) before any command asks it.
+        GiayPhepApp.NapLucMoApp();
+        MapEditorForm.RunStandalone(args.FirstOrDefault(a => !a.StartsWith("-", StringComparison.Ordinal)));
+    }
+}

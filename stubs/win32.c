@@ -12,8 +12,6 @@ typedef intptr_t HANDLE;
 HANDLE SendMessage(HANDLE wnd, int msg, HANDLE w, HANDLE l) { (void)wnd; (void)msg; (void)w; (void)l; return 0; }
 HANDLE SendMessageW(HANDLE wnd, int msg, HANDLE w, HANDLE l) { return SendMessage(wnd, msg, w, l); }
 int MapWindowPoints(HANDLE from, HANDLE to, void *points, int n) { (void)from; (void)to; (void)points; (void)n; return 0; }
-int IsWindowEnabled(HANDLE wnd) { return wnd != 0; }
-HANDLE GetAncestor(HANDLE wnd, unsigned flags) { (void)flags; return wnd; }
 int CreateCaret(HANDLE wnd, HANDLE bmp, int w, int h) { (void)wnd; (void)bmp; (void)w; (void)h; return 0; }
 int SetCaretPos(int x, int y) { (void)x; (void)y; return 0; }
 int ShowCaret(HANDLE wnd) { (void)wnd; return 0; }

@@ -1,0 +1,62 @@
+using System.Reflection;
+using System.Windows.Forms;
+using BeltaNix.App;
+using SolbeVel.Map;
+
+namespace MiroviaTune.Tests.ChuongTrinh;
+
+/// <summary>
+/// The program's main window, built as <c>MapEditorForm.RunStandalone</c> builds it (its own
+/// <c>LiveBench</c>, the form, shown), with the settings and the project store in a temporary folder.
+/// </summary>
+sealed class CuaSoThu : IDisposable
+{
+    public readonly ThuMucTam Tam = new();
+    public readonly MapEditorForm F;
+
+    public CuaSoThu()
+    {
+        CauHinh.DuongDan = Tam["settings.json"];
+        KhoProject.GocThay = Tam["Projects"];
+        var loai = typeof(MapEditorForm).GetNestedType("LiveBench", BindingFlags.NonPublic)!;
+        var bench = (IWorkbench)Activator.CreateInstance(loai, true)!;
+        F = new MapEditorForm(bench);
+        loai.GetField("Host")!.SetValue(bench, F);
+        Dat("_hideOnClose", false);
+        F.Show();
+        Cho();
+    }
+
+    /// <summary>Lets the window's pending messages (layout, paint, posted completions) run.</summary>
+    public static void Cho(int lan = 5) { for (int i = 0; i < lan; i++) { Application.DoEvents(); Thread.Sleep(10); } }
+
+    /// <summary>Waits (pumping messages) until <paramref name="xong"/> holds, at most a few seconds.</summary>
+    public static bool ChoDen(Func<bool> xong)
+    {
+        for (int i = 0; i < 500 && !xong(); i++) { Application.DoEvents(); Thread.Sleep(10); }
+        return xong();
+    }
+
+    /// <summary>A field of the window that the test reads as a user sees it.</summary>
+    public T Doc<T>(string ten) => (T)Truong(ten).GetValue(F)!;
+    public void Dat(string ten, object? giaTri) => Truong(ten).SetValue(F, giaTri);
+    static FieldInfo Truong(string ten) => typeof(MapEditorForm).GetField(ten, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
+        ?? throw new MissingFieldException(nameof(MapEditorForm), ten);
+
+    /// <summary>The texts of every node of the map list.</summary>
+    public List<string> DongCay()
+    {
+        var kq = new List<string>();
+        void Di(TreeNodeCollection ns) { foreach (TreeNode n in ns) { kq.Add(n.Text); Di(n.Nodes); } }
+        Di(Doc<TreeView>("_tree").Nodes);
+        return kq;
+    }
+
+    public void Dispose()
+    {
+        F.Close();
+        F.Dispose();
+        KhoProject.GocThay = null!;
+        Tam.Dispose();
+    }
+}

@@ -57,9 +57,10 @@ internal static class GhiFileAnToan
         }
         catch
         {
-            // The temporary file still there means the target was not touched: it goes, and so
-            // does the record. Otherwise the record stays for the recovery at the next start.
-            if (File.Exists(b.Tam)) { XoaNeuCo(b.Tam); if (banGhi != null) XoaNeuCo(banGhi); }
+            // The temporary file still there, with the target still in place, means the target was
+            // not touched: it goes, and so does the record. Otherwise (the target already moved to
+            // its backup, or replaced) the record stays for the recovery at the next start.
+            if (File.Exists(b.Tam) && (b.DuPhong == null || File.Exists(dich))) { XoaNeuCo(b.Tam); if (banGhi != null) XoaNeuCo(banGhi); }
             throw;
         }
         XoaNeuCo(b.DuPhong);

@@ -16,6 +16,8 @@ internal static class Program
             Environment.SetEnvironmentVariable("PUBLIC", Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
         // The licence of this machine is loaded (and this session counted) before any command asks it.
         GiayPhepApp.NapLucMoApp();
+        // The checksum plug-in catalog is served by its stand-in when the setting names this machine.
+        MayChuDanhMucPlugin.BatDau(CauHinh.HienTai.DiaChiDanhMucPlugin);
         MapEditorForm.RunStandalone(args.FirstOrDefault(a => !a.StartsWith("-", StringComparison.Ordinal)));
     }
 }

@@ -20,7 +20,7 @@ internal static class ChecksumPluginOffer
     internal static readonly string[] Codes = ["RC280", "RC289", "RC807", "RC810", "RC824"];
     /// <summary>
     /// Redirects and cookies are off and requests time out after five seconds, so a catalog fetch
-    /// can only reach the fixed endpoint and cannot hang the offer.
+    /// can only reach the configured endpoint and cannot hang the offer.
     /// </summary>
     private static readonly HttpClient Client = new(new HttpClientHandler
     {
@@ -63,7 +63,7 @@ internal static class ChecksumPluginOffer
     internal static async Task<ChecksumCatalog> GetCatalog(CancellationToken cancellation)
     {
         using HttpResponseMessage response = await Client.GetAsync(
-            "https://mirovia.com/api/tune/plugins", cancellation)
+            CauHinh.HienTai.DiaChiDanhMucPlugin, cancellation)
             .ConfigureAwait(false);
         response.EnsureSuccessStatusCode();
         string json = await response.Content.ReadAsStringAsync(cancellation)

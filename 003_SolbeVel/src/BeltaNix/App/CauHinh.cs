@@ -188,6 +188,8 @@ internal sealed class CauHinh
     public string MailDau { get; set; } = "Hi!\r\n\r\nPlease find the MIROVIA Tune file enclosed:\r\n";
     public string MailCuoi { get; set; } = "\r\n\r\nGreetings";
     public string TenInClient { get; set; } = "";
+    /// <summary>Where the checksum plug-in catalog is asked; by default the stand-in on this machine (stubs/).</summary>
+    public string DiaChiDanhMucPlugin { get; set; } = "http://localhost:48620/api/tune/plugins";
 
     // ---- Recent projects and sessions ----
     public List<MucGanDay> GanDay { get; set; } = [];

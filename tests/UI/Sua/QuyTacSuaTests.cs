@@ -156,6 +156,39 @@ public class QuyTacSuaTests
         Assert.Null(MapEditorForm.DocKhoiChep(Khoi("#\t0\t0\t1\n")));
     }
 
+    // Copy axes / Copy map: the interchange blocks carry what a paste needs — the full axis
+    // records (X read from 0x10, Y with its embedded points) or names only, and the map record
+    // with its data, the X axis bytes and its folder; a map without a Y axis copies nothing.
+    [Fact]
+    public void KhoiChuan_TrucVaMap()
+    {
+        using var b = new BanSua();
+        b.MoMap("Tbl", (0, 0));
+        b.Menu("Copy both axes");
+        var k = KhoiTrucChuan.Doc(KhoiTrucChuan.LayByte(b.Chep!)!)!;
+        Assert.Equal(("load", 1u, 0x10u, "rpm", 0u), (k.X!.Ten, k.X.Du!.Nguon, k.X.Du.DiaChi, k.Y!.Ten, k.Y.Du!.Nguon));
+        Assert.Equal(new byte[] { 1, 0, 2, 0, 3, 0 }, k.Y.Du.GiaTriNhung);
+        var g = k.ThanhGoi()!;
+        Assert.Equal((0x10u, true, true), (g.X!.DiaChi, g.Chon.DiaChi, g.Chon.DuLieuY));
+        b.Menu("Copy both axes (Text only)");
+        k = KhoiTrucChuan.Doc(KhoiTrucChuan.LayByte(b.Chep)!)!;
+        Assert.True(k.ChiChu && k.X!.Du == null && k.Y!.Du == null);
+        Assert.False(k.ThanhGoi()!.Chon.DiaChi);
+        b.MoMap("Curve", (0, 0));
+        var truoc = b.Chep;
+        b.Menu("Copy Y axis");
+        Assert.Equal("Copy Y axis — the map has no Y axis. Nothing copied.", b.TrangThai);
+        Assert.Same(truoc, b.Chep);
+
+        b.ChonHex(0x40, 0x40);
+        b.Menu("Copy map");
+        var m = b.F.KhoiMapTrenClipboard();
+        Assert.Equal((0x40u, 0x58u, (uint?)0x10, (uint?)null, "Tbl"), m.TomTat());
+        Assert.Equal(b.Anh.Skip(0x40).Take(24), m.DuLieu);
+        Assert.Equal(new byte[] { 10, 20, 30, 40 }, m.TrucX);
+        Assert.Equal("Fuel", m.ThuMuc);
+    }
+
     // The command line: what parses, what is refused or not available, and the messages of the
     // window for a range outside the image and an unknown word.
     [Fact]

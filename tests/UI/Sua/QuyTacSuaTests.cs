@@ -189,6 +189,28 @@ public class QuyTacSuaTests
         Assert.Equal("Fuel", m.ThuMuc);
     }
 
+    // Copy memory ranges with a source range past the image end or an address that does not
+    // parse: "Automatically" says why, nothing goes to the clipboard, no byte is written.
+    [Fact]
+    public void ChepVungNho_DiaChiHong()
+    {
+        using var b = new BanSua();
+        var truoc = (byte[])b.Anh.Clone();
+        HopChepVungNho? h = null;
+        b.F.HienHopChepVungThay = x => (h = x).Show(b.F);
+        b.F.BaoChepVungThay = _ => { };
+        b.Menu("Copy memory ranges…");
+        using var hop = h!;
+        hop.NguonTu.Text = "F0";
+        hop.NguonDen.Text = "1FF";
+        hop.TuDong.PerformClick();
+        Assert.Equal("Automatically — the source range cannot be read.", b.TrangThai);
+        hop.NguonTu.Text = "xyz";
+        hop.ChepVaoClipboard.PerformClick();
+        Assert.Null(b.Chep);
+        Assert.Equal(truoc, b.Anh);
+    }
+
     // The command line: what parses, what is refused or not available, and the messages of the
     // window for a range outside the image and an unknown word.
     [Fact]

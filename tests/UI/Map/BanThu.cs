@@ -71,6 +71,10 @@ sealed class BanThu : IDisposable
 
     public void Dispose() => C.Dispose();
 
+    /// <summary>Clicks a button of a dialog that is not shown (PerformClick needs a visible button).</summary>
+    public static void Nhan(Button nut)
+        => typeof(Button).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(nut, new object[] { EventArgs.Empty });
+
     /// <summary>The window's workbench, with every log line kept.</summary>
     sealed class GhiNhatKy(IWorkbench goc, List<string> ds) : IWorkbench
     {

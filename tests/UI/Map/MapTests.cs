@@ -274,6 +274,120 @@ public class MapTests
         Assert.Equal(new[] { (0x20u, true) }, b.Pr.GhiChu.Select(n => (n.Dau, n.LaMarker)));
     }
 
+    // Job 89: Project comment shows the project's stored comment with CR LF line breaks; asked again,
+    // the same floating window is refreshed instead of a second one.
+    [Fact]
+    public void GhiChuDuAn_HienVaDungLaiHop()
+    {
+        using var b = new BanThu();
+        var ols = DuAn.TaoOls.Mau();
+        ols.Header[25] = "Stage 1\nEGR off";
+        b.Mo("thu.ols", ols.Dung());
+        var hops = new List<HopGhiChuDuAn>();
+        b.F.HienHopGhiChuThay = hops.Add;
+        b.Bam("Project comment…");
+        b.Bam("Project comment…");
+        var hop = Assert.Single(hops);
+        Assert.Equal("Stage 1\r\nEGR off", hop.MoTa.Text);
+        hop.Dispose();
+    }
+
+    // Job 90: Checksums on an image a family recognises reports the family and that it has no
+    // algorithm (the chip says CS ?); on an image no family knows, "unknown is not wrong". No byte changes.
+    [Fact]
+    public void Checksum_BaoHoVaKhongRo()
+    {
+        using var b = new BanThu();
+        b.Mo("p.bin", AnhPaccar());
+        var truoc = b.Anh;
+        b.Bam("C&hecksums…");
+        Assert.Equal("PACCAR — recognised by \"PACCAR\" at 0x000300; no checksum algorithm for this family yet", b.TrangThai);
+        Assert.Equal("CS ?", b.C.Doc<ToolStripStatusLabel>("_stCs").Text);
+        Assert.Equal(truoc, b.Anh);
+        b.Mo("k.bin", new byte[0x100]);
+        b.Bam("C&hecksums…");
+        Assert.StartsWith("No checksums available", b.TrangThai);
+    }
+
+    // Job 91: Search checksum online finds the built-in plug-in that recognises the image, on this
+    // computer, and logs what it found.
+    [Fact]
+    public void TimChecksum_NhanRaHo()
+    {
+        using var b = new BanThu();
+        b.Mo("p.bin", AnhPaccar());
+        (SolbeVel.Cs.Family, string, string)? thay = null;
+        b.F.HopTimChecksumThay = h =>
+        {
+            var dong = h.Bang.Items.Cast<ListViewItem>().Single(i => i.SubItems[2].Text == "Recognises this data");
+            thay = (h.Ho, dong.SubItems[1].Text, h.Mua.Text);
+            return DialogResult.OK;
+        };
+        b.Bam("Search checksum o&nline…");
+        Assert.Equal((SolbeVel.Cs.Family.Paccar, "PACCAR", "The search ran on this computer; nothing was sent."), thay);
+        Assert.Contains(b.NhatKy, l => l.StartsWith("Search checksum: PACCAR"));
+    }
+
+    // Job 92: Checksum ranges and Apply all checksums and patches stay disabled, each with its reason.
+    [Fact]
+    public void KhoangChecksum_KhongCo()
+    {
+        using var b = new BanThu();
+        b.MoMau();
+        foreach (var ten in new[] { "Checksum ranges…", "Apply all checksums and patches" })
+            Assert.False(b.Muc(ten).Enabled, ten);
+        Assert.Contains("not available", b.Muc("Apply all checksums and patches").ToolTipText);
+    }
+
+    // Job 93: a script picked in the Scripts window that replaces bytes is previewed, then refused
+    // at the licence gate with its reason; the image is unchanged.
+    [Fact]
+    public void Script_ThayByteDungOCongGiayPhep()
+    {
+        using var b = new BanThu();
+        var anh = new byte[0x100];
+        new byte[] { 1, 2, 3, 4 }.CopyTo(anh, 0x40);
+        b.Mo("s.bin", anh);
+        var tep = b.C.Tam["thu.Winolsskript"];
+        File.WriteAllText(tep, string.Join("\r\n", "eKiemTraPhienBanScript 5.9.0.0", "eTuSau",
+            "eTimNhom n1 uint8 0x40 0x100 0% \"1 2 3 4\"", "eSoDong n1",
+            "eThay n1 uint8 0x40 elancan ethaythenguyen \"x 9 x x\"", "eBatSau", ""));
+        b.F.ChonScriptThay = () => tep;
+        b.F.HopKichBanThay = h => { BanThu.Nhan(h.MoFile); return h.DialogResult; };
+        ScriptPlan? xem = null;
+        b.F.HopScriptThay = h => { xem = h.KeHoach; return DialogResult.OK; };
+        b.Bam("&Scripts…");
+        Assert.Equal(9, xem!.Result![0x41]);
+        Assert.Equal(GiayPhepApp.Hoi("Scripts").Cau, b.TrangThai);
+        Assert.Equal(anh, b.Anh);
+    }
+
+    // Job 94: Swap lines set to swap the bytes of each 16-bit word is used by Export: the file
+    // written has every byte pair swapped, the open image does not.
+    [Fact]
+    public void HoanDuong_XuatFileDaDoiByte()
+    {
+        using var b = new BanThu();
+        var anh = Enumerable.Range(0, 16).Select(i => (byte)i).ToArray();
+        b.Mo("h.bin", anh);
+        b.F.HopHoanDuongThay = h => { h.Bat.Checked = true; BanThu.Nhan(h.DoiByte); BanThu.Nhan(h.DongY); return h.DialogResult; };
+        b.Bam("Swap lines…");
+        Assert.StartsWith("Swap lines: on", b.TrangThai);
+        var ra = b.C.Tam["ra.bin"];
+        b.F.HopXuatFileThay = boi => { using var h = new HopXuatFile(boi); BanThu.Nhan(h.NutOk); return h.ThietLap; };
+        b.F.ChonTenXuatThay = (_, _, _) => ra;
+        b.Bam("&Export file…");
+        Assert.Equal(anh.Select((_, i) => anh[i ^ 1]), File.ReadAllBytes(ra));
+        Assert.Equal(anh, b.Anh);
+    }
+
+    static byte[] AnhPaccar()
+    {
+        var d = new byte[0x800];
+        System.Text.Encoding.ASCII.GetBytes("ECU PACCAR MX13").CopyTo(d, 0x2FC);
+        return d;
+    }
+
     static byte[] AnhMoTa()
     {
         // A Siemens map descriptor: a 3 x 2 map of 16-bit cells at 0x80 with axes at 0x40 and 0x60.

@@ -381,6 +381,51 @@ public class MapTests
         Assert.Equal(anh, b.Anh);
     }
 
+    // Job 76: a proposal whose map changed while the user was confirming it is refused before the
+    // licence is asked; the image keeps the other change only.
+    [Fact]
+    public void TroLy_MapDoiSauDeXuat_KhongGhi()
+    {
+        using var b = new BanThu();
+        b.MoMau();
+        b.F.SelectMap(b.Map("Tbl"), true);
+        HopThaoTacTroLy.Thay = _ => { b.Pr.Image[0x41] ^= 0xFF; return DialogResult.OK; };
+        try { Assert.Contains("\"not_applied\"", b.F.XemVaApDeXuat("{\"id\":\"0x40\",\"ops\":[{\"op\":\"add\",\"value\":1}]}")); }
+        finally { HopThaoTacTroLy.Thay = null!; }
+        Assert.Equal("AI assistant: The map changed since the proposal was made — nothing written. Ask the assistant again.", b.TrangThai);
+    }
+
+    // Job 93: a script with a command MIROVIA Tune does not know is refused as a whole, with the
+    // command named; nothing is applied.
+    [Fact]
+    public void Script_LenhChuaHoTro_KhongApGi()
+    {
+        using var b = new BanThu();
+        b.MoMau();
+        var truoc = b.Anh;
+        var tep = b.C.Tam["x.Winolsskript"];
+        File.WriteAllText(tep, "eKiemTraPhienBanScript 5.9.0.0\r\neKhongCo 1\r\n");
+        string? chiTiet = null;
+        b.F.BaoScriptThay = s => chiTiet = s;
+        Assert.False(b.F.NhapScriptTu(tep));
+        Assert.StartsWith("Scripts — not supported yet: 'eKhongCo'", b.TrangThai);
+        Assert.Contains("eKhongCo", chiTiet);
+        Assert.Equal(truoc, b.Anh);
+        Assert.Equal(3, b.Pr.Maps.Count);
+    }
+
+    // Job 94: a line table that uses an eprom bit twice is not accepted; the setting stays as it was.
+    [Fact]
+    public void HoanDuong_TrungBit_KhongNhan()
+    {
+        using var b = new BanThu();
+        b.MoMau();
+        b.F.HopHoanDuongThay = h => { h.Bat.Checked = true; h.Duong[1].SelectedIndex = 0; BanThu.Nhan(h.DongY); return h.DialogResult; };
+        b.Bam("Swap lines…");
+        Assert.False(b.F.HoanDuong.Bat);
+        Assert.DoesNotContain(b.NhatKy, l => l.StartsWith("Swap lines"));
+    }
+
     static byte[] AnhPaccar()
     {
         var d = new byte[0x800];

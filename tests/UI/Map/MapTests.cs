@@ -426,6 +426,35 @@ public class MapTests
         Assert.DoesNotContain(b.NhatKy, l => l.StartsWith("Swap lines"));
     }
 
+    // Job 81: a map made in this session (not in the file) needs the Edit data licence to be
+    // deleted; refused here, it stays in the list.
+    [Fact]
+    public void XoaMapPhien_DungOEditData()
+    {
+        using var b = new BanThu();
+        b.Mo("x.bin", new byte[0x100]);
+        b.Hex.Chon(0x40, 0x4F);
+        b.Bam("Selection -> &Map");
+        b.F.HoiXoaMapThay = _ => DialogResult.Yes;
+        b.Hex.GotoOffset(0x40);
+        b.Bam("Delete m&ap");
+        Assert.Equal(GiayPhepApp.Hoi("Edit data").Cau, b.TrangThai);
+        Assert.Single(b.Pr.Maps);
+    }
+
+    // Job 88: outside a MIROVIA project the comment command is disabled and, if reached anyway,
+    // refuses; no comment is stored.
+    [Fact]
+    public void GhiChu_NgoaiDuAnRieng_TuChoi()
+    {
+        using var b = new BanThu();
+        b.MoMau();
+        Assert.False(b.Muc("&Insert / edit comment…").Enabled);
+        b.Goi("DoEditNote");
+        Assert.Equal("Open a MIROVIA project to edit its comments.", b.TrangThai);
+        Assert.Null(b.Pr.GhiChu);
+    }
+
     static byte[] AnhPaccar()
     {
         var d = new byte[0x800];

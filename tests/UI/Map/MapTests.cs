@@ -193,10 +193,7 @@ public class MapTests
     public void MapSongSong_TimBanSaoVaNhan()
     {
         using var b = new BanThu();
-        var anh = new byte[0x100];
-        byte[] mau = { 3, 9, 1, 14, 7, 12, 5, 2, 16, 8, 11, 4, 15, 6, 10, 13 };
-        for (int k = 0; k < 4; k++) mau.CopyTo(anh, 0x40 + 0x10 * k);
-        b.Mo("ss.bin", anh);
+        b.Mo("ss.bin", AnhSongSong());
         b.Hex.Chon(0x40, 0x4F);
         b.Bam("Selection -> &Map");
         b.F.SelectMap(b.Map("Map"), true);
@@ -453,6 +450,32 @@ public class MapTests
         b.Goi("DoEditNote");
         Assert.Equal("Open a MIROVIA project to edit its comments.", b.TrangThai);
         Assert.Null(b.Pr.GhiChu);
+    }
+
+    // Job 85: when another file is opened, the parallel maps found on the old image can no longer
+    // be accepted (their addresses mean nothing on the new image).
+    [Fact]
+    public void MapSongSong_FileKhac_KhongNhanDuoc()
+    {
+        using var b = new BanThu();
+        b.Mo("ss.bin", AnhSongSong());
+        b.Hex.Chon(0x40, 0x4F);
+        b.Bam("Selection -> &Map");
+        b.F.SelectMap(b.Map("Map"), true);
+        b.Bam("&Parallel maps…");
+        var nhan = (Button)typeof(MapGroupForm).GetField("_btnAccept", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(b.C.Doc<Form>("_group"))!;
+        Assert.True(nhan.Enabled);
+        b.Mo("k.bin", new byte[0x100]);
+        Assert.Equal((false, "No new maps to accept"), (nhan.Enabled, nhan.Text));
+    }
+
+    /// <summary>Four copies of one 16-byte table at 0x40, 0x50, 0x60, 0x70.</summary>
+    static byte[] AnhSongSong()
+    {
+        var anh = new byte[0x100];
+        byte[] mau = { 3, 9, 1, 14, 7, 12, 5, 2, 16, 8, 11, 4, 15, 6, 10, 13 };
+        for (int k = 0; k < 4; k++) mau.CopyTo(anh, 0x40 + 0x10 * k);
+        return anh;
     }
 
     static byte[] AnhPaccar()

@@ -1,0 +1,66 @@
+using SolbeVel.Map;
+using Xunit;
+
+namespace MiroviaTune.Tests.UI.XuatNhap;
+
+[Collection("CuaSoThu")]
+public class XuatTests
+{
+    /// <summary>Answers the Export file window through its own checks: the row <paramref name="dong"/>,
+    /// zipped with the project properties when <paramref name="zip"/>.</summary>
+    static Func<BoiCanhXuat, ThietLapXuat?> Hop(Func<(string Dong, bool Zip)> chon) => boi =>
+    {
+        using var hop = new HopXuatFile(boi);
+        var (dong, zip) = chon();
+        hop.ChonTheoTen(dong);
+        hop.ChkZip.Checked = hop.ChkIni.Checked = zip;
+        Assert.Null(hop.KiemTra());
+        return hop.ThietLap;
+    };
+
+    // Job 33: Export file writes the open version as binary, Low/High pair, Intel-Hex, S-record
+    // and a ZIP with the .ini; the project is not changed.
+    [Fact]
+    public void XuatFile_MoiDinhDang()
+    {
+        var (c, _) = XN.MoOls();
+        using var _c = c;
+        var anh = c.Anh().ToArray();
+        (string, bool) chon = default;
+        var ten = new Queue<string>();
+        c.F.HopXuatFileThay = Hop(() => chon);
+        c.F.ChonTenXuatThay = (_, _, _) => ten.Dequeue();
+        byte[] Xuat(string dong, bool zip, params string[] tep)
+        {
+            chon = (dong, zip);
+            foreach (var t in tep) ten.Enqueue(c.Tam[t]);
+            c.Bam("&Export file…");
+            Assert.Empty(ten);
+            return File.ReadAllBytes(c.Tam[tep[0]]);
+        }
+        Assert.Equal(anh, Xuat("Binary file", false, "a.bin"));
+        Assert.Equal(anh.Where((_, i) => i % 2 == 0), Xuat("2 binary files (Low/High)", false, "lo.bin", "hi.bin"));
+        Assert.Equal(anh.Where((_, i) => i % 2 == 1), File.ReadAllBytes(c.Tam["hi.bin"]));
+        Assert.Equal(anh, XN.AnhTuHex(Xuat("Intel-Hex", false, "a.hex"), anh.Length));
+        Assert.Equal(anh, XN.AnhTuHex(Xuat("Motorola-Hex", false, "a.s19"), anh.Length));
+        var zip = XN.DocZip(Xuat("Binary file", true, "b.zip"));
+        Assert.Equal(new[] { "b.bin", "b.ini" }, zip.Keys.OrderBy(x => x));
+        Assert.Equal(anh, zip["b.bin"]);
+        Assert.Equal(anh, c.Anh());
+        Assert.Contains("b.zip written", c.TrangThai());
+    }
+
+    // Job 34: Send project as mail writes the export into a temporary folder and hands it to MAPI;
+    // the stand-in mail library answers "not supported" (26), which is logged, and the folder goes.
+    [Fact]
+    public void GuiMail_KhongCoChuongTrinhThu()
+    {
+        var (c, log) = XN.MoOls();
+        using var _c = c;
+        c.F.HopXuatFileThay = Hop(() => ("Binary file", false));
+        c.Bam("Send project as mail…");
+        // 26 (not supported) from the stand-in; -1 where the runner's shadow copy hides the library
+        Assert.Contains("mau (Stage 1).bin — the e-mail program did not take it (MAPI ", log.Het);
+        Assert.False(Directory.Exists(c.F.ThuMucMailCuoi));
+    }
+}

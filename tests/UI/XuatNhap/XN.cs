@@ -38,6 +38,7 @@ static class XN
         var c = new CuaSoThu();
         var log = new SoGhi(c.Doc<IWorkbench>("_wb"));
         c.Dat("_wb", log);
+        c.F.HopMeoThay = _ => false; // the tips stay unshown (a modal box would wait for the user)
         return (c, log);
     }
 

@@ -150,7 +150,7 @@ namespace SolbeVel.DinhDang
             ]);
             // ToDictionary throws if two column names are equal, so the names in cot must stay
             // distinct.
-            if (json) return System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new { maps = hang.Select(h => cot.Zip(h).ToDictionary(o => o.First, o => o.Second)) });
+            if (json) return System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new { SCALARS = hang.Select(h => cot.Zip(h).ToDictionary(o => o.First, o => o.Second)) });
             var sb = new System.Text.StringBuilder(string.Join(ada.alq.cM(), cot)).Append(ada.alq.CT());
             foreach (string[] h in hang) sb.Append(string.Join(ada.alq.cM(), h.Select(CsvMaps.Chu))).Append(ada.alq.CT());
             // This export is UTF-8. The list export above uses Latin-1, where characters outside

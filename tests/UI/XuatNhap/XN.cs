@@ -53,13 +53,13 @@ static class XN
         return (c, log);
     }
 
-    /// <summary>The main menu item built with the English name <paramref name="ten"/>.</summary>
+    /// <summary>The main menu item built with the English name (or text) <paramref name="ten"/>.</summary>
     public static ToolStripMenuItem Muc(this CuaSoThu c, string ten)
     {
         ToolStripMenuItem? Tim(ToolStripItemCollection ds)
         {
             foreach (var mi in ds.OfType<ToolStripMenuItem>())
-                if (mi.Name == ten) return mi;
+                if (mi.Name == ten || mi.Text == ten) return mi;
                 else if (mi.HasDropDownItems && Tim(mi.DropDownItems) is { } con) return con;
             return null;
         }

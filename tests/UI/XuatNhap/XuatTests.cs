@@ -1,3 +1,4 @@
+using SolbeVel.DinhDang;
 using SolbeVel.Map;
 using Xunit;
 
@@ -62,5 +63,65 @@ public class XuatTests
         // 26 (not supported) from the stand-in; -1 where the runner's shadow copy hides the library
         Assert.Contains("mau (Stage 1).bin — the e-mail program did not take it (MAPI ", log.Het);
         Assert.False(Directory.Exists(c.F.ThuMucMailCuoi));
+    }
+
+    // Job 38: Export CSV/JSON map list writes one row per map of the project (values included).
+    [Fact]
+    public void XuatDanhSachMap_Csv()
+    {
+        var (c, _) = XN.MoOls();
+        using var _c = c;
+        c.F.ChonTenXuatThay = (_, _, goiY) => { Assert.Equal("mau maps.csv", goiY); return c.Tam["m.csv"]; };
+        c.Bam("Export CSV/JSON map list…");
+        // separators and column names are hidden strings (placeholders here): the map names in order
+        var csv = File.ReadAllText(c.Tam["m.csv"]);
+        Assert.True(csv.IndexOf("]Tbl[") < csv.IndexOf("]Curve[") && csv.IndexOf("]Curve[") < csv.IndexOf("]Value["), csv);
+        Assert.DoesNotContain("Broken", csv);
+        Assert.Equal("Exported the map list to m.csv.", c.TrangThai());
+    }
+
+    // Job 40: Export selected maps to CSV/JSON gives a table that Update map list (job 39) reads
+    // back, one row per map (the column names are hidden strings, placeholders here, so the rows
+    // are not matched to maps).
+    [Fact]
+    public void XuatBangCapNhat_DocLaiDuoc()
+    {
+        var (c, _) = XN.MoOls();
+        using var _c = c;
+        var pr = c.Doc<OlsProject>("_pr");
+        c.F.ChonTenXuatThay = (_, _, _) => c.Tam["b.json"];
+        c.Goi("XuatBangCapNhatMap", pr.Maps.Take(2).ToList());
+        var hang = DanhSachMapNhap.DocTep(c.Tam["b.json"], true);
+        Assert.Equal(2, hang.Count);
+        Assert.Contains("Tbl", hang[0].Values);
+        Assert.Contains("Curve", hang[1].Values);
+        Assert.Equal("Exported 2 maps to b.json.", c.TrangThai());
+    }
+
+    // Job 46: Export project properties writes the .ini lines of the project's properties.
+    [Fact]
+    public void XuatThuocTinh_Ini()
+    {
+        var (c, _) = XN.MoOls();
+        using var _c = c;
+        c.F.ChonFileIniThay = goiY => c.Tam[goiY];
+        c.Bam("Export project properties…");
+        // the keys are hidden strings (placeholders here); the open version's comment is written
+        Assert.Contains("tune", File.ReadAllText(c.Tam["mau.ini"]));
+        Assert.Contains("mau.ini written", c.TrangThai());
+    }
+
+    // Jobs 37, 41, 45, 47: the items the code builds as not available are disabled and say why.
+    [Fact]
+    public void ChuaCo_BiXam()
+    {
+        var (c, _) = XN.MoOls();
+        using var _c = c;
+        foreach (var ten in new[] { "AutoUpdate/AutoImport…", "Export map pack…", "Translate map text…", "Import IDA Pro map-file…", "Import project properties…" })
+        {
+            var mi = c.Muc(ten);
+            Assert.False(mi.Enabled, ten);
+            Assert.StartsWith("Not available yet", mi.ToolTipText);
+        }
     }
 }

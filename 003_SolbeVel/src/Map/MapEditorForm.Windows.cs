@@ -79,8 +79,8 @@ internal sealed partial class MapEditorForm
     /// mảng được chép, tập hợp tạo mới với cùng Comparer.</summary>
     private static object MoiNhu(object v)
     {
-        // Strings and value types are returned as is, and arrays get a shallow copy.
-        if (v == null || v is string || v.GetType().IsValueType) return v;
+        // Strings, delegates (immutable) and value types are returned as is, and arrays get a shallow copy.
+        if (v == null || v is string || v is Delegate || v.GetType().IsValueType) return v;
         if (v is Array a) return a.Clone();
         // Components such as controls are shared, not recreated, so all projects keep the same
         // control instance.

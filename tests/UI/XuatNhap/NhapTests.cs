@@ -1,3 +1,4 @@
+using BeltaNix.App;
 using SolbeVel.DinhDang;
 using SolbeVel.Map;
 using Xunit;
@@ -22,5 +23,59 @@ public class NhapTests
         Assert.True(CuaSoThu.ChoDen(() => c.Doc<HexView>("_hex").Data is { Length: > 0 }));
         Assert.Equal(du, c.Anh().Take(64));
         Assert.Contains("(reader forced)", log.Het);
+    }
+
+    // Job 43: Import maps from .OLS project copies the other project's definitions: a map with the
+    // same address and size is kept once, one outside the image is skipped, its folder is carried
+    // over by name; no byte changes.
+    [Fact]
+    public void NhapMapTuOls_ChepDinhNghia()
+    {
+        var (c, log) = XN.MoOls();
+        using var _c = c;
+        var nguon = new DuAn.TaoOls();
+        nguon.Version.Add(("Original", "", new byte[256]));
+        nguon.BanGhi.Add(nguon.Map(4, "Curve again", 1, 4, 1, 0x80));
+        nguon.BanGhi.Add(nguon.Map(4, "Boost", 1, 8, 1, 0xC0, thuMuc: 1));
+        nguon.BanGhi.Add(nguon.Map(4, "Far", 1, 8, 1, 0x1000));
+        nguon.ThuMuc.Add((1, -1, "Air"));
+        File.WriteAllBytes(c.Tam["nguon.ols"], nguon.Dung());
+        var anh = c.Anh().ToArray();
+        c.F.ChonOlsNhapMapThay = () => c.Tam["nguon.ols"];
+        c.Bam("Import maps from .OLS project…");
+        Assert.StartsWith("Import maps from .OLS project: 1 map definition(s) imported from nguon.ols. 1 already here", c.TrangThai());
+        var pr = c.Doc<OlsProject>("_pr");
+        var boost = Assert.Single(pr.Maps, m => m.Name == "Boost");
+        Assert.Equal("Air", pr.ThuMuc.Single(t => t.ChiSo == boost.ThuMuc).Ten);
+        Assert.DoesNotContain(pr.Maps, m => m.Name is "Far" or "Curve again");
+        Assert.Contains("Air (1)", c.DongCay());
+        Assert.Equal(anh, c.Anh());
+    }
+
+    // Job 39: Update map list from CSV/JSON needs a MIROVIA project; in one, the table is read and
+    // confirmed, then the "Edit map properties" licence refuses it and no map changes.
+    [Fact]
+    public void CapNhatDanhSachMap_GiayPhepTuChoi()
+    {
+        var (c, log) = XN.MoOls();
+        using var _c = c;
+        File.WriteAllText(c.Tam["bang.json"], "{\"SCALARS\":[{\"ID\":\"CRV\",\"Name\":\"Renamed\"}]}");
+        c.F.ChonFileCsvThay = () => c.Tam["bang.json"];
+        c.Bam("Update map list from CSV/JSON…");
+        Assert.Equal("Update map list from CSV/JSON — open a MIROVIA project first.", c.TrangThai());
+        var tho = DuAn.TaoOls.Mau().Dung();
+        var du = Ols.Load(tho, "mau.ols", -1);
+        var h = new HoSoDuAn { Du = du, TepNguon = tho, LoaiNguon = ".ols", MapTuFile = du.Maps.ToList() };
+        TepDuAn.Luu(du.Path = c.Tam["rieng.rignostune"], h);
+        c.F.OpenPathSync(du.Path);
+        CuaSoThu.Cho();
+        Assert.NotNull(c.Doc<LoadedImage>("_img").DuAnRieng);
+        string? hoi = null;
+        c.F.XacNhanCapNhatDanhSachMapThay = cau => { hoi = cau; return true; };
+        c.Bam("Update map list from CSV/JSON…");
+        Assert.StartsWith("Update properties of 1 map(s) and create 0", hoi);
+        Assert.Equal("Update map list from CSV/JSON — " + GiayPhepApp.Hoi("Edit map properties").Cau, c.TrangThai());
+        Assert.Contains(c.Doc<OlsProject>("_pr").Maps, m => m.Name == "Curve");
+        Assert.DoesNotContain(c.Doc<OlsProject>("_pr").Maps, m => m.Name == "Renamed");
     }
 }

@@ -78,4 +78,37 @@ public class NhapTests
         Assert.Contains(c.Doc<OlsProject>("_pr").Maps, m => m.Name == "Curve");
         Assert.DoesNotContain(c.Doc<OlsProject>("_pr").Maps, m => m.Name == "Renamed");
     }
+
+    // Job 36: Import directory copies each file of the folder that passes the filters into the
+    // project store; subfolders only when asked; the source files stay. (The store's file
+    // extensions and so its duplicate check rest on hidden strings, placeholders here.)
+    [Fact]
+    public void NhapThuMuc_VaoKho()
+    {
+        var (c, log) = XN.Tao();
+        using var _c = c;
+        var nguon = Directory.CreateDirectory(c.Tam["nguon"]).FullName;
+        Directory.CreateDirectory(Path.Combine(nguon, "con"));
+        byte[] A(int k) => Enumerable.Range(0, 4096).Select(i => (byte)(i * k + i / 7)).ToArray();
+        File.WriteAllBytes(Path.Combine(nguon, "a.bin"), A(3));
+        File.WriteAllBytes(Path.Combine(nguon, "b.ori"), A(5));
+        File.WriteAllBytes(Path.Combine(nguon, "e.dat"), A(9));
+        File.WriteAllBytes(Path.Combine(nguon, "con", "d.bin"), A(7));
+        c.F.HopNhapThuMucThay = hop =>
+        {
+            hop.ThuMuc.Text = nguon;
+            hop.ThuMucCon.Checked = hop.LocDuong.Checked = hop.NhanVersion.Checked = false;
+            hop.LocAm.Checked = true; hop.MauAm.Text = "*.ori";
+            return hop.LyDoChuaNhap() == null ? DialogResult.OK : DialogResult.Cancel;
+        };
+        c.Bam("Import directory…");
+        Assert.True(CuaSoThu.ChoDen(() => c.TrangThai().StartsWith("Import directory:")), log.Het);
+        Assert.Equal("Import directory: 2 files imported into the project store.", c.TrangThai());
+        var kho = Directory.GetFiles(c.Tam["Projects"]).Select(File.ReadAllBytes).ToList();
+        Assert.Contains(kho, b => b.SequenceEqual(A(3)));
+        Assert.Contains(kho, b => b.SequenceEqual(A(9)));
+        Assert.DoesNotContain(kho, b => b.SequenceEqual(A(5)) || b.SequenceEqual(A(7)));
+        Assert.Equal(A(3), File.ReadAllBytes(Path.Combine(nguon, "a.bin")));
+        Assert.Equal(4, Directory.GetFiles(nguon, "*", SearchOption.AllDirectories).Length);
+    }
 }

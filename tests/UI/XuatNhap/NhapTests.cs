@@ -111,4 +111,69 @@ public class NhapTests
         Assert.Equal(A(3), File.ReadAllBytes(Path.Combine(nguon, "a.bin")));
         Assert.Equal(4, Directory.GetFiles(nguon, "*", SearchOption.AllDirectories).Length);
     }
+
+    // Job 49: Import Damos & ASAP2 reads the A2L in the Damos dialog; only the ticked maps are
+    // added, no byte changes, the .ols note is shown.
+    [Fact]
+    public void NhapA2l_ChiMapDaChon()
+    {
+        var (c, log) = XN.MoOls();
+        using var _c = c;
+        File.WriteAllText(c.Tam["d.a2l"], """
+            ASAP2_VERSION 1 61
+            /begin PROJECT P1 "" /begin MODULE M1 ""
+              /begin MOD_COMMON "" BYTE_ORDER MSB_FIRST /end MOD_COMMON
+              /begin MOD_PAR "" /begin MEMORY_SEGMENT Cal "" DATA FLASH INTERN 0x0 0x100 -1 -1 -1 -1 -1 /end MEMORY_SEGMENT /end MOD_PAR
+              /begin RECORD_LAYOUT RL_VAL FNC_VALUES 1 UWORD ROW_DIR DIRECT /end RECORD_LAYOUT
+              /begin CHARACTERISTIC K_IDLE "Idle" VALUE 0xC0 RL_VAL 0 NO_COMPU_METHOD 0 8000 /end CHARACTERISTIC
+              /begin CHARACTERISTIC K_MAX "Max" VALUE 0xC4 RL_VAL 0 NO_COMPU_METHOD 0 8000 /end CHARACTERISTIC
+            /end MODULE /end PROJECT
+            """);
+        var anh = c.Anh().ToArray();
+        c.F.ChonFileNhapThay = _ => c.Tam["d.a2l"];
+        int soDoc = 0;
+        c.F.HopNhapDamosThay = hop =>
+        {
+            hop.DocA2l();
+            foreach (ListViewItem i in hop.Ds.Items) { soDoc++; i.Checked = ((OlsMap)i.Tag!).IdName == "K_IDLE"; }
+            return DialogResult.OK;
+        };
+        c.Bam("Import Damos && ASAP2…");
+        Assert.Equal(2, soDoc);
+        var pr = c.Doc<OlsProject>("_pr");
+        var moi = Assert.Single(pr.Maps, m => m.IdName.StartsWith("K_"));
+        Assert.Equal(("K_IDLE", 0xC0u), (moi.IdName, moi.Addr));
+        Assert.Contains("1 maps added to the project (chosen 1 / 2)", log.Het);
+        Assert.Equal("P1 · d.a2l  ▸  image 256 byte · 1 maps", c.TrangThai());
+        Assert.Equal(anh, c.Anh());
+    }
+
+    // Job 48: Import XDF / E2M previews the definitions on the open calibration; the accepted
+    // ones are added (the one outside the image is not offered), no byte changes.
+    [Fact]
+    public void NhapXdf_ThemDinhNghia()
+    {
+        var (c, log) = XN.MoOls();
+        using var _c = c;
+        File.WriteAllText(c.Tam["d.xdf"], """
+            <XDF>
+              <XDFCONSTANT title="Boost"><EMBEDDEDDATA mmedaddress="0xC0" mmedelementsizebits="16"/></XDFCONSTANT>
+              <XDFCONSTANT title="Far"><EMBEDDEDDATA mmedaddress="0x9000" mmedelementsizebits="16"/></XDFCONSTANT>
+            </XDF>
+            """);
+        var anh = c.Anh().ToArray();
+        c.F.ChonFileNhapThay = _ => c.Tam["d.xdf"];
+        string[] xem = [];
+        c.F.HopNhapDinhNghiaThay = hop =>
+        {
+            hop.PreviewNow();
+            xem = hop.SelectedMaps.Select(m => m.Name).ToArray();
+            return DialogResult.OK;
+        };
+        c.Bam("Import XDF / E2M…");
+        Assert.Equal(new[] { "Boost" }, xem);
+        Assert.Equal(0xC0u, Assert.Single(c.Doc<OlsProject>("_pr").Maps, m => m.Name == "Boost").Addr);
+        Assert.Equal("Import XDF / E2M: 1 map definitions added from d.xdf.", c.TrangThai());
+        Assert.Equal(anh, c.Anh());
+    }
 }

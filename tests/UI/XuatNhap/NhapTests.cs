@@ -176,4 +176,42 @@ public class NhapTests
         Assert.Equal("Import XDF / E2M: 1 map definitions added from d.xdf.", c.TrangThai());
         Assert.Equal(anh, c.Anh());
     }
+
+    // Job 42: Import map pack — with Map values the write is refused by the "Edit data" licence
+    // and nothing is imported; Map structure alone adds the pack's maps under the chosen parent
+    // folder (the pack's own folders below it), the image unchanged.
+    [Fact]
+    public void NhapMapPack_CauTrucVaGiayPhep()
+    {
+        var (c, log) = XN.MoOls();
+        using var _c = c;
+        var kp = Goi.TaoKp.Mau();
+        kp.Ols.BanGhi[1] = kp.Ols.Map(5, "PackTbl", 3, 3, 2, 0x40, x: kp.Ols.Truc("load", 1, 0x10, 1), thuMuc: 1);
+        kp.Ols.BanGhi[2] = kp.Ols.Map(4, "PackCurve", 1, 4, 1, 0xC0);
+        File.WriteAllBytes(c.Tam["p.kp"], kp.Dung());
+        var anh = c.Anh().ToArray();
+        var pr = c.Doc<OlsProject>("_pr");
+        int soMap = pr.Maps.Count;
+        c.F.ChonMapPackThay = () => c.Tam["p.kp"];
+        bool giaTri = true;
+        c.F.HopNhapMapPackThay = hop =>
+        {
+            hop.CauTruc.Checked = true;
+            hop.GiaTri.Checked = giaTri;
+            hop.TranhTrung.Checked = false;
+            hop.ThuMucCha.Text = "Pack";
+            return DialogResult.OK;
+        };
+        c.Bam("Import map pack…");
+        Assert.Equal(GiayPhepApp.Hoi("Edit data").Cau, c.TrangThai());
+        Assert.Equal(soMap, pr.Maps.Count);
+        giaTri = false;
+        c.Bam("Import map pack…");
+        Assert.StartsWith("Import map pack: p.kp · 2 map.", c.TrangThai());
+        Assert.Equal(new[] { 0x40u, 0xC0u }, pr.Maps.Where(m => m.Name.StartsWith("Pack")).Select(m => m.Addr));
+        Assert.Contains("Pack (1)", c.DongCay());
+        var fuel = pr.ThuMuc.Single(t => t.ChiSo == pr.Maps.Single(m => m.Name == "PackTbl").ThuMuc);
+        Assert.Equal(("Fuel", "Pack"), (fuel.Ten, pr.ThuMuc.Single(t => t.ChiSo == fuel.Cha).Ten));
+        Assert.Equal(anh, c.Anh());
+    }
 }

@@ -214,4 +214,40 @@ public class NhapTests
         Assert.Equal(("Fuel", "Pack"), (fuel.Ten, pr.ThuMuc.Single(t => t.ChiSo == fuel.Cha).Ten));
         Assert.Equal(anh, c.Anh());
     }
+
+    // Job 44: Import changes (automatic) finds the changed map of another open project and goes to
+    // write it into this image; the "Edit data" licence refuses it and no byte changes.
+    [Fact]
+    public void NhapThayDoi_GiayPhepTuChoi()
+    {
+        var (c, log) = XN.MoOls("nguon.ols");
+        using var _c = c;
+        var dich = DuAn.TaoOls.Mau();
+        dich.Version[1] = ("Stage 1", "", dich.Version[0].Anh);
+        File.WriteAllBytes(c.Tam["dich.ols"], dich.Dung());
+        c.F.OpenPathSync(c.Tam["dich.ols"]);
+        CuaSoThu.Cho();
+        var anh = c.Anh().ToArray();
+        Assert.Equal(0xFF, anh[0x40]); // the source has 0x7F here
+        int soMap = -1; bool ok = false;
+        c.F.HopNhapThayDoiThay = hop =>
+        {
+            hop.TuDong.Checked = true;
+            hop.BamTiep();
+            hop.ChonNguon(0);
+            hop.ChiMapDoi.Checked = true;
+            hop.BamTiep();
+            soMap = hop.SoMapDaChon;
+            hop.ChepGiaTri.Checked = true;
+            hop.BamKetThuc(); // page 2 finishes when there is no page 3
+            if (hop.DialogResult != DialogResult.OK) { hop.BamTiep(); hop.BamKetThuc(); }
+            ok = hop.DialogResult == DialogResult.OK;
+            return hop.DialogResult;
+        };
+        c.Bam("Import changes…");
+        Assert.True(ok, log.Het);
+        Assert.Equal(1, soMap);
+        Assert.Equal(GiayPhepApp.Hoi("Edit data").Cau, c.TrangThai());
+        Assert.Equal(anh, c.Anh());
+    }
 }

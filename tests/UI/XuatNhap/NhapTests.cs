@@ -250,4 +250,30 @@ public class NhapTests
         Assert.Equal(GiayPhepApp.Hoi("Edit data").Cau, c.TrangThai());
         Assert.Equal(anh, c.Anh());
     }
+
+    // Job 50: opening an .ecfg needs an open Cummins .xcal image; with an .ols open the user is
+    // told so ("Import .ecfg" box) and the map list stays. Opening a script file shows the script
+    // dialog with its planned changes; cancelled, no byte changes.
+    [Fact]
+    public void MoEcfgVaScript()
+    {
+        var (c, log) = XN.MoOls();
+        using var _c = c;
+        File.WriteAllText(c.Tam["d.ecfg"], "<?xml version=\"1.0\"?>\n<cedcProject name=\"x\"></cedcProject>\n");
+        var cay = c.DongCay();
+        Assert.Equal(new[] { "Import .ecfg" }, XN.HopDaDong(() => c.F.OpenAny(c.Tam["d.ecfg"])));
+        Assert.Equal(cay, c.DongCay());
+        File.WriteAllText(c.Tam["s" + HopKichBan.DuoiScript], """
+            eTuSau
+            eTimNhom a int16 0x70 0x20 0% "1286 1800"
+            eThay a int16 0x72 elancan ethaythenguyen "50"
+            eBatSau
+            """);
+        var anh = c.Anh().ToArray();
+        int doi = -1;
+        c.F.HopScriptThay = hop => { doi = hop.KeHoach.ChangedBytes; return DialogResult.Cancel; };
+        c.F.OpenAny(c.Tam["s" + HopKichBan.DuoiScript]);
+        Assert.True(doi > 0, c.TrangThai());
+        Assert.Equal(anh, c.Anh());
+    }
 }

@@ -133,6 +133,19 @@ static class XN
         return sb.ToString();
     }
 
+    /// <summary>Runs <paramref name="lam"/>; each modal box it opens without a test hook is read (its
+    /// caption) and closed by a timer, as the user would. The captions seen.</summary>
+    public static List<string> HopDaDong(Action lam)
+    {
+        var thay = new List<string>();
+        using var t = new System.Windows.Forms.Timer { Interval = 200 };
+        t.Tick += (_, _) => { foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList()) { thay.Add(f.Text); f.Close(); } };
+        t.Start();
+        lam();
+        t.Stop();
+        return thay;
+    }
+
     /// <summary>The project image shown in the window.</summary>
     public static byte[] Anh(this CuaSoThu c) => c.Doc<HexView>("_hex").Data;
 }

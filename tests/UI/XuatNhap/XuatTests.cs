@@ -124,4 +124,29 @@ public class XuatTests
             Assert.StartsWith("Not available yet", mi.ToolTipText);
         }
     }
+
+    // Job 33, its refusals: the High file may not be the Low file (compared without case), the
+    // name is asked again; an export onto the open project file is refused and the file kept.
+    [Fact]
+    public void XuatFile_TenBiTuChoi()
+    {
+        var (c, _) = XN.MoOls();
+        using var _c = c;
+        var anh = c.Anh().ToArray();
+        var ols = File.ReadAllBytes(c.Tam["mau.ols"]);
+        (string, bool) chon = ("2 binary files (Low/High)", false);
+        var ten = new Queue<string>(new[] { c.Tam["lo.bin"], c.Tam["LO.BIN"], c.Tam["hi.bin"] });
+        var trangThai = new List<string>();
+        c.F.HopXuatFileThay = Hop(() => chon);
+        c.F.ChonTenXuatThay = (_, _, _) => { trangThai.Add(c.TrangThai()); return ten.Dequeue(); };
+        c.Bam("&Export file…");
+        Assert.Equal("Please enter a filename for the second file that is not equal to the first file.", trangThai[2]);
+        Assert.Equal(anh.Where((_, i) => i % 2 == 0), File.ReadAllBytes(c.Tam["lo.bin"]));
+        Assert.Equal(anh.Where((_, i) => i % 2 == 1), File.ReadAllBytes(c.Tam["hi.bin"]));
+        chon = ("Binary file", false);
+        ten.Enqueue(c.Tam["mau.ols"]);
+        c.Bam("&Export file…");
+        Assert.StartsWith("Export file — The open file is not overwritten", c.TrangThai());
+        Assert.Equal(ols, File.ReadAllBytes(c.Tam["mau.ols"]));
+    }
 }

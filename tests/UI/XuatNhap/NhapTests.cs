@@ -25,6 +25,30 @@ public class NhapTests
         Assert.Contains("(reader forced)", log.Het);
     }
 
+    // Job 35, its refusals: a format without a reader keeps OK disabled with a note, and even an
+    // OK does not open the file; an unreadable file under a forced reader is reported.
+    [Fact]
+    public void NhapFile_KhongCoBoDoc()
+    {
+        var (c, log) = XN.Tao();
+        using var _c = c;
+        File.WriteAllText(c.Tam["ecu.vbf"], "not a vbf");
+        c.F.ChonFileNhapThay = _ => c.Tam["ecu.vbf"];
+        bool? okBat = null; string ghiChu = "";
+        c.F.HopNhapFileThay = hop => { hop.ChonDinhDang(LoaiFile.VBF); okBat = hop.NutOk.Enabled; ghiChu = hop.OGhiChu.Text; return DialogResult.OK; };
+        c.Bam("&Import file…");
+        Assert.False(okBat);
+        Assert.NotEmpty(ghiChu);
+        Assert.Null(c.Doc<OlsProject?>("_pr"));
+        string? loi = null;
+        c.F.BaoLoiMoThay = s => loi = s;
+        c.F.HopNhapFileThay = hop => { hop.ChonDinhDang(LoaiFile.IntelHex); return DialogResult.OK; };
+        c.Bam("&Import file…");
+        Assert.True(CuaSoThu.ChoDen(() => loi != null), log.Het);
+        Assert.Contains("Could not open ecu.vbf", log.Het);
+        Assert.Null(c.Doc<OlsProject?>("_pr"));
+    }
+
     // Job 43: Import maps from .OLS project copies the other project's definitions: a map with the
     // same address and size is kept once, one outside the image is skipped, its folder is carried
     // over by name; no byte changes.

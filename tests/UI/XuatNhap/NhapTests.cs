@@ -300,4 +300,26 @@ public class NhapTests
         Assert.True(doi > 0, c.TrangThai());
         Assert.Equal(anh, c.Anh());
     }
+
+    // Jobs 42, 43, their refusals: a damaged map pack or source project is reported by name and
+    // nothing is added.
+    [Fact]
+    public void NguonHong_BaoVaKhongDoi()
+    {
+        var (c, log) = XN.MoOls();
+        using var _c = c;
+        var pr = c.Doc<OlsProject>("_pr");
+        int soMap = pr.Maps.Count;
+        File.WriteAllBytes(c.Tam["hong.ols"], DuAn.TaoOls.Mau().Dung().Take(60).ToArray());
+        c.F.ChonOlsNhapMapThay = () => c.Tam["hong.ols"];
+        c.Bam("Import maps from .OLS project…");
+        Assert.StartsWith("Import maps from .OLS project: hong.ols could not be read — ", c.TrangThai());
+        var kp = Goi.TaoKp.Mau().Dung();
+        File.WriteAllBytes(c.Tam["hong.kp"], kp.Take(40).ToArray());
+        c.F.ChonMapPackThay = () => c.Tam["hong.kp"];
+        c.F.HopNhapMapPackThay = _ => DialogResult.OK;
+        c.Bam("Import map pack…");
+        Assert.StartsWith("Import map pack — hong.kp: ", c.TrangThai());
+        Assert.Equal(soMap, pr.Maps.Count);
+    }
 }

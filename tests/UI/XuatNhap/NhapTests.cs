@@ -322,4 +322,27 @@ public class NhapTests
         Assert.StartsWith("Import map pack — hong.kp: ", c.TrangThai());
         Assert.Equal(soMap, pr.Maps.Count);
     }
+
+    // Jobs 38, 42, 43, 46, 48, 51: without an open project each command says what to open first.
+    [Fact]
+    public void KhongCoDuAn_BaoMoTruoc()
+    {
+        var (c, log) = XN.Tao();
+        using var _c = c;
+        File.WriteAllText(c.Tam["d.xdf"], "<XDF></XDF>");
+        c.F.ChonFileNhapThay = _ => c.Tam["d.xdf"];
+        foreach (var (lenh, bao) in new[]
+        {
+            ("&Print…", "Print — no project is open."),
+            ("Export CSV/JSON map list…", "Export CSV/JSON map list — no project is open."),
+            ("Export project properties…", "Export project properties — this project has no readable Project properties (only .ols files have them)."),
+            ("Import XDF / E2M…", "Import XDF / E2M — open the calibration these definitions belong to first."),
+            ("Import map pack…", "Import map pack — open a project (or ROM image) first, then import the map pack into it."),
+            ("Import maps from .OLS project…", "Import maps from .OLS project: open a project first."),
+        })
+        {
+            c.Bam(lenh);
+            Assert.Equal(bao, c.TrangThai());
+        }
+    }
 }

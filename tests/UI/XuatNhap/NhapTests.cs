@@ -137,7 +137,7 @@ public class NhapTests
     }
 
     // Job 49: Import Damos & ASAP2 reads the A2L in the Damos dialog; only the ticked maps are
-    // added, no byte changes, the .ols note is shown.
+    // added, no byte changes. Imported again, the maps exist: only value ranges are taken over.
     [Fact]
     public void NhapA2l_ChiMapDaChon()
     {
@@ -170,6 +170,14 @@ public class NhapTests
         Assert.Contains("1 maps added to the project (chosen 1 / 2)", log.Het);
         Assert.Equal("P1 · d.a2l  ▸  image 256 byte · 1 maps", c.TrangThai());
         Assert.Equal(anh, c.Anh());
+        // imported again: all of them exist already, so only their value ranges may be taken over
+        string? hoi = null;
+        c.F.HoiTrungThay = cau => { hoi = cau; return DialogResult.OK; };
+        int soMap = pr.Maps.Count;
+        c.Bam("Import Damos && ASAP2…");
+        Assert.StartsWith("100% of the imported maps already existed", hoi);
+        Assert.StartsWith("Damos Import d.a2l: Value range only — ", c.TrangThai());
+        Assert.Equal(soMap, pr.Maps.Count);
     }
 
     // Job 48: Import XDF / E2M previews the definitions on the open calibration; the accepted

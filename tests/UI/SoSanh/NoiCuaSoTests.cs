@@ -1,0 +1,30 @@
+using MiroviaTune.Tests.ChuongTrinh;
+using SolbeVel.Map;
+using Xunit;
+
+namespace MiroviaTune.Tests.UI.SoSanh;
+
+[Collection("CuaSo")]
+public class NoiCuaSoTests
+{
+    /// <summary>B holds A moved 0x10 bytes up, with one byte changed under A's map Curve (0x80).</summary>
+    static byte[] BDich() => HaiDuAn.Ols(x => { var b = HaiDuAn.Dich(x, 0x10); b[0x90] ^= 0xFF; return b; });
+
+    // Job 118: Compare ▸ Connect windows… joins A with B at the offset found around A's cursor; the
+    // difference under Curve is the one listed; the ✕ of the Connect bar disconnects.
+    [Fact]
+    public void NoiHaiDuAn_TimOffsetQuanhConTro_RoiNgat()
+    {
+        using var h = new HaiDuAn();
+        h.MoHai(HaiDuAn.Ols(), BDich());
+        h.Hex(h.A).GotoOffset(0x40);
+        h.Noi();
+        Assert.Equal((h.A, h.B), h.F.CapDangNoi!.Value);
+        Assert.Equal(0x10, h.Delta);
+        Assert.Equal(new List<(long, int)> { (0x80, 1) }, h.Doc<List<(long, int)>>(h.A, "_diffs"));
+        Assert.Equal(h.Anh(h.B), h.Doc<HexView>(h.A, "_hex2").Data);
+        h.Nut("✕").PerformClick();
+        Assert.Null(h.F.CapDangNoi);
+        Assert.Equal("Connect windows: disconnected.", h.TrangThai);
+    }
+}

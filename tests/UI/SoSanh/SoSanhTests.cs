@@ -1,0 +1,46 @@
+using MiroviaTune.Tests.ChuongTrinh;
+using SolbeVel.Map;
+using Xunit;
+
+namespace MiroviaTune.Tests.UI.SoSanh;
+
+[Collection("CuaSo")]
+public class SoSanhTests
+{
+    /// <summary>B holds A moved 0x10 bytes up, with the bytes under A's 0x80 and 0xA0 changed.</summary>
+    static byte[] BDich() => HaiDuAn.Ols(x => { var b = HaiDuAn.Dich(x, 0x10); b[0x90] ^= 0xFF; b[0xB0] ^= 0xFF; return b; });
+
+    // Job 120: the Connect bar moves the offset (+, 0) and Auto finds it again around the cursor.
+    [Fact]
+    public void Offset_NhichVaTuTim()
+    {
+        using var h = new HaiDuAn();
+        h.MoHai(HaiDuAn.Ols(), BDich());
+        h.Hex(h.A).GotoOffset(0x40);
+        h.Noi();
+        h.Nut("+").PerformClick();
+        Assert.Equal(0x11, h.Delta);
+        h.Nut("0").PerformClick();
+        Assert.Equal(0, h.Delta);
+        h.C.Doc<Panel>("_cmpConnect").ContextMenuStrip!.Items[0].PerformClick();
+        CuaSoThu.Cho();
+        Assert.Equal(0x10, h.Delta);
+        Assert.StartsWith("Auto Offset:", h.CanhBao);
+    }
+
+    // Job 121: Compare ▸ Next / Previous difference move both cursors to the difference (B at +Δ).
+    [Fact]
+    public void BuocQuaKhacBiet()
+    {
+        using var h = new HaiDuAn();
+        h.MoHai(HaiDuAn.Ols(), BDich());
+        h.Hex(h.A).GotoOffset(0x40);
+        h.Noi();
+        h.Menu("Compare", "Next difference").PerformClick();
+        Assert.Equal((0x80L, 0x90L), (h.Hex(h.A).CursorOffset, h.Hex(h.B).CursorOffset));
+        h.Menu("Compare", "Next difference").PerformClick();
+        Assert.Equal(0xA0L, h.Hex(h.A).CursorOffset);
+        h.Menu("Compare", "Previous difference").PerformClick();
+        Assert.Equal((0x80L, 0x90L), (h.Hex(h.A).CursorOffset, h.Hex(h.B).CursorOffset));
+    }
+}

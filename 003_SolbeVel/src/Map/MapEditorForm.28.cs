@@ -309,6 +309,7 @@ namespace SolbeVel.Map {
             _cmpBar!.Visible = nhung;
             _ribbon.Visible = true;
             _cmpGrid.ColumnStyles[1].Width = Ui.Dp(this, 16);                          // the single-column diff ribbon is back (all modes)
+            if (nhung) _cmpConnect.Width = Ui.Dp(this, RONG_THANH_NOI);                 // Mono: an AutoScroll panel shown narrower than its scroll bar throws
             _cmpConnect.Visible = nhung;
             _cmpGrid.ColumnStyles[2].Width = nhung ? Ui.Dp(this, RONG_THANH_NOI) : 0;
 

@@ -10,6 +10,24 @@ public class SoSanhTests
     /// <summary>B holds A moved 0x10 bytes up, with the bytes under A's 0x80 and 0xA0 changed.</summary>
     static byte[] BDich() => HaiDuAn.Ols(x => { var b = HaiDuAn.Dich(x, 0x10); b[0x90] ^= 0xFF; b[0xB0] ^= 0xFF; return b; });
 
+    // Job 119: a file B opened beside the project (embedded compare) shows B's bytes beside A's,
+    // the difference listed and B's name in the compare bar; A's image is not changed.
+    [Fact]
+    public void MoFileB_HienCanhNhau()
+    {
+        using var h = new HaiDuAn();
+        var a = h.Mo("a.ols", HaiDuAn.Ols());
+        var b = h.Anh(a);
+        b[0x42] ^= 0xFF;
+        File.WriteAllBytes(h.C.Tam["b.bin"], b);
+        h.F.OpenCompare(h.C.Tam["b.bin"]);
+        CuaSoThu.Cho();
+        Assert.Equal(b, h.Doc<HexView>(a, "_hex2").Data);
+        Assert.Equal(new List<(long, int)> { (0x42, 1) }, h.Doc<List<(long, int)>>(a, "_diffs"));
+        Assert.StartsWith("B: b.bin", h.Doc<ToolStripLabel>(a, "_cmpFile").Text);
+        Assert.NotEqual(b, h.Anh(a));
+    }
+
     // Job 120: the Connect bar moves the offset (+, 0) and Auto finds it again around the cursor.
     [Fact]
     public void Offset_NhichVaTuTim()

@@ -70,4 +70,34 @@ public class ChuyenTests
         Assert.Contains("OLS / BIN annotation writing is not supported", h.CanhBao);
         Assert.Empty(h.Doc<OlsProject>(h.B, "_pr").GhiChu ?? new());
     }
+
+    // Job 123 rule: float cells transfer only absolute; as a difference nothing is written.
+    [Fact]
+    public void ChuyenGiaTri_SoThucChiTuyetDoi()
+    {
+        using var h = NoiHai();
+        var b = h.Anh(h.B);
+        h.F.HopChuyenMapThay = f => { f.ChenhLech.Checked = true; f.Ok.PerformClick(); return DialogResult.OK; };
+        h.Hex(h.A).Elem = 4;
+        h.Hex(h.A).SoThuc = true;
+        h.Hex(h.A).GotoOffset(0xA0, 4);
+        h.Menu("Compare", "Transfer selected values").PerformClick();
+        Assert.Equal("► Transfer values — editing floating point cells in the hexdump is not available yet. Nothing written.", h.CanhBao);
+        Assert.Equal(b, h.Anh(h.B));
+    }
+
+    // Job 124 rules: both cursors must be inside maps; Type and Sign only between kinds that convert.
+    [Fact]
+    public void ChepThongTin_DieuKien()
+    {
+        using var h = NoiHai();
+        h.Hex(h.A).GotoOffset(0x80);
+        h.Hex(h.B).GotoOffset(0xF0);
+        h.F.KichHoatDuAn(h.A, true);
+        h.F.ChepThongTinQuaThanh(true, false);
+        Assert.Equal("Copy text infos: place both hexdump cursors inside registered maps. Nothing changed.", h.CanhBao);
+        h.Hex(h.B).GotoOffset(0xA0);
+        h.F.ChepThongTinQuaThanh(true, true);
+        Assert.Equal("Copy text infos: this Type conversion is not supported. Nothing changed.", h.CanhBao);
+    }
 }

@@ -61,4 +61,17 @@ public class SoSanhTests
         h.Menu("Compare", "Previous difference").PerformClick();
         Assert.Equal((0x80L, 0x90L), (h.Hex(h.A).CursorOffset, h.Hex(h.B).CursorOffset));
     }
+
+    // Job 121 rule: identical sides give "identical" only inside an overlap; stepping does not move.
+    [Fact]
+    public void BuocKhacBiet_GiongNhau()
+    {
+        using var h = new HaiDuAn();
+        h.MoHai(HaiDuAn.Ols(), HaiDuAn.Ols());
+        h.Hex(h.A).GotoOffset(0x40);
+        h.Noi();
+        h.Menu("Compare", "Next difference").PerformClick();
+        Assert.StartsWith("The two files are identical in the", h.CanhBao);
+        Assert.Equal(0x40L, h.Hex(h.A).CursorOffset);
+    }
 }

@@ -15,6 +15,8 @@ sealed class HaiDuAn : IDisposable
     public readonly CuaSoThu C = new();
     readonly CauHinh _cauHinh = CauHinh.HienTai.BanSao();
     public MapEditorForm F => C.F;
+    /// <summary>Small tips that open by themselves (a plain image opened) are closed unticked.</summary>
+    public HaiDuAn() => F.HopMeoThay = _ => false;
     static HaiDuAn() { Application.ThreadException += (_, e) => Console.Error.WriteLine("TE " + e.Exception); }
     public DuAnMo? A, B;
 

@@ -27,4 +27,23 @@ public class NoiCuaSoTests
         Assert.Null(h.F.CapDangNoi);
         Assert.Equal("Connect windows: disconnected.", h.TrangThai);
     }
+
+    // Job 118: Connect windows again disconnects; Shift (NoiCuaSo(true)) reconnects with the last
+    // partner without the dialog, at the offset found around the cursor.
+    [Fact]
+    public void NoiLai_DoiTacLanTruoc_KhongHop()
+    {
+        using var h = new HaiDuAn();
+        h.MoHai(HaiDuAn.Ols(), BDich());
+        h.Hex(h.A).GotoOffset(0x40);
+        h.Noi();
+        h.Menu("Compare", "Connect windows…").PerformClick();
+        Assert.Null(h.F.CapDangNoi);
+        Assert.Equal("Connect windows: disconnected.", h.TrangThai);
+        h.F.HopNoiThay = _ => throw new InvalidOperationException("no dialog with Shift");
+        h.F.NoiCuaSo(true);
+        CuaSoThu.Cho();
+        Assert.Equal((h.A, h.B), h.F.CapDangNoi!.Value);
+        Assert.Equal(0x10, h.Delta);
+    }
 }

@@ -28,6 +28,26 @@ public class SoSanhTests
         Assert.NotEqual(b, h.Anh(a));
     }
 
+    // Job 119: Swap A ↔ B makes file B the edited one and the project file B.
+    [Fact]
+    public void DoiVai_AB()
+    {
+        using var h = new HaiDuAn();
+        var a = h.Mo("a.ols", HaiDuAn.Ols());
+        var b = h.Anh(a);
+        b[0x42] ^= 0xFF;
+        File.WriteAllBytes(h.C.Tam["b.bin"], b);
+        h.F.OpenCompare(h.C.Tam["b.bin"]);
+        CuaSoThu.Cho();
+        var anhA = h.Anh(a);
+        h.Nut("Swap A ↔ B").PerformClick();
+        CuaSoThu.Cho();
+        Assert.Equal(b, h.Anh(null));
+        Assert.Equal(anhA, h.C.Doc<HexView>("_hex2").Data);
+        Assert.StartsWith("B: a.ols", h.C.Doc<ToolStripLabel>("_cmpFile").Text);
+        Assert.Equal(new List<(long, int)> { (0x42, 1) }, h.C.Doc<List<(long, int)>>("_diffs"));
+    }
+
     // Job 120: the Connect bar moves the offset (+, 0) and Auto finds it again around the cursor.
     [Fact]
     public void Offset_NhichVaTuTim()

@@ -28,7 +28,7 @@ public class NoiCuaSoTests
         Assert.Equal("Connect windows: disconnected.", h.TrangThai);
     }
 
-    // Job 118: Connect windows again disconnects; Shift (NoiCuaSo(true)) reconnects with the last
+    // Job 118: Connect windows again disconnects; Ctrl+Shift+2 reconnects with the last
     // partner without the dialog, at the offset found around the cursor.
     [Fact]
     public void NoiLai_DoiTacLanTruoc_KhongHop()
@@ -41,8 +41,7 @@ public class NoiCuaSoTests
         Assert.Null(h.F.CapDangNoi);
         Assert.Equal("Connect windows: disconnected.", h.TrangThai);
         h.F.HopNoiThay = _ => throw new InvalidOperationException("no dialog with Shift");
-        h.F.NoiCuaSo(true);
-        CuaSoThu.Cho();
+        h.Phim(Keys.Control | Keys.Shift | Keys.D2);
         Assert.Equal((h.A, h.B), h.F.CapDangNoi!.Value);
         Assert.Equal(0x10, h.Delta);
     }

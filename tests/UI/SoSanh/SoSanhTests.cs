@@ -11,7 +11,7 @@ public class SoSanhTests
     static byte[] BDich() => HaiDuAn.Ols(x => { var b = HaiDuAn.Dich(x, 0x10); b[0x90] ^= 0xFF; b[0xB0] ^= 0xFF; return b; });
 
     // Job 119: a file B opened beside the project (embedded compare) shows B's bytes beside A's,
-    // the difference listed and B's name in the compare bar; A's image is not changed.
+    // the difference listed and B's name in the compare bar; A's image is not changed; Ctrl+↓ goes to it.
     [Fact]
     public void MoFileB_HienCanhNhau()
     {
@@ -26,6 +26,8 @@ public class SoSanhTests
         Assert.Equal(new List<(long, int)> { (0x42, 1) }, h.Doc<List<(long, int)>>(a, "_diffs"));
         Assert.StartsWith("B: b.bin", h.Doc<ToolStripLabel>(a, "_cmpFile").Text);
         Assert.NotEqual(b, h.Anh(a));
+        h.Phim(Keys.Control | Keys.Down);
+        Assert.Equal(0x42L, h.Hex(a).CursorOffset);
     }
 
     // Job 119: Swap A ↔ B makes file B the edited one and the project file B.
@@ -48,7 +50,7 @@ public class SoSanhTests
         Assert.Equal(new List<(long, int)> { (0x42, 1) }, h.C.Doc<List<(long, int)>>("_diffs"));
     }
 
-    // Job 120: the Connect bar moves the offset (+, 0) and Auto finds it again around the cursor.
+    // Job 120: the Connect bar moves the offset (+, 0, right − left cursor) and Auto finds it again around the cursor.
     [Fact]
     public void Offset_NhichVaTuTim()
     {
@@ -60,6 +62,10 @@ public class SoSanhTests
         Assert.Equal(0x11, h.Delta);
         h.Nut("0").PerformClick();
         Assert.Equal(0, h.Delta);
+        h.Hex(h.A).GotoOffset(0x40);
+        h.Hex(h.B).GotoOffset(0x48);
+        h.Nut("At cursor").PerformClick();
+        Assert.Equal(8, h.Delta);
         h.C.Doc<Panel>("_cmpConnect").ContextMenuStrip!.Items[0].PerformClick();
         CuaSoThu.Cho();
         Assert.Equal(0x10, h.Delta);

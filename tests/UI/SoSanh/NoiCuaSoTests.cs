@@ -45,4 +45,25 @@ public class NoiCuaSoTests
         Assert.Equal((h.A, h.B), h.F.CapDangNoi!.Value);
         Assert.Equal(0x10, h.Delta);
     }
+
+    // Job 118 rules: with one project there is nothing to connect to; a partner with no area like
+    // the one around the cursor is reported (its "don't show again" saved) and nothing is connected.
+    [Fact]
+    public void Noi_KhongCoDoiTac_KhongThayVung()
+    {
+        using var h = new HaiDuAn();
+        h.A = h.Mo("a.ols", HaiDuAn.Ols());
+        h.Noi();
+        Assert.Equal("Connect windows — open a second project first.", h.TrangThai);
+        var r = new Random(7);
+        h.B = h.Mo("b.ols", HaiDuAn.Ols(x => { r.NextBytes(x); return x; }));
+        h.F.KichHoatDuAn(h.A, true);
+        h.Hex(h.A).GotoOffset(0x40);
+        string? bao = null;
+        h.F.BaoKhongThayVungThay = t => { bao = t.Text; t.Verification!.Checked = true; };
+        h.Noi();
+        Assert.Equal("No area similar to the one around the cursor found in the other project.", bao);
+        Assert.Null(h.F.CapDangNoi);
+        Assert.True(BeltaNix.App.CauHinh.Doc(BeltaNix.App.CauHinh.DuongDan).TatBaoKhongThayVung);
+    }
 }

@@ -16,8 +16,10 @@ sealed class HaiDuAn : IDisposable
     readonly CauHinh _cauHinh = CauHinh.HienTai.BanSao();
     public MapEditorForm F => C.F;
     /// <summary>Small tips that open by themselves (a plain image opened) are closed unticked.</summary>
-    public HaiDuAn() => F.HopMeoThay = _ => false;
-    static HaiDuAn() { Application.ThreadException += (_, e) => Console.Error.WriteLine("TE " + e.Exception); }
+    public HaiDuAn() { _loi = null; F.HopMeoThay = _ => false; }
+    /// <summary>The first error raised in the message loop during the test (the test fails with it).</summary>
+    static Exception? _loi;
+    static HaiDuAn() { Application.ThreadException += (_, e) => _loi ??= e.Exception; }
     public DuAnMo? A, B;
 
     /// <summary>The sample project, each version passed through <paramref name="doi"/>.</summary>
@@ -108,6 +110,7 @@ sealed class HaiDuAn : IDisposable
     {
         CauHinh.Luu(_cauHinh);
         C.Dispose();
+        if (_loi != null) throw new Exception("error in the message loop", _loi);
     }
 }
 

@@ -35,9 +35,8 @@ internal sealed partial class MapEditorForm : Form
     private string _tenLanCuoi = "";
     private bool _tuongDoiPhanTram, _tuongDoiTangAm;
     private IReadOnlyList<long> _oSuaTaiCho = Array.Empty<long>();
-    // Set when the in-place box opens; null in the clean state, as MoiNhu cannot copy a delegate for a new project.
-    private Func<double, long?> _thanhThoSuaTaiCho = null!;
-    private Func<string, double?> _docSuaTaiCho = null!;
+    private Func<double, long?> _thanhThoSuaTaiCho = _ => null;
+    private Func<string, double?> _docSuaTaiCho = _ => null;
 
     // ---- command line ----
     private Panel _khungDongLenh = null!;

@@ -85,7 +85,6 @@ internal sealed partial class MapEditorForm
         // Components such as controls are shared, not recreated, so all projects keep the same
         // control instance.
         if (v is System.ComponentModel.Component) return v;
-        if (v is Delegate) return v;   // delegates are immutable and have no parameterless constructor
         var kieu = v.GetType();
         var cmp = kieu.GetProperty("Comparer", BindingFlags.Instance | BindingFlags.Public);
         // When a collection exposes a non-indexed Comparer and a constructor that takes it, the

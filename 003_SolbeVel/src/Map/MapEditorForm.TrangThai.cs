@@ -28,7 +28,7 @@ internal sealed partial class MapEditorForm
     /// <summary>The reference that colours, Δ / % and Org compare against: the project's own Original
     /// while the references are paused, else the connected project's bytes, a chosen reference
     /// version (at its offset), or the Original; null when the project has none.</summary>
-    private byte[]? Moc => MocTamDung ? _pr?.Original : _mocNoi?.Anh ?? _anhMocLech ?? _pr?.Original;
+    private byte[]? Moc => MocTamDung ? _pr?.Original : _mocNoi?.Anh ?? _anhMocLech ?? _moc?.Anh ?? _pr?.Original;
 
     /// <summary>The reference's valid range relative to the current map's first byte, as the 2d and
     /// 3d views take it; null when the reference covers everything.</summary>

@@ -121,8 +121,19 @@ internal sealed partial class MapEditorForm
     /// <summary>Nạp lại bảng Differences theo dự án làm việc.</summary>
     private void NapKhacBiet()
     {
-        if (_khacBiet is not CuaSoKhacBiet k || k.IsDisposed || _hex == null) return;
-        var (ds, pham, _, coO, le) = DocKhacBiet(k);
+        if (_khacBiet is not CuaSoKhacBiet k || k.IsDisposed || _hex == null || _pr?.Image is not { } anh) return;
+        var (_, pham, map, _, le) = DocKhacBiet(k);
+        int coO = _hex.Elem is 1 or 2 or 4 ? _hex.Elem : 1;
+        // The window's scope: the visible rows, the selection, the open map, or the whole hexdump.
+        (long Tu, long Den)? vung = k.PhamViChon switch
+        {
+            CuaSoKhacBiet.PhamVi.VungDangThay => _hex.DaiDangThay(),
+            CuaSoKhacBiet.PhamVi.VungChon => _hex.VungChon,
+            _ => map != null ? (map.Addr, (long)map.Addr + map.ByteLen - 1) : (0, anh.Length - 1),
+        };
+        var ds = vung is (long tu, long den)
+            ? SolbeVel.SoSanh.KhacBiet.Bang(Moc, anh, (int)Math.Max(tu, k.DocTuDiaChi()), k.DocSoToiDa(), DungSaiMocHieuLuc, coO, _hex.Be, _hex.Signed, (int)den + 1, 0, _hex.SoThuc)
+            : [];
         k.DatHang(ds, _hex.DisplayBase, pham ?? "", coO, _hex.HexBase ? CuaSoKhacBiet.CoSo.Hex : CuaSoKhacBiet.CoSo.ThapPhan, le);
         k.LyDoKhoa = LyDoGhi(ViecGhi.SuaTho);
     }

@@ -40,6 +40,7 @@ internal sealed partial class MapEditorForm
     {
         if (_stCursor == null) return;
         _stCursor.Text = ChuConTro();
+        if (KhacBietDangMo && _hex != null) _khacBiet!.TheoConTro(_hex.CursorOffset);   // the Differences list follows the cursor
         ShowCsChip();
     }
 

@@ -12,6 +12,36 @@ namespace MiroviaTune.Tests.UI.Xem;
 [Collection("CuaSoThu")]
 public class DieuHuongTests
 {
+    // Job 100: Window ▸ Differences… lists every byte that differs from the Original; a row moves
+    // the hexdump there and the cursor selects its row; View ▸ Differences jumps first/next/last.
+    [Fact]
+    public void KhacBiet_DanhSachVaNhay()
+    {
+        using var k = new KhungXem();
+        CauHinh.HienTai.DongBoCoO = false;          // the cells stay bytes when the cursor enters a map
+        k.Mo(KhungXem.MauNhieuDoi());
+        k.Bam("Differences…");
+        var kb = k.Doc<CuaSoKhacBiet>("_khacBiet");
+        Assert.Equal(new[] { 0x40, 0x81, 0x83 }, kb.Hang.Select(d => d.DiaChi));
+        Assert.Equal((255.0, 127.0), (kb.Hang[0].Goc, kb.Hang[0].BanXem));
+        _ = kb.Bang.Handle;
+        kb.Bang.SelectedIndices.Add(2);
+        CuaSoThu.Cho();
+        Assert.Equal(0x83, k.Hex.CursorOffset);
+        k.DatConTro(0x81);
+        Assert.Equal(new[] { 1 }, kb.Bang.SelectedIndices.Cast<int>());
+
+        k.Bam("- first", "&View");
+        Assert.Equal(0x40, k.Hex.CursorOffset);
+        k.Bam("- next", "&View");
+        Assert.Equal(0x81, k.Hex.CursorOffset);
+        k.Bam("- last", "&View");
+        Assert.Equal(0x83, k.Hex.CursorOffset);
+        k.Bam("- next", "&View");
+        Assert.Equal(0x83, k.Hex.CursorOffset);
+        Assert.Equal("No more differences from the Original in that direction.", k.TrangThai);
+    }
+
     // Job 101: Refresh comparison recalculates the colours and the map list from the open data and
     // keeps the chosen reference version and the map list's selection.
     [Fact]
@@ -34,7 +64,7 @@ public class DieuHuongTests
         lamMoi.PerformClick();
         CuaSoThu.Cho();
         Assert.Contains("Comparison refreshed from open data; references and offset kept.", k.NhatKy);
-        Assert.Equal((0, -1), (k.O(0x40).Doi, k.O(0x81).Doi == 0 ? 0 : -1) with { Item2 = k.O(0x81).Doi == 0 ? 0 : -1 });
+        Assert.Equal(0, k.O(0x40).Doi);
         Assert.NotEqual(0, k.O(0x81).Doi);
         Assert.Same(k.Map("Curve"), cay.SelectedNode?.Tag);
         Assert.NotSame(nut, cay.SelectedNode);
@@ -103,4 +133,29 @@ public class DieuHuongTests
         Assert.Equal(0x40, k.Hex.CursorOffset);
     }
 
+    // Job 105: Mark current map turns the red border of the map at the cursor off and on again in
+    // every open project (the item's check follows); Status bar hides and shows the status bar.
+    [Fact]
+    public void DanhDauMap_VaThanhTrangThai()
+    {
+        using var k = new KhungXem();
+        k.Mo();
+        k.Mo(ten: "hai.ols");
+        var duAn = k.Doc<List<DuAnMo>>("_cacDuAn");
+        Assert.Equal(2, duAn.Count);
+        bool bat = k.Doc<bool>("_danhDauMap");
+        foreach (var lan in new[] { !bat, bat })
+        {
+            k.Bam("Mark current map");
+            Assert.All(duAn, d => Assert.Equal(lan, ((HexView)d.Doc("_hex")!).DanhDauMapHienTai));
+            k.MoMenu("&View");
+            Assert.Equal(lan, k.Muc("Mark current map").Checked);
+        }
+
+        var tt = k.Doc<StatusStrip>("_status");
+        k.Bam("Status bar");
+        Assert.False(tt.Visible);
+        k.Bam("Status bar");
+        Assert.True(tt.Visible);
+    }
 }

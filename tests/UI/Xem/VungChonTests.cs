@@ -1,0 +1,67 @@
+using MiroviaTune.Tests.ChuongTrinh;
+using Xunit;
+
+namespace MiroviaTune.Tests.UI.Xem;
+
+/// <summary>Jobs 106–107: making and changing selections, saving a selection to a block file.</summary>
+[Collection("CuaSoThu")]
+public class VungChonTests
+{
+    // Job 106: Select changes takes the changed cells (again: only the increased), Deselect ▸
+    // Negative changed drops the decreased, Select nothing clears, Restore last selection brings
+    // the last one back; Select all takes the whole hexdump. No byte changes.
+    [Fact]
+    public void ChonThayDoi_BoChon_TraLai()
+    {
+        using var k = new KhungXem();
+        k.Mo(KhungXem.MauNhieuDoi());
+        var truoc = (byte[])k.Pr.Image.Clone();
+        k.Bam("Select changes");
+        Assert.Equal(new long[] { 0x40, 0x81, 0x83 }, k.Hex.CacOChon());
+        k.Bam("Select changes");
+        Assert.Equal(new long[] { 0x81 }, k.Hex.CacOChon());
+        k.Bam("Select changes");
+        Assert.Equal(new long[] { 0x40, 0x83 }, k.Hex.CacOChon());
+        k.Bam("Select changes");
+        k.Bam("Negative changed", "Sele&ction");
+        Assert.Equal(new long[] { 0x81 }, k.Hex.CacOChon());
+        k.Bam("Select &nothing");
+        Assert.Empty(k.Hex.CacOChon());
+        k.Bam("R&estore last selection");
+        Assert.Equal(new long[] { 0x81 }, k.Hex.CacOChon());
+        k.Bam("Select all");
+        Assert.Equal((0L, k.Pr.Image.Length - 1L), k.Hex.VungChon);
+        Assert.Equal(truoc, k.Pr.Image);
+    }
+
+    // Job 107: Selection ▸ Save… writes the selected bytes as a block file (count, then address,
+    // length and bytes of each run); with nothing selected it writes nothing and says why; it
+    // refuses the path of the open project.
+    [Fact]
+    public void LuuVungChon_FileBlk()
+    {
+        using var k = new KhungXem();
+        var olsPath = k.Mo();
+        var blk = k.C.Tam["chon.blk"];
+        k.F.ChonTepBlkThay = () => blk;
+        k.Bam("&Save…", "Sele&ction");
+        Assert.False(File.Exists(blk));
+        Assert.Equal("Save selection — nothing is selected in the hexdump.", k.TrangThai);
+
+        k.Hex.Chon(0x80, 0x83);
+        k.Bam("&Save…", "Sele&ction");
+        using (var r = new BinaryReader(File.OpenRead(blk)))
+        {
+            Assert.Equal(1, r.ReadInt32());
+            Assert.Equal(k.Hex.DisplayBase + 0x80, r.ReadUInt32());
+            Assert.Equal(4, r.ReadInt32());
+            Assert.Equal(k.Pr.Image.Skip(0x80).Take(4), r.ReadBytes(4));
+            Assert.Equal(r.BaseStream.Length, r.BaseStream.Position);
+        }
+        var ols = File.ReadAllBytes(olsPath);
+        k.F.ChonTepBlkThay = () => olsPath;
+        k.Bam("&Save…", "Sele&ction");
+        Assert.Contains("open in MIROVIA Tune", k.TrangThai);
+        Assert.Equal(ols, File.ReadAllBytes(olsPath));
+    }
+}

@@ -1,0 +1,58 @@
+using MiroviaTune.Tests.ChuongTrinh;
+using SolbeVel.Map;
+using Xunit;
+
+namespace MiroviaTune.Tests.UI.Xem;
+
+/// <summary>Jobs 108–109: finding byte sequences and maps, and areas like the selection.</summary>
+[Collection("CuaSoThu")]
+public class TimTests
+{
+    // Job 108: Find ▸ Byte sequence / Text… with the list open finds every place of a hex sequence
+    // with a wildcard; Continue search and Search backwards step the cursor through the hits; the
+    // Map list tab finds maps by name.
+    [Fact]
+    public void TimChuoiByte_VaTenMap()
+    {
+        using var k = new KhungXem();
+        k.Mo(KhungXem.MauNhieuDoi());
+        k.Bam("&Byte sequence / Text…");
+        var f = k.Doc<MapSearchForm>("_search");
+        Assert.True(f.Visible);
+        f.The.SelectedIndex = 1;
+        f.OTim.Text = "05 ?? 07";
+        f.NutMoRong.Checked = true;
+        f.BamOk();
+        CuaSoThu.Cho();
+        Assert.Equal(new long[] { 0x80, 0xC0 }, f.KetQua.Select(x => x.Off));
+        Assert.Equal(0x80, k.Hex.CursorOffset);
+        k.Bam("&Continue search");
+        Assert.Equal(0xC0, k.Hex.CursorOffset);
+        k.Bam("Search back&warts");
+        Assert.Equal(0x80, k.Hex.CursorOffset);
+
+        f.The.SelectedIndex = 3;
+        f.OTim.Text = "urv";
+        f.BamOk();
+        CuaSoThu.Cho();
+        Assert.Equal(new[] { "Curve" }, f.KetQua.Select(x => x.Map.Name));
+    }
+
+    // Job 109: Find ▸ Selection… searches the selected values elsewhere and moves the cursor to
+    // the next place holding them; without a selection it says what to do.
+    [Fact]
+    public void TimVungGiongVungChon()
+    {
+        using var k = new KhungXem();
+        var t = KhungXem.MauNhieuDoi();
+        foreach (var (_, _, anh) in t.Version) { anh[0xE0] = 5; anh[0xE1] = 6; anh[0xE2] = 7; anh[0xE3] = 8; }
+        k.Mo(t);
+        k.Bam("&Selection…", "&Find");
+        Assert.StartsWith("Find ▸ Selection: select an area", k.TrangThai);
+        k.DatConTro(0xC0);
+        k.Hex.Chon(0xC0, 0xC3);
+        k.Bam("&Selection…", "&Find");
+        Assert.Equal("5 6 7 8", k.Doc<MapSearchForm>("_search").OTim.Text);
+        Assert.Equal(0xE0, k.Hex.CursorOffset);
+    }
+}

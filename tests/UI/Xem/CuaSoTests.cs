@@ -1,0 +1,80 @@
+using System.Collections;
+using System.Reflection;
+using System.Windows.Forms;
+using MiroviaTune.Tests.ChuongTrinh;
+using SolbeVel.Map;
+using Xunit;
+
+namespace MiroviaTune.Tests.UI.Xem;
+
+/// <summary>Jobs 110–117: overview, preview, Tri-View, window arrangement, visualizer, output
+/// calculator, calculator and the look.</summary>
+[Collection("CuaSoThu")]
+public class CuaSoTests
+{
+    // Job 110: Window ▸ Overview… shows the blocks the maps cover by cell width, and with "Show
+    // differences" the changed runs; clicking the chart moves the hexdump cursor there.
+    [Fact]
+    public void TongQuan_MapVaKhacBiet()
+    {
+        using var k = new KhungXem();
+        k.Mo(KhungXem.MauNhieuDoi());
+        k.Bam("Overview…");
+        var tq = k.Doc<CuaSoTongQuan>("_tongQuan");
+        Assert.True(tq.Visible);
+        tq.TinhLop();
+        Assert.Equal(LopKhoi.Map32, tq.BanDo.LopCuaO(0));     // the one 256-byte block: Value (float) is the last map over it
+        Assert.Null(tq.BieuDo.KhacBiet);
+        ((CheckBox)KhungXem.TruongCua(tq, "_khacBiet")!).Checked = true;
+        Assert.Equal(new (long, long)[] { (0x40, 0x41), (0x81, 0x82), (0x83, 0x84) }, tq.BieuDo.KhacBiet);
+
+        int x = (int)Math.Ceiling(0xC0 * (double)tq.BieuDo.Width / k.Pr.Image.Length);
+        long dich = tq.BieuDo.OffsetTai(x);
+        typeof(Control).GetMethod("OnMouseDown", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .Invoke(tq.BieuDo, [new MouseEventArgs(MouseButtons.Left, 1, x, 2, 0)]);
+        CuaSoThu.Cho();
+        Assert.Equal(dich, k.Hex.CursorOffset);
+    }
+
+    // Job 111: Window ▸ Preview… shows the pane with the map at the cursor, then the hexdump
+    // selection; again hides it.
+    [Fact]
+    public void XemTruoc_MapVaVungChon()
+    {
+        using var k = new KhungXem();
+        k.Mo();
+        var khung = k.Doc<Control>("_khungXemTruoc");
+        var mat = k.Doc<Control>("_xemTruoc");
+        k.DatConTro(0x80);
+        k.Bam("Preview…");
+        Assert.True(khung.Visible);
+        var ve = () => (OlsMap?)mat.GetType().GetProperty("MapDangVe", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(mat);
+        Assert.Same(k.Map("Curve"), ve());
+        k.Hex.Chon(0x40, 0x4F);
+        k.DatConTro(0x40);
+        Assert.StartsWith("Selection ", ve()!.Name);
+        Assert.Equal(0x40u, ve()!.Addr);
+        k.Bam("Preview…");
+        Assert.False(khung.Visible);
+        Assert.Equal("Preview hidden.", k.TrangThai);
+    }
+
+    // Job 112: Window ▸ Tri-View splits the hexdump window into Text and 2d panes stacked, and the
+    // map window follows the hexdump cursor from map to map.
+    [Fact]
+    public void TriView_TheoConTro()
+    {
+        using var k = new KhungXem();
+        k.Mo();
+        k.Bam("Tri-View");
+        var doi = k.Doc<IList>("_dsDoiHex");
+        Assert.Contains(doi.Cast<object>(), d => (int)KhungXem.TruongCua(d, "CheDo")! == 1);
+        Assert.Equal(VungMdi.Xep.Doc, k.Doc<VungMdi>("_vung").KieuXep);
+        Assert.Equal(0, k.Doc<int>("_hexMode"));
+        k.DatConTro(0x40);
+        Assert.Same(k.Map("Tbl"), k.Doc<MapEditorForm.MapPane>("_active").Map);
+        k.DatConTro(0x81);
+        Assert.Same(k.Map("Curve"), k.Doc<MapEditorForm.MapPane>("_active").Map);
+        Assert.Equal(0, k.Doc<int>("_page"));
+    }
+}

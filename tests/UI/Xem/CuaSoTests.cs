@@ -77,4 +77,45 @@ public class CuaSoTests
         Assert.Same(k.Map("Curve"), k.Doc<MapEditorForm.MapPane>("_active").Map);
         Assert.Equal(0, k.Doc<int>("_page"));
     }
+
+    // Job 113: the Window menu arranges the hexdump and map windows: tile vertically / horizontally
+    // (side by side / one above the other), maximize, cascade (active window on top, offset frames),
+    // tab mode with a split into two tab groups and back; the menu checks the mode.
+    [Fact]
+    public void XepCuaSo_TheVaTach()
+    {
+        using var k = new KhungXem();
+        k.Mo();
+        k.DatConTro(0x40);
+        k.Bam("Open map");
+        var vung = k.Doc<VungMdi>("_vung");
+        var ds = vung.CacCuaSo.Where(c => c.Hien).ToList();
+        Assert.Equal(2, ds.Count);
+        k.Bam("Tile vertically");
+        Assert.Equal(VungMdi.Xep.Doc, vung.KieuXep);
+        Assert.Equal(ds[0].Top, ds[1].Top);
+        Assert.NotEqual(ds[0].Left, ds[1].Left);
+        k.MoMenu("&Window");
+        Assert.True(k.Muc("Tile vertically").Checked);
+        k.Bam("Tile horizontally");
+        Assert.Equal(ds[0].Left, ds[1].Left);
+        Assert.NotEqual(ds[0].Top, ds[1].Top);
+        k.Bam("Maximize");
+        Assert.Equal(VungMdi.Xep.PhongTo, vung.KieuXep);
+        k.Bam("Cascade");
+        Assert.Equal(VungMdi.Xep.TuDo, vung.KieuXep);
+        Assert.NotEqual(ds[0].Location, ds[1].Location);
+        Assert.Same(vung.DangLamViec, vung.Controls.Cast<Control>().OfType<CuaSoCon>().First(c => c.Hien));
+
+        k.Bam("Tab mode");
+        Assert.True(vung.CheDoThe);
+        k.MoMenu("&Window");
+        Assert.True(k.Muc("Split window vertically").Enabled);
+        k.Bam("Split window vertically");
+        Assert.Equal(2, vung.SoNhomTheHien);
+        k.Bam("Tab mode");
+        Assert.False(vung.CheDoThe);
+        k.Bam("Toggle floating windows");
+        Assert.Equal("Toggle floating windows — no floating window is open.", k.TrangThai);
+    }
 }

@@ -2,6 +2,8 @@ using System.Collections;
 using System.Reflection;
 using System.Windows.Forms;
 using MiroviaTune.Tests.ChuongTrinh;
+using BeltaNix.App;
+using SolbeVel;
 using SolbeVel.Map;
 using Xunit;
 
@@ -117,5 +119,103 @@ public class CuaSoTests
         Assert.False(vung.CheDoThe);
         k.Bam("Toggle floating windows");
         Assert.Equal("Toggle floating windows — no floating window is open.", k.TrangThai);
+    }
+
+    // Job 114: Window ▸ Visualizer… over the open map: a log's channels put on the axes give the
+    // working point and the interpolated value; moving the time bar follows the log.
+    [Fact]
+    public void Visualizer_DiemLamViec()
+    {
+        using var k = new KhungXem();
+        k.Mo();
+        k.DatConTro(0x40);
+        k.Bam("Open map");
+        HopVisualizer? v = null;
+        k.F.HienVisualizerThay = h => v = h;
+        k.Bam("Visualizer…", "&Window");
+        Assert.NotNull(v);
+        using var _ = v;
+        var tbl = k.Map("Tbl");
+        var csv = k.C.Tam["log.csv"];
+        File.WriteAllText(csv, FormattableString.Invariant($"Time;Load;Speed\n0;20;{tbl.Y!.Values[1]}\n1;40;{tbl.Y.Values[2]}\n"));
+        v!.NapNhatKy(NhatKyObd.Doc(csv));
+        v.KenhX.SelectedIndex = v.KenhX.Items.IndexOf("Load");
+        v.KenhY.SelectedIndex = v.KenhY.Items.IndexOf("Speed");
+        var gt = k.Doc<double[,]>("_vals");
+        Assert.Equal((1.0, 1.0, gt[1, 1]), v.DiemTren(tbl, gt) is { } d ? (d.Hang, d.Cot, d.GiaTri) : default);
+        v.Thanh.Value = 1;
+        Assert.Equal((2.0, 3.0, gt[2, 3]), v.DiemTren(tbl, gt) is { } e ? (e.Hang, e.Cot, e.GiaTri) : default);
+        Assert.StartsWith("Load = 40 · Speed = ", v.DongGiaTri.Text);
+        Assert.EndsWith(" → Tbl = 45 (row 3, column 4)", v.DongGiaTri.Text);
+    }
+
+    // Job 115: Window ▸ Calculate output… turns torque and rpm into kW, PS and in-lbs; a wrong
+    // number is reported and leaves the results empty; the menu brings the open window back.
+    [Fact]
+    public void TinhCongSuat()
+    {
+        using var k = new KhungXem();
+        HopTinhCongSuat? h = null;
+        k.F.HienHopCongSuatThay = x => h = x;
+        k.Bam("Calculate output…");
+        using var _ = h;
+        h!.MoMen.Text = "100";
+        h.VongQuay.Text = "6000";
+        Assert.Equal(("62.83", "85.43", "885.07"), (h.Kw.Text, h.Ps.Text, h.InLbs.Text));
+        Assert.Equal("", h.Loi.Text);
+        h.VongQuay.Text = "-1";
+        Assert.Equal(("", "885.07"), (h.Kw.Text, h.InLbs.Text));
+        Assert.NotEqual("", h.Loi.Text);
+        k.F.HienHopCongSuatThay = x => h = null;
+        k.Bam("Calculate output…");
+        Assert.NotNull(h);
+    }
+
+    // Job 116: Miscellaneous ▸ Calculator… starts calc.exe; where it is not installed (this
+    // machine) the status line says so.
+    [Fact]
+    public void MayTinh_KhongCo()
+    {
+        using var k = new KhungXem();
+        System.Diagnostics.ProcessStartInfo? chay = null;
+        k.F.MoMayTinhThay = p => chay = p;
+        k.Bam("C&alculator…");
+        Assert.Equal("calc.exe", chay!.FileName);
+        k.F.MoMayTinhThay = null;
+        k.Bam("C&alculator…");
+        Assert.StartsWith("Calculator — calc.exe could not be started: ", k.TrangThai);
+    }
+
+    // Job 117: under the MIROVIA look (as the program starts it), the three look buttons on the
+    // menu bar: light → dark, classic, bitmap / plain workspace, each saved in the configuration.
+    [Fact]
+    public void GiaoDien_LuuCauHinh()
+    {
+        var cu = (MiroviaTheme.Enabled, MiroviaTheme.Khung, MiroviaTheme.Dark, MiroviaTheme.BitmapBackground, MiroviaTheme.BitmapBackgroundCoDien);
+        MiroviaTheme.Start();
+        try
+        {
+            using var k = new KhungXem();
+            var nut = k.Doc<ToolStripItem>("_miroviaLight");
+            k.BamNut("_miroviaLight");
+            Assert.True(MiroviaTheme.Dark);
+            Assert.Equal(2, CauHinh.HienTai.GiaoDien);
+            Assert.Equal("Switch to light appearance", nut.ToolTipText);
+            k.BamNut("_miroviaCoDien");
+            Assert.False(MiroviaTheme.Enabled);
+            Assert.True(k.Doc<ToolStripButton>("_miroviaCoDien").Checked);
+            Assert.Equal(0, CauHinh.HienTai.GiaoDien);
+            k.BamNut("_miroviaBackground");
+            Assert.True(MiroviaTheme.BitmapBackgroundCoDien);
+            Assert.True(CauHinh.HienTai.NenLuoiCoDien);
+            k.BamNut("_miroviaLight");
+            Assert.True(MiroviaTheme.Enabled && !MiroviaTheme.Dark);
+            Assert.Equal(1, CauHinh.HienTai.GiaoDien);
+            Assert.Equal("Switch to dark appearance", nut.ToolTipText);
+        }
+        finally
+        {
+            (MiroviaTheme.Enabled, MiroviaTheme.Khung, MiroviaTheme.Dark, MiroviaTheme.BitmapBackground, MiroviaTheme.BitmapBackgroundCoDien) = cu;
+        }
     }
 }

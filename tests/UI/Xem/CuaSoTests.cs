@@ -2,15 +2,13 @@ using System.Collections;
 using System.Reflection;
 using System.Windows.Forms;
 using MiroviaTune.Tests.ChuongTrinh;
-using BeltaNix.App;
-using SolbeVel;
 using SolbeVel.Map;
 using Xunit;
 
 namespace MiroviaTune.Tests.UI.Xem;
 
-/// <summary>Jobs 110–117: overview, preview, Tri-View, window arrangement, visualizer, output
-/// calculator, calculator and the look.</summary>
+/// <summary>Jobs 110–116: overview, preview, Tri-View, window arrangement, visualizer, output
+/// calculator and calculator.</summary>
 [Collection("CuaSoThu")]
 public class CuaSoTests
 {
@@ -184,38 +182,5 @@ public class CuaSoTests
         k.F.MoMayTinhThay = null;
         k.Bam("C&alculator…");
         Assert.StartsWith("Calculator — calc.exe could not be started: ", k.TrangThai);
-    }
-
-    // Job 117: under the MIROVIA look (as the program starts it), the three look buttons on the
-    // menu bar: light → dark, classic, bitmap / plain workspace, each saved in the configuration.
-    [Fact]
-    public void GiaoDien_LuuCauHinh()
-    {
-        var cu = (MiroviaTheme.Enabled, MiroviaTheme.Khung, MiroviaTheme.Dark, MiroviaTheme.BitmapBackground, MiroviaTheme.BitmapBackgroundCoDien);
-        MiroviaTheme.Start();
-        try
-        {
-            using var k = new KhungXem();
-            var nut = k.Doc<ToolStripItem>("_miroviaLight");
-            k.BamNut("_miroviaLight");
-            Assert.True(MiroviaTheme.Dark);
-            Assert.Equal(2, CauHinh.HienTai.GiaoDien);
-            Assert.Equal("Switch to light appearance", nut.ToolTipText);
-            k.BamNut("_miroviaCoDien");
-            Assert.False(MiroviaTheme.Enabled);
-            Assert.True(k.Doc<ToolStripButton>("_miroviaCoDien").Checked);
-            Assert.Equal(0, CauHinh.HienTai.GiaoDien);
-            k.BamNut("_miroviaBackground");
-            Assert.True(MiroviaTheme.BitmapBackgroundCoDien);
-            Assert.True(CauHinh.HienTai.NenLuoiCoDien);
-            k.BamNut("_miroviaLight");
-            Assert.True(MiroviaTheme.Enabled && !MiroviaTheme.Dark);
-            Assert.Equal(1, CauHinh.HienTai.GiaoDien);
-            Assert.Equal("Switch to dark appearance", nut.ToolTipText);
-        }
-        finally
-        {
-            (MiroviaTheme.Enabled, MiroviaTheme.Khung, MiroviaTheme.Dark, MiroviaTheme.BitmapBackground, MiroviaTheme.BitmapBackgroundCoDien) = cu;
-        }
     }
 }

@@ -132,7 +132,13 @@ sealed class KhungXem : IDisposable
         return (h.O[c].Trim(), h.VungO[c]);
     }
 
-    public void Dispose() => C.Dispose();
+    /// <summary>Closes the window; fails when it had already closed itself (an error while it ran).</summary>
+    public void Dispose()
+    {
+        bool song = !F.IsDisposed;
+        C.Dispose();
+        Assert.True(song, "the window closed itself during the test");
+    }
 
     /// <summary>The window's workbench, with every log line kept.</summary>
     sealed class GhiNhatKy(IWorkbench goc, List<string> ds) : IWorkbench

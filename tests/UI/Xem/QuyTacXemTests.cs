@@ -1,0 +1,82 @@
+using System.Windows.Forms;
+using MiroviaTune.Tests.ChuongTrinh;
+using SolbeVel.Map;
+using Xunit;
+
+namespace MiroviaTune.Tests.UI.Xem;
+
+/// <summary>The rules and refusals the view and find jobs rest on.</summary>
+[Collection("CuaSoThu")]
+public class QuyTacXemTests
+{
+    // Jobs 98–100: a raw image has no Original: Percent, Delta and Original values are greyed, the
+    // Differences list and the jumps say there is nothing to compare; in a project, Original
+    // Original values waits for a reference version.
+    [Fact]
+    public void KhongCoGoc_CheDoXamVaKhacBietBao()
+    {
+        using var k = new KhungXem();
+        var bin = k.C.Tam["anh.bin"];
+        File.WriteAllBytes(bin, Enumerable.Range(0, 512).Select(i => (byte)i).ToArray());
+        k.F.OpenPathSync(bin);
+        CuaSoThu.Cho();
+        Assert.Null(k.Pr.Original);
+        k.MoMenu("&View");
+        Assert.False(k.Muc("&Percent").Enabled || k.Muc("&Delta").Enabled || k.Muc("Original values").Enabled);
+        Assert.True(k.Muc("&Ignore factor / offset").Enabled);
+        k.Bam("Differences…");
+        Assert.Equal("This file has no Original version — no differences to list.", k.TrangThai);
+        k.Bam("- next", "&View");
+        Assert.Equal("This file has no Original version — no differences to jump to.", k.TrangThai);
+
+        k.Mo();
+        k.MoMenu("&View");
+        Assert.True(k.Muc("&Percent").Enabled);
+        Assert.False(k.Muc("Original Original values").Enabled);
+        k.F.HopMocThay = h => { _ = h.Cay.Handle; h.Cay.SelectedNode = CheDoXemTests.NutMoc(h.Cay.Nodes, "Stage 1"); return DialogResult.OK; };
+        k.Bam("Choose reference version…");
+        k.MoMenu("&View");
+        Assert.True(k.Muc("Original Original values").Enabled);
+    }
+
+    // Job 100: the Differences list follows its scope: only the selection, then the whole
+    // hexdump again; the first address box skips what lies before it.
+    [Fact]
+    public void KhacBiet_PhamVi()
+    {
+        using var k = new KhungXem();
+        k.Mo(KhungXem.MauNhieuDoi());
+        k.Bam("Differences…");
+        var kb = k.Doc<CuaSoKhacBiet>("_khacBiet");
+        k.Hex.Chon(0x80, 0x83);
+        kb.MucVungChon.PerformClick();
+        CuaSoThu.Cho();
+        Assert.Equal(new[] { 0x81, 0x83 }, kb.Hang.Select(d => d.DiaChi));
+        kb.MucHexMap.PerformClick();
+        CuaSoThu.Cho();
+        Assert.Equal(new[] { 0x40, 0x81, 0x83 }, kb.Hang.Select(d => d.DiaChi));
+        kb.TuDiaChi.Text = (k.Hex.DisplayBase + 0x41).ToString("X");
+        k.Bam("Differences…");
+        Assert.Equal(new[] { 0x81, 0x83 }, kb.Hang.Select(d => d.DiaChi));
+    }
+
+    // Job 102: Go to refuses what is not a hex address and what lies outside the image (also a
+    // step back past the start), and the cursor stays; an empty clipboard is reported.
+    [Fact]
+    public void DiToi_TuChoi()
+    {
+        using var k = new KhungXem();
+        k.Mo();
+        k.DatConTro(0x40);
+        foreach (var (chu, bao) in new[] { ("xyz", "Go to — \"xyz\" is not a hex address."), ("FFFF", "Go to — FFFF lies outside the image."), ("-50", "Go to — -50 lies outside the image.") })
+        {
+            k.F.HopDiToiThay = h => { h.DiToi.Text = chu; return DialogResult.OK; };
+            k.Bam("&Go to address…");
+            Assert.Equal(bao, k.TrangThai);
+            Assert.Equal(0x40, k.Hex.CursorOffset);
+        }
+        k.F.LayClipboardThay = () => new DataObject();
+        Assert.Equal("Go to address — the clipboard holds no text.", k.F.DiToiTuClipboard());
+        Assert.Equal(0x40, k.Hex.CursorOffset);
+    }
+}

@@ -79,4 +79,31 @@ public class QuyTacXemTests
         Assert.Equal("Go to address — the clipboard holds no text.", k.F.DiToiTuClipboard());
         Assert.Equal(0x40, k.Hex.CursorOffset);
     }
+
+    // Jobs 103, 108: in an image without maps, Next map says so; a sequence that is not there is
+    // reported and the cursor stays.
+    [Fact]
+    public void KhongMap_KhongThay()
+    {
+        using var k = new KhungXem();
+        var bin = k.C.Tam["anh.bin"];
+        File.WriteAllBytes(bin, Enumerable.Range(0, 512).Select(i => (byte)i).ToArray());
+        k.F.OpenPathSync(bin);
+        CuaSoThu.Cho();
+        k.Bam("Next map");
+        Assert.Equal("No maps.", k.NhatKy.Last());
+        k.DatConTro(0x10);
+        k.Bam("&Byte sequence / Text…");
+        var f = k.Doc<MapSearchForm>("_search");
+        f.The.SelectedIndex = 1;
+        f.OTim.Text = "AA BB";
+        f.BamOk();
+        CuaSoThu.Cho();
+        Assert.Equal(MapSearchForm.KHONG_THAY, f.DongTrangThai.Text);
+        Assert.Equal(0x10, k.Hex.CursorOffset);
+        f.OTim.Text = "AA AB";
+        f.BamOk();
+        CuaSoThu.Cho();
+        Assert.Equal(0xAA, k.Hex.CursorOffset);
+    }
 }

@@ -36,7 +36,8 @@ public class VungChonTests
 
     // Job 107: Selection ▸ Save… writes the selected bytes as a block file (count, then address,
     // length and bytes of each run); with nothing selected it writes nothing and says why; it
-    // refuses the path of the open project.
+    // refuses the path of the open project, and
+    // works on the hexdump only (not in a map window).
     [Fact]
     public void LuuVungChon_FileBlk()
     {
@@ -63,5 +64,10 @@ public class VungChonTests
         k.Bam("&Save…", "Sele&ction");
         Assert.Contains("open in MIROVIA Tune", k.TrangThai);
         Assert.Equal(ols, File.ReadAllBytes(olsPath));
+        k.F.ChonTepBlkThay = () => blk;
+        k.DatConTro(0x80);
+        k.Bam("Open map");
+        k.Bam("&Save…", "Sele&ction");
+        Assert.Equal("Save selection — works on the hexdump selection.", k.TrangThai);
     }
 }

@@ -106,4 +106,42 @@ public class QuyTacXemTests
         CuaSoThu.Cho();
         Assert.Equal(0xAA, k.Hex.CursorOffset);
     }
+
+    // Job 99: a reference at an offset compares address i with the reference's i + offset; a
+    // tolerance hides smaller changes; a bad tolerance or offset, or one past the image, is
+    // refused and the reference stays.
+    [Fact]
+    public void ChonMoc_LechVaDungSai()
+    {
+        using var k = new KhungXem();
+        var t = KhungXem.MauNhieuDoi();
+        var goc = t.Version[0].Anh;
+        goc[0xC1] = 9; goc[0xC3] = 1;                       // the Original at 0xC0 holds Stage 1's 0x80: 5 9 7 1
+        k.Mo(t);
+        string lech = "", dungSai = "0";
+        k.F.HopMocThay = h =>
+        {
+            _ = h.Cay.Handle;
+            h.Cay.SelectedNode = CheDoXemTests.NutMoc(h.Cay.Nodes, "Original");
+            h.Lech.Text = lech; h.DungSai.Text = dungSai;
+            return DialogResult.OK;
+        };
+        Assert.NotEqual(0, k.O(0x81).Doi);
+        lech = "40";
+        k.Bam("Choose reference version…");
+        Assert.Equal(new[] { 0, 0, 0, 0 }, Enumerable.Range(0x80, 4).Select(o => k.O(o).Doi));
+        Assert.Contains("offset", k.TrangThai);
+
+        foreach (var (l, d, bao) in new[] { ("", "x", "the tolerance must be"), ("zz", "0", "the offset must be"), ("1000", "0", "no byte in common") })
+        {
+            (lech, dungSai) = (l, d);
+            k.Bam("Choose reference version…");
+            Assert.Contains(bao, k.TrangThai);
+            Assert.Equal(0, k.O(0x81).Doi);
+        }
+
+        (lech, dungSai) = ("", "3");
+        k.Bam("Choose reference version…");
+        Assert.Equal((0, -1), (k.O(0x81).Doi, k.O(0x83).Doi));     // 6 → 9 is within 3; 8 → 1 is not
+    }
 }

@@ -144,4 +144,36 @@ public class QuyTacXemTests
         k.Bam("Choose reference version…");
         Assert.Equal((0, -1), (k.O(0x81).Doi, k.O(0x83).Doi));     // 6 → 9 is within 3; 8 → 1 is not
     }
+
+    // Job 104: Sync off leaves the map list alone; "For open windows" does not move the hexdump
+    // from a list click (only "For all maps" does, then adjusting the rows and origin to the map);
+    // following the cell width gives the hexdump the map's cells when the cursor enters it.
+    [Fact]
+    public void DongBo_CacCheDo()
+    {
+        using var k = new KhungXem();
+        k.Mo();
+        var cay = k.Doc<TreeView>("_tree");
+        var tbl = k.Doc<Dictionary<OlsMap, TreeNode>>("_node")[k.Map("Tbl")];
+        void Chon(Action<HopDongBoConTro> dat) { k.F.HopDongBoThay = h => { dat(h); return DialogResult.OK; }; k.Bam("Sync cursors…"); }
+
+        Chon(h => h.Tat.Checked = true);
+        var truoc = cay.SelectedNode;
+        k.DatConTro(0x81);
+        Assert.Same(truoc, cay.SelectedNode);
+
+        Chon(h => { h.CuaSoMo.Checked = true; h.CoO.Checked = true; });
+        k.F.DongBoHexTheoCay(tbl, MouseButtons.Left, Keys.None);
+        Assert.Equal(0x81, k.Hex.CursorOffset);
+        k.DatConTro(0x42);
+        Assert.Same(k.Map("Tbl"), cay.SelectedNode?.Tag);
+        Assert.Equal(2, k.Hex.Elem);
+
+        Chon(h => { h.MoiMap.Checked = true; h.ChinhHex.Checked = true; });
+        k.DatConTro(0x10);
+        k.F.DongBoHexTheoCay(tbl, MouseButtons.Left, Keys.None);
+        Assert.Equal((0x40L, 0, 4 * 2), (k.Hex.CursorOffset, k.Hex.CotCuaByte(0x40), k.Hex.PerRow));   // a row of Tbl per hexdump row
+        k.F.DongBoHexTheoCay(tbl, MouseButtons.Left, Keys.Control);
+        Assert.Equal(0x40, k.Hex.CursorOffset);
+    }
 }

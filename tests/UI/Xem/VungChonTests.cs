@@ -34,6 +34,46 @@ public class VungChonTests
         Assert.Equal(truoc, k.Pr.Image);
     }
 
+    // Job 106: Create selection… selects from a start to an end address (the cursor's address
+    // button fills the start; "+ cursor" takes the texts as offsets from the cursor, where one
+    // before the file start is refused); Selection beginning / end select between two cursor
+    // places; Invert screen selection keeps what was off it.
+    [Fact]
+    public void TaoVungChon_DauCuoiVaDao()
+    {
+        using var k = new KhungXem();
+        BeltaNix.App.CauHinh.HienTai.DongBoCoO = false;          // the cells stay bytes
+        k.Mo();
+        k.DatConTro(0x40);
+        k.Bam("Create selection…");
+        var kh = k.F.KhungTaoVung!;
+        kh.TuConTro.PerformClick();
+        kh.Den.Text = (k.Hex.DisplayBase + 0x47).ToString("X");
+        kh.Kieu.SelectedIndex = 0;
+        kh.ApDung.PerformClick();
+        CuaSoThu.Cho();
+        Assert.Equal((0x40L, 0x47L), k.Hex.VungChon);
+        Assert.EndsWith("Consecutive (8 cells).", k.TrangThai);
+        kh.CongConTro.Checked = true;
+        kh.Tu.Text = "-50"; kh.Den.Text = "+2";
+        kh.ApDung.PerformClick();
+        CuaSoThu.Cho();
+        Assert.Equal("Create selection: the offset puts the start before the start of the file — nothing selected.", k.TrangThai);
+        Assert.Equal((0x40L, 0x47L), k.Hex.VungChon);
+
+        k.Bam("Select &nothing");
+        k.DatConTro(0x10);
+        k.Bam("Selection &beginning");
+        k.DatConTro(0x13);
+        k.Bam("Selection end");
+        Assert.Equal(new long[] { 0x10, 0x11, 0x12, 0x13 }, k.Hex.CacOChon());
+        var (dau, cuoi) = k.Hex.DaiDangThay();
+        k.Bam("&Invert screen selection");
+        Assert.Equal(cuoi - dau + 1 - 4, k.Hex.CacOChon().Count());
+        Assert.False(k.Hex.LaOChon(0x10) || k.Hex.LaOChon(0x13));
+        Assert.True(k.Hex.LaOChon(0x14));
+    }
+
     // Job 107: Selection ▸ Save… writes the selected bytes as a block file (count, then address,
     // length and bytes of each run); with nothing selected it writes nothing and says why; it
     // refuses the path of the open project, and

@@ -176,4 +176,28 @@ public class QuyTacXemTests
         k.F.DongBoHexTheoCay(tbl, MouseButtons.Left, Keys.Control);
         Assert.Equal(0x40, k.Hex.CursorOffset);
     }
+
+    // Job 100 (licence): the Differences list's quick edits are "Edit data": without a licence
+    // the +1 on a chosen row is refused with the licence library's reason and no byte changes.
+    [Fact]
+    public void KhacBiet_SuaNhanhCanGiayPhep()
+    {
+        using var k = new KhungXem();
+        k.Mo(KhungXem.MauNhieuDoi());
+        var truoc = (byte[])k.Pr.Image.Clone();
+        k.Bam("Differences…");
+        var kb = k.Doc<CuaSoKhacBiet>("_khacBiet");
+        _ = kb.Bang.Handle;
+        kb.Bang.SelectedIndices.Add(1);
+        CuaSoThu.Cho();
+        var nut = kb.NutSua[0];
+        Assert.True(nut.Enabled);
+        nut.PerformClick();
+        CuaSoThu.Cho();
+        var q = BeltaNix.App.GiayPhepApp.Hoi("Edit data");
+        Assert.False(q.Mo);
+        Assert.Equal(q.Cau, k.TrangThai);
+        Assert.Equal(truoc, k.Pr.Image);
+        Assert.Equal(3, kb.Hang.Count);
+    }
 }

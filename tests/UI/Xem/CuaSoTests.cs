@@ -97,6 +97,7 @@ public class CuaSoTests
         Assert.NotEqual(ds[0].Left, ds[1].Left);
         k.MoMenu("&Window");
         Assert.True(k.Muc("Tile vertically").Checked);
+        Assert.False(k.Muc("Split window vertically").Enabled);      // tab mode only
         k.Bam("Tile horizontally");
         Assert.Equal(ds[0].Left, ds[1].Left);
         Assert.NotEqual(ds[0].Top, ds[1].Top);

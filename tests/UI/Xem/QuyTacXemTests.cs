@@ -200,4 +200,30 @@ public class QuyTacXemTests
         Assert.Equal(truoc, k.Pr.Image);
         Assert.Equal(3, kb.Hang.Count);
     }
+
+    // Job 96: Cursor position as origin starts the rows at the cursor; pressed again at once on a
+    // cell holding n it skips n cells and selects the next n, or says why not near the end.
+    [Fact]
+    public void GocTheoConTro_LanHaiChonN()
+    {
+        using var k = new KhungXem();
+        var bin = k.C.Tam["anh.bin"];
+        var anh = new byte[512];
+        anh[0x21] = 3; anh[0x1F0] = 0x40;
+        File.WriteAllBytes(bin, anh);
+        k.F.OpenPathSync(bin);
+        CuaSoThu.Cho();
+        k.DatConTro(0x21);
+        k.Bam("Cursor position as origin");
+        Assert.Equal(0, k.Hex.CotCuaByte(0x21));
+        Assert.StartsWith("Row start: ", k.TrangThai);
+        k.Bam("Cursor position as origin");
+        Assert.Equal(new long[] { 0x25, 0x26, 0x27 }, k.Hex.CacOChon());
+        Assert.Equal("Skipped 3 cells, selected the next 3.", k.TrangThai);
+        k.DatConTro(0x1F0);
+        k.Bam("Cursor position as origin");
+        k.Bam("Cursor position as origin");
+        Assert.Equal("Cursor position as origin — the cell holds 64; no 64 cells to select after it.", k.TrangThai);
+        Assert.Equal(new long[] { 0x25, 0x26, 0x27 }, k.Hex.CacOChon());
+    }
 }

@@ -1,5 +1,6 @@
 using MiroviaTune.Tests.ChuongTrinh;
 using SolbeVel.Map;
+using System.Windows.Forms;
 using Xunit;
 
 namespace MiroviaTune.Tests.UI.Xem;
@@ -54,5 +55,32 @@ public class TimTests
         k.Bam("&Selection…", "&Find");
         Assert.Equal("5 6 7 8", k.Doc<MapSearchForm>("_search").OTim.Text);
         Assert.Equal(0xE0, k.Hex.CursorOffset);
+    }
+
+    // Job 108: Start search takes a range and a maximum difference, then continues from the
+    // cursor: 5 6 7 with up to 3 more also finds 5 9 7, and the range's start skips what is
+    // before it.
+    [Fact]
+    public void BatDauTim_PhamViVaSaiLech()
+    {
+        using var k = new KhungXem();
+        k.Mo(KhungXem.MauNhieuDoi());
+        k.Bam("&Byte sequence / Text…");
+        var f = k.Doc<MapSearchForm>("_search");
+        f.The.SelectedIndex = 0;
+        f.OTim.Text = "5 6 7";
+        string tu = "", len = "0";
+        k.F.HopThamSoTimThay = h => { h.Tu.Text = tu; h.Len.Text = len; h.Xuong.Text = "0"; return DialogResult.OK; };
+        k.DatConTro(0);
+        k.Bam("S&tart search");
+        Assert.Equal(0xC0, k.Hex.CursorOffset);
+        len = "3";
+        k.DatConTro(0);
+        k.Bam("S&tart search");
+        Assert.Equal(0x80, k.Hex.CursorOffset);
+        tu = (k.Hex.DisplayBase + 0x90).ToString("X");
+        k.DatConTro(0);
+        k.Bam("S&tart search");
+        Assert.Equal(0xC0, k.Hex.CursorOffset);
     }
 }

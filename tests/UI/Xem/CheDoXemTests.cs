@@ -178,6 +178,24 @@ public class CheDoXemTests
         Assert.Contains("Stage 1", k.TrangThai);
     }
 
+    // Job 95: a hexdump window holds at most 4 twin panes (the fifth is refused with a message);
+    // "Text" in a twin pane swaps: the upper pane goes back to text, the twin takes its mode.
+    [Fact]
+    public void KhungDoi_ToiDaVaDoiCheDo()
+    {
+        using var k = new KhungXem();
+        k.Mo();
+        for (int i = 0; i < 5; i++) k.Goi("BamTabHex", 2, true);
+        var doi = k.Doc<IList>("_dsDoiHex");
+        Assert.Equal(4, doi.Count);
+        Assert.Equal("A hexdump window can show at most 4 twin panes — close one first (✕).", k.TrangThai);
+        k.BamNut("_h2d");
+        Assert.Equal(1, k.Doc<int>("_hexMode"));
+        k.Goi("BamTabDoiHex", doi[0], 0, false);
+        Assert.Equal(0, k.Doc<int>("_hexMode"));
+        Assert.Equal(1, (int)KhungXem.TruongCua(doi[0]!, "CheDo")!);
+    }
+
     internal static TreeNode NutMoc(TreeNodeCollection ds, string ten)
     {
         foreach (TreeNode n in ds)

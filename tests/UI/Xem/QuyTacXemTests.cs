@@ -226,4 +226,22 @@ public class QuyTacXemTests
         Assert.Equal("Cursor position as origin — the cell holds 64; no 64 cells to select after it.", k.TrangThai);
         Assert.Equal(new long[] { 0x25, 0x26, 0x27 }, k.Hex.CacOChon());
     }
+
+    // Job 97 (licence): in a map window, Optimize value range fits the map's range to its data;
+    // writing it into the map record is "Edit map properties", so without a licence it is kept
+    // for this session only and the reason is reported.
+    [Fact]
+    public void ToiUuVungMap_ChiPhienNay()
+    {
+        using var k = new KhungXem();
+        k.Mo();
+        k.DatConTro(0x40);
+        k.Bam("Open map");
+        var cur = k.Doc<OlsMap>("_cur");
+        k.Bam("Optimize value range");
+        var q = BeltaNix.App.GiayPhepApp.Hoi("Edit map properties");
+        Assert.False(q.Mo);
+        Assert.Equal("Optimize value range of 'Tbl': -5 … 16374 — kept for this session only: " + q.Cau, k.TrangThai);
+        Assert.Equal((-5.0, 16374.0), (cur.ValueRangeMin, cur.ValueRangeMax));
+    }
 }

@@ -244,4 +244,31 @@ public class QuyTacXemTests
         Assert.Equal("Optimize value range of 'Tbl': -5 … 16374 — kept for this session only: " + q.Cau, k.TrangThai);
         Assert.Equal((-5.0, 16374.0), (cur.ValueRangeMin, cur.ValueRangeMax));
     }
+
+    // Job 102: in the Go to dialog, Accept moves at once and keeps the dialog; "AND (size−1)"
+    // folds an address into the image; "+ offset" adds to the address and is remembered for the
+    // next time.
+    [Fact]
+    public void DiToi_ChapNhanVaFileSizeOffset()
+    {
+        using var k = new KhungXem();
+        k.Mo();
+        long giua = -1;
+        k.F.HopDiToiThay = h =>
+        {
+            h.DiToi.Text = "40"; h.BamChapNhan(); giua = k.Hex.CursorOffset;
+            h.DiToi.Text = "1080"; h.VaFileSize.Checked = true;
+            return DialogResult.OK;
+        };
+        k.Bam("&Go to address…");
+        Assert.Equal((0x40L, 0x80L), (giua, k.Hex.CursorOffset));
+        k.F.HopDiToiThay = h => { h.DiToi.Text = "40"; h.VaFileSize.Checked = false; h.CongOffset.Checked = true; h.Offset.Text = "10"; return DialogResult.OK; };
+        k.Bam("&Go to address…");
+        Assert.Equal(0x50, k.Hex.CursorOffset);
+        bool congLai = false;
+        k.F.HopDiToiThay = h => { congLai = h.CongOffset.Checked && h.Offset.Text == "10"; return DialogResult.Cancel; };
+        k.Bam("&Go to address…");
+        Assert.True(congLai);
+        Assert.Equal(0x50, k.Hex.CursorOffset);
+    }
 }

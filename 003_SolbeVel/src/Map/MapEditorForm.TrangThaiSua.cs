@@ -35,8 +35,8 @@ internal sealed partial class MapEditorForm : Form
     private string _tenLanCuoi = "";
     private bool _tuongDoiPhanTram, _tuongDoiTangAm;
     private IReadOnlyList<long> _oSuaTaiCho = Array.Empty<long>();
-    private Func<double, long?> _thanhThoSuaTaiCho = null!;   // set with the inplace box (a new project copies no delegate)
-    private Func<string, double?> _docSuaTaiCho = null!;
+    private Func<double, long?> _thanhThoSuaTaiCho = _ => null;
+    private Func<string, double?> _docSuaTaiCho = _ => null;
 
     // ---- command line ----
     private Panel _khungDongLenh = null!;

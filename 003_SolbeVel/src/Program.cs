@@ -18,6 +18,8 @@ internal static class Program
         GiayPhepApp.NapLucMoApp();
         // The checksum plug-in catalog is served by its stand-in when the setting names this machine.
         MayChuDanhMucPlugin.BatDau(CauHinh.HienTai.DiaChiDanhMucPlugin);
+        // The MIROVIA look (own frame, logo, appearance buttons); the window applies the saved appearance.
+        MiroviaTheme.Start();
         MapEditorForm.RunStandalone(args.FirstOrDefault(a => !a.StartsWith("-", StringComparison.Ordinal)));
     }
 }

@@ -365,7 +365,7 @@ internal sealed partial class MapEditorForm : Form
         _status.DpiChangedAfterParent += (_, _) => CoTrangThaiMirovia();
 #endif
         _status.SizeChanged += (_, _) => CoTrangThaiMirovia();
-        CapNhatGiaoDienMirovia();
+        ApDungGiaoDienDaLuu();   // the saved appearance; it ends by repainting the chrome
     }
 
     /// <summary>

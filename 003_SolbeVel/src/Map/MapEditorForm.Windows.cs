@@ -80,7 +80,7 @@ internal sealed partial class MapEditorForm
     private static object MoiNhu(object v)
     {
         // Strings and value types are returned as is, and arrays get a shallow copy.
-        if (v == null || v is string || v.GetType().IsValueType) return v;
+        if (v == null || v is string or Delegate || v.GetType().IsValueType) return v;
         if (v is Array a) return a.Clone();
         // Components such as controls are shared, not recreated, so all projects keep the same
         // control instance.

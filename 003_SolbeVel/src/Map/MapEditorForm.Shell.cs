@@ -30,7 +30,7 @@ namespace SolbeVel.Map {
                            MapIcons.MoVersion)),
                        Lenh("&Close", DongDuAn, KGoiY: "Closes the open project."),
                        MenuCon("Advanced",
-                               Lenh("Save all projects", DoSaveAll, Keys.Control | Keys.Shift | Keys.S, KGoiY: "Saves every open project with unsaved changes, one after another (each like Ctrl+S — to a new file)."),
+                               Lenh("Save all projects", () => BeltaNix.App.GiayPhepApp.ChayLenh("Save", DoSaveAll, Bao), Keys.Control | Keys.Shift | Keys.S, KGoiY: "Saves every open project with unsaved changes, one after another (each like Ctrl+S — to a new file)."),
                                Lenh("Close all with saving", DongMoiDuAn, KGoiY: "Closes every open project; asks \"Save changes?\" for each project with unsaved changes (Cancel stops)."),
                                Lenh("Close all without saving", DongMoiDuAnKhongHoi, KGoiY: "Closes every open project without asking — unsaved changes are discarded."),
                                Lenh("Close all (except this) with saving", DongMoiDuAnTru, KGoiY: "Closes every other open project; asks \"Save changes?\" for each one with unsaved changes (Cancel stops)."),

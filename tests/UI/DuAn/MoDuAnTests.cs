@@ -1,0 +1,129 @@
+using System.Windows.Forms;
+using BeltaNix.App;
+using MiroviaTune.Tests.ChuongTrinh;
+using SolbeVel.Map;
+using Xunit;
+
+namespace MiroviaTune.Tests.UI.DuAn;
+
+[Collection("CuaSoThu")]
+public class MoDuAnTests
+{
+    /// <summary>A project in the store (through Project ▸ New…), then every project closed.</summary>
+    static string DuAnTrongKho(CuaSoThu c, byte[] anh)
+    {
+        var bin = c.Tam["ecu.bin"];
+        File.WriteAllBytes(bin, anh);
+        c.F.HopNhapDuAnThay = d =>
+        {
+            d.DuongDan.Text = bin; d.Xong();
+            CuaSoThu.ChoDen(() => d.DialogResult == DialogResult.OK || !d.DangDoc && d.LoiDoc != null);
+            return d.DialogResult;
+        };
+        c.Bam("&New…");
+        c.Bam("Close all without saving");
+        return Assert.Single(Directory.GetFiles(KhoProject.Goc, "*.rignostune"));
+    }
+
+    // Job 12: Project ▸ Open… lists the store; the chosen row opens, the file is only read.
+    [Fact]
+    public void Mo_TuKho()
+    {
+        using var c = TroGiupDuAn.Mo();
+        var anh = TroGiupDuAn.Anh();
+        var kho = DuAnTrongKho(c, anh);
+        var truoc = File.ReadAllBytes(kho);
+        Assert.Null(c.Pr());
+        int soDong = -1;
+        c.F.HopMoDuAnThay = h => { soDong = h.DsDuAn.Items.Count; h.MoDong(0); return h.DialogResult; };
+        c.Bam("&Open…");
+        Assert.Equal(1, soDong);
+        Assert.Equal(kho, c.Doc<LoadedImage>("_img").Path);
+        Assert.Equal(anh, c.Doc<HexView>("_hex").Data);
+        Assert.Equal(truoc, File.ReadAllBytes(kho));
+    }
+
+    // Job 31: in the Open dialog, Copy list gives the rows tab-separated; the items MIROVIA Tune
+    // lacks are greyed with their reason.
+    [Fact]
+    public void MoDuAn_MenuChuot()
+    {
+        using var c = TroGiupDuAn.Mo();
+        DuAnTrongKho(c, TroGiupDuAn.Anh());
+        string? chep = null;
+        var xam = new List<ToolStripItem>();
+        c.F.HopMoDuAnThay = h =>
+        {
+            h.ChepThay = s => chep = s;
+            h.MucXuatDs.PerformClick();
+            xam.AddRange(h.MenuDuAn.Items.Cast<ToolStripItem>().Where(i => i.Text is "Delete" or "Duplicate" or "Properties..."));
+            return DialogResult.Cancel;
+        };
+        c.Bam("&Open…");
+        var dong = chep!.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+        Assert.Equal(2, dong.Length);
+        Assert.Equal(dong[0].Split('\t').Length, dong[1].Split('\t').Length);
+        Assert.Equal(3, xam.Count);
+        Assert.All(xam, i => { Assert.False(i.Enabled); Assert.False(string.IsNullOrEmpty(i.ToolTipText)); });
+        Assert.Null(c.Pr());
+    }
+
+    // Job 15: Open: Version… opens the chosen version of the .ols in a window of its own.
+    [Fact]
+    public void ChonVersion_MoCuaSoRieng()
+    {
+        using var c = TroGiupDuAn.Mo();
+        c.MoOls();
+        var pr = c.Pr()!;
+        Assert.Equal(1, pr.VersionMo);
+        int soVer = 0;
+        c.F.HopChonVersionThay = d => { soVer = d.TenDangHien.Count; d.Chon(0); return DialogResult.OK; };
+        c.Bam("Open: Version…");
+        CuaSoThu.Cho();
+        Assert.Equal(2, soVer);
+        Assert.Equal(2, c.SoDuAn());
+        Assert.Equal(0, c.Pr()!.VersionMo);
+        Assert.Equal(0xFF, c.Doc<HexView>("_hex").Data![0x40]);
+        Assert.Equal(0x7F, pr.Image[0x40]);
+    }
+
+    // Job 25: Properties: Project… shows the .ols header fields, read-only.
+    [Fact]
+    public void ThuocTinhDuAn_ChiDoc()
+    {
+        using var c = TroGiupDuAn.Mo();
+        c.MoOls();
+        var o = new List<TextBox>();
+        c.F.HopThuocTinhDuAnThay = h =>
+        {
+            void Di(Control x) { foreach (Control k in x.Controls) { if (k is TextBox t) o.Add(t); Di(k); } }
+            Di(h.The);
+            return DialogResult.OK;
+        };
+        c.Bam("Properties: P&roject…");
+        Assert.Contains(o, t => t.Text == "Audi");
+        Assert.Contains(o, t => t.Text == "SW123");
+        Assert.All(o, t => Assert.True(t.ReadOnly || !t.Enabled));
+    }
+
+    // Job 21 (as job 20): Save all projects without a licence writes nothing and reports the
+    // licence library's reason.
+    [Fact]
+    public void LuuHet_KhongGiayPhep()
+    {
+        using var c = TroGiupDuAn.Mo();
+        GiayPhepApp.NapLucMoApp();
+        var kho = DuAnTrongKho(c, TroGiupDuAn.Anh());
+        c.F.HopMoDuAnThay = h => { h.MoDong(0); return h.DialogResult; };
+        c.Bam("&Open…");
+        File.WriteAllBytes(c.Tam["v2.bin"], TroGiupDuAn.Anh(0x800, 5));
+        c.NhapVersion(c.Tam["v2.bin"]);
+        Assert.True(c.F.CoDoiChuaLuu);
+        var truoc = File.ReadAllBytes(kho);
+        c.F.HopTenVersionMoiThay = _ => DialogResult.OK;
+        c.Bam("Save all projects");
+        Assert.Equal(GiayPhepApp.Hoi("Save").Cau, c.Bao());
+        Assert.Equal(truoc, File.ReadAllBytes(kho));
+        Assert.True(c.F.CoDoiChuaLuu);
+    }
+}

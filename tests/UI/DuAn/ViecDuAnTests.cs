@@ -1,0 +1,103 @@
+using System.Windows.Forms;
+using BeltaNix.App;
+using MiroviaTune.Tests.ChuongTrinh;
+using SolbeVel.Map;
+using Xunit;
+using TaoOls = MiroviaTune.Tests.DuAn.TaoOls;
+
+namespace MiroviaTune.Tests.UI.DuAn;
+
+[Collection("CuaSoThu")]
+public class ViecDuAnTests
+{
+    // Job 28: Find duplicate objects finds the map defined twice; deleting it from the .ols is
+    // refused without a licence (the map stays, the count of maps not deleted is reported).
+    [Fact]
+    public void TimTrung_XoaBiTuChoi()
+    {
+        using var c = TroGiupDuAn.Mo();
+        GiayPhepApp.NapLucMoApp();
+        var t = TaoOls.Mau();
+        t.BanGhi.Insert(3, t.Map(4, "Curve2", 1, 4, 1, 0x80, id: "CRV2"));
+        c.MoOls(t: t);
+        int truoc = c.Pr()!.Maps.Count;
+        var hoi = new List<string>();
+        string? bao = null;
+        c.F.HopTimTrungThay = h => { h.MapTrung.Checked = true; h.ChiDiaChiCo.Checked = true; return DialogResult.OK; };
+        c.F.HoiMapTrungThay = s => { hoi.Add(s); return TraLoiTrung.Co; };
+        c.F.BaoTimTrungThay = s => bao = s;
+        c.Bam("Find duplicate objects…");
+        var h1 = Assert.Single(hoi);
+        Assert.Contains("Curve", h1);
+        Assert.Equal("1 doublette(s) were found. 1 were not deleted — the reason is in the status bar.", bao);
+        Assert.Equal(truoc, c.Pr()!.Maps.Count);
+        Assert.Contains(GiayPhepApp.Hoi("Delete map").Cau, c.Bao());
+    }
+
+    // Job 23: quitting asks once for every project with changes; Cancel keeps all open, No lets
+    // the program close and writes the open projects into the recent list.
+    [Fact]
+    public void Thoat_HoiLuu()
+    {
+        using var c = TroGiupDuAn.Mo();
+        var bin = c.Tam["ecu.bin"];
+        File.WriteAllBytes(bin, TroGiupDuAn.Anh());
+        c.F.HopNhapDuAnThay = d =>
+        {
+            d.DuongDan.Text = bin; d.Xong();
+            CuaSoThu.ChoDen(() => d.DialogResult == DialogResult.OK || !d.DangDoc && d.LoiDoc != null);
+            return d.DialogResult;
+        };
+        c.Bam("&New…");
+        File.WriteAllBytes(c.Tam["v2.bin"], TroGiupDuAn.Anh(0x800, 3));
+        c.NhapVersion(c.Tam["v2.bin"]);
+        var ols = c.MoOls();
+        var dong = new List<int>();
+        var tl = DialogResult.Cancel;
+        c.F.HopLuuKhiThoatThay = h => { dong.Add(h.Ds.Items.Count); return tl; };
+        Assert.False(c.F.ChoPhepThoat());
+        Assert.Equal(3, c.SoDuAn());
+        tl = DialogResult.No;
+        Assert.True(c.F.ChoPhepThoat());
+        Assert.Equal(new[] { 2, 2 }, dong); // the changed project in its two windows, not the .ols
+        Assert.Contains(CauHinh.HienTai.GanDay, m => m.DuongDan == ols);
+    }
+
+    // Job 32: Rescue project… reports an intact project as not damaged; of a damaged one the
+    // readable part is saved into a new file and the damaged file is left as it was.
+    [Fact]
+    public void CuuDuAn()
+    {
+        using var c = TroGiupDuAn.Mo();
+        var bin = c.Tam["ecu.bin"];
+        File.WriteAllBytes(bin, TroGiupDuAn.Anh());
+        c.F.HopNhapDuAnThay = d =>
+        {
+            d.DuongDan.Text = bin; d.Xong();
+            CuaSoThu.ChoDen(() => d.DialogResult == DialogResult.OK || !d.DangDoc && d.LoiDoc != null);
+            return d.DialogResult;
+        };
+        c.Bam("&New…");
+        var kho = c.Doc<LoadedImage>("_img").Path;
+        c.Bam("Close all without saving");
+        var bao = new List<string>();
+        string? nguon = kho;
+        c.F.ChonFileCuuThay = () => nguon;
+        c.F.BaoCuuThay = bao.Add;
+        c.F.HopCuuThay = _ => DialogResult.OK;
+        var dich = c.Tam["cuu.rignostune"];
+        c.F.ChonNoiLuuCuuThay = _ => dich;
+        c.Bam("R&escue project…");
+        Assert.Contains("is not damaged", Assert.Single(bao));
+
+        var hong = File.ReadAllBytes(kho);
+        nguon = c.Tam["hong.rignostune"];
+        File.WriteAllBytes(nguon, hong.Take(hong.Length - 100).ToArray());
+        var truoc = File.ReadAllBytes(nguon);
+        c.Bam("R&escue project…");
+        Assert.Equal(2, bao.Count);
+        Assert.StartsWith("The rescued project was saved to " + dich, bao[1]);
+        Assert.True(File.Exists(dich));
+        Assert.Equal(truoc, File.ReadAllBytes(nguon));
+    }
+}

@@ -33,6 +33,7 @@ internal sealed partial class MapEditorForm
     internal bool DoSave()
     {
         if (_pr == null || _img == null) { Bao("Save — no project is open."); return false; }
+        if (BeltaNix.App.GiayPhepApp.Hoi("Save") is { Mo: false } q) { Bao(q.Cau); return false; }
         if (LyDoGhi(ViecGhi.Luu) is { } ly) { Bao("Save — " + ly); return false; }
         if (!(LaProjectRieng ? LuuProjectRieng(_luuRa ?? _img.Path) : LuuRaTepMoi())) return false;
         _daSuaTuLanLuu = false;

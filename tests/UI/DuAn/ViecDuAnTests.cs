@@ -100,4 +100,53 @@ public class ViecDuAnTests
         Assert.True(File.Exists(dich));
         Assert.Equal(truoc, File.ReadAllBytes(nguon));
     }
+
+    // Job 22: autosave offers a changed project after the interval; Skip leaves it alone, and
+    // without a licence Save all in the autosave question writes nothing.
+    [Fact]
+    public void TuLuu_KhongGiayPhep()
+    {
+        using var c = TroGiupDuAn.Mo();
+        GiayPhepApp.NapLucMoApp();
+        TroGiupDuAn.CauHinhMoi(ch => { ch.TuLuu = true; ch.TuLuuPhut = 1; ch.TuLuuHoi = true; });
+        var bin = c.Tam["ecu.bin"];
+        File.WriteAllBytes(bin, TroGiupDuAn.Anh());
+        c.F.HopNhapDuAnThay = d =>
+        {
+            d.DuongDan.Text = bin; d.Xong();
+            CuaSoThu.ChoDen(() => d.DialogResult == DialogResult.OK || !d.DangDoc && d.LoiDoc != null);
+            return d.DialogResult;
+        };
+        c.Bam("&New…");
+        var kho = c.Doc<LoadedImage>("_img").Path;
+        File.WriteAllBytes(c.Tam["v2.bin"], TroGiupDuAn.Anh(0x800, 3));
+        c.NhapVersion(c.Tam["v2.bin"]);
+        var truoc = File.ReadAllBytes(kho);
+        var gio = DateTime.Now;
+        c.F.GioTuLuuThay = () => gio;
+        var tl = DialogResult.Cancel;
+        int hoi = 0;
+        c.F.HopTuLuuThay = _ => { hoi++; return tl; };
+        c.F.HopTenVersionMoiThay = _ => DialogResult.OK;
+        Assert.Equal(0, c.F.TuLuuLuot());
+        Assert.Equal(0, hoi);
+        gio = gio.AddMinutes(2);
+        Assert.Equal(0, c.F.TuLuuLuot());
+        Assert.Equal(1, hoi);
+        gio = gio.AddMinutes(2);
+        Assert.Equal(0, c.F.TuLuuLuot());
+        Assert.Equal(1, hoi);
+
+        c.Bam("Close all without saving");
+        c.F.HopMoDuAnThay = h => { h.MoDong(0); return h.DialogResult; };
+        c.Bam("&Open…");
+        c.NhapVersion(c.Tam["v2.bin"]);
+        tl = DialogResult.OK;
+        c.F.TuLuuLuot();
+        gio = gio.AddMinutes(2);
+        Assert.Equal(0, c.F.TuLuuLuot());
+        Assert.Equal(2, hoi);
+        Assert.Equal(truoc, File.ReadAllBytes(kho));
+        Assert.True(c.F.CoDoiChuaLuu);
+    }
 }

@@ -1,0 +1,72 @@
+using System.Windows.Forms;
+using BeltaNix.App;
+using MiroviaTune.Tests.ChuongTrinh;
+using SolbeVel.Map;
+using Xunit;
+
+namespace MiroviaTune.Tests.UI.DuAn;
+
+[Collection("CuaSoThu")]
+public class VersionGiongTests
+{
+    static string MoiDuAn(CuaSoThu c, string ten, byte[] anh)
+    {
+        var bin = c.Tam[ten];
+        File.WriteAllBytes(bin, anh);
+        c.F.HopNhapDuAnThay = d =>
+        {
+            d.DuongDan.Text = bin; d.Xong();
+            CuaSoThu.ChoDen(() => d.DialogResult == DialogResult.OK || !d.DangDoc && d.LoiDoc != null);
+            return d.DialogResult;
+        };
+        c.Bam("&New…");
+        c.F.HopNhapDuAnThay = null;
+        return c.Doc<LoadedImage>("_img").Path;
+    }
+
+    // Job 26: Properties: Version… renames the open version of a MIROVIA project in memory; the
+    // save that follows is refused without a licence, so the file is unchanged.
+    [Fact]
+    public void ThuocTinhVersion_DoiTen()
+    {
+        using var c = TroGiupDuAn.Mo();
+        GiayPhepApp.NapLucMoApp();
+        var kho = MoiDuAn(c, "ecu.bin", TroGiupDuAn.Anh());
+        File.WriteAllBytes(c.Tam["v2.bin"], TroGiupDuAn.Anh(0x800, 3));
+        c.NhapVersion(c.Tam["v2.bin"]);
+        var truoc = File.ReadAllBytes(kho);
+        string? loi = "x";
+        c.F.HopThuocTinhVersionThay = h => { h.Ten.Text = "Stage 2"; h.BaoThay = _ => { }; loi = h.BamOk(); };
+        c.Bam("Properties: &Version…");
+        Assert.Null(loi);
+        Assert.Equal("Stage 2", c.Pr()!.Versions[c.Pr()!.VersionMo].Name);
+        Assert.Equal(GiayPhepApp.Hoi("Save").Cau, c.Bao());
+        Assert.Equal(truoc, File.ReadAllBytes(kho));
+    }
+
+    // Job 27: Find similar projects lists, of the two store projects, the one like the open image;
+    // the chosen one opens.
+    [Fact]
+    public void TimGiong_XepTheoDoGiong()
+    {
+        using var c = TroGiupDuAn.Mo();
+        var a = TroGiupDuAn.Anh(0x2000, 11);
+        var b = new byte[0x2000];
+        for (int i = 0; i < b.Length; i++) b[i] = (byte)(i * 13 >> 3);
+        var khoB = MoiDuAn(c, "b.bin", b);
+        var khoA = MoiDuAn(c, "a.bin", a);
+        c.Bam("Close all without saving");
+        var gan = (byte[])a.Clone();
+        for (int i = 0x100; i < 0x140; i++) gan[i] ^= 0x5A;
+        File.WriteAllBytes(c.Tam["gan.bin"], gan);
+        c.F.OpenPathSync(c.Tam["gan.bin"]);
+        CuaSoThu.Cho();
+        int soDong = 0;
+        c.F.HopMoDuAnThay = h => { soDong = h.DsDuAn.Items.Count; h.MoDong(0); return h.DialogResult; };
+        c.Bam("Find similar projects…");
+        Assert.Equal(2, KhoProject.DanhSach().Count);
+        Assert.Equal(1, soDong);
+        Assert.Equal(khoA, c.Doc<LoadedImage>("_img").Path);
+        Assert.NotEqual(khoA, khoB);
+    }
+}

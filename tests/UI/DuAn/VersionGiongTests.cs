@@ -69,4 +69,26 @@ public class VersionGiongTests
         Assert.Equal(khoA, c.Doc<LoadedImage>("_img").Path);
         Assert.NotEqual(khoA, khoB);
     }
+
+    // Job 29: Update all projects reads every store project except the open ones, reports the
+    // counts and writes the update log; the project files are only read.
+    [Fact]
+    public void CapNhatHetDuAn()
+    {
+        using var c = TroGiupDuAn.Mo();
+        var khoB = MoiDuAn(c, "b.bin", TroGiupDuAn.Anh(0x800, 4));
+        c.Bam("Close all without saving");
+        var khoA = MoiDuAn(c, "a.bin", TroGiupDuAn.Anh(0x800, 9));
+        var truocB = File.ReadAllBytes(khoB);
+        string? bao = null;
+        c.F.HopCapNhatDuAnThay = h => { h.BamStart(); return h.DialogResult; };
+        c.F.BaoCapNhatDuAnThay = s => bao = s;
+        c.Bam("Update all projects…");
+        Assert.True(CuaSoThu.ChoDen(() => bao != null));
+        Assert.StartsWith("Update all projects — 2 of 2 checked", bao);
+        Assert.Contains("1 open (skipped), 0 not readable.", bao);
+        var nk = File.ReadAllText(KhoProject.NhatKyCapNhat);
+        Assert.Contains("skipped (open): " + Path.GetFileName(khoA), nk);
+        Assert.Equal(truocB, File.ReadAllBytes(khoB));
+    }
 }

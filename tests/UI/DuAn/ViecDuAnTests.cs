@@ -149,4 +149,25 @@ public class ViecDuAnTests
         Assert.Equal(truoc, File.ReadAllBytes(kho));
         Assert.True(c.F.CoDoiChuaLuu);
     }
+
+    // Job 30: switching to another session closes the open projects and remembers them in the
+    // session left; switching back opens them again.
+    [Fact]
+    public void Phien_DoiQuaLai()
+    {
+        using var c = TroGiupDuAn.Mo();
+        var ols = c.MoOls();
+        int dau = CauHinh.HienTai.PhienDangDung;
+        int khac = (dau + 1) % 10;
+        c.F.DungMenuPhien().Items[khac].PerformClick();
+        c.ChoXong();
+        Assert.Equal(khac, CauHinh.HienTai.PhienDangDung);
+        Assert.Null(c.Pr());
+        Assert.True(c.F.DungMenuPhien().Items.OfType<ToolStripMenuItem>().ElementAt(khac).Checked);
+        c.F.DungMenuPhien().Items[dau].PerformClick();
+        Assert.True(CuaSoThu.ChoDen(() => c.Pr() != null));
+        c.ChoXong();
+        Assert.Equal(ols, c.Pr()!.Path);
+        Assert.Equal(dau, CauHinh.HienTai.PhienDangDung);
+    }
 }

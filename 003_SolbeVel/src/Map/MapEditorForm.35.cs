@@ -442,7 +442,7 @@ sealed partial class MapEditorForm : Form
             }
             // Entries open one at a time, each step starting from the previous one's callback, so
             // the open order matches the session order.
-            MoMucPhien(ds[i], theHe, d => { moRa[i] = d; Buoc(i + 1); });
+            MoMucPhien(ds[i], theHe, d => { moRa[i] = d; if (d is null && !File.Exists(ds[i].DuongDan)) bo.Add(ds[i].DuongDan); Buoc(i + 1); });
         }
     }
 

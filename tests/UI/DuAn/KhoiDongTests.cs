@@ -75,4 +75,21 @@ public class KhoiDongTests
         Assert.Equal(1, hoi);
         Assert.Equal(0, c.Pr()!.VersionMo);
     }
+
+    // Job 9: Shot renders the editor with a sample project as text, 2d and 3d pictures of the
+    // window's size.
+    [Fact]
+    public void ChupManHinh()
+    {
+        using var c = TroGiupDuAn.Mo();
+        TroGiupDuAn.CauHinhMoi(ch => ch.MeoTatHet = true);
+        var ols = c.Tam["thu.ols"];
+        File.WriteAllBytes(ols, MiroviaTune.Tests.DuAn.TaoOls.Mau().Dung());
+        var thu = c.Tam["shot"];
+        MapEditorForm.Shot(thu, 1f, ols);
+        var anh = Directory.GetFiles(thu, "*.png").Select(Path.GetFileName).OrderBy(x => x).ToArray();
+        Assert.Equal(new[] { "100-mapeditor-2d.png", "100-mapeditor-3d.png", "100-mapeditor-text.png" }, anh);
+        using var b = new Bitmap(Path.Combine(thu, "100-mapeditor-text.png"));
+        Assert.True(b.Width >= 1600 && b.Height >= 950);
+    }
 }

@@ -125,4 +125,27 @@ public class DuAnTests
         Assert.Equal(truoc, File.ReadAllBytes(kho));
         Assert.True(c.F.CoDoiChuaLuu);
     }
+
+    // Job 17/23 error path: answering Yes to "save before closing" without a licence writes
+    // nothing and keeps the project open; the quit is refused the same way.
+    [Fact]
+    public void Dong_CoLuu_KhongGiayPhep()
+    {
+        using var c = TroGiupDuAn.Mo();
+        GiayPhepApp.NapLucMoApp();
+        var kho = MoiDuAn(c, c.Tam["ecu.bin"], TroGiupDuAn.Anh());
+        File.WriteAllBytes(c.Tam["v2.bin"], TroGiupDuAn.Anh(0x800, 3));
+        c.NhapVersion(c.Tam["v2.bin"]);
+        var truoc = File.ReadAllBytes(kho);
+        var ver = c.Pr();
+        c.F.HoiLuuThay = _ => DialogResult.Yes;
+        c.F.HopTenVersionMoiThay = _ => DialogResult.OK;
+        c.Bam("&Close");
+        Assert.Same(ver, c.Pr());
+        Assert.Equal(GiayPhepApp.Hoi("Save").Cau, c.Bao());
+        c.F.HopLuuKhiThoatThay = h => { foreach (ListViewItem i in h.Ds.Items) i.Checked = true; return DialogResult.OK; };
+        Assert.False(c.F.ChoPhepThoat());
+        Assert.Equal(2, c.SoDuAn());
+        Assert.Equal(truoc, File.ReadAllBytes(kho));
+    }
 }

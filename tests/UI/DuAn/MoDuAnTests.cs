@@ -25,7 +25,8 @@ public class MoDuAnTests
         return Assert.Single(Directory.GetFiles(KhoProject.Goc, "*.rignostune"));
     }
 
-    // Job 12: Project ▸ Open… lists the store; the chosen row opens, the file is only read.
+    // Job 12: Project ▸ Open… lists the store; the chosen row opens, the file is only read; a
+    // project already open is only activated, not opened twice.
     [Fact]
     public void Mo_TuKho()
     {
@@ -41,6 +42,11 @@ public class MoDuAnTests
         Assert.Equal(kho, c.Doc<LoadedImage>("_img").Path);
         Assert.Equal(anh, c.Doc<HexView>("_hex").Data);
         Assert.Equal(truoc, File.ReadAllBytes(kho));
+        var pr = c.Pr();
+        c.MoOls();
+        c.Bam("&Open…");
+        Assert.Equal(2, c.SoDuAn());
+        Assert.Same(pr, c.Pr());
     }
 
     // Job 31: in the Open dialog, Copy list gives the rows tab-separated; the items MIROVIA Tune
@@ -68,7 +74,8 @@ public class MoDuAnTests
         Assert.Null(c.Pr());
     }
 
-    // Job 15: Open: Version… opens the chosen version of the .ols in a window of its own.
+    // Job 15: Open: Version… opens the chosen version of the .ols in a window of its own; a plain
+    // image has no versions to choose.
     [Fact]
     public void ChonVersion_MoCuaSoRieng()
     {
@@ -85,6 +92,12 @@ public class MoDuAnTests
         Assert.Equal(0, c.Pr()!.VersionMo);
         Assert.Equal(0xFF, c.Doc<HexView>("_hex").Data![0x40]);
         Assert.Equal(0x7F, pr.Image[0x40]);
+        File.WriteAllBytes(c.Tam["ecu.bin"], TroGiupDuAn.Anh());
+        c.F.OpenPathSync(c.Tam["ecu.bin"]);
+        soVer = -1;
+        c.Bam("Open: Version…");
+        Assert.Equal(-1, soVer);
+        Assert.Equal("This project has no versions to open.", c.Bao());
     }
 
     // Job 25: Properties: Project… shows the .ols header fields, read-only.

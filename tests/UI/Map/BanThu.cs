@@ -33,7 +33,7 @@ sealed class BanThu : IDisposable
     }
 
     /// <summary>The sample project (maps Tbl in Fuel, Curve, Value; Original and Stage 1).</summary>
-    public string MoMau() => Mo("thu.ols", DuAn.TaoOls.Mau().Dung());
+    public string MoMau() => Mo("thu.ols", MiroviaTune.Tests.DuAn.TaoOls.Mau().Dung());
 
     public string TrangThai => C.Doc<ToolStripStatusLabel>("_stMsg").Text;
     public OlsProject Pr => C.Doc<OlsProject>("_pr");

@@ -277,7 +277,7 @@ public class MapTests
     public void GhiChuDuAn_HienVaDungLaiHop()
     {
         using var b = new BanThu();
-        var ols = DuAn.TaoOls.Mau();
+        var ols = MiroviaTune.Tests.DuAn.TaoOls.Mau();
         ols.Header[25] = "Stage 1\nEGR off";
         b.Mo("thu.ols", ols.Dung());
         var hops = new List<HopGhiChuDuAn>();

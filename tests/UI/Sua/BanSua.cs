@@ -17,7 +17,7 @@ sealed class BanSua : IDisposable
     public BanSua()
     {
         var duongDan = C.Tam["thu.ols"];
-        File.WriteAllBytes(duongDan, DuAn.TaoOls.Mau().Dung());
+        File.WriteAllBytes(duongDan, MiroviaTune.Tests.DuAn.TaoOls.Mau().Dung());
         F.OpenPathSync(duongDan);
         CuaSoThu.Cho();
         F.DatClipboardThay = d => Chep = d;

@@ -57,7 +57,7 @@ public class NhapTests
     {
         var (c, log) = XN.MoOls();
         using var _c = c;
-        var nguon = new DuAn.TaoOls();
+        var nguon = new MiroviaTune.Tests.DuAn.TaoOls();
         nguon.Version.Add(("Original", "", new byte[256]));
         nguon.BanGhi.Add(nguon.Map(4, "Curve again", 1, 4, 1, 0x80));
         nguon.BanGhi.Add(nguon.Map(4, "Boost", 1, 8, 1, 0xC0, thuMuc: 1));
@@ -87,7 +87,7 @@ public class NhapTests
         c.F.ChonFileCsvThay = () => c.Tam["bang.json"];
         c.Bam("Update map list from CSV/JSON…");
         Assert.Equal("Update map list from CSV/JSON — open a MIROVIA project first.", c.TrangThai());
-        var tho = DuAn.TaoOls.Mau().Dung();
+        var tho = MiroviaTune.Tests.DuAn.TaoOls.Mau().Dung();
         var du = Ols.Load(tho, "mau.ols", -1);
         var h = new HoSoDuAn { Du = du, TepNguon = tho, LoaiNguon = ".ols", MapTuFile = du.Maps.ToList() };
         TepDuAn.Luu(du.Path = c.Tam["rieng.rignostune"], h);
@@ -254,7 +254,7 @@ public class NhapTests
     {
         var (c, log) = XN.MoOls("nguon.ols");
         using var _c = c;
-        var dich = DuAn.TaoOls.Mau();
+        var dich = MiroviaTune.Tests.DuAn.TaoOls.Mau();
         dich.Version[1] = ("Stage 1", "", dich.Version[0].Anh);
         File.WriteAllBytes(c.Tam["dich.ols"], dich.Dung());
         c.F.OpenPathSync(c.Tam["dich.ols"]);
@@ -318,7 +318,7 @@ public class NhapTests
         using var _c = c;
         var pr = c.Doc<OlsProject>("_pr");
         int soMap = pr.Maps.Count;
-        File.WriteAllBytes(c.Tam["hong.ols"], DuAn.TaoOls.Mau().Dung().Take(60).ToArray());
+        File.WriteAllBytes(c.Tam["hong.ols"], MiroviaTune.Tests.DuAn.TaoOls.Mau().Dung().Take(60).ToArray());
         c.F.ChonOlsNhapMapThay = () => c.Tam["hong.ols"];
         c.Bam("Import maps from .OLS project…");
         Assert.StartsWith("Import maps from .OLS project: hong.ols could not be read — ", c.TrangThai());

@@ -47,7 +47,7 @@ static class XN
     {
         var (c, log) = Tao();
         var path = c.Tam[ten];
-        File.WriteAllBytes(path, ols ?? DuAn.TaoOls.Mau().Dung());
+        File.WriteAllBytes(path, ols ?? MiroviaTune.Tests.DuAn.TaoOls.Mau().Dung());
         c.F.OpenPathSync(path);
         CuaSoThu.Cho();
         return (c, log);

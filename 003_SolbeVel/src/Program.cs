@@ -10,6 +10,15 @@ internal static class Program
     private static void Main(string[] args)
     {
         Application.EnableVisualStyles();
+        // As the WPF host does: a write its gate refused has already said why; any other error is
+        // logged and shown.
+        Application.ThreadException += (_, e) =>
+        {
+            if (e.Exception is KhoaGhiException or System.Reflection.TargetInvocationException { InnerException: KhoaGhiException }) return;
+            var file = NhatKyLoi.Ghi(e.Exception, "command");
+            MessageBox.Show(e.Exception.GetType().Name + ": " + e.Exception.Message + (file == null ? "" : "\n\nDetails were saved to:\n" + file),
+                "MIROVIA Tune - error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+        };
         // The project store lives under the shared PUBLIC folder, which Windows always names; off
         // Windows it is this user's application data folder.
         if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("PUBLIC")))

@@ -40,6 +40,7 @@ internal sealed partial class MapEditorForm
         };
         menu.DropDownItems.Add(new ToolStripSeparator());
         var giaTri = Muc("Transfer selected values", TransferValuesTuPhim, "Ctrl+Alt+W", "Transfers the selection of this hexdump into the connected project (with the options of the transfer dialog).");
+        var tatCa = Muc("Copy all differences from file B", () => CopyDiffsFromB(true), null, "Copies every differing area of file B into the edited file at the offset, after asking; one Ctrl+Z undoes it.");
         var chu = Muc("Copy map text infos to connected project", () => ChepThongTinQuaThanh(SangPhai(), (ModifierKeys & Keys.Control) != 0), null,
             "Copies name, id, unit, factor, offset and precision of the map under the cursor onto the map under the other cursor (Ctrl: also Type and Sign).");
         var ghiChu = Muc("Copy comments / markers to connected project", () => ChepGhiChuQuaThanh(SangPhai()), null,
@@ -52,6 +53,7 @@ internal sealed partial class MapEditorForm
             foreach (var b in buoc) b.Enabled = NhinB();
             ds.Enabled = _pr?.Image != null;
             giaTri.Enabled = chu.Enabled = ghiChu.Enabled = HaiBen();
+            tatCa.Enabled = _cmpB != null && !HaiBen();
             file.Enabled = _pr?.Image is { Length: > 0 } && !HaiBen();
         };
         return menu;

@@ -53,6 +53,27 @@ public class ChuyenTests
         Assert.Equal(b, h.Anh(h.B));
     }
 
+    // Job 123: Compare ▸ Copy all differences from file B asks first, then the write is refused; A keeps its bytes.
+    [Fact]
+    public void ChepMoiKhacBiet_TuFileB()
+    {
+        using var h = new HaiDuAn();
+        var a = h.Mo("a.ols", HaiDuAn.Ols());
+        var b = h.Anh(a);
+        b[0x42] ^= 0xFF;
+        File.WriteAllBytes(h.C.Tam["b.bin"], b);
+        h.F.OpenCompare(h.C.Tam["b.bin"]);
+        CuaSoThu.Cho();
+        var truoc = h.Anh(a);
+        using (var hoi = new KhiHop<Form>(f => f.Controls.OfType<Button>().First(n => n.Text.Replace("&", "") == "Yes").PerformClick()))
+        {
+            Assert.Throws<KhoaGhiException>(h.Menu("Compare", "Copy all differences from file B").PerformClick);
+            Assert.True(hoi.DaHien);
+        }
+        Assert.Equal(truoc, h.Anh(a));
+        Assert.Equal(GiayPhepApp.Hoi("Edit data").Cau, h.TrangThai);
+    }
+
     // Job 124: Copy map text infos is refused with the licence text; comments need a MIROVIA target (B is .ols).
     [Fact]
     public void ChepThongTin_BiGiayPhepChan()

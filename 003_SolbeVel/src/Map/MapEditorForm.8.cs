@@ -438,9 +438,10 @@ internal sealed partial class MapEditorForm
     {
         // A missing image or a negative start reports no difference instead of throwing.
         if (a is null || b is null || tu < 0 || dich < 0) return (0, 0);
-        // The compared length is the shortest of den - tu, the bytes left in the target and the
-        // bytes left in the source. With tu 0x100 and den 0x1FF, that is 0xFF bytes.
-        long soSanh = Math.Min(den - tu, Math.Min(b.Length - dich, a.Length - tu));
+        // The compared length is the shortest of the inclusive range den - tu + 1 (the bytes a copy
+        // writes), the bytes left in the target and the bytes left in the source. With tu 0x100
+        // and den 0x1FF, that is 0x100 bytes.
+        long soSanh = Math.Min(den - tu + 1, Math.Min(b.Length - dich, a.Length - tu));
         if (soSanh <= 0) return (0, 0);
         long khac = 0;
         for (long i = 0; i < soSanh; i++)

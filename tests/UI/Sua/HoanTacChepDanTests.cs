@@ -136,6 +136,16 @@ public class HoanTacChepDanTests
         Assert.Equal(truoc, b.Anh);
     }
 
+    // Job 59: the dialog's difference count covers the inclusive range that "Copy to target" writes.
+    [Fact]
+    public void ChepVungNho_DemKhacBietCaByteCuoi()
+    {
+        var a = new byte[0x200];
+        var b = (byte[])a.Clone();
+        b[0x1FF] = 1;
+        Assert.Equal((1L, 0x100L), MapEditorForm.ChenhLechVung(a, b, 0x100, 0x1FF, 0x100));
+    }
+
     // Job 60: Cut copies the hexdump cells and then stops at the gate (bytes kept); Paste of
     // them elsewhere and Ctrl+X are refused as well.
     [Fact]

@@ -283,6 +283,34 @@ public class NhapTests
         Assert.Equal(anh, c.Anh());
     }
 
+    // Job 44, manual mode: the wizard only picks the source; this project is connected with it
+    // (the Connect bar shown in the workspace, job 118) and no byte changes.
+    [Fact]
+    public void NhapThayDoi_BangTayNoiHaiDuAn()
+    {
+        var (c, log) = XN.MoOls("nguon.ols");
+        using var _c = c;
+        File.WriteAllBytes(c.Tam["dich.ols"], DuAn.TaoOls.Mau().Dung());
+        c.F.OpenPathSync(c.Tam["dich.ols"]);
+        CuaSoThu.Cho();
+        var anh = c.Anh().ToArray();
+        c.F.HopNhapThayDoiThay = hop =>
+        {
+            hop.BangTay.Checked = true;
+            hop.BamTiep();
+            hop.ChonNguon(0);
+            hop.BamTiep();
+            hop.BamKetThuc();
+            return hop.DialogResult;
+        };
+        c.Bam("Import changes…");
+        Assert.True(log.Het.Contains("Import changes (manual): connected with "), log.Het);
+        Assert.NotNull(c.Doc<object?>("_ketNoi"));
+        var thanh = c.Doc<Control>("_cmpConnect").Parent;
+        Assert.True(thanh is { Visible: true } && thanh.Parent == c.Doc<Control>("_vung"));
+        Assert.Equal(anh, c.Anh());
+    }
+
     // Job 50: opening an .ecfg needs an open Cummins .xcal image; with an .ols open the user is
     // told so ("Import .ecfg" box) and the map list stays. Opening a script file shows the script
     // dialog with its planned changes; cancelled, no byte changes.

@@ -14,6 +14,17 @@ sealed class CuaSoThu : IDisposable
     public readonly ThuMucTam Tam = new();
     public readonly MapEditorForm F;
 
+    /// <summary>xunit runs a shadow copy of SolbeVel.exe; Mono looks for the Windows-call stand-in
+    /// (App.config's dllmap) beside that copy, so the library goes there too.</summary>
+    static CuaSoThu()
+    {
+        const string ten = "libmiroviawin32.so";
+        var asm = typeof(MapEditorForm).Assembly;
+        var goc = Path.Combine(Path.GetDirectoryName(new Uri(asm.CodeBase).LocalPath)!, ten);
+        var bong = Path.Combine(Path.GetDirectoryName(asm.Location)!, ten);
+        if (File.Exists(goc) && !File.Exists(bong)) File.Copy(goc, bong);
+    }
+
     public CuaSoThu()
     {
         CauHinh.DuongDan = Tam["settings.json"];

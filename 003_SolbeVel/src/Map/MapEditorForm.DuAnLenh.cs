@@ -221,6 +221,8 @@ internal sealed partial class MapEditorForm
             var c = CauHinh.HienTai;
             long o = OffsetNoi(nguon.DuAn, c.NoiCachOffset, c.NoiByteTruoc, c.NoiByteSau) ?? OffsetNoi(nguon.DuAn, 3, 0, 0) ?? 0;
             NoiTheoLuaChon(_duAn, nguon.DuAn, o, c.NoiSoTrai, c.NoiSoPhai);
+            // A manual connection is prepared in 2d, the two windows one above the other (KetNoiDuAn.ThuCong).
+            if (_ketNoi is { } kn) { kn.ThuCong = true; TrongDuAn(kn.A, () => DatCheDoHex(1, tuLenhXem: true)); }
             _wb.Log(TEN + " (manual): connected with " + nguon.Ten + " — transfer the changes with the Connect bar.");
             return;
         }

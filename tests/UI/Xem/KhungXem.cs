@@ -19,17 +19,6 @@ sealed class KhungXem : IDisposable
     public readonly List<string> NhatKy = new();
     public MapEditorForm F => C.F;
 
-    /// <summary>xunit runs a shadow copy of SolbeVel.exe; Mono looks for the Windows-call stand-in
-    /// (App.config's dllmap) beside that copy, so the library goes there too.</summary>
-    static KhungXem()
-    {
-        const string ten = "libmiroviawin32.so";
-        var asm = typeof(MapEditorForm).Assembly;
-        var goc = Path.Combine(Path.GetDirectoryName(new Uri(asm.CodeBase).LocalPath)!, ten);
-        var bong = Path.Combine(Path.GetDirectoryName(asm.Location)!, ten);
-        if (File.Exists(goc) && !File.Exists(bong)) File.Copy(goc, bong);
-    }
-
     public KhungXem()
     {
         CauHinh.Luu(new CauHinh());

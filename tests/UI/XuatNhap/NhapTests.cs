@@ -290,7 +290,7 @@ public class NhapTests
     {
         var (c, log) = XN.MoOls("nguon.ols");
         using var _c = c;
-        File.WriteAllBytes(c.Tam["dich.ols"], DuAn.TaoOls.Mau().Dung());
+        File.WriteAllBytes(c.Tam["dich.ols"], MiroviaTune.Tests.DuAn.TaoOls.Mau().Dung());
         c.F.OpenPathSync(c.Tam["dich.ols"]);
         CuaSoThu.Cho();
         var anh = c.Anh().ToArray();
@@ -308,6 +308,7 @@ public class NhapTests
         Assert.NotNull(c.Doc<object?>("_ketNoi"));
         var thanh = c.Doc<Control>("_cmpConnect").Parent;
         Assert.True(thanh is { Visible: true } && thanh.Parent == c.Doc<Control>("_vung"));
+        Assert.Equal(1, c.Doc<int>("_hexMode"));        // prepared in 2d
         Assert.Equal(anh, c.Anh());
     }
 

@@ -123,7 +123,7 @@ internal sealed partial class MapEditorForm
     {
         if (_khacBiet is not CuaSoKhacBiet k || k.IsDisposed || _hex == null || _pr?.Image is not { } anh) return;
         var (_, pham, map, _, le) = DocKhacBiet(k);
-        int coO = _hex.Elem is 1 or 2 or 4 ? _hex.Elem : 1;
+        int coO = CoOKhacBiet;
         // The window's scope: the visible rows, the selection, the open map, or the whole hexdump.
         (long Tu, long Den)? vung = k.PhamViChon switch
         {

@@ -14,6 +14,9 @@ internal sealed partial class MapEditorForm : Form
     /// <summary>The number base of the differences: as the hexdump shows its cells.</summary>
     private CuaSoKhacBiet.CoSo CoSoKhacBiet => _hex is { HexBase: true } ? CuaSoKhacBiet.CoSo.Hex : CuaSoKhacBiet.CoSo.ThapPhan;
 
+    /// <summary>The cell width the differences are listed in: the hexdump's, where it is 1, 2 or 4 bytes.</summary>
+    private int CoOKhacBiet => _hex.Elem is 1 or 2 or 4 ? _hex.Elem : 1;
+
     /// <summary>The differences to print: the rows of the open Differences window, or else the
     /// whole hexdump against the reference; with the scope line, map, cell width and decimals.</summary>
     private (List<DongKhacBiet> ds, string? pham, OlsMap? map, int coO, int? leSoThuc) DocKhacBiet(CuaSoKhacBiet? k)
@@ -29,7 +32,7 @@ internal sealed partial class MapEditorForm : Form
             };
             return (k.Hang.ToList(), pham + " · " + KhacBiet.TieuDe(_moc), map, k.CoO, LeSoThucKhacBiet);
         }
-        int coO = _hex.Elem is 1 or 2 or 4 ? _hex.Elem : 1;
+        int coO = CoOKhacBiet;
         var ds = KhacBiet.Bang(Moc, _pr!.Image, 0, KhacBiet.MAC_DINH_MAX, 0, coO, _hex.Be, _hex.Signed, 0, 0, _hex.SoThuc);
         return (ds, "Range: the whole hexdump · " + KhacBiet.TieuDe(_moc), map, coO, LeSoThucKhacBiet);
     }

@@ -37,15 +37,7 @@ public class KhoiDongTests
     public void TatWindows()
     {
         using var c = TroGiupDuAn.Mo();
-        var bin = c.Tam["ecu.bin"];
-        File.WriteAllBytes(bin, TroGiupDuAn.Anh());
-        c.F.HopNhapDuAnThay = d =>
-        {
-            d.DuongDan.Text = bin; d.Xong();
-            CuaSoThu.ChoDen(() => d.DialogResult == DialogResult.OK || !d.DangDoc && d.LoiDoc != null);
-            return d.DialogResult;
-        };
-        c.Bam("&New…");
+        c.TaoMoi();
         File.WriteAllBytes(c.Tam["v2.bin"], TroGiupDuAn.Anh(0x800, 3));
         c.NhapVersion(c.Tam["v2.bin"]);
         Assert.False(c.F.ChoPhepTatWindows());

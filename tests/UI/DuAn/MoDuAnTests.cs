@@ -12,15 +12,7 @@ public class MoDuAnTests
     /// <summary>A project in the store (through Project ▸ New…), then every project closed.</summary>
     static string DuAnTrongKho(CuaSoThu c, byte[] anh)
     {
-        var bin = c.Tam["ecu.bin"];
-        File.WriteAllBytes(bin, anh);
-        c.F.HopNhapDuAnThay = d =>
-        {
-            d.DuongDan.Text = bin; d.Xong();
-            CuaSoThu.ChoDen(() => d.DialogResult == DialogResult.OK || !d.DangDoc && d.LoiDoc != null);
-            return d.DialogResult;
-        };
-        c.Bam("&New…");
+        c.TaoMoi(anh);
         c.Bam("Close all without saving");
         return Assert.Single(Directory.GetFiles(KhoProject.Goc, "*.rignostune"));
     }

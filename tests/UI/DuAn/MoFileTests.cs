@@ -73,15 +73,7 @@ public class MoFileTests
         Assert.True(File.Exists(ols));
         Assert.NotNull(c.Pr());
 
-        var bin = c.Tam["ecu.bin"];
-        File.WriteAllBytes(bin, TroGiupDuAn.Anh());
-        c.F.HopNhapDuAnThay = d =>
-        {
-            d.DuongDan.Text = bin; d.Xong();
-            CuaSoThu.ChoDen(() => d.DialogResult == DialogResult.OK || !d.DangDoc && d.LoiDoc != null);
-            return d.DialogResult;
-        };
-        c.Bam("&New…");
+        c.TaoMoi();
         var kho = c.Doc<LoadedImage>("_img").Path;
         Assert.True(KhoProject.NamTrongKho(kho));
         c.Bam("Close + delete project");

@@ -75,6 +75,22 @@ static class TroGiupDuAn
         return b;
     }
 
+    /// <summary>Project ▸ New…: writes <paramref name="anh"/> (a sample image when null) as
+    /// <paramref name="ten"/> and imports it through the wizard's Finish; returns the file's path.</summary>
+    public static string TaoMoi(this CuaSoThu c, byte[]? anh = null, string ten = "ecu.bin")
+    {
+        var bin = c.Tam[ten];
+        File.WriteAllBytes(bin, anh ?? Anh());
+        c.F.HopNhapDuAnThay = d =>
+        {
+            d.DuongDan.Text = bin; d.Xong();
+            CuaSoThu.ChoDen(() => d.DialogResult == DialogResult.OK || !d.DangDoc && d.LoiDoc != null);
+            return d.DialogResult;
+        };
+        c.Bam("&New…");
+        return bin;
+    }
+
     /// <summary>Import file → new version of the open project, through the wizard's Finish.</summary>
     public static void NhapVersion(this CuaSoThu c, string file)
     {

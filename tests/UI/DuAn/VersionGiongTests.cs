@@ -11,15 +11,7 @@ public class VersionGiongTests
 {
     static string MoiDuAn(CuaSoThu c, string ten, byte[] anh)
     {
-        var bin = c.Tam[ten];
-        File.WriteAllBytes(bin, anh);
-        c.F.HopNhapDuAnThay = d =>
-        {
-            d.DuongDan.Text = bin; d.Xong();
-            CuaSoThu.ChoDen(() => d.DialogResult == DialogResult.OK || !d.DangDoc && d.LoiDoc != null);
-            return d.DialogResult;
-        };
-        c.Bam("&New…");
+        c.TaoMoi(anh, ten: ten);
         c.F.HopNhapDuAnThay = null;
         return c.Doc<LoadedImage>("_img").Path;
     }

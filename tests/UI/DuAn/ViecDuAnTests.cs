@@ -40,15 +40,7 @@ public class ViecDuAnTests
     public void Thoat_HoiLuu()
     {
         using var c = TroGiupDuAn.Mo();
-        var bin = c.Tam["ecu.bin"];
-        File.WriteAllBytes(bin, TroGiupDuAn.Anh());
-        c.F.HopNhapDuAnThay = d =>
-        {
-            d.DuongDan.Text = bin; d.Xong();
-            CuaSoThu.ChoDen(() => d.DialogResult == DialogResult.OK || !d.DangDoc && d.LoiDoc != null);
-            return d.DialogResult;
-        };
-        c.Bam("&New…");
+        c.TaoMoi();
         File.WriteAllBytes(c.Tam["v2.bin"], TroGiupDuAn.Anh(0x800, 3));
         c.NhapVersion(c.Tam["v2.bin"]);
         var ols = c.MoOls();
@@ -69,15 +61,7 @@ public class ViecDuAnTests
     public void CuuDuAn()
     {
         using var c = TroGiupDuAn.Mo();
-        var bin = c.Tam["ecu.bin"];
-        File.WriteAllBytes(bin, TroGiupDuAn.Anh());
-        c.F.HopNhapDuAnThay = d =>
-        {
-            d.DuongDan.Text = bin; d.Xong();
-            CuaSoThu.ChoDen(() => d.DialogResult == DialogResult.OK || !d.DangDoc && d.LoiDoc != null);
-            return d.DialogResult;
-        };
-        c.Bam("&New…");
+        c.TaoMoi();
         var kho = c.Doc<LoadedImage>("_img").Path;
         c.Bam("Close all without saving");
         var bao = new List<string>();
@@ -109,15 +93,7 @@ public class ViecDuAnTests
         using var c = TroGiupDuAn.Mo();
         GiayPhepApp.NapLucMoApp();
         TroGiupDuAn.CauHinhMoi(ch => { ch.TuLuu = true; ch.TuLuuPhut = 1; ch.TuLuuHoi = true; });
-        var bin = c.Tam["ecu.bin"];
-        File.WriteAllBytes(bin, TroGiupDuAn.Anh());
-        c.F.HopNhapDuAnThay = d =>
-        {
-            d.DuongDan.Text = bin; d.Xong();
-            CuaSoThu.ChoDen(() => d.DialogResult == DialogResult.OK || !d.DangDoc && d.LoiDoc != null);
-            return d.DialogResult;
-        };
-        c.Bam("&New…");
+        c.TaoMoi();
         var kho = c.Doc<LoadedImage>("_img").Path;
         File.WriteAllBytes(c.Tam["v2.bin"], TroGiupDuAn.Anh(0x800, 3));
         c.NhapVersion(c.Tam["v2.bin"]);

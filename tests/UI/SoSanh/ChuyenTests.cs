@@ -58,12 +58,7 @@ public class ChuyenTests
     public void ChepMoiKhacBiet_TuFileB()
     {
         using var h = new HaiDuAn();
-        var a = h.Mo("a.ols", HaiDuAn.Ols());
-        var b = h.Anh(a);
-        b[0x42] ^= 0xFF;
-        File.WriteAllBytes(h.C.Tam["b.bin"], b);
-        h.F.OpenCompare(h.C.Tam["b.bin"]);
-        CuaSoThu.Cho();
+        var (a, _) = h.MoVoiFileB();
         var truoc = h.Anh(a);
         using (var hoi = new KhiHop<Form>(f => f.Controls.OfType<Button>().First(n => n.Text.Replace("&", "") == "Yes").PerformClick()))
         {

@@ -47,6 +47,19 @@ sealed class HaiDuAn : IDisposable
         return C.Doc<DuAnMo>("_duAn");
     }
 
+    /// <summary>Opens a.ols and, as file B beside it (embedded compare), the same image with the byte
+    /// at 0x42 changed; returns A's project and B's bytes.</summary>
+    public (DuAnMo A, byte[] B) MoVoiFileB()
+    {
+        var a = Mo("a.ols", Ols());
+        var b = Anh(a);
+        b[0x42] ^= 0xFF;
+        File.WriteAllBytes(C.Tam["b.bin"], b);
+        F.OpenCompare(C.Tam["b.bin"]);
+        CuaSoThu.Cho();
+        return (a, b);
+    }
+
     /// <summary>A opens <paramref name="a"/>, B opens <paramref name="b"/>, then A is the working project again.</summary>
     public void MoHai(byte[] a, byte[] b, string duoiB = ".ols")
     {

@@ -16,12 +16,7 @@ public class SoSanhTests
     public void MoFileB_HienCanhNhau()
     {
         using var h = new HaiDuAn();
-        var a = h.Mo("a.ols", HaiDuAn.Ols());
-        var b = h.Anh(a);
-        b[0x42] ^= 0xFF;
-        File.WriteAllBytes(h.C.Tam["b.bin"], b);
-        h.F.OpenCompare(h.C.Tam["b.bin"]);
-        CuaSoThu.Cho();
+        var (a, b) = h.MoVoiFileB();
         Assert.Equal(b, h.Doc<HexView>(a, "_hex2").Data);
         Assert.Equal(new List<(long, int)> { (0x42, 1) }, h.Doc<List<(long, int)>>(a, "_diffs"));
         Assert.StartsWith("B: b.bin", h.Doc<ToolStripLabel>(a, "_cmpFile").Text);
@@ -35,12 +30,7 @@ public class SoSanhTests
     public void DoiVai_AB()
     {
         using var h = new HaiDuAn();
-        var a = h.Mo("a.ols", HaiDuAn.Ols());
-        var b = h.Anh(a);
-        b[0x42] ^= 0xFF;
-        File.WriteAllBytes(h.C.Tam["b.bin"], b);
-        h.F.OpenCompare(h.C.Tam["b.bin"]);
-        CuaSoThu.Cho();
+        var (a, b) = h.MoVoiFileB();
         var anhA = h.Anh(a);
         h.Nut("Swap A ↔ B").PerformClick();
         CuaSoThu.Cho();

@@ -54,6 +54,20 @@ sealed class CuaSoThu : IDisposable
     static FieldInfo Truong(string ten) => typeof(MapEditorForm).GetField(ten, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
         ?? throw new MissingFieldException(nameof(MapEditorForm), ten);
 
+    /// <summary>The main-menu item built with the English name <paramref name="ten"/> (or showing it
+    /// as its text), searched below <paramref name="trong"/> when given.</summary>
+    public ToolStripMenuItem Muc(string ten, ToolStripItemCollection? trong = null)
+    {
+        ToolStripMenuItem? Tim(ToolStripItemCollection ds)
+        {
+            foreach (var mi in ds.OfType<ToolStripMenuItem>())
+                if (mi.Name == ten || mi.Text == ten) return mi;
+                else if (mi.HasDropDownItems && Tim(mi.DropDownItems) is { } con) return con;
+            return null;
+        }
+        return Tim(trong ?? F.MainMenuStrip!.Items) ?? throw new KeyNotFoundException("no menu item " + ten);
+    }
+
     /// <summary>The texts of every node of the map list.</summary>
     public List<string> DongCay()
     {

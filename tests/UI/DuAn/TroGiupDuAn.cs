@@ -23,19 +23,6 @@ static class TroGiupDuAn
         return c;
     }
 
-    /// <summary>The main-menu item built with the English text <paramref name="ten"/>.</summary>
-    public static ToolStripMenuItem Muc(this CuaSoThu c, string ten)
-    {
-        ToolStripMenuItem? Tim(ToolStripItemCollection ds)
-        {
-            foreach (var mi in ds.OfType<ToolStripMenuItem>())
-                if (mi.Name == ten) return mi;
-                else if (Tim(mi.DropDownItems) is { } con) return con;
-            return null;
-        }
-        return Tim(c.F.MainMenuStrip!.Items) ?? throw new ArgumentException("no menu item " + ten);
-    }
-
     /// <summary>Clicks a menu item as the user does, then lets the window settle.</summary>
     public static void Bam(this CuaSoThu c, string ten)
     {

@@ -13,12 +13,14 @@ namespace MiroviaTune.Tests.UI.Map;
 sealed class BanThu : IDisposable
 {
     public readonly CuaSoThu C = new();
-    public readonly List<string> NhatKy = new();
+    public readonly List<string> NhatKy;
     public MapEditorForm F => C.F;
 
     public BanThu()
     {
-        C.Dat("_wb", new GhiNhatKy(C.Doc<IWorkbench>("_wb"), NhatKy));
+        var ghi = new SoGhi(C.Doc<IWorkbench>("_wb"));
+        C.Dat("_wb", ghi);
+        NhatKy = ghi.Dong;
         F.HopMeoThay = _ => false;   // the tips that come up on opening a file stay closed
     }
 
@@ -43,16 +45,7 @@ sealed class BanThu : IDisposable
 
     /// <summary>The item of the main menu with this English name (the name it was built with).</summary>
     public ToolStripMenuItem Muc(string ten)
-    {
-        ToolStripMenuItem? Tim(ToolStripItemCollection ds)
-        {
-            foreach (var mi in ds.OfType<ToolStripMenuItem>())
-                if (mi.Name == ten) return mi;
-                else if (mi.HasDropDownItems && Tim(mi.DropDownItems) is { } con) return con;
-            return null;
-        }
-        return Tim(F.MainMenuStrip!.Items) ?? throw new KeyNotFoundException(ten);
-    }
+        => C.Muc(ten);
 
     /// <summary>Clicks a menu item as the user does and lets the window settle.</summary>
     public void Bam(string ten) { Muc(ten).PerformClick(); CuaSoThu.Cho(); }
@@ -74,23 +67,6 @@ sealed class BanThu : IDisposable
     /// <summary>Clicks a button of a dialog that is not shown (PerformClick needs a visible button).</summary>
     public static void Nhan(Button nut)
         => typeof(Button).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(nut, new object[] { EventArgs.Empty });
-
-    /// <summary>The window's workbench, with every log line kept.</summary>
-    sealed class GhiNhatKy(IWorkbench goc, List<string> ds) : IWorkbench
-    {
-        public IWin32Window Window => goc.Window;
-        public string[] TuneFiles() => goc.TuneFiles();
-        public string[] AllFiles() => goc.AllFiles();
-        public string[] SelectedPaths() => goc.SelectedPaths();
-        public void Log(string s) { lock (ds) ds.Add(s); }
-        public void SetChecksum(string path, string val) => goc.SetChecksum(path, val);
-        public void AddFiles(IEnumerable<string> paths) => goc.AddFiles(paths);
-        public void RefreshFileRows() => goc.RefreshFileRows();
-        public void RunLong(string title, Action work, Action? done = null) => goc.RunLong(title, work, done);
-        public void Progress(string text) => goc.Progress(text);
-        public bool Cancelled => goc.Cancelled;
-        public bool Busy => goc.Busy;
-    }
 }
 
 /// <summary>

@@ -57,16 +57,7 @@ sealed class BanSua : IDisposable
 
     /// <summary>The main-menu item built with the English text <paramref name="ten"/>.</summary>
     public ToolStripMenuItem Muc(string ten)
-    {
-        ToolStripMenuItem? Tim(ToolStripItemCollection ds)
-        {
-            foreach (var mi in ds.OfType<ToolStripMenuItem>())
-                if (mi.Name == ten) return mi;
-                else if (mi.HasDropDownItems && Tim(mi.DropDownItems) is { } con) return con;
-            return null;
-        }
-        return Tim(F.MainMenuStrip!.Items) ?? throw new ArgumentException(ten);
-    }
+        => C.Muc(ten);
 
     /// <summary>Clicks the main-menu item <paramref name="ten"/>, its menu opened first as a user
     /// does (DropDownOpening refreshes the items).</summary>

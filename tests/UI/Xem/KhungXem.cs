@@ -16,13 +16,15 @@ namespace MiroviaTune.Tests.UI.Xem;
 sealed class KhungXem : IDisposable
 {
     public readonly CuaSoThu C = new();
-    public readonly List<string> NhatKy = new();
+    public readonly List<string> NhatKy;
     public MapEditorForm F => C.F;
 
     public KhungXem()
     {
         CauHinh.Luu(new CauHinh());
-        C.Dat("_wb", new GhiNhatKy(C.Doc<IWorkbench>("_wb"), NhatKy));
+        var ghi = new SoGhi(C.Doc<IWorkbench>("_wb"));
+        C.Dat("_wb", ghi);
+        NhatKy = ghi.Dong;
         F.HopMeoThay = _ => false;
     }
 
@@ -54,17 +56,7 @@ sealed class KhungXem : IDisposable
 
     /// <summary>The item of the main menu with this English name (inside the top menu <paramref name="trong"/>).</summary>
     public ToolStripMenuItem Muc(string ten, string? trong = null)
-    {
-        ToolStripMenuItem? Tim(ToolStripItemCollection ds)
-        {
-            foreach (var mi in ds.OfType<ToolStripMenuItem>())
-                if (mi.Name == ten) return mi;
-                else if (mi.HasDropDownItems && Tim(mi.DropDownItems) is { } con) return con;
-            return null;
-        }
-        var goc = trong == null ? F.MainMenuStrip!.Items : Muc(trong).DropDownItems;
-        return Tim(goc) ?? throw new KeyNotFoundException(ten);
-    }
+        => C.Muc(ten, trong == null ? null : Muc(trong).DropDownItems);
 
     /// <summary>Opens a top menu as the user does (its items get their states), then closes it.</summary>
     public ToolStripMenuItem MoMenu(string ten)
@@ -127,22 +119,5 @@ sealed class KhungXem : IDisposable
         bool song = !F.IsDisposed;
         C.Dispose();
         Assert.True(song, "the window closed itself during the test");
-    }
-
-    /// <summary>The window's workbench, with every log line kept.</summary>
-    sealed class GhiNhatKy(IWorkbench goc, List<string> ds) : IWorkbench
-    {
-        public IWin32Window Window => goc.Window;
-        public string[] TuneFiles() => goc.TuneFiles();
-        public string[] AllFiles() => goc.AllFiles();
-        public string[] SelectedPaths() => goc.SelectedPaths();
-        public void Log(string s) { lock (ds) ds.Add(s); }
-        public void SetChecksum(string path, string val) => goc.SetChecksum(path, val);
-        public void AddFiles(IEnumerable<string> paths) => goc.AddFiles(paths);
-        public void RefreshFileRows() => goc.RefreshFileRows();
-        public void Progress(string text) => goc.Progress(text);
-        public bool Cancelled => goc.Cancelled;
-        public bool Busy => goc.Busy;
-        public void RunLong(string title, Action work, Action? done = null) => goc.RunLong(title, work, done);
     }
 }

@@ -9,25 +9,6 @@ using Xunit;
 
 namespace MiroviaTune.Tests.UI.XuatNhap;
 
-/// <summary>The log lines of the window, kept while still reaching the program's own bench.</summary>
-sealed class SoGhi(IWorkbench goc) : IWorkbench
-{
-    public readonly List<string> Dong = new();
-    public IWin32Window Window => goc.Window;
-    public string[] TuneFiles() => goc.TuneFiles();
-    public string[] AllFiles() => goc.AllFiles();
-    public string[] SelectedPaths() => goc.SelectedPaths();
-    public void Log(string s) { lock (Dong) Dong.Add(s); goc.Log(s); }
-    public void SetChecksum(string path, string val) => goc.SetChecksum(path, val);
-    public void AddFiles(IEnumerable<string> paths) => goc.AddFiles(paths);
-    public void RefreshFileRows() => goc.RefreshFileRows();
-    public void RunLong(string title, Action work, Action? done = null) => goc.RunLong(title, work, done);
-    public void Progress(string text) => goc.Progress(text);
-    public bool Cancelled => goc.Cancelled;
-    public bool Busy => goc.Busy;
-    public string Het { get { lock (Dong) return string.Join("\n", Dong); } }
-}
-
 /// <summary>Helpers of the export/import tests: the window with its log recorded, menu items by
 /// their English name, the status line.</summary>
 static class XN
@@ -51,19 +32,6 @@ static class XN
         c.F.OpenPathSync(path);
         CuaSoThu.Cho();
         return (c, log);
-    }
-
-    /// <summary>The main menu item built with the English name (or text) <paramref name="ten"/>.</summary>
-    public static ToolStripMenuItem Muc(this CuaSoThu c, string ten)
-    {
-        ToolStripMenuItem? Tim(ToolStripItemCollection ds)
-        {
-            foreach (var mi in ds.OfType<ToolStripMenuItem>())
-                if (mi.Name == ten || mi.Text == ten) return mi;
-                else if (mi.HasDropDownItems && Tim(mi.DropDownItems) is { } con) return con;
-            return null;
-        }
-        return Tim(c.F.MainMenuStrip!.Items) ?? throw new InvalidOperationException("no menu item " + ten);
     }
 
     /// <summary>Clicks the menu item as the user does, then lets the window's messages run.</summary>

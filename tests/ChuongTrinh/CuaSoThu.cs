@@ -38,6 +38,15 @@ sealed class CuaSoThu : IDisposable
         Cho();
     }
 
+    /// <summary>Writes <paramref name="noiDung"/> to <paramref name="path"/> and opens it as the program does; returns the path.</summary>
+    public string Mo(string path, byte[] noiDung)
+    {
+        File.WriteAllBytes(path, noiDung);
+        F.OpenPathSync(path);
+        Cho();
+        return path;
+    }
+
     /// <summary>Lets the window's pending messages (layout, paint, posted completions) run.</summary>
     public static void Cho(int lan = 5) { for (int i = 0; i < lan; i++) { Application.DoEvents(); Thread.Sleep(10); } }
 

@@ -45,13 +45,7 @@ static class TroGiupDuAn
 
     /// <summary>Writes the sample project (or <paramref name="t"/>) as <paramref name="ten"/> and opens it.</summary>
     public static string MoOls(this CuaSoThu c, string ten = "thu.ols", TaoOls? t = null, string? thuMuc = null)
-    {
-        var path = Path.Combine(thuMuc ?? c.Tam.DuongDan, ten);
-        File.WriteAllBytes(path, (t ?? TaoOls.Mau()).Dung());
-        c.F.OpenPathSync(path);
-        CuaSoThu.Cho();
-        return path;
-    }
+        => c.Mo(Path.Combine(thuMuc ?? c.Tam.DuongDan, ten), (t ?? TaoOls.Mau()).Dung());
 
     /// <summary>A raw image of <paramref name="n"/> bytes that reads as an ECU binary.</summary>
     public static byte[] Anh(int n = 0x800, int hat = 1)

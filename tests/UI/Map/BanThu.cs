@@ -25,14 +25,7 @@ sealed class BanThu : IDisposable
     }
 
     /// <summary>Writes <paramref name="noiDung"/> as <paramref name="ten"/> in the temp folder and opens it.</summary>
-    public string Mo(string ten, byte[] noiDung)
-    {
-        var path = C.Tam[ten];
-        File.WriteAllBytes(path, noiDung);
-        F.OpenPathSync(path);
-        CuaSoThu.Cho();
-        return path;
-    }
+    public string Mo(string ten, byte[] noiDung) => C.Mo(C.Tam[ten], noiDung);
 
     /// <summary>The sample project (maps Tbl in Fuel, Curve, Value; Original and Stage 1).</summary>
     public string MoMau() => Mo("thu.ols", MiroviaTune.Tests.DuAn.TaoOls.Mau().Dung());

@@ -41,9 +41,7 @@ sealed class HaiDuAn : IDisposable
     /// <summary>Writes <paramref name="noiDung"/> as <paramref name="ten"/> and opens it as a new project, the working one.</summary>
     public DuAnMo Mo(string ten, byte[] noiDung)
     {
-        File.WriteAllBytes(C.Tam[ten], noiDung);
-        F.OpenPathSync(C.Tam[ten]);
-        CuaSoThu.Cho();
+        C.Mo(C.Tam[ten], noiDung);
         return C.Doc<DuAnMo>("_duAn");
     }
 

@@ -29,14 +29,7 @@ sealed class KhungXem : IDisposable
     }
 
     /// <summary>Writes the project (the sample by default) and opens it.</summary>
-    public string Mo(TaoOls? t = null, string ten = "thu.ols")
-    {
-        var path = C.Tam[ten];
-        File.WriteAllBytes(path, (t ?? TaoOls.Mau()).Dung());
-        F.OpenPathSync(path);
-        CuaSoThu.Cho();
-        return path;
-    }
+    public string Mo(TaoOls? t = null, string ten = "thu.ols") => C.Mo(C.Tam[ten], (t ?? TaoOls.Mau()).Dung());
 
     /// <summary>The sample project with more changes in Stage 1: Curve (0x80..0x83) 5 6 7 8 → 5 9 7 1,
     /// and the Curve's values again at 0xC0 in both versions.</summary>

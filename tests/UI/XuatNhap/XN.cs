@@ -27,10 +27,7 @@ static class XN
     public static (CuaSoThu C, SoGhi Log) MoOls(string ten = "mau.ols", byte[]? ols = null)
     {
         var (c, log) = Tao();
-        var path = c.Tam[ten];
-        File.WriteAllBytes(path, ols ?? MiroviaTune.Tests.DuAn.TaoOls.Mau().Dung());
-        c.F.OpenPathSync(path);
-        CuaSoThu.Cho();
+        c.Mo(c.Tam[ten], ols ?? MiroviaTune.Tests.DuAn.TaoOls.Mau().Dung());
         return (c, log);
     }
 

@@ -110,14 +110,7 @@ internal sealed partial class MapEditorForm
         NgatNoiNeuLienQuan(_duAn);
         CloseCompare();
         CloseAllPanes();
-        _cur = null; _vals = null;
-        _hex.CurrentMap = null;
-        _table.Rows.Clear();
-        _table.Columns.Clear();
-        _s3d.Clear();
-        XoaKhungDoi();
-        _stale2d = _stale3d = true;
-        _mapInfo.Text = "";
+        ClearWorkingMap();
         _moc = null; _lechMoc = 0; _anhMocLech = null;
         _hex.DungSaiMoc = _dungSaiMoc = 0;
         NgatMocSongCuaNguon();

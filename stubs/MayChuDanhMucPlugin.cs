@@ -19,7 +19,7 @@ internal static class MayChuDanhMucPlugin
         var nghe = new HttpListener();
         nghe.Prefixes.Add(u.GetLeftPart(UriPartial.Authority) + "/");
         try { nghe.Start(); }
-        catch (HttpListenerException) { return; } // the port is taken: another copy serves it
+        catch (Exception e) when (e is HttpListenerException or System.Net.Sockets.SocketException) { return; } // the port is taken: another copy serves it
         _nghe = nghe;
         _ = Task.Run(async () =>
         {

@@ -25,15 +25,20 @@ sealed class CuaSoThu : IDisposable
         if (File.Exists(goc) && !File.Exists(bong)) File.Copy(goc, bong);
     }
 
-    public CuaSoThu()
+    /// <param name="tao">Builds the window instead (the program's start, <c>MapEditorForm.TaoCuaSoChinh</c>).</param>
+    public CuaSoThu(Func<MapEditorForm>? tao = null)
     {
         CauHinh.DuongDan = Tam["settings.json"];
         KhoProject.GocThay = Tam["Projects"];
-        var loai = typeof(MapEditorForm).GetNestedType("LiveBench", BindingFlags.NonPublic)!;
-        var bench = (IWorkbench)Activator.CreateInstance(loai, true)!;
-        F = new MapEditorForm(bench);
-        loai.GetField("Host")!.SetValue(bench, F);
-        Dat("_hideOnClose", false);
+        if (tao != null) F = tao();
+        else
+        {
+            var loai = typeof(MapEditorForm).GetNestedType("LiveBench", BindingFlags.NonPublic)!;
+            var bench = (IWorkbench)Activator.CreateInstance(loai, true)!;
+            F = new MapEditorForm(bench);
+            loai.GetField("Host")!.SetValue(bench, F);
+            Dat("_hideOnClose", false);
+        }
         F.Show();
         Cho();
     }
@@ -60,7 +65,7 @@ sealed class CuaSoThu : IDisposable
     /// <summary>A field of the window that the test reads as a user sees it.</summary>
     public T Doc<T>(string ten) => (T)Truong(ten).GetValue(F)!;
     public void Dat(string ten, object? giaTri) => Truong(ten).SetValue(F, giaTri);
-    static FieldInfo Truong(string ten) => typeof(MapEditorForm).GetField(ten, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
+    public static FieldInfo Truong(string ten) => typeof(MapEditorForm).GetField(ten, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
         ?? throw new MissingFieldException(nameof(MapEditorForm), ten);
 
     /// <summary>The main-menu item built with the English name <paramref name="ten"/> (or showing it
@@ -88,7 +93,7 @@ sealed class CuaSoThu : IDisposable
 
     public void Dispose()
     {
-        F.Close();
+        if (!F.IsDisposed) F.Close();
         F.Dispose();
         KhoProject.GocThay = null!;
         Tam.Dispose();

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -8,17 +9,15 @@ namespace MiroviaTune.Tests.NenTang;
 
 /// <summary>
 /// Job 3: a safe write (GhiFileAnToan) cut off before its commit is finished, rolled back or reported
-/// at the next start, run as App.PhucHoiTruocKhiMo runs it (the WPF App class cannot load under Mono).
+/// at the next start.
 /// </summary>
 public class PhucHoiGhiTests
 {
-    /// <summary>App.PhucHoiTruocKhiMo: the record folder is set for later writes, then recovered.</summary>
+    /// <summary>The start's recovery (KhoiDong.PhucHoiTruocKhiMo, as App and Program run it) with its reports.</summary>
     static List<string> PhucHoiTruocKhiMo(string thuMuc)
     {
         var bao = new List<string>();
-        GhiFileAnToan.ThuMucGiaoDich = thuMuc;
-        try { GhiFileAnToan.PhucHoiDangDo(thuMuc, bao.Add); }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { bao.Add(thuMuc + "\n" + ex.Message); }
+        BeltaNix.App.KhoiDong.PhucHoiTruocKhiMo(thuMuc, bao.Add);
         return bao;
     }
 
@@ -108,5 +107,43 @@ public class PhucHoiGhiTests
             Assert.False(File.Exists(mat));
             return 0;
         });
+    }
+
+    // Jobs 3 and 1: the program started as users start it finishes an interrupted write before its
+    // window opens; a second copy started beside it comes up as well.
+    [Fact]
+    public void ChuongTrinh_HoanTatKhiMo_BanThuHaiCungChay()
+    {
+        using var d = new ThuMucTam();
+        var goc = Path.Combine(d.DuongDan, "MIROVIA Tune");
+        byte[] moi = [9, 8, 7];
+        var xong = d["xong.bin"];
+        File.WriteAllBytes(xong, [1]);
+        var ma = BienBanDo(Path.Combine(goc, "output-recovery"), xong, moi, true);
+        File.WriteAllBytes(xong + "." + ma + ".tmp", moi);
+        var exe = new Uri(typeof(MapEditorForm).Assembly.CodeBase).LocalPath;
+        Process Chay()
+        {
+            var p = new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false };
+            p.EnvironmentVariables["XDG_DATA_HOME"] = d.DuongDan;
+            return Process.Start(p)!;
+        }
+        int SoPhien() => Directory.Exists(Path.Combine(goc, "khoi-phuc")) ? Directory.GetDirectories(Path.Combine(goc, "khoi-phuc")).Length : 0;
+        static bool Cho(Func<bool> xong) { for (int i = 0; i < 600 && !xong(); i++) Thread.Sleep(100); return xong(); }
+        Process? a = null, b = null;
+        try
+        {
+            a = Chay();
+            Assert.True(Cho(() => SoPhien() == 1));
+            Assert.Equal(moi, File.ReadAllBytes(xong));
+            b = Chay();
+            Assert.True(Cho(() => SoPhien() == 2 || b.HasExited));
+            Assert.False(b.HasExited);
+            Assert.False(a.HasExited);
+        }
+        finally
+        {
+            foreach (var p in new[] { a, b }) { if (p is { HasExited: false }) p.Kill(); p?.Dispose(); }
+        }
     }
 }

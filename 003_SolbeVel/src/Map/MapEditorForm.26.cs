@@ -184,23 +184,17 @@ internal sealed partial class MapEditorForm : Form
         return null;
     }
 
-    public static void RunStandalone(string? path)
-    {
-        var bench = new LiveBench();
-        var f = new MapEditorForm(bench);
-        bench.Host = f;
-        f._hideOnClose = false;
-        // The file is opened after the form is shown, so the warning box has a visible owner.
-        if (!string.IsNullOrEmpty(path))
-            f.Shown += (_, _) => { try { f.OpenAny(path); } catch (Exception ex) { MessageBox.Show(f, ex.Message, "Open file", MessageBoxButtons.OK, MessageBoxIcon.Warning); } };
-        Application.Run(f);
-    }
+    public static void RunStandalone(string? path) => Application.Run(TaoCuaSoChinh(path));
 
     public static void Shot(string dir, float scale, string sample, string? peer = null)
     {
         Directory.CreateDirectory(dir);
         using var f = new MapEditorForm(new ShotBench());
         f._hideOnClose = false;
+        // Nothing may wait for a click here: no tip is shown, and an .ols with several versions
+        // opens at the version the chooser proposes.
+        f.HopMeoThay = _ => false;
+        f.HopChonVersionThay = _ => DialogResult.OK;
         f.WindowState = FormWindowState.Normal;
         f.ClientSize = new Size(1600, 950);
         if (Math.Abs(scale - 1f) > 0.01f) ScaleFonts(f, scale);

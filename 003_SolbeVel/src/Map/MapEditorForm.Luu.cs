@@ -39,6 +39,7 @@ internal sealed partial class MapEditorForm
         _daSuaTuLanLuu = false;
         _nhanChuaLuu = default;
         if (_duAn != null) QuenTuLuuSauKhiLuu(_duAn);
+        if (_duAn != null && !CoDoiChuaLuu) BoChup(_duAn);
         GhiGanDay();
         CapNhatTieuDe();
         CapNhatKhoaGhi();

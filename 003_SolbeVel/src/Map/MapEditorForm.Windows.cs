@@ -168,6 +168,7 @@ internal sealed partial class MapEditorForm
         var wHex = _wHex;
         int viTri = _cacDuAn.IndexOf(bo);
         _cacDuAn.Remove(bo);
+        BoChup(bo);
         // The remembered last pairing is forgotten when it involves the project being removed.
         if (_noiLanTruoc is { } cap && cap.Item1 != null && cap.Item2 != null
             && (ReferenceEquals(cap.Item1, bo) || ReferenceEquals(cap.Item2, bo)))
@@ -196,6 +197,7 @@ internal sealed partial class MapEditorForm
         if (!HoiLuuGop("quitting MIROVIA Tune")) return false;
         GhiGanDayKhiThoat();
         GhiPhienKhiThoat();
+        DongKhoiPhuc();
         return true;
     }
 

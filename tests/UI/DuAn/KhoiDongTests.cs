@@ -68,19 +68,29 @@ public class KhoiDongTests
         Assert.Equal(0, c.Pr()!.VersionMo);
     }
 
-    // Job 9: Shot renders the editor with a sample project as text, 2d and 3d pictures of the
-    // window's size.
+    // Job 9: on a fresh profile Shot renders the editor with a binary sample as text, 2d and 3d
+    // pictures of the window's size, and beside an .ols of two versions a compare picture, with no
+    // window waiting for a click.
     [Fact]
     public void ChupManHinh()
     {
         using var c = TroGiupDuAn.Mo();
-        TroGiupDuAn.CauHinhMoi(ch => ch.MeoTatHet = true);
+        TroGiupDuAn.CauHinhMoi();
+        var mau = MiroviaTune.Tests.DuAn.TaoOls.Mau();
+        var bin = c.Tam["ecu.bin"];
+        File.WriteAllBytes(bin, mau.Version[0].Anh);
         var ols = c.Tam["thu.ols"];
-        File.WriteAllBytes(ols, MiroviaTune.Tests.DuAn.TaoOls.Mau().Dung());
+        File.WriteAllBytes(ols, mau.Dung());
         var thu = c.Tam["shot"];
-        MapEditorForm.Shot(thu, 1f, ols);
+        var cho = new List<string>();
+        using var soi = new System.Windows.Forms.Timer { Interval = 100 };
+        soi.Tick += (_, _) => cho.AddRange(Application.OpenForms.Cast<Form>().Where(f => f.Modal).Select(f => f.Text));
+        soi.Start();
+        MapEditorForm.Shot(thu, 1f, bin, ols);
+        soi.Stop();
+        Assert.Empty(cho);
         var anh = Directory.GetFiles(thu, "*.png").Select(Path.GetFileName).OrderBy(x => x).ToArray();
-        Assert.Equal(new[] { "100-mapeditor-2d.png", "100-mapeditor-3d.png", "100-mapeditor-text.png" }, anh);
+        Assert.Equal(new[] { "100-mapeditor-2d.png", "100-mapeditor-3d.png", "100-mapeditor-compare.png", "100-mapeditor-text.png" }, anh.Where(a => !a!.Contains("delta")));
         using var b = new Bitmap(Path.Combine(thu, "100-mapeditor-text.png"));
         Assert.True(b.Width >= 1600 && b.Height >= 950);
     }

@@ -11,9 +11,9 @@ static class TroGiupDuAn
 {
     /// <summary>The window with the start-up tips answered and the file choosers cancelled, so no
     /// dialog waits for a user; any other modal window left open is closed after a few seconds.</summary>
-    public static CuaSoThu Mo()
+    public static CuaSoThu Mo(Func<MapEditorForm>? tao = null)
     {
-        var c = new CuaSoThu();
+        var c = new CuaSoThu(tao);
         c.F.HopMeoThay = _ => false;
         c.F.ChonFileNhapThay = _ => null;
         var gac = new System.Windows.Forms.Timer { Interval = 4000 };

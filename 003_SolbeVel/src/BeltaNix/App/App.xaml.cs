@@ -137,20 +137,14 @@ namespace BeltaNix.App
 
             base.OnStartup(e);
             // Interrupted writes outlive the process. Recover them before anything opens.
-            var thuMucGiaoDich = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MIROVIA Tune", "output-recovery");
+            var thuMucGiaoDich = KhoiDong.ThuMucGiaoDich;
             var baoLoi = new List<string>();
             // Must run before the main window exists, so no project is opened against a
             // half-written output.
-            PhucHoiTruocKhiMo(thuMucGiaoDich, baoLoi.Add);
+            KhoiDong.PhucHoiTruocKhiMo(thuMucGiaoDich, baoLoi.Add);
             if (baoLoi.Count > 0)
             {
-                System.Windows.MessageBox.Show(
-                    "Some interrupted outputs need attention. Keep the output files and backups.\n\n" +
-                    string.Join("\n\n", baoLoi) +
-                    $"\n\nProjects open normally. Writing to the files named above stays blocked until the record is resolved. " +
-                    $"Reconnect a missing drive and restart, or check the files yourself and then delete the record file (folder {thuMucGiaoDich}) " +
-                    "to stop this message.",
+                System.Windows.MessageBox.Show(KhoiDong.CauPhucHoi(baoLoi, thuMucGiaoDich),
                     "MIROVIA Tune - output recovery", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
             // Held until OnExit. Disposing it earlier lets go of the session lock while the
@@ -242,23 +236,6 @@ namespace BeltaNix.App
             if (files.Length == 0) return;
             try { w.MoNhieuFile(files); }
             catch (Exception ex) { XuLyLoi(ex); }
-        }
-
-        internal static void PhucHoiTruocKhiMo(string thuMuc, Action<string>? baoLoi = null)
-        {
-            // Set before recovery so later safe writes use the same record folder that was
-            // recovered.
-            SolbeVel.Map.GhiFileAnToan.ThuMucGiaoDich = thuMuc;
-            try
-            {
-                SolbeVel.Map.GhiFileAnToan.PhucHoiDangDo(thuMuc, baoLoi);
-            }
-            catch (Exception ex) when (baoLoi != null && ex is IOException or UnauthorizedAccessException)
-            {
-                // Only when a report callback is given. Without one, the IO error goes up to the
-                // caller.
-                baoLoi(thuMuc + "\n" + ex.Message);
-            }
         }
 
         /// <summary>

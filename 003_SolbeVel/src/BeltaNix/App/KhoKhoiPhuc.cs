@@ -26,6 +26,11 @@ internal sealed class KhoKhoiPhuc : IDisposable
     private const string DUOI_TT = ".json";
 
     private FileStream? _khoa;
+    /// <summary>
+    /// The session folders this process holds. Their lock file is not opened here again: under
+    /// Mono, closing any handle of it drops this process's byte-range lock.
+    /// </summary>
+    private static readonly HashSet<string> _phienMinh = new(StringComparer.Ordinal);
 
     internal string ThuMucPhien { get; }
 
@@ -53,6 +58,9 @@ internal sealed class KhoKhoiPhuc : IDisposable
         Directory.CreateDirectory(duong);
         var khoa = new FileStream(
             Path.Combine(duong, KHOA), FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None);
+        // A byte-range lock, unlike FileShare, is seen by other processes under Mono too.
+        khoa.Lock(0, 1);
+        lock (_phienMinh) _phienMinh.Add(Path.GetFullPath(duong));
         return new KhoKhoiPhuc(duong, khoa);
     }
 
@@ -132,6 +140,7 @@ internal sealed class KhoKhoiPhuc : IDisposable
     {
         _khoa?.Dispose();
         _khoa = null;
+        lock (_phienMinh) _phienMinh.Remove(Path.GetFullPath(ThuMucPhien));
     }
 
     // ------------------------------------------------------------------ quét / dọn
@@ -268,10 +277,12 @@ internal sealed class KhoKhoiPhuc : IDisposable
     {
         var khoa = Path.Combine(thuMucPhien, KHOA);
         if (!File.Exists(khoa)) return true; // thiếu lock: không có chứng minh còn sống
+        lock (_phienMinh) if (_phienMinh.Contains(Path.GetFullPath(thuMucPhien))) return false;
         try
         {
-            // Mở được với share=None: không tiến trình nào còn giữ khóa → phiên đã chết.
+            // Mở được với share=None và khóa được byte đầu: không tiến trình nào còn giữ khóa → phiên đã chết.
             using var giu = new FileStream(khoa, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+            giu.Lock(0, 1);
             return true;
         }
         catch (IOException) { return false; }

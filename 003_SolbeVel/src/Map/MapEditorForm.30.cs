@@ -180,6 +180,7 @@ namespace SolbeVel.Map
             p.Bar.Controls.Add(p.Shut, 3, 0);
             p.Controls.Add(p.Bar, 0, 0);
             p.Grid = NewGrid();
+            p.Grid.Dock = DockStyle.Fill;                      // the table fills row 1, not the grid's default size
             p.Kieu = Moc != null
                 ? HienChenh.KieuMacDinh(m) : KieuHienO.Goc; p.Them = HienChenh.MoBoHeSo(m) ? CheDoXem.SoSanh : CheDoXem.Thuc;
             p.CotBar = CotBarKhiMo(m);

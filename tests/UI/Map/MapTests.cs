@@ -59,6 +59,25 @@ public class MapTests
         Assert.False(b.Muc("Insert new &Hexdump").Enabled);
     }
 
+    // Job 77: the table fills its map window; after Maximize and Optimal size every cell is shown.
+    [Fact]
+    public void CuaSoMap_BangLapDayVaKichThuocToiUu()
+    {
+        using var b = new BanThu();
+        b.MoMau();
+        b.F.SelectMap(b.Map("Tbl"), true);
+        CuaSoThu.Cho();
+        var p = b.C.Doc<MapEditorForm.MapPane>("_active");
+        var g = p.Grid;
+        Assert.Equal(p.ClientSize.Width - p.Padding.Right, g.Right + g.Margin.Right);
+        Assert.Equal(p.ClientSize.Height - p.Padding.Bottom, g.Bottom + g.Margin.Bottom);
+        b.Bam("Maximize");
+        b.Bam("Optimal size");
+        Assert.Equal("Optimal size — the map window now shows every cell.", b.TrangThai);
+        Assert.Equal(g.Rows.Count, g.DisplayedRowCount(false));
+        Assert.Equal(g.Columns.Count, g.DisplayedColumnCount(false));
+    }
+
     // Job 78: a selection that crosses rows unaligned asks for the shape; the chosen 4 x 4 becomes a
     // new map definition in My maps, and no byte changes.
     [Fact]

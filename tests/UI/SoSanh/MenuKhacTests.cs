@@ -37,6 +37,24 @@ public class MenuKhacTests
         Assert.False(GiayPhepApp.Hoi("Edit data").Mo);
     }
 
+    // Job 125: the dialog fits a 1000 px screen: both groups take the width of their rows, so every
+    // row down to Close lies inside the dialog and on the screen.
+    [Fact]
+    public void GiayPhep_VuaManHinh()
+    {
+        using var h = new HaiDuAn();
+        Rectangle hop = default, dong = default;
+        using (new KhiHop<HopGiayPhep>(f =>
+        {
+            CuaSoThu.Cho();
+            var nut = (Button)f.CancelButton!;
+            (hop, dong) = (f.Bounds, nut.RectangleToScreen(nut.ClientRectangle));
+        }))
+            h.Menu("Miscellaneous", "Account & licence…").PerformClick();
+        Assert.InRange(hop.Height, 1, 1000);
+        Assert.InRange(dong.Bottom, hop.Top, Math.Min(hop.Bottom, 1000));
+    }
+
     // Job 126: Software updates shows this copy's version and says no server is contacted.
     [Fact]
     public void CapNhat_HienPhienBan()

@@ -105,9 +105,8 @@ internal sealed class HopGiayPhep : MiroviaForm
         static GroupBox KhungNhom(string title, params Control[] controls)
         {
             var ben = CotDoc();
-            ben.Dock = DockStyle.Fill;
             ben.Controls.AddRange(controls);
-            return new GroupBox
+            var nhom = new GroupBox
             {
                 Text = title,
                 AutoSize = true,
@@ -116,6 +115,10 @@ internal sealed class HopGiayPhep : MiroviaForm
                 Padding = new Padding(8),
                 Controls = { ben },
             };
+            // The column is placed below the caption, not docked: Mono sizes an AutoSize GroupBox from its
+            // children's bounds, so a Fill column kept it 200 px wide and grew it by a caption per layout.
+            ben.Location = new Point(nhom.Padding.Left, Ui.Body.Height + nhom.Padding.Top);
+            return nhom;
         }
         Text = Chu("Account & licence", "Tài khoản & giấy phép");
         FormBorderStyle = FormBorderStyle.FixedDialog;

@@ -203,6 +203,7 @@ internal static class MiroviaTheme
         internal Color Nen, Chu, VienNut, ReNut, NenBang, VachBang;
         internal Color[]? KieuBang;
         internal TabDrawMode VeThe;
+        internal TreeViewDrawMode VeCay;
         internal Size CoThe;
         internal ToolStripRenderMode KieuVe;
         internal ToolStripRenderer? VeThanh;
@@ -229,9 +230,10 @@ internal static class MiroviaTheme
         h.ChuRieng = DatRieng(c, nameof(Control.ForeColor)); h.Chu = c.ForeColor;
         if (c is Button n) { h.NutHeThong = n.UseVisualStyleBackColor; h.VienNut = n.FlatAppearance.BorderColor; h.ReNut = n.FlatAppearance.MouseOverBackColor; }
         if (c is TabControl t) { h.VeThe = t.DrawMode; h.CoThe = t.ItemSize; }
+        if (c is TreeView cay) h.VeCay = cay.DrawMode;
         // The renderer is kept only when it was a custom one. Any other mode is restored through
-        // RenderMode.
-        if (c is ToolStrip s) { h.KieuVe = s.RenderMode; h.VeThanh = s.RenderMode == ToolStripRenderMode.Custom ? s.Renderer : null; }
+        // RenderMode. A strip's colours are read through its own properties (see Apply).
+        if (c is ToolStrip s) { h.KieuVe = s.RenderMode; h.VeThanh = s.RenderMode == ToolStripRenderMode.Custom ? s.Renderer : null; h.Nen = s.BackColor; h.Chu = s.ForeColor; }
         if (c is DataGridView g)
         {
             h.NenBang = g.BackgroundColor; h.VachBang = g.GridColor; h.TieuDeBang = g.EnableHeadersVisualStyles;
@@ -257,10 +259,12 @@ internal static class MiroviaTheme
                 if (h.ChuRieng) root.ForeColor = h.Chu; else root.ResetForeColor();
                 if (root is Button n) { n.UseVisualStyleBackColor = h.NutHeThong; n.FlatAppearance.BorderColor = h.VienNut; n.FlatAppearance.MouseOverBackColor = h.ReNut; }
                 if (root is TabControl t) { t.DrawMode = h.VeThe; t.ItemSize = h.CoThe; }
+                if (root is TreeView cay) cay.DrawMode = h.VeCay;
                 if (root is ToolStrip s)
                 {
                     // A custom renderer that was never captured is left as it is.
                     if (h.KieuVe == ToolStripRenderMode.Custom) { if (h.VeThanh is not null) s.Renderer = h.VeThanh; } else s.RenderMode = h.KieuVe;
+                    s.BackColor = h.Nen; s.ForeColor = h.Chu;
                 }
                 if (root is DataGridView g && h.KieuBang is not null)
                 {
@@ -383,6 +387,23 @@ internal static class MiroviaTheme
                 if (root is ToolStrip observed) observed.ItemAdded += (_, _) => Apply(observed);
                 if (root is ToolStripDropDown opening) opening.Opening += (_, _) => Apply(opening);
                 if (root is ToolStripDropDown popup) popup.Opened += (_, _) => Apply(popup);
+                // Mono fills the selected row of a normally drawn tree with the system colours (a
+                // light box under the dark look's light text while the tree is not focused), so in
+                // the dark look the tree draws its rows itself. Trees with their own drawing are
+                // left alone.
+                if (root is TreeView cayVe && cayVe.DrawMode == TreeViewDrawMode.Normal)
+                {
+                    cayVe.DrawNode += (_, e) =>
+                    {
+                        var chon = cayVe.SelectedNode == e.Node && (cayVe.Focused || !cayVe.HideSelection);
+                        var nen = chon ? Selection : Canvas;
+                        using var but = new SolidBrush(nen);
+                        // Mono hands over the node's box moved 3 px right and 1 px down, after
+                        // filling the box itself white.
+                        e.Graphics.FillRectangle(but, Rectangle.Union(e.Bounds, e.Node.Bounds));
+                        TextRenderer.DrawText(e.Graphics, e.Node.Text, e.Node.NodeFont ?? cayVe.Font, e.Bounds, chon ? SelectedInk : Ink, nen, TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
+                    };
+                }
                 if (root is TabControl ownerTabs && root.Tag != CustomTabs)
                 {
                     ownerTabs.DrawItem += (_, e) =>
@@ -408,6 +429,7 @@ internal static class MiroviaTheme
             // KhoiPhuc.
             if (Enabled && !hook.CoGoc) GhiGoc(root, hook);
             if (Enabled && root is TabControl tabTheme && root.Tag != CustomTabs) tabTheme.DrawMode = TabDrawMode.OwnerDrawFixed;
+            if (Enabled && root is TreeView cayTheme && hook.VeCay == TreeViewDrawMode.Normal) cayTheme.DrawMode = Dark ? TreeViewDrawMode.OwnerDrawText : TreeViewDrawMode.Normal;
             if (Enabled) root.BackColor = root is VungMdi ? Workspace : root is MiroviaTitleStrip ? Dark ? Surface : Canvas : root is MenuStrip ? MenuSurface : root is ToolStrip and not ToolStripDropDown ? ToolbarSurface : control ? Canvas : Surface;
             if (Enabled) root.ForeColor = Ink;
             else if (root is MiroviaTitleStrip) root.BackColor = Canvas;
@@ -513,6 +535,10 @@ internal static class MiroviaTheme
                 if (Enabled && (strip.Renderer.GetType() == typeof(ToolStripProfessionalRenderer) || strip.Renderer is ToolStripSystemRenderer))
                     strip.Renderer = Ui.KieuThanh;
                 ApplyItems(strip.Items);
+                // Mono's ToolStrip keeps BackColor and ForeColor in fields of its own (properties
+                // that hide Control's), which the strip, its items and renderers paint with. They
+                // follow after the items have recorded the colour they inherit.
+                if (Enabled) { strip.BackColor = root.BackColor; strip.ForeColor = root.ForeColor; }
                 // The check margin is shown only when some item is, or can become, checked.
                 if (strip is ToolStripDropDownMenu popup) { popup.ShowImageMargin = true; popup.ShowCheckMargin = Enabled && popup.Items.OfType<ToolStripMenuItem>().Any(x => x.Checked || x.CheckOnClick); }
             }

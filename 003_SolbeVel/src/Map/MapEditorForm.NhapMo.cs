@@ -1,6 +1,7 @@
 using System.IO;
 using System.Text.Json;
 using BeltaNix.App;
+using SolbeVel.DinhDang;
 using SolbeVel.SoSanh;
 
 namespace SolbeVel.Map;
@@ -172,9 +173,10 @@ internal sealed partial class MapEditorForm
         items.Add(Lenh("Properties…", () => MoThuocTinhMap(m, true), help: "Shows and edits the properties of this map."));
     }
 
-    /// <summary>Project ▸ Export &amp;&amp; Import ▸ Import directory…: every file of the folder that passes the
-    /// filters goes into the project store (read only; files already in the store are skipped when
-    /// asked). Runs in the background.</summary>
+    /// <summary>Project ▸ Export &amp;&amp; Import ▸ Import directory…: the plan of the preview
+    /// (<see cref="NhapThuMuc.Lap"/>) is carried out, each planned project stored with its versions as
+    /// Project ▸ New stores one (read only; originals already in the store are skipped when asked).
+    /// Runs in the background.</summary>
     internal void MoNhapThuMuc()
     {
         TuyChonNhapThuMuc tc;
@@ -183,33 +185,39 @@ internal sealed partial class MapEditorForm
             if ((HopNhapThuMucThay?.Invoke(hop) ?? hop.ShowDialog(this)) != DialogResult.OK) return;
             tc = _tuyChonNhapThuMuc = hop.KetQua;
         }
-        int nhap = 0, daCo = 0;
-        var loi = new List<string>();
+        var kq = new KetQuaNhapThuMuc();
         _wb.RunLong("Import directory", () =>
         {
-            var cac = Directory.EnumerateFiles(tc.ThuMuc, "*", tc.ThuMucCon ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly)
-                .Where(f => (!tc.LocDuong || NhapThuMuc.Khop(Path.GetFileName(f), tc.MauDuong))
-                         && (!tc.LocAm || !NhapThuMuc.Khop(Path.GetFileName(f), tc.MauAm)))
-                .OrderBy(f => f, StringComparer.OrdinalIgnoreCase).ToList();
-            foreach (var f in cac)
+            var kh = NhapThuMuc.Lap(tc);
+            kq.BoQua.AddRange(kh.BoQua);
+            kq.SoTep = kh.BoQua.Count + kh.DuAn.Sum(d => 1 + d.Versions.Count);
+            foreach (var da in kh.DuAn)
             {
+                var f = da.Goc;
                 try
                 {
-                    var duLieu = KhoProject.DocDuLieu(f);
-                    if (duLieu.Length == 0) { loi.Add(Path.GetFileName(f) + ": no readable image"); continue; }
-                    if (tc.BoQuaDaCo && KhoProject.TimGiongHet(duLieu).Count > 0) { daCo++; continue; }
-                    KhoProject.Nhap(f, duLieu);
-                    nhap++;
+                    var anh = DocAnhNhapDuAn(f, LoaiFile.PhanMem, CachGhepVung.AngHung);
+                    var duLieu = KhoProject.DuLieuSo(anh);
+                    if (duLieu.Length == 0) { kq.Loi.Add((f, "no readable image")); continue; }
+                    if (tc.BoQuaDaCo && KhoProject.TimGiongHet(duLieu) is [var co, ..]) { kq.DaCo.Add((f, co.Ten)); continue; }
+                    // Stored as Project ▸ New stores a project (NhapDuAnMoi), so Project ▸ Open lists it.
+                    HoSoDuAn hs;
+                    using (var nguon = File.OpenRead(f)) hs = ImportProjectProperties.Create(anh, ImportProjectProperties.Detect(anh), f, nguon);
+                    foreach (var (v, ten) in da.Versions)
+                        try { TepDuAn.NhapThanhVersionMoi(hs, KhoProject.DocDuLieu(v), ten, HopNhapVersion.MoTaChuan(v, File.GetLastWriteTime(v), Environment.UserName, DateTime.Now)); }
+                        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or NotSupportedException or ArgumentException)
+                        { kq.Loi.Add((v, ex.Message)); }
+                    var kho = KhoProject.NhapNoiDung(TepDuAn.TaoNoiDung(hs), ".rignostune", f, hs.Du.Original,
+                        new LoadedImage { Image = hs.Du.Image, Project = hs.Du, Kind = "rignostune" }, tc.TenNguon ? Path.GetFileNameWithoutExtension(f) : null);
+                    kq.DaNhap.Add((kho, Path.GetFileName(f), hs.Du.Versions.Count - 1));
                 }
-                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or NotSupportedException)
-                { loi.Add(Path.GetFileName(f) + ": " + ex.Message); }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or NotSupportedException or ArgumentException)
+                { kq.Loi.Add((f, ex.Message)); }
             }
         }, () =>
         {
-            _wb.Log("Import directory " + tc.ThuMuc + ": " + nhap + " imported, " + daCo + " already in the store, " + loi.Count + " not readable.");
-            foreach (var l in loi.Take(50)) _wb.Log("   " + l);
-            Bao("Import directory: " + nhap + " files imported into the project store" + (daCo > 0 ? ", " + daCo + " already there" : "")
-                + (tc.NhanVersion ? " — each file as its own project (grouping into versions is not done here)." : "."));
+            _wb.Log(kq.ToanVan());
+            Bao(kq.TomTat);
         });
     }
 

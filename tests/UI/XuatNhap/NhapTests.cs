@@ -103,37 +103,43 @@ public class NhapTests
         Assert.DoesNotContain(c.Doc<OlsProject>("_pr").Maps, m => m.Name == "Renamed");
     }
 
-    // Job 36: Import directory copies each file of the folder that passes the filters into the
-    // project store; subfolders only when asked; the source files stay. (The store's file
-    // extensions and so its duplicate check rest on hidden strings, placeholders here.)
+    // Job 36: Import directory carries out the plan its preview shows: the .txt and .jpg are left
+    // out, the .mod becomes a version of the .ori's project, stored as Project ▸ New stores one
+    // under the source name, so Project ▸ Open lists it; imported again, "Skip data already in
+    // the store" finds it. The source files stay.
     [Fact]
     public void NhapThuMuc_VaoKho()
     {
         var (c, log) = XN.Tao();
         using var _c = c;
         var nguon = Directory.CreateDirectory(c.Tam["nguon"]).FullName;
-        Directory.CreateDirectory(Path.Combine(nguon, "con"));
-        byte[] A(int k) => Enumerable.Range(0, 4096).Select(i => (byte)(i * k + i / 7)).ToArray();
-        File.WriteAllBytes(Path.Combine(nguon, "a.bin"), A(3));
-        File.WriteAllBytes(Path.Combine(nguon, "b.ori"), A(5));
-        File.WriteAllBytes(Path.Combine(nguon, "e.dat"), A(9));
-        File.WriteAllBytes(Path.Combine(nguon, "con", "d.bin"), A(7));
+        var ori = Enumerable.Range(0, 4096).Select(i => (byte)(i * 3 + i / 7)).ToArray();
+        File.WriteAllBytes(Path.Combine(nguon, "ecu.ori"), ori);
+        File.WriteAllBytes(Path.Combine(nguon, "ecu.mod"), ori.Select(b => (byte)~b).ToArray());
+        File.WriteAllText(Path.Combine(nguon, "notes.txt"), "customer notes");
+        File.WriteAllBytes(Path.Combine(nguon, "photo.jpg"), new byte[100]);
+        string xem = "";
         c.F.HopNhapThuMucThay = hop =>
         {
             hop.ThuMuc.Text = nguon;
-            hop.ThuMucCon.Checked = hop.LocDuong.Checked = hop.NhanVersion.Checked = false;
-            hop.LocAm.Checked = true; hop.MauAm.Text = "*.ori";
-            return hop.LyDoChuaNhap() == null ? DialogResult.OK : DialogResult.Cancel;
+            hop.NhanVersion.Checked = hop.KhacDuoi.Checked = hop.TenNguon.Checked = true;
+            hop.BaoThay = s => xem = s;
+            hop.XemTruoc();
+            return DialogResult.OK;
         };
         c.Bam("Import directory…");
+        Assert.StartsWith("1 project(s) with 1 version(s); 2 file(s) skipped.", xem);
         Assert.True(CuaSoThu.ChoDen(() => c.TrangThai().StartsWith("Import directory:")), log.Het);
-        Assert.Equal("Import directory: 2 files imported into the project store.", c.TrangThai());
-        var kho = Directory.GetFiles(c.Tam["Projects"]).Select(File.ReadAllBytes).ToList();
-        Assert.Contains(kho, b => b.SequenceEqual(A(3)));
-        Assert.Contains(kho, b => b.SequenceEqual(A(9)));
-        Assert.DoesNotContain(kho, b => b.SequenceEqual(A(5)) || b.SequenceEqual(A(7)));
-        Assert.Equal(A(3), File.ReadAllBytes(Path.Combine(nguon, "a.bin")));
-        Assert.Equal(4, Directory.GetFiles(nguon, "*", SearchOption.AllDirectories).Length);
+        Assert.Equal("Import directory: 4 file(s) · 1 project(s) imported (1 version(s)) · 2 skipped.", c.TrangThai());
+        List<KhoProject.MucKho> ds = [];
+        c.F.HopMoDuAnThay = h => { ds = h.DongHien.ToList(); return DialogResult.Cancel; };
+        c.Bam("&Open…");
+        var muc = Assert.Single(ds);
+        Assert.Equal("ecu.rignostune", muc.Ten);
+        Assert.Equal(new[] { "Original", "mod" }, muc.TenVersion);
+        c.Bam("Import directory…");
+        Assert.True(CuaSoThu.ChoDen(() => c.TrangThai().Contains("0 project(s) imported · 1 already in the store")), log.Het);
+        Assert.Equal(ori, File.ReadAllBytes(Path.Combine(nguon, "ecu.ori")));
     }
 
     // Job 49: Import Damos & ASAP2 reads the A2L in the Damos dialog; only the ticked maps are

@@ -142,7 +142,7 @@ internal sealed partial class MapEditorForm
                 if (c.Tag is OlsMap m)
                 {
                     var doi = _changed.Contains(m);
-                    if (lc.TatCa || (lc.CoDoi && doi) || (lc.KhongDoi && !doi)) _chonCay.Add(c);
+                    if (!lc.CoDoi && !lc.KhongDoi || (lc.CoDoi && doi) || (lc.KhongDoi && !doi)) _chonCay.Add(c);
                 }
                 else Duyet(c);
             }

@@ -227,8 +227,9 @@ public class MapTests
         Assert.Equal(new[] { "Value", "Curve", "Tbl" }, TenMap(b));
     }
 
-    // Job 87: the folder menu's Select… picks the maps of the folder that have changes; Close all
-    // folders folds the folders, and the folder commands that do not exist yet are greyed.
+    // Job 87: the folder menu's Select… picks the maps of the project that have changes, or those
+    // that have none; Close all folders folds the folders, and the folder commands that do not
+    // exist yet are greyed.
     [Fact]
     public void ThuMucMap_ChonVaDongMo()
     {
@@ -239,10 +240,13 @@ public class MapTests
         var menu = new ContextMenuStrip();
         b.Goi("DungMenuThuMucMap", menu, fuel);
         Assert.False(menu.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == "New folder…").Enabled);
-        b.F.HopChonMapThay = h => { h.TrongThuMuc.Checked = true; h.CoDoi.Checked = true; return DialogResult.OK; };
+        b.F.HopChonMapThay = h => { h.TatCa.Checked = h.TrongDuAn.Checked = h.CoDoi.Checked = true; return DialogResult.OK; };
         Click(menu, "Select…");
         var chon = b.C.Doc<System.Collections.IEnumerable>("_chonCay").Cast<TreeNode>().Select(n => ((OlsMap)n.Tag).Name);
         Assert.Equal(new[] { "Tbl" }, chon);
+        b.F.HopChonMapThay = h => { h.CoDoi.Checked = false; h.KhongDoi.Checked = true; return DialogResult.OK; };
+        Click(menu, "Select…");
+        Assert.Equal(new[] { "Curve", "Value" }, chon);
         Click(menu, "Close all folders");
         Assert.False(fuel.IsExpanded);
     }

@@ -606,15 +606,15 @@ internal sealed partial class MapEditorForm : Form
             return false;
         }
 
-        string? ket = null;
+        string? ket = null, lyDo = null;
         // Copying back goes through the logged, single-step write path, covering only the map's
         // byte range.
         if (!BeltaNix.App.GiayPhepApp.ChayLenh("AI assistant: apply proposal",
             () => ket = ChepTuAnh(moi, "AI assistant", map.Addr, map.ByteLen, delta: 0,
                 what: $"assistant proposal for \"{map.Name}\""),
-            Bao) || ket is null)
+            s => lyDo = s) || ket is null)
         {
-            cau = "Not applied — see the status bar.";
+            cau = "Not applied — " + (lyDo ?? "see the status bar.");
             return false;
         }
 

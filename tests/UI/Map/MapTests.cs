@@ -11,7 +11,8 @@ namespace MiroviaTune.Tests.UI.Map;
 public class MapTests
 {
     // Job 76: no model service here, so the assistant's Help entry and toolbar button are left out;
-    // a proposal the user confirms still reaches the licence gate, which refuses it: nothing written.
+    // a proposal the user confirms still reaches the licence gate, which refuses it: nothing written,
+    // and the status line keeps the licence's reason.
     [Fact]
     public void TroLy_KhongCoMuc_DeXuatDungOCongGiayPhep()
     {
@@ -31,7 +32,7 @@ public class MapTests
         }
         finally { HopThaoTacTroLy.Thay = null!; }
         Assert.Equal(truoc, b.Anh);
-        Assert.StartsWith("AI assistant: Not applied", b.TrangThai);
+        Assert.Equal("AI assistant: Not applied — " + GiayPhepApp.Hoi("AI assistant: apply proposal").Cau, b.TrangThai);
     }
 
     // Job 77: a map opens from the hexdump cursor and from the map list, a second double-click

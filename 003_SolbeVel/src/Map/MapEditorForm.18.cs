@@ -188,10 +188,11 @@ namespace SolbeVel.Map
             for (int i = 0; i < _nutLoc.Length; i++)
             {
                 // The index is copied so each button's handler captures its own filter type and
-                // not the final loop value.
+                // not the final loop value. A click opens the filter menu under the button, Shift+click
+                // quick-toggles.
                 int loai = i;
                 var b = _nutLoc[i];
-                b.Click += (_, _) => DaoLocNhanh(loai);
+                b.Click += (_, _) => { if ((ModifierKeys & Keys.Shift) != 0) DaoLocNhanh(loai); else MenuLoc(loai).Show(b.Owner, new Point(b.Bounds.Left, b.Bounds.Bottom)); };
             }
             tat.Click += (_, _) => TatHetLoc();
             // Far right, beside "Off": the ▼ command menu

@@ -208,14 +208,18 @@ public class MapTests
         Assert.All(b.Pr.Maps, m => Assert.Equal(0, m.Gen));
     }
 
-    // Job 86: the bit width filter, the search field and the sort by name act on the list; Off
-    // brings every map back.
+    // Job 86: a click on the bit width button opens its filter menu under it; the filter, the
+    // search field and the sort by name act on the list; Off brings every map back.
     [Fact]
     public void DanhSachMap_LocTimSapXep()
     {
         using var b = new BanThu();
         b.MoMau();
-        var menu = b.F.MenuLoc(0);
+        var nut = b.C.Doc<ToolStripButton[]>("_nutLoc")[0];
+        nut.PerformClick();
+        var menu = b.C.Doc<ContextMenuStrip>("_menuLoc");
+        Assert.True(menu.Visible);
+        Assert.Equal(nut.Owner.PointToScreen(new System.Drawing.Point(nut.Bounds.Left, nut.Bounds.Bottom)), menu.Location);
         menu.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == "Bit width: Only 16 bit").PerformClick();
         Assert.Equal(new[] { "Tbl" }, TenMap(b));
         b.F.TatHetLoc();

@@ -53,7 +53,7 @@ internal sealed partial class HexView
     private string ChuO(long o)
     {
         var b = _showOrig ? MocHien : _data;
-        if (b == null || o < 0 || o + _elem > b.LongLength || _showOrig && NgoaiMienMocLech(o, _elem)) return "";
+        if (b == null || o < 0 || o + _elem > b.LongLength || _showOrig && !_gocGoc && NgoaiMienMocLech(o, _elem)) return "";
         int p = (int)o, e8 = _elem * 8;
         string Hex(ulong u) => u.ToString("X" + 2 * _elem, Inv);
         string Bin(long u) => Convert.ToString(e8 >= 64 ? u : u & ((1L << e8) - 1), 2).PadLeft(e8, '0');

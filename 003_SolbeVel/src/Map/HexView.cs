@@ -39,7 +39,7 @@ internal sealed partial class HexView : Control
 
     // ---- view settings
     private int _elem = 1, _perRow = 16, _precision = -1, _leading = -1, _soLe = -1, _dungSai;
-    private bool _be, _signed, _soThuc, _hexBase = true, _binary, _showOrig, _heat, _dynamic = true, _danhDauMap;
+    private bool _be, _signed, _soThuc, _hexBase = true, _binary, _showOrig, _gocGoc, _heat, _dynamic = true, _danhDauMap;
     private double _factor = 1, _doDoi, _dim = 1;
     private (double Min, double Max)? _vungBar;
     private BenPhai _benPhai = BenPhai.Bar;
@@ -143,7 +143,7 @@ internal sealed partial class HexView : Control
     /// <summary>The data changed outside the view (an edit in the other window).</summary>
     internal void RefreshData() { _cursor = KepConTro(_cursor); Doi(); }
 
-    private byte[]? MocHien => _moc ?? LayGocDuAn?.Invoke();
+    private byte[]? MocHien => _gocGoc ? LayGocDuAn?.Invoke() : _moc ?? LayGocDuAn?.Invoke();
     internal bool HasOriginal => MocHien != null;
     /// <summary>The reference the difference colours are measured against.</summary>
     internal byte[]? AnhMocSoSanh => MocHien;
@@ -153,7 +153,7 @@ internal sealed partial class HexView : Control
     internal bool ThieuMocDangDoc(long p, int n)
     {
         var m = MocHien;
-        return m == null || p < 0 || p + n > m.LongLength || NgoaiMienMocLech(p, n);
+        return m == null || p < 0 || p + n > m.LongLength || !_gocGoc && NgoaiMienMocLech(p, n);
     }
 
     /// <summary>[at, at + e) is not wholly inside the valid range of a shifted reference.</summary>
@@ -224,7 +224,9 @@ internal sealed partial class HexView : Control
     /// <summary>The fixed value range of bars and height colours.</summary>
     internal (double Min, double Max)? VungBar { get => _vungBar; set { _vungBar = value; Doi(); } }
     /// <summary>Show the reference's bytes instead of the data.</summary>
-    internal bool ShowOrig { get => _showOrig; set { _showOrig = value; Doi(); } }
+    internal bool ShowOrig { get => _showOrig; set { _showOrig = value; _gocGoc &= value; Doi(); } }
+    /// <summary>With <see cref="ShowOrig"/>: the project's own Original is shown, not the reference (Original original values).</summary>
+    internal bool GocGoc { get => _gocGoc; set { _gocGoc = value; Doi(); } }
     /// <summary>Values, difference or percent against the reference.</summary>
     internal KieuHienO KieuHien { get => _kieuHien; set { _kieuHien = value; Doi(); } }
     /// <summary>Which changes count: all, only increases or only decreases.</summary>
@@ -446,7 +448,7 @@ internal sealed partial class HexView : Control
     internal double NumAt(long o, bool goc)
     {
         var b = goc ? MocHien : _data;
-        if (b == null || o < 0 || o + _elem > b.LongLength || goc && NgoaiMienMocLech(o, _elem)) return double.NaN;
+        if (b == null || o < 0 || o + _elem > b.LongLength || goc && !_gocGoc && NgoaiMienMocLech(o, _elem)) return double.NaN;
         return Raw.Num(b, (int)o, _elem, _be, _signed, SoThuc);
     }
 

@@ -119,7 +119,7 @@ internal sealed partial class MapEditorForm : Form
     {
         MapPane { Them: CheDoXem.X1 or CheDoXem.Org or CheDoXem.OrgOrg } p => p.Them,
         MapPane p => TheoKieu(p.Kieu),
-        HexView h => h.ShowOrig ? CheDoXem.Org : TheoKieu(h.KieuHien),
+        HexView h => h.ShowOrig ? (h.GocGoc ? CheDoXem.OrgOrg : CheDoXem.Org) : TheoKieu(h.KieuHien),
         _ => CheDoXem.GiaTri,
     };
 

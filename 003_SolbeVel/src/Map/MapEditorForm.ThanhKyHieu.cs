@@ -102,7 +102,8 @@ internal sealed partial class MapEditorForm
         }
         else if (khung is HexView h)
         {
-            h.ShowOrig = v == CheDoXem.Org;
+            h.ShowOrig = v is CheDoXem.Org or CheDoXem.OrgOrg;
+            h.GocGoc = v == CheDoXem.OrgOrg;
             h.KieuHien = v == CheDoXem.Chenh ? KieuHienO.Chenh : v == CheDoXem.PhanTram ? KieuHienO.PhanTram : KieuHienO.GiaTri;
         }
         DongBoNutChenh();

@@ -152,6 +152,23 @@ public class CheDoXemTests
         Assert.Equal(KieuHienO.GiaTri, k.Hex.KieuHien);
     }
 
+    // Job 98: with a reference version chosen, Original values shows it in the hexdump and Original
+    // Original values the project's own Original.
+    [Fact]
+    public void OriginalOriginal_HexHienOriginalDuAn()
+    {
+        using var k = new KhungXem();
+        var t = TaoOls.Mau();
+        t.Version.Add(("Stage 2", "", (byte[])t.Version[1].Anh.Clone()));
+        k.Mo(t);
+        k.F.HopMocThay = h => { _ = h.Cay.Handle; h.Cay.SelectedNode = NutMoc(h.Cay.Nodes, "Stage 1"); return DialogResult.OK; };
+        k.Bam("Choose reference version…");
+        k.Bam("Original values");
+        Assert.Equal(127, k.So(0x40));
+        k.Bam("Original Original values");
+        Assert.Equal(255, k.So(0x40));
+    }
+
     // Job 99: View ▸ Choose reference version… compares with Stage 1 instead of the Original:
     // the cells differing from it are coloured, the others not; the choice is reported.
     [Fact]

@@ -95,7 +95,7 @@ internal static class MapImage
         return img;
     }
 
-    /// <summary>Tên và nội dung mục tệp đầu tiên khi <paramref name="d"/> là RAR, 7-Zip hoặc ZIP; null nếu không phải lưu trữ.</summary>
+    /// <summary>Tên và nội dung mục tệp đầu tiên khi <paramref name="d"/> là RAR, 7-Zip hoặc ZIP (gói .fl2: mục kịch bản mà <see cref="Fl2Package"/> chọn); null nếu không phải lưu trữ.</summary>
     private static (string Ten, byte[] NoiDung)? MucDauLuuTru(string path, byte[] d)
     {
         if (d.Length >= 7 && d[0] == (byte)'R' && d[1] == (byte)'a' && d[2] == (byte)'r' && d[3] == (byte)'!')
@@ -105,6 +105,12 @@ internal static class MapImage
         }
         if (SevenZip.Looks(path))
         {
+            if (string.Equals(Path.GetExtension(path), ".fl2", StringComparison.OrdinalIgnoreCase))
+            {
+                var goi = Fl2Package.Open(path);
+                if (!goi.Usable) throw new LoiDinhDang("The scenario package cannot be opened: " + goi.Why + ".");
+                return (goi.InnerName!, File.ReadAllBytes(goi.Inner!));
+            }
             var e = SevenZip.List(path).FirstOrDefault(x => !x.IsDir) ?? throw new LoiDinhDang("The 7-Zip archive holds no file.");
             return (e.Name, SevenZip.Extract(path, e.Name));
         }

@@ -58,6 +58,25 @@ public class MoFileTests
         Assert.Equal(chu, File.ReadAllText(hex));
     }
 
+    // Job 14: a .fl2 scenario package opens its scenario member, not the file before it; a package
+    // without a scenario is refused with the reason.
+    [Fact]
+    public void GoiFl2_MoMucKichBan()
+    {
+        using var c = TroGiupDuAn.Mo();
+        File.WriteAllText(c.Tam["a.txt"], "not the scenario");
+        File.WriteAllText(c.Tam["scen.fl2"], "H0 MODULE 1\r\nD0 0000 00112233\r\nH9 ABCD\r\n");
+        MiroviaTune.Tests.DinhNghia.CongCu.Chay("7z", "a -t7z goi.fl2 a.txt scen.fl2", c.Tam.DuongDan);
+        MiroviaTune.Tests.DinhNghia.CongCu.Chay("7z", "a -t7z rong.fl2 a.txt", c.Tam.DuongDan);
+        c.F.OpenPathSync(c.Tam["goi.fl2"]);
+        CuaSoThu.Cho();
+        Assert.Equal(File.ReadAllBytes(c.Tam["scen.fl2"]), c.Doc<HexView>("_hex").Data);
+        string? bao = null;
+        c.F.BaoLoiMoThay = s => bao = s;
+        c.F.OpenPathSync(c.Tam["rong.fl2"]);
+        Assert.Contains("no .fl2 member", bao);
+    }
+
     // Job 19: Close + delete project moves a store project out of the store after a Yes; a file
     // outside the store is refused and kept.
     [Fact]

@@ -11,7 +11,8 @@ namespace MiroviaTune.Tests.UI.Map;
 public class MapTests
 {
     // Job 76: no model service here, so the assistant's Help entry and toolbar button are left out;
-    // a proposal the user confirms still reaches the licence gate, which refuses it: nothing written.
+    // a proposal the user confirms still reaches the licence gate, which refuses it: nothing written,
+    // and the status line keeps the licence's reason.
     [Fact]
     public void TroLy_KhongCoMuc_DeXuatDungOCongGiayPhep()
     {
@@ -31,7 +32,7 @@ public class MapTests
         }
         finally { HopThaoTacTroLy.Thay = null!; }
         Assert.Equal(truoc, b.Anh);
-        Assert.StartsWith("AI assistant: Not applied", b.TrangThai);
+        Assert.Equal("AI assistant: Not applied — " + GiayPhepApp.Hoi("AI assistant: apply proposal").Cau, b.TrangThai);
     }
 
     // Job 77: a map opens from the hexdump cursor and from the map list, a second double-click
@@ -226,14 +227,18 @@ public class MapTests
         Assert.All(b.Pr.Maps, m => Assert.Equal(0, m.Gen));
     }
 
-    // Job 86: the bit width filter, the search field and the sort by name act on the list; Off
-    // brings every map back.
+    // Job 86: a click on the bit width button opens its filter menu under it; the filter, the
+    // search field and the sort by name act on the list; Off brings every map back.
     [Fact]
     public void DanhSachMap_LocTimSapXep()
     {
         using var b = new BanThu();
         b.MoMau();
-        var menu = b.F.MenuLoc(0);
+        var nut = b.C.Doc<ToolStripButton[]>("_nutLoc")[0];
+        nut.PerformClick();
+        var menu = b.C.Doc<ContextMenuStrip>("_menuLoc");
+        Assert.True(menu.Visible);
+        Assert.Equal(nut.Owner.PointToScreen(new System.Drawing.Point(nut.Bounds.Left, nut.Bounds.Bottom)), menu.Location);
         menu.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == "Bit width: Only 16 bit").PerformClick();
         Assert.Equal(new[] { "Tbl" }, TenMap(b));
         b.F.TatHetLoc();
@@ -246,8 +251,9 @@ public class MapTests
         Assert.Equal(new[] { "Value", "Curve", "Tbl" }, TenMap(b));
     }
 
-    // Job 87: the folder menu's Select… picks the maps of the folder that have changes; Close all
-    // folders folds the folders, and the folder commands that do not exist yet are greyed.
+    // Job 87: the folder menu's Select… picks the maps of the project that have changes, or those
+    // that have none; Close all folders folds the folders, and the folder commands that do not
+    // exist yet are greyed.
     [Fact]
     public void ThuMucMap_ChonVaDongMo()
     {
@@ -258,10 +264,13 @@ public class MapTests
         var menu = new ContextMenuStrip();
         b.Goi("DungMenuThuMucMap", menu, fuel);
         Assert.False(menu.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == "New folder…").Enabled);
-        b.F.HopChonMapThay = h => { h.TrongThuMuc.Checked = true; h.CoDoi.Checked = true; return DialogResult.OK; };
+        b.F.HopChonMapThay = h => { h.TatCa.Checked = h.TrongDuAn.Checked = h.CoDoi.Checked = true; return DialogResult.OK; };
         Click(menu, "Select…");
         var chon = b.C.Doc<System.Collections.IEnumerable>("_chonCay").Cast<TreeNode>().Select(n => ((OlsMap)n.Tag).Name);
         Assert.Equal(new[] { "Tbl" }, chon);
+        b.F.HopChonMapThay = h => { h.CoDoi.Checked = false; h.KhongDoi.Checked = true; return DialogResult.OK; };
+        Click(menu, "Select…");
+        Assert.Equal(new[] { "Curve", "Value" }, chon);
         Click(menu, "Close all folders");
         Assert.False(fuel.IsExpanded);
     }

@@ -49,7 +49,8 @@ public class BatDauTests
     }
 
     // Job 5: a run keeps a copy of a project with unsaved work. When the run ends without its exit,
-    // the next start reopens the session, then offers the copy, and Yes opens it as it was.
+    // the next start reopens the session's project from the store, then offers the copy, and Yes
+    // opens it as it was.
     [Fact]
     public void PhienChet_KhoiPhucSauPhien()
     {
@@ -63,14 +64,18 @@ public class BatDauTests
         c.Doc<KhoKhoiPhuc>("_khoKhoiPhuc").Dispose();   // the process dies: its lock goes, its copy stays
         c.Dat("_khoKhoiPhuc", null);
         c.F.HopLuuKhiThoatThay = _ => DialogResult.No;
-        var ols = c.Tam["phien.ols"];
-        File.WriteAllBytes(ols, MiroviaTune.Tests.DuAn.TaoOls.Mau().Dung());
         var ch = CauHinh.HienTai;
-        ch.Phien[ch.PhienDangDung].DuAn = [new MucGanDay { DuongDan = ols, Chu = "phien" }];
+        ch.Phien[ch.PhienDangDung].DuAn = [new MucGanDay { DuongDan = c.Pr()!.Path, Chu = "phien" }];
 
         var f = MapEditorForm.TaoCuaSoChinh(null);
         int duAnLucHoi = -1;
-        f.HoiKhoiPhucThay = cau => { duAnLucHoi = Doc<System.Collections.IList>(f, "_cacDuAn").Count; return DialogResult.Yes; };
+        byte[]? anhPhien = null;
+        f.HoiKhoiPhucThay = cau =>
+        {
+            duAnLucHoi = Doc<System.Collections.IList>(f, "_cacDuAn").Count;
+            anhPhien = Doc<OlsProject>(f, "_pr").Image;
+            return DialogResult.Yes;
+        };
         f.HopLuuKhiThoatThay = _ => DialogResult.No;
         try
         {
@@ -78,6 +83,7 @@ public class BatDauTests
             Assert.True(CuaSoThu.ChoDen(() => Doc<System.Collections.IList>(f, "_cacDuAn").Count == 1 + n));
             CuaSoThu.Cho();
             Assert.Equal(1, duAnLucHoi);
+            Assert.Equal(TroGiupDuAn.Anh(), anhPhien);   // the stored project as a project, not its file's bytes
             Assert.Contains(Doc<System.Collections.IList>(f, "_cacDuAn").Cast<DuAnMo>(), d => f.TrongDuAn(d, () => Doc<OlsProject>(f, "_pr").Image).SequenceEqual(anh));
             Assert.Empty(BanChup(c));
         }

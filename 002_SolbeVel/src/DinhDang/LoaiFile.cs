@@ -14,8 +14,8 @@ namespace SolbeVel.DinhDang {
 		/// <summary>Dự án riêng của chương trình (.rignostune).</summary>
 		MiroviaTune = 28,
 		/// <summary>Các tên mà chương trình gọi cho các loại ở trên.</summary>
-		Tu = Auto, TuNhanDang = Auto, TuDongNhan = Auto, TuningFile = Auto, PhanMem = Auto, Map = Auto,
-		Nhi = Binary, Tho = Binary, Raw = Binary, FileNhiPhan = Binary, OLS = Ols, Rigp = Ols, OLSNhieu = OlsAll,
+		Tu = Auto, TuNhanDang = Auto, TuDongNhan = Auto, TuningFile = Auto, PhanMem = Auto, Map = Auto, Raw = Auto,
+		Nhi = Binary, Tho = Binary, FileNhiPhan = Binary, OLS = Ols, Rigp = Ols, OLSNhieu = OlsAll,
 		OLSX = OlsX, OLSXNhieu = OlsAllX, EcuXNhieu = EcuXAll, IHex = IntelHex, Intel = IntelHex,
 		SRec = MotorolaHex, Motorola = MotorolaHex, BinMapPack = MiroviaTune
 	}

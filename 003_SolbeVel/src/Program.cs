@@ -27,8 +27,9 @@ internal static class Program
         GiayPhepApp.NapLucMoApp();
         // The checksum plug-in catalog is served by its stand-in when the setting names this machine.
         MayChuDanhMucPlugin.BatDau(CauHinh.HienTai.DiaChiDanhMucPlugin);
-        // The MIROVIA look (own frame, logo, appearance buttons); the window applies the saved appearance.
-        MiroviaTheme.Start();
+        // The MIROVIA frame (own frame, logo, appearance buttons), in classic colours when those were
+        // saved; the window applies the saved appearance.
+        if (CauHinh.HienTai.GiaoDien == 0) MiroviaTheme.StartMauCoDien(); else MiroviaTheme.Start();
         // As the shell does, only an argument that is an existing file is opened.
         MapEditorForm.RunStandalone(args.FirstOrDefault(a => !a.StartsWith("-", StringComparison.Ordinal) && File.Exists(a)));
     }

@@ -47,8 +47,7 @@ internal static class Program
         {
             var file = NhatKyLoi.Ghi(ex, "command");
             var f = Application.OpenForms.OfType<MapEditorForm>().FirstOrDefault();
-            f?.Bao("Error: " + ex.GetType().Name + ": " + ex.Message);
-            if (f != null) f.HienLoiUngDung(ex, file);
+            if (f != null) { f.Bao("Error: " + ex.GetType().Name + ": " + ex.Message); f.HienLoiUngDung(ex, file); }
             else MessageBox.Show(ex.GetType().Name + ": " + ex.Message + (file == null ? "" : "\n\nDetails were saved to:\n" + file),
                 "MIROVIA Tune - error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }

@@ -85,21 +85,25 @@ internal sealed partial class MapEditorForm
     internal void ChupKhoiPhuc()
     {
         if (_khoKhoiPhuc == null) return;
-        foreach (var d in _maChup.Keys.Where(d => !_cacDuAn.Contains(d) || !TrongDuAn(d, () => CoDoiChuaLuu)).ToList()) BoChup(d);
+        foreach (var d in _maChup.Keys.Where(d => !_cacDuAn.Contains(d)).ToList()) BoChup(d);
         foreach (var d in _cacDuAn)
         {
             try
             {
-                var chup = TrongDuAn(d, () =>
+                // ChuaLuu false: nothing unsaved (any copy goes); NoiDung null: unchanged since the last copy.
+                var chup = TrongDuAn<(bool ChuaLuu, byte[]? NoiDung, ThongTinBanChup? TT)>(d, () =>
                 {
-                    if (_pr == null || !CoDoiChuaLuu || _dauChup.TryGetValue(d, out var dau) && Equals(dau, DauHieuChup())) return default;
-                    _dauChup[d] = DauHieuChup();
-                    return (ChupProjectRiengTho().Item1.NoiDung, new ThongTinBanChup
+                    if (_pr == null || !CoDoiChuaLuu) return (false, null, null);
+                    var dau = DauHieuChup();
+                    if (_dauChup.TryGetValue(d, out var cu) && Equals(cu, dau)) return (true, null, null);
+                    _dauChup[d] = dau;
+                    return (true, ChupProjectRiengTho().Item1.NoiDung, new ThongTinBanChup
                         { Ten = TenDuAnChuan, DuongDanGoc = _luuRa ?? _img?.Path ?? "", Version = _pr.VersionMo, ChupLuc = DateTime.UtcNow });
                 });
+                if (!chup.ChuaLuu) { BoChup(d); continue; }
                 if (chup.NoiDung == null) continue;
                 if (!_maChup.TryGetValue(d, out var ma)) _maChup[d] = ma = Guid.NewGuid().ToString("N");
-                XepHangKhoiPhuc(k => k.Ghi(ma, chup.NoiDung, chup.Item2));
+                XepHangKhoiPhuc(k => k.Ghi(ma, chup.NoiDung, chup.TT!));
             }
             catch (Exception ex) when (ex is InvalidDataException or IOException or ArgumentException or InvalidOperationException)
             {

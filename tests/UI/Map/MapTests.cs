@@ -234,6 +234,8 @@ public class MapTests
     {
         using var b = new BanThu();
         b.MoMau();
+        b.F.Location = System.Drawing.Point.Empty; // on a screen narrower than the window a menu is kept on it
+        CuaSoThu.Cho();
         var nut = b.C.Doc<ToolStripButton[]>("_nutLoc")[0];
         nut.PerformClick();
         var menu = b.C.Doc<ContextMenuStrip>("_menuLoc");

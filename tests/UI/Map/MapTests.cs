@@ -213,13 +213,7 @@ public class MapTests
     public void MapSongSong_TimBanSaoVaNhan()
     {
         using var b = new BanThu();
-        b.Mo("ss.bin", AnhSongSong());
-        b.Hex.Chon(0x40, 0x4F);
-        b.Bam("Selection -> &Map");
-        b.F.SelectMap(b.Map("Map"), true);
-        b.Bam("&Parallel maps…");
-        var nhom = b.C.Doc<Form>("_group");
-        var nhan = (Button)typeof(MapGroupForm).GetField("_btnAccept", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(nhom)!;
+        var nhan = MoMapSongSong(b);
         Assert.Equal("Accept 3 new maps into the list", nhan.Text);
         using (new TraLoiHop(DialogResult.Yes)) { nhan.PerformClick(); CuaSoThu.Cho(); }
         Assert.Equal(new[] { ("Map", 0x40u), ("Map #2", 0x50u), ("Map #3", 0x60u), ("Map #4", 0x70u) },
@@ -488,24 +482,27 @@ public class MapTests
     public void MapSongSong_FileKhac_KhongNhanDuoc()
     {
         using var b = new BanThu();
-        b.Mo("ss.bin", AnhSongSong());
-        b.Hex.Chon(0x40, 0x4F);
-        b.Bam("Selection -> &Map");
-        b.F.SelectMap(b.Map("Map"), true);
-        b.Bam("&Parallel maps…");
-        var nhan = (Button)typeof(MapGroupForm).GetField("_btnAccept", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(b.C.Doc<Form>("_group"))!;
+        var nhan = MoMapSongSong(b);
         Assert.True(nhan.Enabled);
         b.Mo("k.bin", new byte[0x100]);
         Assert.Equal((false, "No new maps to accept"), (nhan.Enabled, nhan.Text));
     }
 
-    /// <summary>Four copies of one 16-byte table at 0x40, 0x50, 0x60, 0x70.</summary>
-    static byte[] AnhSongSong()
+    /// <summary>
+    /// Opens an image with four copies of one 16-byte table at 0x40, 0x50, 0x60, 0x70, makes the
+    /// first a map, runs Parallel maps on it and returns the found maps' Accept button.
+    /// </summary>
+    static Button MoMapSongSong(BanThu b)
     {
         var anh = new byte[0x100];
         byte[] mau = { 3, 9, 1, 14, 7, 12, 5, 2, 16, 8, 11, 4, 15, 6, 10, 13 };
         for (int k = 0; k < 4; k++) mau.CopyTo(anh, 0x40 + 0x10 * k);
-        return anh;
+        b.Mo("ss.bin", anh);
+        b.Hex.Chon(0x40, 0x4F);
+        b.Bam("Selection -> &Map");
+        b.F.SelectMap(b.Map("Map"), true);
+        b.Bam("&Parallel maps…");
+        return (Button)typeof(MapGroupForm).GetField("_btnAccept", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(b.C.Doc<Form>("_group"))!;
     }
 
     static byte[] AnhPaccar()

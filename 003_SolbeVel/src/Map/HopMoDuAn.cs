@@ -1141,6 +1141,17 @@ internal sealed partial class HopMoDuAn : SolbeVel.MiroviaForm
     {
         internal int CotNen = -1;
 
+        // ChonDong makes the list's handle in the dialog's constructor, before the dialog has a
+        // window; Mono then makes the header and the rows' windows when the dialog is shown, the
+        // rows' last and over the header, and no longer orders them. Laying the list out again
+        // puts the header back on top.
+        protected override void OnCreateControl()
+        {
+            base.OnCreateControl();
+            BeginUpdate();
+            EndUpdate();
+        }
+
         protected override void WndProc(ref System.Windows.Forms.Message m)
         {
             base.WndProc(ref m);

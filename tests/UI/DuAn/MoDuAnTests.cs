@@ -41,6 +41,31 @@ public class MoDuAnTests
         Assert.Same(pr, c.Pr());
     }
 
+    // Issue 16: the shown dialog's list shows its coloured header row on the screen (the list's
+    // handle is made in the constructor, before the dialog's window).
+    [Fact]
+    public void MoDuAn_TieuDeHienTrenManHinh()
+    {
+        using var c = TroGiupDuAn.Mo();
+        DuAnTrongKho(c, TroGiupDuAn.Anh());
+        int mau = 0;
+        c.F.HopMoDuAnThay = h =>
+        {
+            h.StartPosition = FormStartPosition.Manual;
+            h.Location = System.Drawing.Point.Empty;
+            h.Show();
+            CuaSoThu.Cho(50);
+            using var anh = new System.Drawing.Bitmap(1, 1);
+            using (var g = System.Drawing.Graphics.FromImage(anh))
+                g.CopyFromScreen(h.DsDuAn.PointToScreen(new System.Drawing.Point(2, 10)), System.Drawing.Point.Empty, anh.Size);
+            mau = anh.GetPixel(0, 0).ToArgb();
+            h.Close();
+            return DialogResult.Cancel;
+        };
+        c.Bam("&Open…");
+        Assert.Equal(HopMoDuAn.MauTieuDe(KhoProject.COT_PROJECT[0].TenTruong).ToArgb(), mau);
+    }
+
     // Job 31: in the Open dialog, Copy list gives the rows tab-separated; the items MIROVIA Tune
     // lacks are greyed with their reason.
     [Fact]

@@ -165,6 +165,8 @@ public class DinhDangTests
         Assert.StartsWith(string.Join(";", CsvMaps.Cot) + "\r\n", csv);
         Assert.Contains("\"Stt\": \"Curve\"", Encoding.GetEncoding(28591).GetString(CsvMaps.XuatJson(pr, out _)));
         Assert.Null(CsvMaps.Xuat(new OlsProject(), out var lyDo));
+        // An exponent keeps its zeros: only a decimal fraction loses trailing zeros.
+        Assert.Equal(("1.5E+20", "2.5"), (CsvMaps.So(1.5e20), CsvMaps.So(2.50)));
         Assert.NotNull(lyDo);
 
         var bang = DanhSachMapXuat.Xuat(pr, pr.Image, pr.Original, new TuyChonDanhSachMap { Chon = MapXuatDanhSach.CoThayDoi }, true, out var ly2);

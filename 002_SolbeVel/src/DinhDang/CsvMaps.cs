@@ -40,9 +40,8 @@ internal static class CsvMaps {
             }
             sb.Append("\r\n");
         }
-        // Latin1 turns characters above U+00FF into '?', so Vietnamese names and the "Không đổi"
-        // labels do not keep their accents in the output.
-        return System.Text.Encoding.Latin1.GetBytes(sb.ToString());
+        // UTF-8 keeps Vietnamese names and the "Không đổi" labels with their accents in the output.
+        return System.Text.Encoding.UTF8.GetBytes(sb.ToString());
     }
 
     /// <summary>Xuất JSON (byte); cùng nội dung dòng với CSV, mọi giá trị ghi dưới dạng chuỗi.</summary>
@@ -61,7 +60,7 @@ internal static class CsvMaps {
             sb.Append('}').Append(k + 1 < hang.Count ? "," : "");
         }
         sb.Append("\r\n]");
-        return System.Text.Encoding.Latin1.GetBytes(sb.ToString());
+        return System.Text.Encoding.UTF8.GetBytes(sb.ToString());
     }
 
     /// <summary>Các dòng (mỗi dòng đúng độ dài <see cref="Cot"/>) cho CSV hoặc JSON.</summary>
@@ -211,7 +210,7 @@ internal static class CsvMaps {
         // after a decimal point are then dropped, so "2.50" would become "2.5" and "3.0" would
         // become "3".
         var t = v.ToString("R", CultureInfo.InvariantCulture);
-        if (t.IndexOf('.') >= 0) {
+        if (t.IndexOf('.') >= 0 && t.IndexOf('E') < 0) {
             t = t.TrimEnd('0').TrimEnd('.');
         }
         return t == "" ? "0" : t;

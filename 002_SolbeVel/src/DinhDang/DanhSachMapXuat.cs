@@ -81,9 +81,10 @@ namespace SolbeVel.DinhDang
                 if (o == null) return null;
                 if (json)
                 {
+                    if (dongDauTien) sb.Append(ada.alq.cQ());
                     sb.Append(ada.alq.cN());
                     for (int t = 0; t < o.Count; t++) sb.Append(ada.alq.cn()).Append(o[t].Item1).Append(ada.alq.cO()).Append(CsvMaps.ThoatJson(o[t].Item2)).Append(t + 1 < o.Count ? ada.alq.cP() : ada.alq.co());
-                    sb.Append(i + 1 < banGhi.Count ? ada.alq.cQ() : ada.alq.cp());
+                    dongDauTien = true;
                 }
                 else
                 {
@@ -109,9 +110,10 @@ namespace SolbeVel.DinhDang
                     if (tc.Co) o.Add((ada.alq.dZ(), Math.Max(1, m.Cols) + ada.alq.aQ() + Math.Max(1, m.Rows)));
                     if (json)
                     {
+                        if (dongDauTien) sb.Append(ada.alq.cQ());
                         sb.Append(ada.alq.cN());
                         for (int t = 0; t < o.Count; t++) sb.Append(ada.alq.cn()).Append(o[t].Item1).Append(ada.alq.cO()).Append(CsvMaps.ThoatJson(o[t].Item2)).Append(t + 1 < o.Count ? ada.alq.cP() : ada.alq.co());
-                        sb.Append(i + 1 < danhSach.Count ? ada.alq.cQ() : ada.alq.cp());
+                        dongDauTien = true;
                     }
                     else
                     {
@@ -120,9 +122,9 @@ namespace SolbeVel.DinhDang
                     }
                 }
             }
-            if (json) sb.Append(ada.alq.cq());
+            if (json) { if (dongDauTien) sb.Append(ada.alq.cp()); sb.Append(ada.alq.cq()); }
             else if (!dongDauTien) sb.Append(string.Join(ada.alq.cM(), A(pr, null, null, null, tc, cpu, tho, el, out _)!.Select(x => x.Item1))).Append(ada.alq.CT());
-            return System.Text.Encoding.Latin1.GetBytes(sb.ToString());
+            return System.Text.Encoding.UTF8.GetBytes(sb.ToString());
         }
 
         /// <summary>Bảng thông tin các map đã cập nhật, dạng CSV hoặc JSON.</summary>

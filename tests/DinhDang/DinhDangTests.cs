@@ -54,6 +54,10 @@ public class DinhDangTests
         Assert.Equal(new byte[] { 9, 9 }, vb.Anh.Skip(0x10000).Take(2));
         Assert.Equal((1, 0, 0), (vb.SoDongRacDau, vb.SoDongHong, vb.SoDongSaiChecksum));
         Assert.True(vb.CoPhu(0x11) && !vb.CoPhu(0x12));
+
+        // Overlapping records make one region, so the shared block still finds a size.
+        var chong = IntelHex.Doc(Encoding.ASCII.GetBytes(Hex(0, 0, 1, 2, 3, 4) + "\r\n" + Hex(0, 2, 3, 4, 5, 6) + "\r\n" + Hex(1, 0) + "\r\n"), CachGhepVung.MotKhoi);
+        Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6 }, chong.Anh.Take(6));
     }
 
     // F2: S-record đọc thành ảnh: tiêu đề S0, S1/S2/S3, S5, S7; cần ít nhất 6 bản ghi.

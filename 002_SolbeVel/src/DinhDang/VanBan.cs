@@ -327,8 +327,8 @@ static class VanBan
         foreach (int i in chi)
         {
             ulong tu = manh[i].Adr, den = tu + (ulong)manh[i].Dai;
-            if (dai.Count > 0 && tu >= dai[^1].Den && tu - dai[^1].Den < min)
-                dai[^1] = (dai[^1].Tu, den);
+            if (dai.Count > 0 && (tu < dai[^1].Den || tu - dai[^1].Den < min))
+                dai[^1] = (dai[^1].Tu, Math.Max(dai[^1].Den, den));
             else
                 dai.Add((tu, den));
             vungCuaManh[i] = dai.Count - 1;
@@ -495,7 +495,7 @@ static class VanBan
     {
         if (het >= f.Length)
             return "\r\n";
-        return f[het] == 10 ? "\n" : het + 1 < f.Length && f[het + 1] == 10 ? "\r\n" : "CR";
+        return f[het] == 10 ? "\n" : het + 1 < f.Length && f[het + 1] == 10 ? "\r\n" : "\r";
     }
 
     internal static void VietChu(Stream ra, string chu)

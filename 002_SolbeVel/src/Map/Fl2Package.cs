@@ -422,7 +422,7 @@ namespace SolbeVel.Map
           if (alg == null || alg.IndexOf("c14n", StringComparison.Ordinal) < 0)
           { return "unsupported transform (" + (alg ?? "(none given)") + ")"; }
         }
-        string id = uri.Substring(1);
+        string id = uri;
         XElement target = null;
         foreach (var el in doc.Descendants())
         {
@@ -545,33 +545,30 @@ namespace SolbeVel.Map
             var childNs = new List<KeyValuePair<string, string>>();
             if (initialOnly)
             {
-              // The apex renders every declaration in scope.
-              foreach (var kv in rendered) { childNs.Add(kv); }
+              // The apex starts from an empty rendered axis.
+              nsDecls.Clear();
             }
-            // Not initial: this element's own decls; a declaration redundant
-            // with the rendered axis is suppressed.
-            else
+            // Only visibly utilized prefixes are rendered; a declaration
+            // redundant with the rendered axis is suppressed.
+            var used = new List<(XNamespace ns, bool attr)> { (el.Name.Namespace, false) };
+            foreach (var a in el.Attributes())
             {
-              foreach (var a in el.Attributes())
-              {
-                if (!a.IsNamespaceDeclaration) { continue; }
-                string p = a.Name.Namespace == XNamespace.Xmlns ? a.Name.LocalName : "";
-                rendered.TryGetValue(p, out var cur);
-                if (cur != a.Value) { if (cur != null || a.Value.Length > 0) { childNs.Add(new KeyValuePair<string, string>(p, a.Value)); nsDecls[p] = a.Value; } }
-              }
+              if (!a.IsNamespaceDeclaration && a.Name.Namespace != XNamespace.None &&
+                  a.Name.Namespace != XNamespace.Xml) { used.Add((a.Name.Namespace, true)); }
+            }
+            foreach (var (ns, isAttr) in used)
+            {
+              string p = ns == XNamespace.None ? "" : el.GetPrefixOfNamespace(ns);
+              if (p == null) { if (isAttr) { continue; } p = ""; }
+              nsDecls.TryGetValue(p, out var cur);
+              if ((cur ?? "") != ns.NamespaceName)
+              { childNs.Add(new KeyValuePair<string, string>(p, ns.NamespaceName)); nsDecls[p] = ns.NamespaceName; }
             }
             childNs.Sort((x, y) => string.CompareOrdinal(x.Key, y.Key));
 
             var attrs = new List<XAttribute>();
-            if (initialOnly)
-            {
-              // xml:* attributes inherited from ancestors are rendered on the
-              // apex; its own ones replace them below.
-              foreach (var kv in inheritedXml)
-              {
-                attrs.Add(kv.Value);
-              }
-            }
+            // Exclusive canonicalization renders no xml:* attributes inherited
+            // from ancestors; only the element's own ones.
             foreach (var a in el.Attributes())
             {
               if (a.IsNamespaceDeclaration) { continue; }

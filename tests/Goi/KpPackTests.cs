@@ -173,6 +173,11 @@ public class KpPackTests
         kq = KpPack.Doc(Ghi(d, kp), new byte[0x150], out _, 0x100, 0, caMapNgoai: true);
         Assert.NotNull(kq.Maps[1].KhongDocDuoc);
         Assert.Equal(50.0, kq.TiLeTrong);
+        // Tbl's X axis lands before the image and is not compared; Curve still compares its own slice.
+        var lui = new byte[512];
+        mau.GiaTri.Take(12).ToArray().CopyTo(lui, 0x20);
+        mau.GiaTri.Skip(15).ToArray().CopyTo(lui, 0x60);
+        Assert.Equal(100.0, KpPack.Doc(Ghi(d, kp), lui, out _, 0, 0x20).TiLeGiong);
 
         var thieu = new TaoKp { Ols = mau.Ols, GiaTri = mau.GiaTri, CoKhoiGiaTri = false };
         kq = KpPack.Doc(Ghi(d, thieu.Dung()), anh, out lyDo);

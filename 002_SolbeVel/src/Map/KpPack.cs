@@ -111,14 +111,13 @@ public static class KpPack
             if (coAnh && kq.KhoiGiaTri != null)
             {
                 // Kind-2 maps are not compared, but their bytes still have to be stepped over so
-                // later maps read their own slice; this only happens when the shifted address is
-                // not negative.
+                // later maps read their own slice; each map starts comparing at its own slice.
+                vigtu = nv;
                 if (cha) { if (da >= 0) vigtu += nOwn + nxWin + nyWin; }
                 else if (okO)
                 {
                     // SoSanh advances vigtu itself. A map whose own address falls outside the
-                    // image is never stepped past, so later comparisons may read from a shifted
-                    // position in the block.
+                    // image is not compared; the next map still starts at its own slice.
                     SoSanh(kq.KhoiGiaTri, ref vigtu, anh!, da, nOwn, ref chayXong, ref chayTong, true);
                     if (nxWin > 0 && okX) SoSanh(kq.KhoiGiaTri, ref vigtu, anh!, dax, nxWin, ref chayXong, ref chayTong, true);
                     if (nyWin > 0 && okY) SoSanh(kq.KhoiGiaTri, ref vigtu, anh!, day, nyWin, ref chayXong, ref chayTong, true);

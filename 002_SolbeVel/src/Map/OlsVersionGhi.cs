@@ -82,7 +82,8 @@ namespace SolbeVel.Map
                 (hs.Anh[a], hs.Anh[b]) = (hs.Anh[b], hs.Anh[a]);
             if (doiMuc)
                 (hs.Muc[a], hs.Muc[b]) = (hs.Muc[b], hs.Muc[a]);
-            (hs.Crc[a], hs.Crc[b]) = (hs.Crc[b], hs.Crc[a]);
+            if (doiAnh)
+                (hs.Crc[a], hs.Crc[b]) = (hs.Crc[b], hs.Crc[a]);
             if (doiAnh)
             {
                 foreach (int r in new[] { a, b })

@@ -76,7 +76,7 @@ public class TroLyCongCuTests
 
         var ss = Goi(ctx, Ds.SoSanhMap, """{"map_id":"0x80010"}""");
         Assert.Equal(2, ss.GetProperty("different_cells").GetInt32());
-        Assert.Equal(-1, ss.GetProperty("max_abs_diff").GetDouble());
+        Assert.Equal(5, ss.GetProperty("max_abs_diff").GetDouble());
         Assert.Equal(5, ss.GetProperty("max_diff").GetDouble());
         var mau = ss.GetProperty("samples")[1];
         Assert.Equal((1, 2, 25.0, 30.0), (mau.GetProperty("row").GetInt32(), mau.GetProperty("col").GetInt32(),

@@ -337,9 +337,9 @@ public static class TroLyCongCu
             w.WriteNumber("different_cells", doi.Count);
             // Bỏ qua ô NaN khi tính chênh lệch.
             var sai = doi.Where(d => !double.IsNaN(d.Goc) && !double.IsNaN(d.Now)).Select(d => d.Now - d.Goc).ToList();
-            // max_abs_diff is the smallest signed difference, not an absolute value; for
-            // differences -5 and 3 it gives -5 and max_diff gives 3.
-            if (sai.Count > 0) { w.WriteNumber("max_abs_diff", sai.Min()); w.WriteNumber("max_diff", sai.Max()); }
+            // max_abs_diff is the largest absolute difference; for
+            // differences -5 and 3 it gives 5 and max_diff gives 3.
+            if (sai.Count > 0) { w.WriteNumber("max_abs_diff", sai.Max(x => Math.Abs(x))); w.WriteNumber("max_diff", sai.Max()); }
             w.WriteStartArray("samples");
             foreach (var d in doi.Take(tran))
             {

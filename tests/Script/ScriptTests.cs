@@ -164,6 +164,8 @@ public class ScriptTests
         Assert.Contains("65536", loi.Message);
         // Needing one place, the same row stops at the nearest.
         Assert.Equal(1, WorkScript.Prepare("eTuSau\neTimNhom g uint8 0 0x20000 0% \"0\"\neThay g uint8 0 elancan ethaythenguyen \"1\"\neBatSau", new byte[0x11000], "ethaythenguyen").ChangedBytes);
+        // A signed group takes negative values: -5 in int16 is FF FB.
+        Assert.Equal(new byte[] { 0xFF, 0xFB, 0 }, WorkScript.Prepare("eTuSau\neTimNhom g int16 0 0 0% \"0\"\neThay g int16 0 elancan ethaythenguyen \"-5\"\neBatSau", new byte[3], "ethaythenguyen").Result);
     }
 
     [Theory]

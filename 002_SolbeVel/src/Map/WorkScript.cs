@@ -657,8 +657,8 @@ public static partial class WorkScript
                             // floor(200 × 95 / 100) = 190. Set and add modes use the value as
                             // given.
                             long nv = mode == "ethaythenguyen" ? (long)val : mode == "ethaythetiemtien" ? val2 + (long)val : (long)Math.Floor(val2 * (100 + val) / 100);
-                            // Every result is clamped to 0..max for its width.
-                            nv = Math.Clamp(nv, 0, max);
+                            // Every result is clamped to the range of its width and signedness.
+                            nv = kieu.doiDau ? Math.Clamp(nv, -(1L << (8 * kieu.size - 1)), (1L << (8 * kieu.size - 1)) - 1) : Math.Clamp(nv, 0, max);
                             Raw.Set(working, bFix, kieu.size, kieu.doiDau, nv);
                         }
                     }

@@ -72,6 +72,8 @@ public class SoSanhTests
         var o16 = KhacBiet.Bang(goc, xem, coO: 2, be: true);
         Assert.Equal((4, (double)0x0405, (double)0x1234), (o16[0].DiaChi, o16[0].Goc, o16[0].BanXem));
         Assert.Equal(new[] { 3, 5, 9, 19 }, KhacBiet.Bang(goc, xem, coO: 2, pha: 1).Select(d => d.DiaChi));
+        // A float cell that became NaN is a change.
+        Assert.Single(KhacBiet.Bang(new byte[] { 0, 0, 0x80, 0x3F }, new byte[] { 0, 0, 0xC0, 0x7F }, coO: 4, soThuc: true));
         // Byte 10 goes from 0b1010 to 0b1111: bits 0 and 2.
         Assert.Equal(new[] { (10, 0, 0.0, 1.0), (10, 2, 0.0, 1.0) },
             KhacBiet.BangBit(goc, xem, 8, 12, 0, 0, null).Select(d => (d.DiaChi, d.Bit, d.Goc, d.BanXem)));

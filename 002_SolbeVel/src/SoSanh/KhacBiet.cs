@@ -71,7 +71,7 @@ internal static class KhacBiet
                 x = BitConverter.Int32BitsToSingle((int)(long)x);
             }
             // Số thực: so bằng CompareTo để NaN ở cả hai bên không bị tính là khác.
-            if (x.CompareTo(f) != 0 && Math.Abs(x - f) > tolerance)
+            if (x.CompareTo(f) != 0 && !(Math.Abs(x - f) <= tolerance))
             {
                 // Lọc tại chỗ TRƯỚC khi cấp số: dòng bị loại không chiếm số thứ tự.
                 if (giu != null && !giu(dcO, coO, f, x)) continue;

@@ -371,7 +371,7 @@ namespace SolbeVel.Map
             // buffer; if it is negative the loop never runs.
             long giamSau = Math.Min(hi, buf.Length) - cua;
             // Que tháp thì lùi từ cữ cuối — Núm tháp thì đi tới; cả hai khung y nguyên.
-            for (long i = nguoc ? (giamSau / b) * b : i0; nguoc ? i >= i0 : i <= giamSau; i += nguoc ? -b : b)
+            for (long i = nguoc ? (giamSau / b) * b : i0; nguoc ? i >= i0 && i <= giamSau : i <= giamSau; i += nguoc ? -b : b)
             {
                 if (nhanViTri != null && !nhanViTri(i)) continue;
                 bool khop = true;
@@ -414,7 +414,7 @@ namespace SolbeVel.Map
             // for the same step.
             long i0 = (Math.Max(0, lo) + b - 1) / b * b;
             long giamSau = Math.Min(hi, buf.Length) - cua;
-            for (long i = nguoc ? (giamSau / b) * b : i0; nguoc ? i >= i0 : i <= giamSau; i += nguoc ? -b : b)
+            for (long i = nguoc ? (giamSau / b) * b : i0; nguoc ? i >= i0 && i <= giamSau : i <= giamSau; i += nguoc ? -b : b)
             {
                 if (nhanViTri != null && !nhanViTri(i)) continue;
                 bool khop = true;

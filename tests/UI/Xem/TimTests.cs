@@ -37,6 +37,9 @@ public class TimTests
         f.BamOk();
         CuaSoThu.Cho();
         Assert.Equal(new[] { "Curve" }, f.KetQua.Select(x => x.Map.Name));
+        // Backwards over a range one byte shorter than the pattern finds nothing.
+        Assert.Empty(CuPhapTim.TimThapPhan(new byte[3], 0, 3, CuPhapTim.DocThapPhan("0 0", out _)!, 0, 0, 2, false, false, false, 10, nguoc: true));
+        Assert.Empty(CuPhapTim.TimThapLuc(new byte[3], 0, 3, CuPhapTim.DocThapLuc("0000 0000", 2, out _)!, false, 10, 2, nguoc: true));
     }
 
     // Job 109: Find ▸ Selection… searches the selected values elsewhere and moves the cursor to

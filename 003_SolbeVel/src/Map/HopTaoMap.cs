@@ -164,7 +164,7 @@ internal sealed class HopTaoMap : MiroviaForm
         var d = Dong[i];
         // The support line carries 0 columns, so it leaves the current column and row values
         // untouched instead of setting them below the NumericUpDown minimum of 1.
-        if (d.cot > 0) { Cot.Value = d.cot; Hang.Value = d.hang; }
+        if (d.cot > 0) { Cot.Value = Math.Min(d.cot, Cot.Maximum); Hang.Value = Math.Min(d.hang, Hang.Maximum); }
         // OK is enabled on every line except the support line, which has nothing to create.
         DongY.Enabled = i != 0;
         _tip.SetToolTip(DongY, i == 0 ? CHUA_CO_HO_TRO : null);

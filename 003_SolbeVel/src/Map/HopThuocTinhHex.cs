@@ -426,10 +426,9 @@ internal sealed class HopThuocTinhHex : MiroviaForm
         // A column change is applied through DoiCoHangGiuHangTren, which uses the cell size
         // possibly just set above; for example 16 columns of 4-byte cells give 64 bytes per row.
         if (perRowTmp != _hv.PerRow) _hv.DoiCoHangGiuHangTren(perRowTmp);
-        // Choosing Binary sets only Binary. The other two choices set HexBase and leave Binary as
-        // it is.
+        // Choosing Binary sets only Binary. The other two choices clear Binary and set HexBase.
         if (NumberFormat.SelectedIndex == 2) _hv.Binary = true;
-        else _hv.HexBase = NumberFormat.SelectedIndex == 1;
+        else { _hv.Binary = false; _hv.HexBase = NumberFormat.SelectedIndex == 1; }
         _hv.Signed = Sign.Checked;
         // The comparison settings are written only when original data exists, matching the
         // disabled state of those boxes.

@@ -172,7 +172,7 @@ namespace SolbeVel.Map
                 }
                 else if (double.IsFinite(x.V) && Math.Abs(x.V) < 9.0e18) v = (long)Math.Truncate(x.V);
                 else return null;
-                ds.Add(o.ChuNhat ? (x.C, x.R, v) : (0, i, v));
+                ds.Add(o.ChuNhat ? (x.R, x.C, v) : (0, i, v));
             }
             return ("GCP"[(int)o.CheDo], !o.ChuNhat, ds);
         }

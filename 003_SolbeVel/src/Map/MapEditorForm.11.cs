@@ -369,8 +369,8 @@ namespace SolbeVel.Map
             var chot = ChotNguonSua();
             // The range check passes only finite values within the float32 range. The hex view
             // shows the raw 4-byte word of a cell.
-            using var dlg = new HopDoiTuyetDoi(_hex.SoThucAt(s, false), v => double.IsFinite((double)v) && Math.Abs((double)v) <= float.MaxValue ? (long?)v : null,
-                v => Raw.Get(_pr.Image, (int)v, 4, _hex.Be, false), v => HexView.InSoThuc((float)v, le), 4, false, _lichSuTuyetDoi, null,
+            using var dlg = new HopDoiTuyetDoi(_hex.SoThucAt(s, false), v => double.IsFinite((double)v) && Math.Abs((double)v) <= float.MaxValue ? (long)(uint)BitConverter.SingleToInt32Bits((float)v) : null,
+                v => BitConverter.Int32BitsToSingle((int)v), v => HexView.InSoThuc((float)v, le), 4, false, _lichSuTuyetDoi, null,
                 v => v is long ov ? ((uint)ov).ToString("X", CultureInfo.InvariantCulture) : null, v => {
                     string t = (v ?? "").Trim();
                     // Text with no 0x prefix and no '.', 'e' or 'E' is read as a decimal number.

@@ -271,11 +271,12 @@ sealed partial class MapEditorForm : Form
             double lo, hi;
             if (lanHai) {
                 if (m.Bit) return "Optimize value range — the entire value range of a bit map is not supported yet; value range unchanged.";
-                lo = m.Offset;
+                double rong = Math.Pow(2.0, 8 * Math.Max(1, m.Elem));
+                lo = (m.Signed ? -rong / 2 : 0) * m.Factor + m.Offset;
                 // The full range covers every raw value of the element width, scaled. For example,
                 // with Elem 2, Factor 0.1 and Offset -40, the range is -40 … 65536*0.1-40 =
-                // 6513.6.
-                hi = Math.Pow(2.0, 8 * Math.Max(1, m.Elem)) * m.Factor + m.Offset;
+                // 6513.6. A signed map covers -32768 … 32768 raw instead.
+                hi = (m.Signed ? rong / 2 : rong) * m.Factor + m.Offset;
             } else {
                 var dLam = Ba3dLamViec;
                 // In a 3d map view the Z scale of the view is fitted instead, and the map's range

@@ -391,7 +391,7 @@ internal sealed partial class MapEditorForm : Form
         if (dir != -1 && dir != 1)
             return;
         KetNoiDuAn ketNoi = _ketNoi;
-        HexView hexA = _hex, hexB = _hex2;
+        HexView hexA = _hex, hexB = ketNoi == null ? _hex2 : TrongDuAn(ketNoi.B, () => _hex);
         int mode = _hexMode;
         // Independent nudging moves one pane by rows of that pane. The move only maps onto the
         // other pane when both panes use the same mode, bytes per row and element size.

@@ -538,7 +538,7 @@ namespace SolbeVel.Map
 						Bao("No matching map could be found for any of the .ecfg addresses — Windows charts are read from DEFINITION.ols and Allison addresses must exist in the index table of the .xcal.");
 						return;
 					}
-					_pr = new OlsProject();
+					_pr.Maps.Clear();
 					_pr.Maps.AddRange(map.Maps);
 					_pr.ProgFirst = map.ProgFirst;
 					_pr.ProgEnd = map.ProgEnd;

@@ -397,7 +397,7 @@ sealed partial class MapEditorForm : Form {
         foreach (var (a, n) in w) {
             // Each writable span's intersection with the copied range is summed; spans are assumed
             // not to overlap each other.
-            long x = Math.Max(start, a), y = Math.Min(start + len, a + n);
+            long x = Math.Max(start, a), y = Math.Min(start + len, n);
             if (y > x) ok += y - x;
         }
         if (ok >= len) return null;

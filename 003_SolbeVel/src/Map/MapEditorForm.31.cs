@@ -473,6 +473,8 @@ internal sealed partial class MapEditorForm : Form
       try { p.Dispose(); } catch { }
     }
     _panes.Clear();
+    _phongTo = null;
+    _thuViPhongTo.Clear();
     _active = null;
     // With no panes left, the idle table becomes the current table.
     _table = _tableIdle;

@@ -415,6 +415,8 @@ sealed partial class MapEditorForm : Form
         void Buoc(int i)
         {
             if (IsDisposed || theHe != _theHePhien) return;
+            // Only the entries not yet handled stay pending.
+            _phienCho = new(ds.Skip(i));
             if (i == ds.Count)
             {
                 SauKhiHetMuon(() =>

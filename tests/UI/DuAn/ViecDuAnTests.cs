@@ -145,5 +145,9 @@ public class ViecDuAnTests
         c.ChoXong();
         Assert.Equal(ols, c.Pr()!.Path);
         Assert.Equal(dau, CauHinh.HienTai.PhienDangDung);
+        // Once restored, the project is remembered once when the session is left again.
+        c.F.DungMenuPhien().Items[khac].PerformClick();
+        c.ChoXong();
+        Assert.Equal(new[] { ols }, CauHinh.HienTai.Phien[dau].DuAn.Select(m => m.DuongDan));
     }
 }

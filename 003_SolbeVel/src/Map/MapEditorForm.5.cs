@@ -83,13 +83,13 @@ internal sealed partial class MapEditorForm : Form
         {
             if (m.GuongHang)
             {
-                // The mirror uses Rows - p, not Rows - 1 - p, so a p of 0 maps to Rows itself.
-                p = m.Rows - p;
+                // The mirror uses Rows - 1 - p, so a p of 0 maps to the last row.
+                p = m.Rows - 1 - p;
             }
 
             if (m.GuongCot)
             {
-                l = m.Cols - l;
+                l = m.Cols - 1 - l;
             }
 
             return (l, p);
@@ -97,12 +97,12 @@ internal sealed partial class MapEditorForm : Form
 
         if (m.GuongCot)
         {
-            p = m.Cols - p;
+            p = m.Cols - 1 - p;
         }
 
         if (m.GuongHang)
         {
-            l = m.Rows - l;
+            l = m.Rows - 1 - l;
         }
 
         return (p, l);

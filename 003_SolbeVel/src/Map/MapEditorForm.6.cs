@@ -542,7 +542,7 @@ internal sealed partial class MapEditorForm : Form
                 // All Count points must match in order before the frame bytes are compared; the
                 // first mismatch stops this position.
                 if (v >= 0 && v == t.DocV(k) && ++dem == t.Count)
-                    if (DiemTrucKhung(anh, t, o).AsSpan().SequenceEqual(can)) yield return o - lech;
+                    if (DiemTrucKhung(anh, t, o).AsSpan().SequenceEqual(can)) yield return o - (long)t.Addr;
                     else break;
             }
         }

@@ -473,7 +473,8 @@ internal sealed partial class MapEditorForm
         var dayMatdatp = t.ColumnHeadersHeight;
         if (t.Rows.Count > 0)
         {
-            var rcDay = t.GetRowDisplayRectangle(t.Rows.GetLastRow(DataGridViewElementStates.Displayed), false);
+            var cuoiHien = t.Rows.GetLastRow(DataGridViewElementStates.Displayed);
+            var rcDay = cuoiHien >= 0 ? t.GetRowDisplayRectangle(cuoiHien, false) : Rectangle.Empty;
             dayMatdatp = rcDay.IsEmpty ? dayMatdatp : rcDay.Bottom;
         }
         tuoiPhai = Math.Min(tuoiPhai, t.ClientSize.Width);

@@ -15,10 +15,10 @@ using System; using System.Collections.Generic; using System.Linq; using System.
         // ends[i] is the furthest Last among ranges 0..i, never a single range's end.
         for(int i=0;i<ranges.Length;i++)ends[i]=i==0?ranges[i].Last:Math.Max(ends[i-1],ranges[i].Last);
         // Finds notes overlapping any selected range: ranges are sorted by First and ends[i] holds
-        // the largest Last up to i, so only the last range starting at or before the note's start
+        // the largest Last up to i, so only the last range starting at or before the note's end
         // needs checking. Example: ranges (0,9),(5,6) give ends 9,9; a note 8..8 lands on index 1
         // and matches because ends[1]=9>=8.
-        return SaoGhiChu(notes?.Where(n=>{if(n.LaMarker)return false; long f=n.Dau,l=n.Cuoi; int j=Array.BinarySearch(ranges,(f,0),Comparer<(long,long)>.Create((a,b)=>a.Item1.CompareTo(b.Item1))); if(j<0)j=~j-1; return(uint)j<ranges.Length && ends[j]>=f && ranges[j].First<=l;}));
+        return SaoGhiChu(notes?.Where(n=>{if(n.LaMarker)return false; long f=n.Dau,l=n.Cuoi; int j=Array.BinarySearch(ranges,(l,0),Comparer<(long,long)>.Create((a,b)=>a.Item1.CompareTo(b.Item1))); if(j<0)j=~j-1; return(uint)j<ranges.Length && ends[j]>=f && ranges[j].First<=l;}));
     }
     /// <summary>
     /// Builds the whole target list first and throws InvalidOperationException on any bad entry, so
@@ -133,7 +133,7 @@ using System; using System.Collections.Generic; using System.Linq; using System.
                 // cell count times element size. Example: 3 cells of 2 bytes at 10,12,14 give
                 // 14-10+2=6=3*2.
                 if(addrs[^1]-addrs[0]+span != (long)addrs.Length*span){Bao("Insert/delete marker — select one contiguous range.");return;}
-                (first,last)=(addrs[0],addrs[^1]+span-1);
+                (first,last)=(addrs[0],addrs[^1]+span-1);selection=true;
             }
         }
         // A range outside the image is silently ignored.

@@ -4,7 +4,7 @@ namespace BeltaNix.App;
 
 /// <summary>
 /// Grid geometry of the 2D map table, used (through <c>using static</c>) by the note frames in
-/// MapEditorForm.5.cs. It follows MapEditorForm.OTaiViTri, whose column and row helpers are private there.
+/// MapEditorForm.GhiChuBang.cs. It follows MapEditorForm.OTaiViTri, whose column and row helpers are private there.
 /// </summary>
 internal static class EditorLoi2D
 {

@@ -10,7 +10,7 @@ public class CongGiayPhepTests
 
     static readonly DateTime RaDoi = new(2026, 6, 1);
 
-    // L4: trạng thái khoá → plugin → gói cập nhật → chốt hai; lỗi đầu tiên là phán quyết.
+    // Trạng thái khoá → plugin → gói cập nhật → chốt hai; lỗi đầu tiên là phán quyết.
     [Fact]
     public void Hoi_ThuTuQuyetDinh()
     {

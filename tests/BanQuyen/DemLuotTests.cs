@@ -6,7 +6,7 @@ namespace MiroviaTune.Tests.BanQuyen;
 
 public class DemLuotTests
 {
-    // L5: một lượt được ghi vào cả hai nơi lưu của máy (tệp sổ đếm và sổ đăng ký), mỗi dòng có mã kiểm;
+    // Một lượt được ghi vào cả hai nơi lưu của máy (tệp sổ đếm và sổ đăng ký), mỗi dòng có mã kiểm;
     // gỡ ghi dấu gỡ của mã vào cả hai nơi.
     [Fact]
     public void TrenMayNay_GhiVaoTepVaSoDangKy()

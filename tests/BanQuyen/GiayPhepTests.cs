@@ -8,7 +8,7 @@ public class GiayPhepTests
 {
     static readonly DateTime Nay = new(2026, 3, 10);
 
-    // L2: ngoài Windows không có mã máy; trạng thái KhongCoMaMay và mọi lệnh bị từ chối với lý do của thư viện.
+    // Ngoài Windows không có mã máy; trạng thái KhongCoMaMay và mọi lệnh bị từ chối với lý do của thư viện.
     [Fact]
     public void Nap_KhongCoMaMay_TuChoiMoiLenh()
     {
@@ -27,7 +27,7 @@ public class GiayPhepTests
 
     static string B64(byte[] b) => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
-    // L3: khoá sai dạng, của sản phẩm khác, định dạng mới hơn hay không có chữ ký đều bị từ chối và không được lưu.
+    // Khoá sai dạng, của sản phẩm khác, định dạng mới hơn hay không có chữ ký đều bị từ chối và không được lưu.
     [Fact]
     public void KichHoat_KhoaBiTuChoi_KhongLuu()
     {

@@ -6,7 +6,7 @@ namespace MiroviaTune.Tests.BanQuyen;
 
 public class KhoMaHoaTests
 {
-    // L12: kho mã hoá ghi rồi đọc lại; nội dung gắn với tên dòng và khoá kho.
+    // Kho mã hoá ghi rồi đọc lại; nội dung gắn với tên dòng và khoá kho.
     [Fact]
     public void Kho_GhiDocLai()
     {
@@ -31,7 +31,7 @@ public class KhoMaHoaTests
         Assert.False(kho.Ghi("../ra-ngoai", new byte[1]));
     }
 
-    // L12: gói và mở gói; sửa một byte hay sai độ dài thì trả null.
+    // Gói và mở gói; sửa một byte hay sai độ dài thì trả null.
     [Fact]
     public void DongGoi_MoGoi_VaGoiChoMay()
     {

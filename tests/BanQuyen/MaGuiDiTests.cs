@@ -17,7 +17,7 @@ public class MaGuiDiTests
 
     static byte[] Dau(string[] dong) => BiMat.Dau("rignostune/ma-gui/1", string.Join("\n", dong)).Take(8).ToArray();
 
-    // L7: mã yêu cầu chứa đúng các dòng đã kể, ký bằng 8 byte đầu của HMAC.
+    // Mã yêu cầu chứa đúng các dòng đã kể, ký bằng 8 byte đầu của HMAC.
     [Fact]
     public void TaoMaYeuCau_DungCacDongVaDau()
     {
@@ -36,7 +36,7 @@ public class MaGuiDiTests
         Assert.Null(MaGuiDi.Doc("RXX1.AAAA.AAAA"));
     }
 
-    // L6: gỡ xoá khoá và vé máy chủ; không có khoá thật của máy này thì không có mã gỡ. Mã gỡ có đúng các dòng.
+    // Gỡ xoá khoá và vé máy chủ; không có khoá thật của máy này thì không có mã gỡ. Mã gỡ có đúng các dòng.
     [Fact]
     public void Go_XoaKhoaVaVe_MaGoDungDong()
     {

@@ -5,7 +5,7 @@ namespace MiroviaTune.Tests.BanQuyen;
 
 public class MaMayTests
 {
-    // L1: mã máy từ các nguồn cho trước; giá trị mong đợi tính độc lập (SHA-256, Crockford-32).
+    // Mã máy từ các nguồn cho trước; giá trị mong đợi tính độc lập (SHA-256, Crockford-32).
     [Fact]
     public void MaMay_TuNguon_DungGiaTriVaDang()
     {
@@ -47,7 +47,7 @@ public class MaMayTests
         ? new byte[] { 0, 0 }
         : System.Text.Encoding.ASCII.GetBytes(s).Concat(new byte[] { 0, 0 }).ToArray();
 
-    // L1: nguồn bo mạch từ SMBIOS, theo thứ tự ưu tiên.
+    // Nguồn bo mạch từ SMBIOS, theo thứ tự ưu tiên.
     [Fact]
     public void BoMachTuSmbios_ChonNguonTheoThuTu()
     {

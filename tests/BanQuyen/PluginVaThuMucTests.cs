@@ -5,7 +5,7 @@ namespace MiroviaTune.Tests.BanQuyen;
 
 public class PluginVaThuMucTests
 {
-    // L14: mã plugin theo thứ tự, tên hiển thị của từng mã; mã lạ trả lại chính nó.
+    // Mã plugin theo thứ tự, tên hiển thị của từng mã; mã lạ trả lại chính nó.
     [Fact]
     public void Plugin_MaVaTen()
     {
@@ -14,7 +14,7 @@ public class PluginVaThuMucTests
         Assert.Equal("XYZ9", Plugin.Ten("XYZ9"));
     }
 
-    // L15: thư mục dùng chung được tạo; ghi qua tệp tạm thay nội dung, lỗi trước khi đổi tên giữ tệp cũ và dọn tệp tạm.
+    // Thư mục dùng chung được tạo; ghi qua tệp tạm thay nội dung, lỗi trước khi đổi tên giữ tệp cũ và dọn tệp tạm.
     [Fact]
     public void ThuMucDungChung_VaGhiQuaTam()
     {

@@ -7,7 +7,7 @@ public class TrucTuyenTests
 {
     static readonly DateTime Nay = new(2026, 3, 10);
 
-    // L8: xem ghế qua máy chủ thay thế: bị từ chối, không có ghế.
+    // Xem ghế qua máy chủ thay thế: bị từ chối, không có ghế.
     [Fact]
     public async Task XemGhe_BiTuChoi()
     {
@@ -19,7 +19,7 @@ public class TrucTuyenTests
         Assert.Equal(DangKyTrucTuyen.MaKhongCoMayChu, kq.Ma);
     }
 
-    // L9, L8: không có mã máy thì đăng ký và xem ghế dừng trước khi gọi máy chủ.
+    // Không có mã máy thì đăng ký và xem ghế dừng trước khi gọi máy chủ.
     [Fact]
     public async Task DangKy_KhongCoMaMay_TuChoi()
     {
@@ -33,7 +33,7 @@ public class TrucTuyenTests
         Assert.False(File.Exists(gp.FileKhoa));
     }
 
-    // L10, L11: không có vé máy chủ thì không làm mới và không trả ghế.
+    // Không có vé máy chủ thì không làm mới và không trả ghế.
     [Fact]
     public async Task LamMoiVaGo_KhongCoVe()
     {
@@ -49,7 +49,7 @@ public class TrucTuyenTests
         Assert.Equal(DiaDiem.CauKhongCoVeGo(), go.Cau);
     }
 
-    // L10: có vé máy chủ của máy này thì làm mới đi tới máy chủ thay thế, bị từ chối, vé và khoá giữ nguyên.
+    // Có vé máy chủ của máy này thì làm mới đi tới máy chủ thay thế, bị từ chối, vé và khoá giữ nguyên.
     [Fact]
     public async Task LamMoi_CoVe_MayChuTuChoi()
     {

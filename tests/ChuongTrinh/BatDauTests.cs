@@ -25,7 +25,7 @@ public class BatDauTests
         c.NhapVersion(c.Tam["v2.bin"]);
     }
 
-    // Jobs 23 and 13: with unsaved work Exit asks first and Cancel keeps the program open; closing
+    // With unsaved work Exit asks first and Cancel keeps the program open; closing
     // without saving writes the recent list, and the run's recovery folder goes.
     [Fact]
     public void Thoat_HoiTruoc_GhiGanDay()
@@ -48,7 +48,7 @@ public class BatDauTests
         Assert.Empty(Directory.GetDirectories(c.Tam["khoi-phuc"]));
     }
 
-    // Job 5: a run keeps a copy of a project with unsaved work. When the run ends without its exit,
+    // A run keeps a copy of a project with unsaved work. When the run ends without its exit,
     // the next start reopens the session's project from the store, then offers the copy, and Yes
     // opens it as it was.
     [Fact]
@@ -90,7 +90,7 @@ public class BatDauTests
         finally { f.Close(); f.Dispose(); }
     }
 
-    // Job 6: an unexpected error is logged and shown in the error dialog; "Report problem…" opens
+    // An unexpected error is logged and shown in the error dialog; "Report problem…" opens
     // the problem report. A write the gate refused is no error.
     [Fact]
     public void LoiBatNgo_HopLoi()
@@ -113,7 +113,7 @@ public class BatDauTests
         Assert.Contains(Directory.GetFiles(NhatKyLoi.ThuMuc), f => File.ReadAllText(f).Contains("broken state"));
     }
 
-    // Job 130: with "show at start" on, the tip of the day opens once the window is shown.
+    // With "show at start" on, the tip of the day opens once the window is shown.
     [Fact]
     public void MeoNgay_KhiMo()
     {

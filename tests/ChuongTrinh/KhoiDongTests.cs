@@ -5,7 +5,7 @@ namespace MiroviaTune.Tests.ChuongTrinh;
 
 public class KhoiDongTests
 {
-    // Jobs 1 and 14: the window as RunStandalone starts it opens a project the test writes; the
+    // The window as RunStandalone starts it opens a project the test writes; the
     // file's bytes are in the hexdump and its maps in the map list; then it closes.
     [Fact]
     public void MoOls_ByteTrongHexdump_MapTrongDanhSach()

@@ -40,7 +40,7 @@ public class DinhDangTests
         Hex(0, 0x0000, 9, 9),
         Hex(1, 0)) + "\r\n";
 
-    // F1: Intel HEX đọc thành ảnh: bản ghi 00/01/02/04, dòng rác đầu, địa chỉ mở rộng, byte trống là FF.
+    // Intel HEX đọc thành ảnh: bản ghi 00/01/02/04, dòng rác đầu, địa chỉ mở rộng, byte trống là FF.
     [Fact]
     public void IntelHex_DocThanhAnh()
     {
@@ -60,7 +60,7 @@ public class DinhDangTests
         Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6 }, chong.Anh.Take(6));
     }
 
-    // F2: S-record đọc thành ảnh: tiêu đề S0, S1/S2/S3, S5, S7; cần ít nhất 6 bản ghi.
+    // S-record đọc thành ảnh: tiêu đề S0, S1/S2/S3, S5, S7; cần ít nhất 6 bản ghi.
     [Fact]
     public void SRec_DocThanhAnh()
     {
@@ -77,7 +77,7 @@ public class DinhDangTests
         Assert.Null(DocVanBan.Thu(Tep(d, "b.s19", string.Join("\n", dong.Take(5)))));
     }
 
-    // F3: sửa ảnh rồi ghi lại: chỉ bản ghi có byte đổi được viết lại, giữ chữ thường và tính lại checksum.
+    // Sửa ảnh rồi ghi lại: chỉ bản ghi có byte đổi được viết lại, giữ chữ thường và tính lại checksum.
     [Fact]
     public void Ghi_ChiSuaBanGhiDoi()
     {
@@ -95,7 +95,7 @@ public class DinhDangTests
         Assert.Equal((1, 0x12L), (DocVanBan.Ghi(vb, moi).SoByteNgoaiVungPhu, DocVanBan.Ghi(vb, moi).ByteNgoaiDauTien));
     }
 
-    // F4: xuất theo khuôn gốc với offset: bản ghi mở rộng theo khối địa chỉ mới, dòng rác giữ nguyên.
+    // Xuất theo khuôn gốc với offset: bản ghi mở rộng theo khối địa chỉ mới, dòng rác giữ nguyên.
     [Fact]
     public void XuatGiongNhap_DoiOffset()
     {
@@ -109,7 +109,7 @@ public class DinhDangTests
         Assert.Throws<LoiDinhDang>(() => DocVanBan.XuatGiongNhap(vb, vb.Anh, 0, 1, null));
     }
 
-    // F5, F6: ghi ảnh mới ra Intel HEX và S-record; các bản ghi (tách theo xuống dòng của bảng chữ) đúng như mong đợi.
+    // Ghi ảnh mới ra Intel HEX và S-record; các bản ghi (tách theo xuống dòng của bảng chữ) đúng như mong đợi.
     [Fact]
     public void XuatMoi_HexVaSRec()
     {
@@ -125,7 +125,7 @@ public class DinhDangTests
         Assert.Throws<LoiDinhDang>(() => IntelHex.XuatDiaChi(anh, 0, 40, 0xFFFFFFF0));
     }
 
-    // F7: kế hoạch xuất theo element: khoảng và địa chỉ đầu, lý do khi không dùng được.
+    // Kế hoạch xuất theo element: khoảng và địa chỉ đầu, lý do khi không dùng được.
     [Fact]
     public void XuatTheoElement_KhoangVaDiaChi()
     {
@@ -144,7 +144,7 @@ public class DinhDangTests
         Assert.Equal(0x1234UL, mot.DiaChiDau(false, 0x10, 0x1234));
     }
 
-    // F8: tách ảnh thành hai tệp byte thấp và byte cao.
+    // Tách ảnh thành hai tệp byte thấp và byte cao.
     [Fact]
     public void HaiNhiPhan_Tach()
     {
@@ -154,7 +154,7 @@ public class DinhDangTests
         Assert.Throws<LoiDinhDang>(() => HaiNhiPhan.Tach(new byte[4], 0, 4));
     }
 
-    // F10, F11: danh sách map của dự án ra CSV/JSON (bản ghi thô) và bảng map theo tuỳ chọn.
+    // Danh sách map của dự án ra CSV/JSON (bản ghi thô) và bảng map theo tuỳ chọn.
     [Fact]
     public void DanhSachMap_XuatCsvJson()
     {
@@ -180,7 +180,7 @@ public class DinhDangTests
         Assert.DoesNotContain("Curve", json);
     }
 
-    // F12: nhập sửa đổi danh sách map từ CSV: ghép theo địa chỉ và tên, cột lạ bị báo.
+    // Nhập sửa đổi danh sách map từ CSV: ghép theo địa chỉ và tên, cột lạ bị báo.
     [Fact]
     public void DanhSachMap_NhapCsv()
     {
@@ -194,7 +194,7 @@ public class DinhDangTests
         Assert.ThrowsAny<Exception>(() => DanhSachMapNhap.Doc(Encoding.UTF8.GetBytes("Name,Address\r\n\"Tbl,0x40\r\n"), false));
     }
 
-    // F13: thuộc tính dự án ra INI; khoá của bảng chữ ẩn nên chỉ khoá ghi chú phiên bản mang giá trị.
+    // Thuộc tính dự án ra INI; khoá của bảng chữ ẩn nên chỉ khoá ghi chú phiên bản mang giá trị.
     [Fact]
     public void Ini_XuatThuocTinh()
     {
@@ -208,7 +208,7 @@ public class DinhDangTests
         Assert.DoesNotContain("rest", ini);
     }
 
-    // F14, F15: nhận ra EPROM đọc hỏng; đổi đường dữ liệu rồi đổi ngược.
+    // Nhận ra EPROM đọc hỏng; đổi đường dữ liệu rồi đổi ngược.
     [Fact]
     public void Eprom_KiemVaDoiDuong()
     {
@@ -228,7 +228,7 @@ public class DinhDangTests
         Assert.Throws<ArgumentException>(() => HoanDuongEprom.Xuat(tot, new int[16]));
     }
 
-    // F16: danh mục định dạng: loại có bộ đọc, loại chưa có và lý do.
+    // Danh mục định dạng: loại có bộ đọc, loại chưa có và lý do.
     [Fact]
     public void DanhMucDinhDang()
     {

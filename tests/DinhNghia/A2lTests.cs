@@ -53,7 +53,7 @@ public class A2lTests
         return b;
     }
 
-    // M13: đọc A2L, đặt map lên ảnh theo MEMORY_SEGMENT, bố cục bản ghi, phép đổi và thứ tự byte.
+    // Đọc A2L, đặt map lên ảnh theo MEMORY_SEGMENT, bố cục bản ghi, phép đổi và thứ tự byte.
     [Fact]
     public void Load_DatMapLenAnh()
     {
@@ -96,7 +96,7 @@ public class A2lTests
         Assert.DoesNotContain(tay.Maps, m => m.IdName == "K_MAP");
     }
 
-    // M13, đường lỗi: tệp không phải A2L, /begin-/end lệch, chuỗi không đóng, thiếu /end, thiếu MODULE.
+    // Đường lỗi: tệp không phải A2L, /begin-/end lệch, chuỗi không đóng, thiếu /end, thiếu MODULE.
     [Fact]
     public void Load_TuChoiTepHong()
     {

@@ -10,7 +10,7 @@ public class DinhNghiaTests
     static void Be16(byte[] b, int o, int v) { b[o] = (byte)(v >> 8); b[o + 1] = (byte)v; }
     static void Be32(byte[] b, long o, uint v) { for (int i = 0; i < 4; i++) b[o + i] = (byte)(v >> (24 - 8 * i)); }
 
-    // M11: XDF — bảng 3D với trục có địa chỉ và trục nhãn, hằng số little-endian có dấu, CPU base; bảng hỏng bị loại.
+    // XDF — bảng 3D với trục có địa chỉ và trục nhãn, hằng số little-endian có dấu, CPU base; bảng hỏng bị loại.
     [Fact]
     public void Xdf_NhapBangVaLoaiBangHong()
     {
@@ -67,7 +67,7 @@ public class DinhNghiaTests
         return new CumminsCal.Anh(header, 0x80000000, b, Encoding.ASCII.GetBytes(header));
     }
 
-    // M12: E2M — tham số theo phân đoạn của file hiệu chuẩn đang mở; tham số sai bị loại, danh tính khác thì từ chối.
+    // E2M — tham số theo phân đoạn của file hiệu chuẩn đang mở; tham số sai bị loại, danh tính khác thì từ chối.
     [Fact]
     public void E2m_NhapThamSo()
     {
@@ -97,7 +97,7 @@ public class DinhNghiaTests
         Assert.Throws<InvalidDataException>(() => DefinitionImport.E2m(tam["p.e2m"], new LoadedImage { Image = anh.Image }));
     }
 
-    // M14: .ecfg + bảng chỉ mục XCAL: bảng tìm qua buildCode trong header, cell đặt tên theo itn; .xcal vẫn không mở được.
+    // .ecfg + bảng chỉ mục XCAL: bảng tìm qua buildCode trong header, cell đặt tên theo itn; .xcal vẫn không mở được.
     [Fact]
     public void Xcal_BangChiMucVaEcfg()
     {
@@ -150,7 +150,7 @@ public class DinhNghiaTests
         Assert.Throws<NotSupportedException>(() => AnhXcal.NhaMay.Mo(tam["HD12345"]));
     }
 
-    // M16: gói .vdmp cũ — lưu rồi đọc lại; map vượt ảnh bị bỏ, trục đọc lại từ ảnh.
+    // Gói .vdmp cũ — lưu rồi đọc lại; map vượt ảnh bị bỏ, trục đọc lại từ ảnh.
     [Fact]
     public void MapPack_LuuVaDoc()
     {
@@ -179,7 +179,7 @@ public class DinhNghiaTests
         Assert.Empty(MapPack.Load(tam["r.vdmp"], anh).Maps);
     }
 
-    // M20: mô tả map Siemens 16 bit: một bản ghi đúng thành map; trục phẳng hay bản ghi trỏ ra ngoài thì không.
+    // Mô tả map Siemens 16 bit: một bản ghi đúng thành map; trục phẳng hay bản ghi trỏ ra ngoài thì không.
     [Fact]
     public void Siemens_TimMoTa()
     {

@@ -99,7 +99,7 @@ public class MetTests
         return b.ToArray();
     }
 
-    // M15: .met = CFB chứa một CFB nén deflate; mỗi luồng trong thành một mục đo với chuỗi và dãy số.
+    // .met = CFB chứa một CFB nén deflate; mỗi luồng trong thành một mục đo với chuỗi và dãy số.
     [Fact]
     public void Met_DocMucDo()
     {

@@ -39,7 +39,7 @@ static class CongCu
 
 public class NenTests
 {
-    // M8: liệt kê và giải nén mục của tệp 7z (LZMA, LZMA2 + BCJ) do 7z dựng.
+    // Liệt kê và giải nén mục của tệp 7z (LZMA, LZMA2 + BCJ) do 7z dựng.
     [Fact]
     public void SevenZip_LietKeVaGiaiNen()
     {
@@ -68,7 +68,7 @@ public class NenTests
         Assert.False(SevenZip.Looks(tam["a.txt"]));
     }
 
-    // M9: giải dòng LZMA (.lzma), LZMA2 thô và LZMA2 + BCJ x86 thô do xz dựng.
+    // Giải dòng LZMA (.lzma), LZMA2 thô và LZMA2 + BCJ x86 thô do xz dựng.
     [Fact]
     public void Lzma_GiaiLzmaLzma2Bcj()
     {
@@ -99,7 +99,7 @@ public class NenTests
         Assert.Throws<ArgumentOutOfRangeException>(() => Lzma.DecodeLzma2(lzma2, 1, lzma2.Length, 8, ma.Length));
     }
 
-    // M10: mở gói .fl2 (7z): tách đúng một tầng, nhận tệp CAT bên trong; chữ ký không kiểm được vì không có signature.xml.
+    // Mở gói .fl2 (7z): tách đúng một tầng, nhận tệp CAT bên trong; chữ ký không kiểm được vì không có signature.xml.
     [Fact]
     public void Fl2_MoGoiVaTuChoi()
     {

@@ -14,7 +14,7 @@ public class DuAnTests
         return (d, p);
     }
 
-    // M1: mở dự án .ols như chương trình: Version, map (tên, địa chỉ, cỡ, trục, giá trị), thư mục, bản ghi hỏng.
+    // Mở dự án .ols như chương trình: Version, map (tên, địa chỉ, cỡ, trục, giá trị), thư mục, bản ghi hỏng.
     [Fact]
     public void MoDuAn_DocVersionVaMap()
     {
@@ -45,7 +45,7 @@ public class DuAnTests
         Assert.Null(pr.Eprom is null ? "eprom missing: " + pr.LyDoEprom : null);
     }
 
-    // M1, lỗi: tệp cụt, dấu danh sách map hỏng, phiên bản lạ.
+    // Lỗi: tệp cụt, dấu danh sách map hỏng, phiên bản lạ.
     [Fact]
     public void MoDuAn_TepHong()
     {
@@ -64,7 +64,7 @@ public class DuAnTests
         Assert.False(Ols.Looks(path));
     }
 
-    // M2: nhân đôi, xoá Version rồi ghi lại; bố cục khoá từ phiên bản 383 thì từ chối đổi cỡ.
+    // Nhân đôi, xoá Version rồi ghi lại; bố cục khoá từ phiên bản 383 thì từ chối đổi cỡ.
     [Fact]
     public void Version_NhanDoiXoaGhiLai()
     {
@@ -87,7 +87,7 @@ public class DuAnTests
         Assert.Throws<InvalidOperationException>(() => OlsVersionGhi.Xoa(goc, 0, khoaBoCuc: false));
     }
 
-    // M3: ghi thuộc tính map và hexdump, xoá một bản ghi, đọc lại.
+    // Ghi thuộc tính map và hexdump, xoá một bản ghi, đọc lại.
     [Fact]
     public void ThuocTinh_GhiVaXoaBanGhi()
     {
@@ -123,7 +123,7 @@ public class DuAnTests
         Assert.Equal("Tbx", Ols.Load(OlsThuocTinhGhi.Va(moi, r503.ViTri, new ThuocTinhMap { Ten = "Tbx" }), "n.ols", -1).Maps[0].Name);
     }
 
-    // M4: xuất ảnh Version với eprom đảo đường dữ liệu, và gốc + Version chung một eprom.
+    // Xuất ảnh Version với eprom đảo đường dữ liệu, và gốc + Version chung một eprom.
     [Fact]
     public void Eprom_XuatAnh()
     {
@@ -143,7 +143,7 @@ public class DuAnTests
         Assert.Throws<LoiDinhDang>(() => OlsEprom.AnhXuat(Ols.Load(t.Dung(), "e.ols", -1), 1));
     }
 
-    // M5: ghi ô và cả bảng vào ảnh, chặn giá trị, từ chối NaN mà không ghi gì.
+    // Ghi ô và cả bảng vào ảnh, chặn giá trị, từ chối NaN mà không ghi gì.
     [Fact]
     public void Map_GhiO()
     {
@@ -165,7 +165,7 @@ public class DuAnTests
         Assert.Equal(-1.25f, BitConverter.ToSingle(img, 0xA0));
     }
 
-    // M19: tự kiểm nhận ra nền địa chỉ lệch và đề xuất độ dời.
+    // Tự kiểm nhận ra nền địa chỉ lệch và đề xuất độ dời.
     [Fact]
     public void TuKiem_NenLech()
     {

@@ -12,7 +12,7 @@ public class OlsGhiTests
         return OlsGhi.Mo(d["thu.ols"]);
     }
 
-    // M1/M5: ô và byte sửa vào ảnh đang mở; đổi Version thì sửa chưa lưu vào vỏ tệp (kèm CRC), cửa sổ thứ hai thấy chúng.
+    // Ô và byte sửa vào ảnh đang mở; đổi Version thì sửa chưa lưu vào vỏ tệp (kèm CRC), cửa sổ thứ hai thấy chúng.
     [Fact]
     public void MoSuaVaDoiVersion()
     {
@@ -44,7 +44,7 @@ public class OlsGhiTests
         Assert.Equal(9, hai.Du.Image[0x80]);
     }
 
-    // M2: nhân đôi (mang sửa chưa lưu), đổi chỗ (Version mở đi theo ảnh), xoá, sửa thông tin, nhập ảnh thành Version; đọc lại vỏ.
+    // Nhân đôi (mang sửa chưa lưu), đổi chỗ (Version mở đi theo ảnh), xoá, sửa thông tin, nhập ảnh thành Version; đọc lại vỏ.
     [Fact]
     public void Version_ThemDoiChoXoa()
     {
@@ -74,7 +74,7 @@ public class OlsGhiTests
         Assert.True(OlsGhi.CoThayDoiChuaLuu(hs));
     }
 
-    // M3 + hoàn tác: sửa bản ghi map, hoàn tác/làm lại bằng đoạn khối, hexdump, xoá bản ghi rồi cửa sổ khác theo và đánh số lại.
+    // Sửa bản ghi map, hoàn tác/làm lại bằng đoạn khối, hexdump, xoá bản ghi rồi cửa sổ khác theo và đánh số lại.
     [Fact]
     public void BanGhi_SuaHoanTacXoaDongBo()
     {
@@ -122,7 +122,7 @@ public class OlsGhiTests
         Assert.NotNull(OlsGhi.LyDoKhongSuaBanGhi(Mo(hong, d)));
     }
 
-    // M6/M13/M19: map A2L và gói map là nguồn ngoài; tự kiểm lại khoá sửa map ngoài; giá trị gói chép vào ảnh.
+    // Map A2L và gói map là nguồn ngoài; tự kiểm lại khoá sửa map ngoài; giá trị gói chép vào ảnh.
     [Fact]
     public void Ngoai_A2lGoiTuKiem()
     {

@@ -5,7 +5,7 @@ namespace MiroviaTune.Tests.DuAn;
 
 public class TinhToanTests
 {
-    // M23: nội suy ô chọn từ các ô hai bên, theo vị trí hoặc theo trục; trộn phần trăm; ngoại suy ở mép; trục trùng bị từ chối.
+    // Nội suy ô chọn từ các ô hai bên, theo vị trí hoặc theo trục; trộn phần trăm; ngoại suy ở mép; trục trùng bị từ chối.
     [Fact]
     public void NoiSuy_KhoiChon()
     {
@@ -32,7 +32,7 @@ public class TinhToanTests
         Assert.Throws<ArgumentOutOfRangeException>(() => NoiSuy.Tinh(v, 0, 3, 0, 0, new TuyChonNoiSuy(), null, null));
     }
 
-    // M24: chọn hàng dễ bỏ nhất, bỏ nó và ngoại suy hàng mới ở mép.
+    // Chọn hàng dễ bỏ nhất, bỏ nó và ngoại suy hàng mới ở mép.
     [Fact]
     public void BoHangCot_BoVaNgoaiSuy()
     {
@@ -50,7 +50,7 @@ public class TinhToanTests
         Assert.Throws<InvalidOperationException>(() => BoHangCot.Bo(new long[2, 2], new long[2], true, 0, true, 0, 0, 1));
     }
 
-    // M25: đọc điểm đo CSV, lấy điểm gần mỗi nút lưới, vị trí lẻ trên trục.
+    // Đọc điểm đo CSV, lấy điểm gần mỗi nút lưới, vị trí lẻ trên trục.
     [Fact]
     public void DiemDo_DocVaLoc()
     {

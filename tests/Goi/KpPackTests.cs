@@ -93,7 +93,7 @@ public class KpPackTests
         return d[ten];
     }
 
-    // M6: mở gói lên ảnh với địa chỉ dời 0x100: map, trục, thư mục, tỉ lệ trong ảnh và giống ảnh; chép giá trị gói vào ảnh.
+    // Mở gói lên ảnh với địa chỉ dời 0x100: map, trục, thư mục, tỉ lệ trong ảnh và giống ảnh; chép giá trị gói vào ảnh.
     [Fact]
     public void Doc_MoGoiLenAnh()
     {
@@ -131,7 +131,7 @@ public class KpPackTests
         Assert.Equal(new[] { "Curve" }, kq.Maps.Select(m => m.Name));
     }
 
-    // M6, lỗi: tệp thiếu, đầu sai, không có zip, nén lạ, cờ mô tả sau, quá trần, danh sách map hỏng,
+    // Lỗi: tệp thiếu, đầu sai, không có zip, nén lạ, cờ mô tả sau, quá trần, danh sách map hỏng,
     // map ngoài ảnh, khối giá trị thiếu hay rỗng, chép vào ảnh khác cỡ.
     [Fact]
     public void Doc_GoiHong()
@@ -194,7 +194,7 @@ public class KpPackTests
         Assert.Throws<InvalidOperationException>(() => KpPack.ChepGiaTri(kq, new byte[511]));
     }
 
-    // M7: vỏ .kp bị từ chối khi quá ngắn hoặc đầu tệp sai; khi đó không kiểm gì thêm.
+    // Vỏ .kp bị từ chối khi quá ngắn hoặc đầu tệp sai; khi đó không kiểm gì thêm.
     [Fact]
     public void KiemVo_TuChoiVoHong()
     {

@@ -22,7 +22,7 @@ public class CauHinhTests
         finally { CauHinh.DuongDan = cuDuong; truong.SetValue(null, cu); }
     }
 
-    // Job 127 (Configuration): what is saved is what the next start reads; a second save replaces the
+    // What is saved is what the next start reads; a second save replaces the
     // file whole; a file that cannot be written is reported while the settings stay in force.
     [Fact]
     public void Luu_RoiDocLai_GiuNguyen()
@@ -90,7 +90,7 @@ public class CauHinhTests
         Assert.Equal(("", 2), (Assert.Single(c.GanDay).DuongDan, c.GanDay[0].Version));
     }
 
-    // Job 13: the project just opened goes to the top, the same file and version (any case) is not
+    // The project just opened goes to the top, the same file and version (any case) is not
     // listed twice, other versions of it are kept, and the list holds at most 16 entries.
     [Fact]
     public void GanDay_LenDauKhongTrungToiDa16()

@@ -7,7 +7,7 @@ using Xunit;
 namespace MiroviaTune.Tests.NenTang;
 
 /// <summary>
-/// Jobs 4 and 6, and the gate of JOBS-UI (b): GiayPhepApp pointed at the test machine's licence
+/// The licence and its gate: GiayPhepApp pointed at the test machine's licence
 /// (TroGiup.MayThu: a public key that accepts nothing), so no key can be valid.
 /// </summary>
 [Collection(CauHinhTests.NHOM)]

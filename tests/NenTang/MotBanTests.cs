@@ -5,7 +5,7 @@ using Xunit;
 
 namespace MiroviaTune.Tests.NenTang;
 
-/// <summary>Job 2: a second launch hands its files to the running first copy (MotBan).</summary>
+/// <summary>A second launch hands its files to the running first copy (MotBan).</summary>
 public class MotBanTests
 {
     static bool ChoDen(Func<bool> xong, int ms = 5000)

@@ -8,7 +8,7 @@ using Xunit;
 namespace MiroviaTune.Tests.NenTang;
 
 /// <summary>
-/// Job 3: a safe write (GhiFileAnToan) cut off before its commit is finished, rolled back or reported
+/// A safe write (GhiFileAnToan) cut off before its commit is finished, rolled back or reported
 /// at the next start.
 /// </summary>
 public class PhucHoiGhiTests
@@ -109,7 +109,7 @@ public class PhucHoiGhiTests
         });
     }
 
-    // Jobs 3 and 1: the program started as users start it finishes an interrupted write before its
+    // The program started as users start it finishes an interrupted write before its
     // window opens; a second copy started beside it comes up as well.
     [Fact]
     public void ChuongTrinh_HoanTatKhiMo_BanThuHaiCungChay()

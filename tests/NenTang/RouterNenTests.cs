@@ -4,7 +4,7 @@ using Xunit;
 
 namespace MiroviaTune.Tests.NenTang;
 
-/// <summary>Job 90 beyond tests/Compare/RouterTests.cs: a fix asked for a family the image no longer is, and the .fls path.</summary>
+/// <summary>Beyond tests/Compare/RouterTests.cs: a fix asked for a family the image no longer is, and the .fls path.</summary>
 public class RouterNenTests
 {
     // The family was recognised when the command started; if the image is then edited into another

@@ -8,7 +8,7 @@ public class ScriptTests
     /// <summary>256 bytes, all different, so every short run occurs once.</summary>
     static byte[] Anh() => Enumerable.Range(0, 256).Select(i => (byte)(i * 37 + 11)).ToArray();
 
-    // M22: the changes of a map and a data area become a script that replays them in a project
+    // The changes of a map and a data area become a script that replays them in a project
     // whose data sits 0x10 bytes later.
     [Fact]
     public void TaoScript_ghi_thay_doi_thanh_script_chay_lai_o_du_an_khac()
@@ -49,7 +49,7 @@ public class ScriptTests
         Assert.Equal(("Lambda", "LAM1", 0x50u, 3, 1, 2, false), (m.Name, m.IdName, m.Addr, m.Cols, m.Rows, m.Elem, m.Be));
     }
 
-    // M22: float cells are searched by their printed value and replayed exactly in every offered
+    // Float cells are searched by their printed value and replayed exactly in every offered
     // mode; a mode that cannot give a new value back exactly is not offered, or refused if chosen.
     [Fact]
     public void TaoScript_so_thuc_thay_dung_tung_bit()
@@ -75,7 +75,7 @@ public class ScriptTests
         Assert.Throws<InvalidDataException>(() => TaoScript.Tao([v], new TuyChonTaoScript { CheDo = 1 }, goc, ban, null));
     }
 
-    // M22: areas the original cannot tell apart grow until they are unique, not into maps, and
+    // Areas the original cannot tell apart grow until they are unique, not into maps, and
     // overlapping ones merge; hopeless areas are counted.
     [Fact]
     public void NoiRongVaGop_noi_den_khi_duy_nhat_va_gop()
@@ -104,7 +104,7 @@ public class ScriptTests
         Assert.Equal(1, bo);
     }
 
-    // M21: one block finds a big-endian int16 row, a big-endian float row and a bit row by
+    // One block finds a big-endian int16 row, a big-endian float row and a bit row by
     // their values, changes them by percent at the found places and keeps the messages.
     [Fact]
     public void WorkScript_tim_khoi_va_thay_tren_anh()

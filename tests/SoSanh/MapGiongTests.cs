@@ -14,7 +14,7 @@ public class MapGiongTests
 
     static OlsMap Bang(uint diaChi, int hang, int cot, OlsAxis? x = null) => new() { Addr = diaChi, Rows = hang, Cols = cot, Elem = 2, X = x };
 
-    // M17: bản sao của map mẫu (cùng trục, không trục) qua danh sách map đã có và qua quét cả ảnh.
+    // Bản sao của map mẫu (cùng trục, không trục) qua danh sách map đã có và qua quét cả ảnh.
     [Fact]
     public void MapSimilar_TimBanSao()
     {
@@ -45,7 +45,7 @@ public class MapGiongTests
         Assert.Equal(goc.Select(v => (double)v + 3), MapSimilar.Cells(anh, ban));
     }
 
-    // M18: dãy bản song song cách đều nhau; bước tự dò trong cửa sổ bước và bước ép tay.
+    // Dãy bản song song cách đều nhau; bước tự dò trong cửa sổ bước và bước ép tay.
     [Fact]
     public void MapSimilar_SongSong()
     {
@@ -77,7 +77,7 @@ public class MapGiongTests
         Assert.StartsWith(ada.alq.PD(), ghiChu);
     }
 
-    // M18: gom map song song đã có: giống hệt, trong ngưỡng lệch, ngưỡng gợi ý, số nhóm mới.
+    // Gom map song song đã có: giống hệt, trong ngưỡng lệch, ngưỡng gợi ý, số nhóm mới.
     [Fact]
     public void MapSongSongDaCo_GomNhom()
     {

@@ -7,7 +7,7 @@ using SolbeVel.SoSanh;
 
 public class NhapGopTests
 {
-    // S5, theo nội dung: map đổi và vùng ngoài map được tìm lại trên bản đích dời 0x20 byte, rồi chép sang.
+    // Theo nội dung: map đổi và vùng ngoài map được tìm lại trên bản đích dời 0x20 byte, rồi chép sang.
     [Fact]
     public void NhapThayDoi_TheoNoiDung()
     {
@@ -36,7 +36,7 @@ public class NhapGopTests
         Assert.Equal(mong, chep.Anh);
     }
 
-    // S5, theo tên và theo định danh: map đích ở chỗ khác; chép theo chênh lệch và theo tỉ lệ.
+    // Theo tên và theo định danh: map đích ở chỗ khác; chép theo chênh lệch và theo tỉ lệ.
     [Fact]
     public void NhapThayDoi_TheoTenVaDinhDanh()
     {
@@ -61,7 +61,7 @@ public class NhapGopTests
         Assert.Equal(1, chep.SoOBoQua);
     }
 
-    // S5, lỗi: độ dài khác nhau; khoá trống, lặp ở nguồn, thiếu hoặc lặp ở đích, khác cỡ; nội dung không có ở đích.
+    // Lỗi: độ dài khác nhau; khoá trống, lặp ở nguồn, thiếu hoặc lặp ở đích, khác cỡ; nội dung không có ở đích.
     [Fact]
     public void NhapThayDoi_KhongNhanDuoc()
     {
@@ -90,7 +90,7 @@ public class NhapGopTests
         Assert.NotNull(kq.Map[0].LyDo);
     }
 
-    // S6: gộp theo ba kiểu, kèm xung đột khi hai bản đổi một ô khác nhau.
+    // Gộp theo ba kiểu, kèm xung đột khi hai bản đổi một ô khác nhau.
     [Fact]
     public void GopVersion_BaKieu()
     {
@@ -116,7 +116,7 @@ public class NhapGopTests
         Assert.Empty(GopVersion.Gop(moc, new[] { v1, null! }, KieuGop.MoiThayDoi).Anh);
     }
 
-    // S7: truyền thay đổi của một map sang map khác theo giá trị, chênh lệch và tỉ lệ; các lý do từ chối.
+    // Truyền thay đổi của một map sang map khác theo giá trị, chênh lệch và tỉ lệ; các lý do từ chối.
     [Fact]
     public void TruyenGiaTri_BaKieuVaTuChoi()
     {
@@ -149,7 +149,7 @@ public class NhapGopTests
         Assert.Equal(ada.alq.Z() + "x", TruyenGiaTri.Truyen(hong, goc, ban, dich, anh, KieuTruyen.TuyetDoi).LyDoTuChoi);
     }
 
-    // S8: vân tay giống: mã hoá rồi đọc lại, điểm giống cùng cỡ và khác cỡ, mã hỏng.
+    // Vân tay giống: mã hoá rồi đọc lại, điểm giống cùng cỡ và khác cỡ, mã hỏng.
     [Fact]
     public void VanTayGiong_MaVaDoGiong()
     {

@@ -22,7 +22,7 @@ static class Tao
 
 public class SoSanhTests
 {
-    // S1: vùng lệch gom theo khe và ngưỡng, gắn map, mốc đối chiếu, so lớn hơn và so dịch địa chỉ.
+    // Vùng lệch gom theo khe và ngưỡng, gắn map, mốc đối chiếu, so lớn hơn và so dịch địa chỉ.
     [Fact]
     public void So_VungLechVaMoc()
     {
@@ -59,7 +59,7 @@ public class SoSanhTests
         Assert.Equal(new[] { 14, 24, 44 }, SoSanh.SoLechDiaChi(gocDai, moi, -4).Vung.Select(v => v.Dau));
     }
 
-    // S2: bảng khác biệt theo byte, theo ô 16 bit có pha, theo bit; lọc vùng, nhảy, sửa nhanh, tiêu đề.
+    // Bảng khác biệt theo byte, theo ô 16 bit có pha, theo bit; lọc vùng, nhảy, sửa nhanh, tiêu đề.
     [Fact]
     public void KhacBiet_BangNhayVaSuaNhanh()
     {
@@ -102,7 +102,7 @@ public class SoSanhTests
         Assert.Equal(ada.alq.s() + "Stage", KhacBiet.TieuDe(new MocDoiChieu { Ten = "Stage", ChiSo = 1 }));
     }
 
-    // S3: map nào đổi, bao nhiêu ô, ô đầu tiên; xếp theo địa chỉ.
+    // Map nào đổi, bao nhiêu ô, ô đầu tiên; xếp theo địa chỉ.
     [Fact]
     public void MapDaDoi_TimMapDoi()
     {
@@ -121,7 +121,7 @@ public class SoSanhTests
         Assert.Equal((1, 1), (ds[1].SoODoi, ds[1].ODauTien));
     }
 
-    // S4: ma trận chênh (vật lý), phần trăm có cắt biên, tóm tắt theo bộ lọc ô, kiểu hiện mặc định.
+    // Ma trận chênh (vật lý), phần trăm có cắt biên, tóm tắt theo bộ lọc ô, kiểu hiện mặc định.
     [Fact]
     public void HienChenh_ChenhVaPhanTram()
     {
@@ -142,7 +142,7 @@ public class SoSanhTests
         Assert.False(HienChenh.MoBoHeSo(new OlsMap { BoHeSo = true, PhanTram = true }));
     }
 
-    // S1–S4, lỗi: đầu vào null, hết giới hạn vùng, không còn phần chung, ô ngoài ảnh, cỡ ô lạ, trần số dòng.
+    // Lỗi: đầu vào null, hết giới hạn vùng, không còn phần chung, ô ngoài ảnh, cỡ ô lạ, trần số dòng.
     [Fact]
     public void SoSanh_DauVaoHong()
     {

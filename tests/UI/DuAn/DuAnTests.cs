@@ -27,7 +27,7 @@ public class DuAnTests
         return Assert.Single(Directory.GetFiles(KhoProject.Goc, "*.rignostune"));
     }
 
-    // Job 11: Project ▸ New… imports a binary into the project store as a new .rignostune project
+    // Project ▸ New… imports a binary into the project store as a new .rignostune project
     // and opens it; the source file is only read.
     [Fact]
     public void MoiDuAn_NhapVaoKhoRoiMo()
@@ -41,7 +41,7 @@ public class DuAnTests
         Assert.Equal(anh, File.ReadAllBytes(bin));
     }
 
-    // Job 16: Import file… adds the file as a new version of the open MIROVIA project and opens
+    // Import file… adds the file as a new version of the open MIROVIA project and opens
     // it; the source is unchanged. An .ols whose layout is locked refuses, nothing added.
     [Fact]
     public void NhapFile_ThanhVersionMoi()
@@ -65,7 +65,7 @@ public class DuAnTests
         Assert.StartsWith("Import file → new version:", c.Bao());
     }
 
-    // Job 17: Project ▸ Close asks to save changes: Cancel keeps the project, No closes it (the
+    // Project ▸ Close asks to save changes: Cancel keeps the project, No closes it (the
     // imported version's window; the project's first window stays).
     [Fact]
     public void Dong_HoiLuu()
@@ -86,7 +86,7 @@ public class DuAnTests
         Assert.NotSame(ver, c.Pr());
     }
 
-    // Job 18: Close all without saving closes every project without a question.
+    // Close all without saving closes every project without a question.
     [Fact]
     public void DongHet_KhongHoi()
     {
@@ -102,7 +102,7 @@ public class DuAnTests
         Assert.False(c.F.CoDoiChuaLuu);
     }
 
-    // Job 20 (and 4): without a licence Save is refused with the licence library's reason, from
+    // Without a licence Save is refused with the licence library's reason, from
     // the menu and from the toolbar; no file is written.
     [Fact]
     public void Luu_KhongGiayPhep_TuChoi()
@@ -126,7 +126,7 @@ public class DuAnTests
         Assert.True(c.F.CoDoiChuaLuu);
     }
 
-    // Job 17/23 error path: answering Yes to "save before closing" without a licence writes
+    // Error path: answering Yes to "save before closing" without a licence writes
     // nothing and keeps the project open; the quit is refused the same way.
     [Fact]
     public void Dong_CoLuu_KhongGiayPhep()

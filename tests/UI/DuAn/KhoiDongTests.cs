@@ -11,7 +11,7 @@ namespace MiroviaTune.Tests.UI.DuAn;
 [Collection("CuaSoThu")]
 public class KhoiDongTests
 {
-    // Job 5: at start the projects of the active session reopen; a missing one is skipped and
+    // At start the projects of the active session reopen; a missing one is skipped and
     // named in the status line.
     [Fact]
     public void PhienLucMo_BoFileMat()
@@ -31,7 +31,7 @@ public class KhoiDongTests
         Assert.Contains(mat, c.Bao());
     }
 
-    // Job 7: Windows shutdown is refused while a project has unsaved changes, allowed when none
+    // Windows shutdown is refused while a project has unsaved changes, allowed when none
     // has, and then the open projects are written to the recent list.
     [Fact]
     public void TatWindows()
@@ -47,7 +47,7 @@ public class KhoiDongTests
         Assert.Contains(CauHinh.HienTai.GanDay, m => m.DuongDan == ols);
     }
 
-    // Job 10: a file dropped on the window opens by its type after the drop returns (an .ols asks
+    // A file dropped on the window opens by its type after the drop returns (an .ols asks
     // for its version).
     [Fact]
     public void ThaFile_Mo()
@@ -68,7 +68,7 @@ public class KhoiDongTests
         Assert.Equal(0, c.Pr()!.VersionMo);
     }
 
-    // Job 9: on a fresh profile Shot renders the editor with a binary sample as text, 2d and 3d
+    // On a fresh profile Shot renders the editor with a binary sample as text, 2d and 3d
     // pictures of the window's size, and beside an .ols of two versions a compare picture, with no
     // window waiting for a click.
     [Fact]

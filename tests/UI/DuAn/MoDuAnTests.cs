@@ -17,7 +17,7 @@ public class MoDuAnTests
         return Assert.Single(Directory.GetFiles(KhoProject.Goc, "*.rignostune"));
     }
 
-    // Job 12: Project ▸ Open… lists the store; the chosen row opens, the file is only read; a
+    // Project ▸ Open… lists the store; the chosen row opens, the file is only read; a
     // project already open is only activated, not opened twice.
     [Fact]
     public void Mo_TuKho()
@@ -41,7 +41,7 @@ public class MoDuAnTests
         Assert.Same(pr, c.Pr());
     }
 
-    // Issue 16: the shown dialog's list shows its coloured header row on the screen (the list's
+    // The shown dialog's list shows its coloured header row on the screen (the list's
     // handle is made in the constructor, before the dialog's window).
     [Fact]
     public void MoDuAn_TieuDeHienTrenManHinh()
@@ -66,7 +66,7 @@ public class MoDuAnTests
         Assert.Equal(HopMoDuAn.MauTieuDe(KhoProject.COT_PROJECT[0].TenTruong).ToArgb(), mau);
     }
 
-    // Job 31: in the Open dialog, Copy list gives the rows tab-separated; the items MIROVIA Tune
+    // In the Open dialog, Copy list gives the rows tab-separated; the items MIROVIA Tune
     // lacks are greyed with their reason.
     [Fact]
     public void MoDuAn_MenuChuot()
@@ -91,7 +91,7 @@ public class MoDuAnTests
         Assert.Null(c.Pr());
     }
 
-    // Job 15: Open: Version… opens the chosen version of the .ols in a window of its own; a plain
+    // Open: Version… opens the chosen version of the .ols in a window of its own; a plain
     // image has no versions to choose.
     [Fact]
     public void ChonVersion_MoCuaSoRieng()
@@ -117,7 +117,7 @@ public class MoDuAnTests
         Assert.Equal("This project has no versions to open.", c.Bao());
     }
 
-    // Job 25: Properties: Project… shows the .ols header fields, read-only.
+    // Properties: Project… shows the .ols header fields, read-only.
     [Fact]
     public void ThuocTinhDuAn_ChiDoc()
     {
@@ -136,7 +136,7 @@ public class MoDuAnTests
         Assert.All(o, t => Assert.True(t.ReadOnly || !t.Enabled));
     }
 
-    // Job 21 (as job 20): Save all projects without a licence writes nothing and reports the
+    // Save all projects without a licence writes nothing and reports the
     // licence library's reason.
     [Fact]
     public void LuuHet_KhongGiayPhep()

@@ -9,7 +9,7 @@ namespace MiroviaTune.Tests.UI.DuAn;
 [Collection("CuaSoThu")]
 public class MoFileTests
 {
-    // Job 13: an entry of the recent list reopens its project at the recorded version; an entry
+    // An entry of the recent list reopens its project at the recorded version; an entry
     // whose file is gone is reported and removed from the list.
     [Fact]
     public void GanDay_MoLaiVersion()
@@ -36,7 +36,7 @@ public class MoFileTests
         Assert.DoesNotContain(CauHinh.HienTai.GanDay, m => m.DuongDan == c.Tam["mat.ols"]);
     }
 
-    // Job 14: an Intel HEX file opens as a hexdump of its data bytes, read-only for the source.
+    // An Intel HEX file opens as a hexdump of its data bytes, read-only for the source.
     [Fact]
     public void IntelHex_MoThanhHexdump()
     {
@@ -58,7 +58,7 @@ public class MoFileTests
         Assert.Equal(chu, File.ReadAllText(hex));
     }
 
-    // Job 14: a .fl2 scenario package opens its scenario member, not the file before it; a package
+    // A .fl2 scenario package opens its scenario member, not the file before it; a package
     // without a scenario is refused with the reason.
     [Fact]
     public void GoiFl2_MoMucKichBan()
@@ -77,7 +77,7 @@ public class MoFileTests
         Assert.Contains("no .fl2 member", bao);
     }
 
-    // Job 19: Close + delete project moves a store project out of the store after a Yes; a file
+    // Close + delete project moves a store project out of the store after a Yes; a file
     // outside the store is refused and kept.
     [Fact]
     public void DongVaXoa_ChiTrongKho()
@@ -103,7 +103,7 @@ public class MoFileTests
         Assert.Equal(ols, c.Pr()!.Path);
     }
 
-    // Job 24: File identification… shows the identification of the open image.
+    // File identification… shows the identification of the open image.
     [Fact]
     public void NhanDangFile()
     {

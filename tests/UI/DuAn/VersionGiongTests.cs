@@ -16,7 +16,7 @@ public class VersionGiongTests
         return c.Doc<LoadedImage>("_img").Path;
     }
 
-    // Job 26: Properties: Version… renames the open version of a MIROVIA project in memory; the
+    // Properties: Version… renames the open version of a MIROVIA project in memory; the
     // save that follows is refused without a licence, so the file is unchanged.
     [Fact]
     public void ThuocTinhVersion_DoiTen()
@@ -36,7 +36,7 @@ public class VersionGiongTests
         Assert.Equal(truoc, File.ReadAllBytes(kho));
     }
 
-    // Job 27: Find similar projects lists, of the two store projects, the one like the open image;
+    // Find similar projects lists, of the two store projects, the one like the open image;
     // the chosen one opens.
     [Fact]
     public void TimGiong_XepTheoDoGiong()
@@ -62,7 +62,7 @@ public class VersionGiongTests
         Assert.NotEqual(khoA, khoB);
     }
 
-    // Job 29: Update all projects reads every store project except the open ones, reports the
+    // Update all projects reads every store project except the open ones, reports the
     // counts and writes the update log; the project files are only read.
     [Fact]
     public void CapNhatHetDuAn()

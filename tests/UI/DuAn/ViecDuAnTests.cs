@@ -10,7 +10,7 @@ namespace MiroviaTune.Tests.UI.DuAn;
 [Collection("CuaSoThu")]
 public class ViecDuAnTests
 {
-    // Job 28: Find duplicate objects finds the map defined twice; deleting it from the .ols is
+    // Find duplicate objects finds the map defined twice; deleting it from the .ols is
     // refused without a licence (the map stays, the count of maps not deleted is reported).
     [Fact]
     public void TimTrung_XoaBiTuChoi()
@@ -34,7 +34,7 @@ public class ViecDuAnTests
         Assert.Contains(GiayPhepApp.Hoi("Delete map").Cau, c.Bao());
     }
 
-    // Job 23: quitting asks once for every project with changes; Cancel keeps all open, No lets
+    // Quitting asks once for every project with changes; Cancel keeps all open, No lets
     // the program close and writes the open projects into the recent list.
     [Fact]
     public void Thoat_HoiLuu()
@@ -55,7 +55,7 @@ public class ViecDuAnTests
         Assert.Contains(CauHinh.HienTai.GanDay, m => m.DuongDan == ols);
     }
 
-    // Job 32: Rescue project… reports an intact project as not damaged; of a damaged one the
+    // Rescue project… reports an intact project as not damaged; of a damaged one the
     // readable part is saved into a new file and the damaged file is left as it was.
     [Fact]
     public void CuuDuAn()
@@ -85,7 +85,7 @@ public class ViecDuAnTests
         Assert.Equal(truoc, File.ReadAllBytes(nguon));
     }
 
-    // Job 22: autosave offers a changed project after the interval; Skip leaves it alone, and
+    // Autosave offers a changed project after the interval; Skip leaves it alone, and
     // without a licence Save all in the autosave question writes nothing.
     [Fact]
     public void TuLuu_KhongGiayPhep()
@@ -126,7 +126,7 @@ public class ViecDuAnTests
         Assert.True(c.F.CoDoiChuaLuu);
     }
 
-    // Job 30: switching to another session closes the open projects and remembers them in the
+    // Switching to another session closes the open projects and remembers them in the
     // session left; switching back opens them again.
     [Fact]
     public void Phien_DoiQuaLai()

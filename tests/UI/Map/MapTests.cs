@@ -6,11 +6,11 @@ using Xunit;
 
 namespace MiroviaTune.Tests.UI.Map;
 
-/// <summary>Jobs 76–94 (maps, annotations, checksums, scripts) through the real window.</summary>
+/// <summary>Maps, annotations, checksums and scripts through the real window.</summary>
 [Collection("UI.Map")]
 public class MapTests
 {
-    // Job 76: no model service here, so the assistant's Help entry and toolbar button are left out;
+    // No model service here, so the assistant's Help entry and toolbar button are left out;
     // a proposal the user confirms still reaches the licence gate, which refuses it: nothing written,
     // and the status line keeps the licence's reason.
     [Fact]
@@ -35,7 +35,7 @@ public class MapTests
         Assert.Equal("AI assistant: Not applied — " + GiayPhepApp.Hoi("AI assistant: apply proposal").Cau, b.TrangThai);
     }
 
-    // Job 77: a map opens from the hexdump cursor and from the map list, a second double-click
+    // A map opens from the hexdump cursor and from the map list, a second double-click
     // closes it, Close all map windows closes the rest and the hexdump becomes active again.
     [Fact]
     public void CuaSoMap_MoDongVaKichHoatHex()
@@ -60,7 +60,7 @@ public class MapTests
         Assert.False(b.Muc("Insert new &Hexdump").Enabled);
     }
 
-    // Job 77: the table fills its map window; after Maximize and Optimal size every cell is shown.
+    // The table fills its map window; after Maximize and Optimal size every cell is shown.
     [Fact]
     public void CuaSoMap_BangLapDayVaKichThuocToiUu()
     {
@@ -79,7 +79,7 @@ public class MapTests
         Assert.Equal(g.Columns.Count, g.DisplayedColumnCount(false));
     }
 
-    // Job 78: a selection that crosses rows unaligned asks for the shape; the chosen 4 x 4 becomes a
+    // A selection that crosses rows unaligned asks for the shape; the chosen 4 x 4 becomes a
     // new map definition in My maps, and no byte changes.
     [Fact]
     public void ChonThanhMap_HopTaoMap_ThemDinhNghia()
@@ -97,7 +97,7 @@ public class MapTests
         Assert.Equal(truoc, b.Anh);
     }
 
-    // Job 79: Insert new Map opens the properties of a default map; what the user types there is
+    // Insert new Map opens the properties of a default map; what the user types there is
     // the new map, added to My maps and opened.
     [Fact]
     public void ChenMapMoi_TheoThuocTinhNhapVao()
@@ -116,7 +116,7 @@ public class MapTests
         Assert.StartsWith("Inserted map \"Neu\" 4 x 2 at 0x000020.", b.TrangThai);
     }
 
-    // Job 80: Properties on a free hexdump cell changes the hexdump's columns at once; on a map of
+    // Properties on a free hexdump cell changes the hexdump's columns at once; on a map of
     // the .ols the write of the new name is refused at the licence gate and the map keeps its name.
     [Fact]
     public void ThuocTinh_HexDoiCot_MapDungOCongGiayPhep()
@@ -136,7 +136,7 @@ public class MapTests
         Assert.Equal("Tbl", b.Pr.Maps[0].Name);
     }
 
-    // Job 81: Delete map asks first; for a map of the .ols the licence refuses with its reason and
+    // Delete map asks first; for a map of the .ols the licence refuses with its reason and
     // nothing is deleted.
     [Fact]
     public void XoaMap_HoiRoiDungOCongGiayPhep()
@@ -152,7 +152,7 @@ public class MapTests
         Assert.Equal(3, b.Pr.Maps.Count);
     }
 
-    // Job 82: Hide map (hexdump right-click) takes the map out of the list for the session; with
+    // Hide map (hexdump right-click) takes the map out of the list for the session; with
     // Hiding active off it shows again, and the menu then offers Show map.
     [Fact]
     public void AnMap_KhoiDanhSachRoiHienLai()
@@ -170,7 +170,7 @@ public class MapTests
         Assert.Contains(b.Cay(), d => d.EndsWith("Curve"));
     }
 
-    // Job 83: with a potential map found, Detect map moves the cursor onto it, and Display map
+    // With a potential map found, Detect map moves the cursor onto it, and Display map
     // optimally switches the hexdump to its columns, cell size and byte order.
     [Fact]
     public void TimMapTaiConTro_NhayVaHienToiUu()
@@ -187,7 +187,7 @@ public class MapTests
         Assert.Equal((2, 6, false, 0x80L % 6), (b.Hex.Elem, b.Hex.PerRow, b.Hex.Be, b.Hex.Goc));   // the map starts a row
     }
 
-    // Job 84: the background map search puts what it finds under Potential maps; run again, it
+    // The background map search puts what it finds under Potential maps; run again, it
     // replaces its own results and keeps a map the user made.
     [Fact]
     public void TimMapNen_ThayKetQuaCuGiuMapNguoiDung()
@@ -207,7 +207,7 @@ public class MapTests
         Assert.Contains(b.Cay(), d => d.StartsWith("Potential maps"));
     }
 
-    // Job 85: Parallel maps finds the copies of the open map at even spacing; Accept adds them to
+    // Parallel maps finds the copies of the open map at even spacing; Accept adds them to
     // My maps as ordinary maps.
     [Fact]
     public void MapSongSong_TimBanSaoVaNhan()
@@ -221,7 +221,7 @@ public class MapTests
         Assert.All(b.Pr.Maps, m => Assert.Equal(0, m.Gen));
     }
 
-    // Job 86: a click on the bit width button opens its filter menu under it; the filter, the
+    // A click on the bit width button opens its filter menu under it; the filter, the
     // search field and the sort by name act on the list; Off brings every map back.
     [Fact]
     public void DanhSachMap_LocTimSapXep()
@@ -247,7 +247,7 @@ public class MapTests
         Assert.Equal(new[] { "Value", "Curve", "Tbl" }, TenMap(b));
     }
 
-    // Job 87: the folder menu's Select… picks the maps of the project that have changes, or those
+    // The folder menu's Select… picks the maps of the project that have changes, or those
     // that have none; Close all folders folds the folders, and the folder commands that do not
     // exist yet are greyed.
     [Fact]
@@ -271,7 +271,7 @@ public class MapTests
         Assert.False(fuel.IsExpanded);
     }
 
-    // Job 88: in a MIROVIA project a marker is set at the cursor and Next marker finds it; a new
+    // In a MIROVIA project a marker is set at the cursor and Next marker finds it; a new
     // comment the user typed is refused at the licence gate and not stored.
     [Fact]
     public void GhiChuVaMarker_DatTimVaCongGiayPhep()
@@ -295,7 +295,7 @@ public class MapTests
         Assert.Equal(new[] { (0x20u, true) }, b.Pr.GhiChu.Select(n => (n.Dau, n.LaMarker)));
     }
 
-    // Job 89: Project comment shows the project's stored comment with CR LF line breaks; asked again,
+    // Project comment shows the project's stored comment with CR LF line breaks; asked again,
     // the same floating window is refreshed instead of a second one.
     [Fact]
     public void GhiChuDuAn_HienVaDungLaiHop()
@@ -313,7 +313,7 @@ public class MapTests
         hop.Dispose();
     }
 
-    // Job 90: Checksums on an image a family recognises reports the family and that it has no
+    // Checksums on an image a family recognises reports the family and that it has no
     // algorithm (the chip says CS ?); on an image no family knows, "unknown is not wrong". No byte changes.
     [Fact]
     public void Checksum_BaoHoVaKhongRo()
@@ -330,7 +330,7 @@ public class MapTests
         Assert.StartsWith("No checksums available", b.TrangThai);
     }
 
-    // Job 91: Search checksum online finds the built-in plug-in that recognises the image, on this
+    // Search checksum online finds the built-in plug-in that recognises the image, on this
     // computer, and logs what it found.
     [Fact]
     public void TimChecksum_NhanRaHo()
@@ -349,7 +349,7 @@ public class MapTests
         Assert.Contains(b.NhatKy, l => l.StartsWith("Search checksum: PACCAR"));
     }
 
-    // Job 92: Checksum ranges and Apply all checksums and patches stay disabled, each with its reason.
+    // Checksum ranges and Apply all checksums and patches stay disabled, each with its reason.
     [Fact]
     public void KhoangChecksum_KhongCo()
     {
@@ -360,7 +360,7 @@ public class MapTests
         Assert.Contains("not available", b.Muc("Apply all checksums and patches").ToolTipText);
     }
 
-    // Job 93: a script picked in the Scripts window that replaces bytes is previewed, then refused
+    // A script picked in the Scripts window that replaces bytes is previewed, then refused
     // at the licence gate with its reason; the image is unchanged.
     [Fact]
     public void Script_ThayByteDungOCongGiayPhep()
@@ -383,7 +383,7 @@ public class MapTests
         Assert.Equal(anh, b.Anh);
     }
 
-    // Job 94: Swap lines set to swap the bytes of each 16-bit word is used by Export: the file
+    // Swap lines set to swap the bytes of each 16-bit word is used by Export: the file
     // written has every byte pair swapped, the open image does not.
     [Fact]
     public void HoanDuong_XuatFileDaDoiByte()
@@ -402,7 +402,7 @@ public class MapTests
         Assert.Equal(anh, b.Anh);
     }
 
-    // Job 76: a proposal whose map changed while the user was confirming it is refused before the
+    // A proposal whose map changed while the user was confirming it is refused before the
     // licence is asked; the image keeps the other change only.
     [Fact]
     public void TroLy_MapDoiSauDeXuat_KhongGhi()
@@ -416,7 +416,7 @@ public class MapTests
         Assert.Equal("AI assistant: The map changed since the proposal was made — nothing written. Ask the assistant again.", b.TrangThai);
     }
 
-    // Job 93: a script with a command MIROVIA Tune does not know is refused as a whole, with the
+    // A script with a command MIROVIA Tune does not know is refused as a whole, with the
     // command named; nothing is applied.
     [Fact]
     public void Script_LenhChuaHoTro_KhongApGi()
@@ -435,7 +435,7 @@ public class MapTests
         Assert.Equal(3, b.Pr.Maps.Count);
     }
 
-    // Job 94: a line table that uses an eprom bit twice is not accepted; the setting stays as it was.
+    // A line table that uses an eprom bit twice is not accepted; the setting stays as it was.
     [Fact]
     public void HoanDuong_TrungBit_KhongNhan()
     {
@@ -447,7 +447,7 @@ public class MapTests
         Assert.DoesNotContain(b.NhatKy, l => l.StartsWith("Swap lines"));
     }
 
-    // Job 81: a map made in this session (not in the file) needs the Edit data licence to be
+    // A map made in this session (not in the file) needs the Edit data licence to be
     // deleted; refused here, it stays in the list.
     [Fact]
     public void XoaMapPhien_DungOEditData()
@@ -463,7 +463,7 @@ public class MapTests
         Assert.Single(b.Pr.Maps);
     }
 
-    // Job 88: outside a MIROVIA project the comment command is disabled and, if reached anyway,
+    // Outside a MIROVIA project the comment command is disabled and, if reached anyway,
     // refuses; no comment is stored.
     [Fact]
     public void GhiChu_NgoaiDuAnRieng_TuChoi()
@@ -476,7 +476,7 @@ public class MapTests
         Assert.Null(b.Pr.GhiChu);
     }
 
-    // Job 85: when another file is opened, the parallel maps found on the old image can no longer
+    // When another file is opened, the parallel maps found on the old image can no longer
     // be accepted (their addresses mean nothing on the new image).
     [Fact]
     public void MapSongSong_FileKhac_KhongNhanDuoc()

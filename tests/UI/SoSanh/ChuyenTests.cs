@@ -24,7 +24,7 @@ public class ChuyenTests
         return h;
     }
 
-    // Job 122: Transfer map (Curve into B) is refused at the licence gate ("Edit data"): B keeps its bytes.
+    // Transfer map (Curve into B) is refused at the licence gate ("Edit data"): B keeps its bytes.
     [Fact]
     public void ChuyenMap_BiGiayPhepChan()
     {
@@ -39,7 +39,7 @@ public class ChuyenTests
         Assert.Equal(b, h.Anh(h.B));
     }
 
-    // Job 123: Compare ▸ Transfer selected values (the Curve bytes selected in A) is refused.
+    // Compare ▸ Transfer selected values (the Curve bytes selected in A) is refused.
     [Fact]
     public void ChuyenGiaTri_BiGiayPhepChan()
     {
@@ -53,7 +53,7 @@ public class ChuyenTests
         Assert.Equal(b, h.Anh(h.B));
     }
 
-    // Job 123: Compare ▸ Copy all differences from file B asks first, then the write is refused; A keeps its bytes.
+    // Compare ▸ Copy all differences from file B asks first, then the write is refused; A keeps its bytes.
     [Fact]
     public void ChepMoiKhacBiet_TuFileB()
     {
@@ -69,7 +69,7 @@ public class ChuyenTests
         Assert.Equal(GiayPhepApp.Hoi("Edit data").Cau, h.TrangThai);
     }
 
-    // Job 124: Copy map text infos is refused with the licence text; comments need a MIROVIA target (B is .ols).
+    // Copy map text infos is refused with the licence text; comments need a MIROVIA target (B is .ols).
     [Fact]
     public void ChepThongTin_BiGiayPhepChan()
     {
@@ -87,7 +87,7 @@ public class ChuyenTests
         Assert.Empty(h.Doc<OlsProject>(h.B, "_pr").GhiChu ?? new());
     }
 
-    // Job 123 rule: float cells transfer only absolute; as a difference nothing is written.
+    // Rule: float cells transfer only absolute; as a difference nothing is written.
     [Fact]
     public void ChuyenGiaTri_SoThucChiTuyetDoi()
     {
@@ -102,7 +102,7 @@ public class ChuyenTests
         Assert.Equal(b, h.Anh(h.B));
     }
 
-    // Job 124 rules: both cursors must be inside maps; Type and Sign only between kinds that convert.
+    // Rules: both cursors must be inside maps; Type and Sign only between kinds that convert.
     [Fact]
     public void ChepThongTin_DieuKien()
     {

@@ -11,7 +11,7 @@ namespace MiroviaTune.Tests.UI.SoSanh;
 [Collection("CuaSo")]
 public class MenuKhacTests
 {
-    // Job 125: Account && licence shows this computer's licence state; Sign in reaches no server
+    // Account && licence shows this computer's licence state; Sign in reaches no server
     // (this build's connection refuses every request): no seat is offered and no key file is written.
     [Fact]
     public void GiayPhep_DangNhapBiTuChoi()
@@ -37,7 +37,7 @@ public class MenuKhacTests
         Assert.False(GiayPhepApp.Hoi("Edit data").Mo);
     }
 
-    // Job 125: the dialog fits a 1000 px screen: both groups take the width of their rows, so every
+    // The dialog fits a 1000 px screen: both groups take the width of their rows, so every
     // row down to Close lies inside the dialog and on the screen.
     [Fact]
     public void GiayPhep_VuaManHinh()
@@ -55,7 +55,7 @@ public class MenuKhacTests
         Assert.InRange(dong.Bottom, hop.Top, Math.Min(hop.Bottom, 1000));
     }
 
-    // Job 126: Software updates shows this copy's version and says no server is contacted.
+    // Software updates shows this copy's version and says no server is contacted.
     [Fact]
     public void CapNhat_HienPhienBan()
     {
@@ -67,7 +67,7 @@ public class MenuKhacTests
         Assert.Contains("contacts no server", bao);
     }
 
-    // Job 127: Configuration: a ticked option is saved to the settings file; a faulty field keeps
+    // Configuration: a ticked option is saved to the settings file; a faulty field keeps
     // the dialog open and saves nothing.
     [Fact]
     public void CauHinh_LuuVaoFile()
@@ -96,7 +96,7 @@ public class MenuKhacTests
     static IEnumerable<T> Tat<T>(Control c) where T : Control =>
         c.Controls.Cast<Control>().SelectMany(con => (con is T t ? new[] { t } : Array.Empty<T>()).Concat(Tat<T>(con)));
 
-    // Job 129: ? ▸ What's new? opens the help window at its topic.
+    // ? ▸ What's new? opens the help window at its topic.
     [Fact]
     public void TroGiup_MoChuDe()
     {
@@ -112,7 +112,7 @@ public class MenuKhacTests
         finally { MiroviaHelp.Window?.Dispose(); }
     }
 
-    // Job 130: a small tip answered "don't show again", and "Don't show tips any more", are saved.
+    // A small tip answered "don't show again", and "Don't show tips any more", are saved.
     [Fact]
     public void Meo_KhongHienLai_LuuCauHinh()
     {
@@ -126,7 +126,7 @@ public class MenuKhacTests
         Assert.True(CauHinh.Doc(CauHinh.DuongDan).MeoTatHet);
     }
 
-    // Job 131: Create problem report saves a zip of the report: the version, the description with private data (e-mail) filtered.
+    // Create problem report saves a zip of the report: the version, the description with private data (e-mail) filtered.
     [Fact]
     public void BaoLoi_LuuZip()
     {
@@ -150,7 +150,7 @@ public class MenuKhacTests
         Assert.DoesNotContain("me@example.com", json);
     }
 
-    // Job 132: About shows the version and this computer's licence state.
+    // About shows the version and this computer's licence state.
     [Fact]
     public void GioiThieu_PhienBanVaGiayPhep()
     {
@@ -162,7 +162,7 @@ public class MenuKhacTests
         Assert.Contains(HopGiayPhep.ChuTrangThai(GiayPhepApp.GiayPhep.KetQua), giayPhep);
     }
 
-    // Job 133: About plug-ins lists every built-in checksum family, none registered without a licence.
+    // About plug-ins lists every built-in checksum family, none registered without a licence.
     [Fact]
     public void Plugin_ChuaDangKy()
     {
@@ -179,7 +179,7 @@ public class MenuKhacTests
         Assert.Equal(new[] { false, false }, nut);
     }
 
-    // Jobs 128, 134, 135, 136: items built as not available stay disabled, with their reason;
+    // Items built as not available stay disabled, with their reason;
     // the AI assistant is not in the ? menu.
     [Fact]
     public void MucChuaCo_Tat()

@@ -10,7 +10,7 @@ public class NoiCuaSoTests
     /// <summary>B holds A moved 0x10 bytes up, with one byte changed under A's map Curve (0x80).</summary>
     static byte[] BDich() => HaiDuAn.Ols(x => { var b = HaiDuAn.Dich(x, 0x10); b[0x90] ^= 0xFF; return b; });
 
-    // Job 118: Compare ▸ Connect windows… joins A with B at the offset found around A's cursor; the
+    // Compare ▸ Connect windows… joins A with B at the offset found around A's cursor; the
     // difference under Curve is the one listed; the ✕ of the Connect bar disconnects.
     [Fact]
     public void NoiHaiDuAn_TimOffsetQuanhConTro_RoiNgat()
@@ -28,7 +28,7 @@ public class NoiCuaSoTests
         Assert.Equal("Connect windows: disconnected.", h.TrangThai);
     }
 
-    // Job 118: Connect windows again disconnects; Ctrl+Shift+2 reconnects with the last
+    // Connect windows again disconnects; Ctrl+Shift+2 reconnects with the last
     // partner without the dialog, at the offset found around the cursor.
     [Fact]
     public void NoiLai_DoiTacLanTruoc_KhongHop()
@@ -46,7 +46,7 @@ public class NoiCuaSoTests
         Assert.Equal(0x10, h.Delta);
     }
 
-    // Job 118 rules: with one project there is nothing to connect to; a partner with no area like
+    // Rules: with one project there is nothing to connect to; a partner with no area like
     // the one around the cursor is reported (its "don't show again" saved) and nothing is connected.
     [Fact]
     public void Noi_KhongCoDoiTac_KhongThayVung()

@@ -10,7 +10,7 @@ public class SoSanhTests
     /// <summary>B holds A moved 0x10 bytes up, with the bytes under A's 0x80 and 0xA0 changed.</summary>
     static byte[] BDich() => HaiDuAn.Ols(x => { var b = HaiDuAn.Dich(x, 0x10); b[0x90] ^= 0xFF; b[0xB0] ^= 0xFF; return b; });
 
-    // Job 119: a file B opened beside the project (embedded compare) shows B's bytes beside A's,
+    // A file B opened beside the project (embedded compare) shows B's bytes beside A's,
     // the difference listed and B's name in the compare bar; A's image is not changed; Ctrl+↓ goes to it.
     [Fact]
     public void MoFileB_HienCanhNhau()
@@ -25,7 +25,7 @@ public class SoSanhTests
         Assert.Equal(0x42L, h.Hex(a).CursorOffset);
     }
 
-    // Job 119: Swap A ↔ B makes file B the edited one and the project file B.
+    // Swap A ↔ B makes file B the edited one and the project file B.
     [Fact]
     public void DoiVai_AB()
     {
@@ -40,7 +40,7 @@ public class SoSanhTests
         Assert.Equal(new List<(long, int)> { (0x42, 1) }, h.C.Doc<List<(long, int)>>("_diffs"));
     }
 
-    // Job 120: the Connect bar moves the offset (+, 0, right − left cursor) and Auto finds it again around the cursor.
+    // The Connect bar moves the offset (+, 0, right − left cursor) and Auto finds it again around the cursor.
     [Fact]
     public void Offset_NhichVaTuTim()
     {
@@ -62,7 +62,7 @@ public class SoSanhTests
         Assert.StartsWith("Auto Offset:", h.CanhBao);
     }
 
-    // Job 121: Compare ▸ Next / Previous difference move both cursors to the difference (B at +Δ).
+    // Compare ▸ Next / Previous difference move both cursors to the difference (B at +Δ).
     [Fact]
     public void BuocQuaKhacBiet()
     {
@@ -78,7 +78,7 @@ public class SoSanhTests
         Assert.Equal((0x80L, 0x90L), (h.Hex(h.A).CursorOffset, h.Hex(h.B).CursorOffset));
     }
 
-    // Job 121 rule: identical sides give "identical" only inside an overlap; stepping does not move.
+    // Rule: identical sides give "identical" only inside an overlap; stepping does not move.
     [Fact]
     public void BuocKhacBiet_GiongNhau()
     {

@@ -6,14 +6,14 @@ using Xunit;
 
 namespace MiroviaTune.Tests.UI.Sua;
 
-/// <summary>Jobs 54–60 (JOBS-UI E): undo, copy to the clipboard, paste, cut — through the window.
+/// <summary>Undo, copy to the clipboard, paste, cut — through the window.
 /// Without a licence every value change stops at "Edit data"; copying works fully.</summary>
 [Collection("UI.Sua")]
 public class HoanTacChepDanTests
 {
     static readonly string SuaDuLieu = BanSua.LyDo("Edit data");
 
-    // Job 54: a refused edit leaves no undo step, Undo / Redo then change nothing, and
+    // A refused edit leaves no undo step, Undo / Redo then change nothing, and
     // Alt+Backspace asks the licence for "Undo".
     [Fact]
     public void HoanTac_LanSuaBiTuChoiKhongDeLaiBuoc()
@@ -32,7 +32,7 @@ public class HoanTacChepDanTests
         Assert.Equal(BanSua.LyDo("Undo"), b.TrangThai);
     }
 
-    // Job 55: "Undo more" → back to the Original writes through the licence gate: refused, the
+    // "Undo more" → back to the Original writes through the licence gate: refused, the
     // image keeps the Stage 1 byte.
     [Fact]
     public void HoanTacNhieu_VeGoc_BiTuChoi()
@@ -46,7 +46,7 @@ public class HoanTacChepDanTests
         Assert.Equal(SuaDuLieu, b.TrangThai);
     }
 
-    // Job 56: copy cells, the cell address, a C array and an axis of the open map; the clipboard
+    // Copy cells, the cell address, a C array and an axis of the open map; the clipboard
     // holds text, the private block and the interchange block, and the project is untouched.
     [Fact]
     public void Chep_O_DiaChi_MangC_Truc()
@@ -71,7 +71,7 @@ public class HoanTacChepDanTests
         Assert.Equal(truoc, b.Anh);
     }
 
-    // Job 57: Copy map puts the Curve block on the clipboard; Paste in the hexdump reaches the
+    // Copy map puts the Curve block on the clipboard; Paste in the hexdump reaches the
     // licence gate: no map is added and no byte written.
     [Fact]
     public void ChepMap_DanMap_BiTuChoi()
@@ -91,7 +91,7 @@ public class HoanTacChepDanTests
         Assert.Equal(truoc, b.Anh);
     }
 
-    // Job 58: the properties of Tbl go on the clipboard; pasting them on Curve asks
+    // The properties of Tbl go on the clipboard; pasting them on Curve asks
     // "Edit map properties" and is refused: Curve keeps its name and factor.
     [Fact]
     public void ChepThuocTinhMap_DanLenMapKhac_BiTuChoi()
@@ -108,7 +108,7 @@ public class HoanTacChepDanTests
         Assert.Equal(1.0, b.Map("Curve").Factor);
     }
 
-    // Job 59: a memory range goes to the clipboard and "Automatically" finds it in the target;
+    // A memory range goes to the clipboard and "Automatically" finds it in the target;
     // "Copy to target" is refused by the licence ("Copy memory ranges").
     [Fact]
     public void ChepVungNho_Clipboard_TuDong_ChepSangDichBiTuChoi()
@@ -136,7 +136,7 @@ public class HoanTacChepDanTests
         Assert.Equal(truoc, b.Anh);
     }
 
-    // Job 59: the dialog's difference count covers the inclusive range that "Copy to target" writes.
+    // The dialog's difference count covers the inclusive range that "Copy to target" writes.
     [Fact]
     public void ChepVungNho_DemKhacBietCaByteCuoi()
     {
@@ -146,7 +146,7 @@ public class HoanTacChepDanTests
         Assert.Equal((1L, 0x100L), MapEditorForm.ChenhLechVung(a, b, 0x100, 0x1FF, 0x100));
     }
 
-    // Job 60: Cut copies the hexdump cells and then stops at the gate (bytes kept); Paste of
+    // Cut copies the hexdump cells and then stops at the gate (bytes kept); Paste of
     // them elsewhere and Ctrl+X are refused as well.
     [Fact]
     public void Cat_Dan_BiTuChoi()

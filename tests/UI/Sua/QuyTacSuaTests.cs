@@ -5,7 +5,7 @@ using Xunit;
 
 namespace MiroviaTune.Tests.UI.Sua;
 
-/// <summary>The rules the edit jobs of JOBS-UI E rest on: shown ↔ raw values and clamping, the
+/// <summary>The rules the edits rest on: shown ↔ raw values and clamping, the
 /// dialogs' arithmetic, the checks an edit passes before the licence is asked, the clipboard
 /// blocks and the command line.</summary>
 [Collection("UI.Sua")]

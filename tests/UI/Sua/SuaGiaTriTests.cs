@@ -5,7 +5,7 @@ using Xunit;
 
 namespace MiroviaTune.Tests.UI.Sua;
 
-/// <summary>Jobs 61–75 (JOBS-UI E): value edits in the map table and the hexdump. Without a
+/// <summary>Value edits in the map table and the hexdump. Without a
 /// licence each write stops at "Edit data" with nothing changed; the read-only parts (selecting
 /// within a limit, the command line's jumps and ranges, finding) work fully.</summary>
 [Collection("UI.Sua")]
@@ -15,7 +15,7 @@ public class SuaGiaTriTests
 
     static string O(BanSua b, int r, int c) => Convert.ToString(b.Bang.Rows[r].Cells[c + 1].Value)!;
 
-    // Job 61: a value typed into a cell is refused and the cell shows its value again; the
+    // A value typed into a cell is refused and the cell shows its value again; the
     // Apply bar stops at the gate too.
     [Fact]
     public void SuaOTrongBang_VaThanhApply_BiTuChoi()
@@ -33,7 +33,7 @@ public class SuaGiaTriTests
         Assert.Equal(truoc, b.Anh);
     }
 
-    // Job 62: Inplace Edit opens the editor on the cursor cell with its value; Enter writes
+    // Inplace Edit opens the editor on the cursor cell with its value; Enter writes
     // through the gate and is refused.
     [Fact]
     public void SuaTaiChoHex_BiTuChoi()
@@ -50,7 +50,7 @@ public class SuaGiaTriTests
         Assert.Equal(SuaDuLieu, b.TrangThai);
     }
 
-    // Job 63: Value + 1 on hexdump cells and − on table cells are refused.
+    // Value + 1 on hexdump cells and − on table cells are refused.
     [Fact]
     public void CongTruMot_BiTuChoi()
     {
@@ -65,7 +65,7 @@ public class SuaGiaTriTests
         Assert.Equal("45.00", O(b, 2, 3));
     }
 
-    // Job 64: Change absolute and by edit in the map window, relative in the hexdump — all
+    // Change absolute and by edit in the map window, relative in the hexdump — all
     // refused; "/" in the hexdump says it is not supported there.
     [Fact]
     public void DoiTuyetDoi_TuongDoi_TheoSua_BiTuChoi()
@@ -89,7 +89,7 @@ public class SuaGiaTriTests
         Assert.Equal(truoc, b.Anh);
     }
 
-    // Job 65: Original value on the changed byte of Tbl is refused; the byte stays 0x7F.
+    // Original value on the changed byte of Tbl is refused; the byte stays 0x7F.
     [Fact]
     public void GiaTriGoc_BiTuChoi()
     {
@@ -100,7 +100,7 @@ public class SuaGiaTriTests
         Assert.Equal(SuaDuLieu, b.TrangThai);
     }
 
-    // Job 66: a Maximum limit is refused; selecting the cells within a limit works.
+    // A Maximum limit is refused; selecting the cells within a limit works.
     [Fact]
     public void LamTronGioiHan_BiTuChoi_ChonTrongGioiHan()
     {
@@ -117,7 +117,7 @@ public class SuaGiaTriTests
         Assert.Equal(new[] { (0, 1), (0, 2), (0, 3), (1, 0) }, chon);
     }
 
-    // Job 67: Smooth on a 2×2 block is refused.
+    // Smooth on a 2×2 block is refused.
     [Fact]
     public void LamMin_BiTuChoi()
     {
@@ -130,7 +130,7 @@ public class SuaGiaTriTests
         Assert.Equal(SuaDuLieu, b.TrangThai);
     }
 
-    // Job 68: Interpolate on the 3×3 block is refused.
+    // Interpolate on the 3×3 block is refused.
     [Fact]
     public void NoiSuy_BiTuChoi()
     {
@@ -143,7 +143,7 @@ public class SuaGiaTriTests
         Assert.Equal(SuaDuLieu, b.TrangThai);
     }
 
-    // Job 69: removing a column writes the X axis first: refused, map and axis unchanged.
+    // Removing a column writes the X axis first: refused, map and axis unchanged.
     [Fact]
     public void BoHangCot_BiTuChoi()
     {
@@ -157,7 +157,7 @@ public class SuaGiaTriTests
         Assert.Equal((3, 4), (b.Map("Tbl").Rows, b.Map("Tbl").Cols));
     }
 
-    // Job 70: Again with nothing to repeat says so; after a refused Change absolute it repeats
+    // Again with nothing to repeat says so; after a refused Change absolute it repeats
     // that edit, refused again.
     [Fact]
     public void LapLai_BiTuChoi()
@@ -175,7 +175,7 @@ public class SuaGiaTriTests
         Assert.Equal(truoc, b.Anh);
     }
 
-    // Job 71: "As text…" and the "Copy as text … to" entries have no action and stay greyed.
+    // "As text…" and the "Copy as text … to" entries have no action and stay greyed.
     [Fact]
     public void DangChu_KhongCoViec()
     {
@@ -187,7 +187,7 @@ public class SuaGiaTriTests
         Assert.All(muc, x => Assert.False(x.Enabled));
     }
 
-    // Job 72: Sign hexdump and QuickFix are not available.
+    // Sign hexdump and QuickFix are not available.
     [Fact]
     public void KyHexdump_QuickFix_ChuaCo()
     {
@@ -201,7 +201,7 @@ public class SuaGiaTriTests
         }
     }
 
-    // Job 73: "Edit multiple maps" on the maps under a hexdump selection (Tbl, Curve): both are
+    // "Edit multiple maps" on the maps under a hexdump selection (Tbl, Curve): both are
     // refused one by one, nothing changes.
     [Fact]
     public void SuaNhieuMap_BiTuChoi()
@@ -217,7 +217,7 @@ public class SuaGiaTriTests
         Assert.Equal(truoc, b.Anh);
     }
 
-    // Job 74: the command line bar jumps, selects a range and opens a map by name; "+5" on the
+    // The command line bar jumps, selects a range and opens a map by name; "+5" on the
     // selection is refused.
     [Fact]
     public void DongLenh_Nhay_Chon_MoMap_TinhBiTuChoi()
@@ -243,7 +243,7 @@ public class SuaGiaTriTests
         Assert.Same(b.Map("Curve"), b.C.Doc<OlsMap>("_cur"));
     }
 
-    // Job 75: Find with Replace finds 20 at 0x11, Replace is refused; in the Original it is
+    // Find with Replace finds 20 at 0x11, Replace is refused; in the Original it is
     // not offered at all.
     [Fact]
     public void TimThay_BiTuChoi()

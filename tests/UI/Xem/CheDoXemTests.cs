@@ -9,11 +9,11 @@ using TaoOls = MiroviaTune.Tests.DuAn.TaoOls;
 
 namespace MiroviaTune.Tests.UI.Xem;
 
-/// <summary>Jobs 95–99: the view modes, the hexdump format, zoom and lines, Percent && Co. and the reference version.</summary>
+/// <summary>The view modes, the hexdump format, zoom and lines, Percent && Co. and the reference version.</summary>
 [Collection("CuaSoThu")]
 public class CheDoXemTests
 {
-    // Job 95: the hexdump's mode tabs show Text, 2d, 3d and Slices (a tip on the first 2d and 3d
+    // The hexdump's mode tabs show Text, 2d, 3d and Slices (a tip on the first 2d and 3d
     // visit only); Ctrl+click opens a twin pane and keeps Text above; the map window's tabs do the same.
     [Fact]
     public void TabCheDo_HexVaMap_KhungDoi()
@@ -54,7 +54,7 @@ public class CheDoXemTests
         Assert.True(((DoThi2D)KhungXem.TruongCua(doiMap[0]!, "DoThi")!).Visible);
     }
 
-    // Job 96: the symbol bar and the View menu set cell size, byte order, sign, number base,
+    // The symbol bar and the View menu set cell size, byte order, sign, number base,
     // columns, origin and right side of the hexdump; no byte of the project changes.
     [Fact]
     public void DinhDangHex_ChiDoiCachHien()
@@ -93,7 +93,7 @@ public class CheDoXemTests
         Assert.Equal(truoc, k.Pr.Image);
     }
 
-    // Job 97: View ▸ Zoom / Unzoom in Text change the font; in 2d they stretch the view, Scale of
+    // View ▸ Zoom / Unzoom in Text change the font; in 2d they stretch the view, Scale of
     // 1:1 puts it back, Connect dots and helping lines toggle (kept with the project's hexdump);
     // Optimize value range fits the bars to the selection.
     [Fact]
@@ -127,7 +127,7 @@ public class CheDoXemTests
         Assert.Contains("(selection): 5 … 8", k.TrangThai);
     }
 
-    // Job 98: Percent && Co. show the active window's cells against the reference (the Original):
+    // Percent && Co. show the active window's cells against the reference (the Original):
     // percent, then back; Original values shows the Original's bytes; the toolbar's hover previews.
     [Fact]
     public void PhanTramVaOriginal_TheoMoc()
@@ -152,7 +152,7 @@ public class CheDoXemTests
         Assert.Equal(KieuHienO.GiaTri, k.Hex.KieuHien);
     }
 
-    // Job 98: with a reference version chosen, Original values shows it in the hexdump and Original
+    // With a reference version chosen, Original values shows it in the hexdump and Original
     // Original values the project's own Original.
     [Fact]
     public void OriginalOriginal_HexHienOriginalDuAn()
@@ -169,7 +169,7 @@ public class CheDoXemTests
         Assert.Equal(255, k.So(0x40));
     }
 
-    // Job 99: View ▸ Choose reference version… compares with Stage 1 instead of the Original:
+    // View ▸ Choose reference version… compares with Stage 1 instead of the Original:
     // the cells differing from it are coloured, the others not; the choice is reported.
     [Fact]
     public void ChonMoc_SoSanhVoiVersionKhac()
@@ -195,7 +195,7 @@ public class CheDoXemTests
         Assert.Contains("Stage 1", k.TrangThai);
     }
 
-    // Job 95: a hexdump window holds at most 4 twin panes (the fifth is refused with a message);
+    // A hexdump window holds at most 4 twin panes (the fifth is refused with a message);
     // "Text" in a twin pane swaps: the upper pane goes back to text, the twin takes its mode.
     [Fact]
     public void KhungDoi_ToiDaVaDoiCheDo()

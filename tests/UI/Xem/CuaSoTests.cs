@@ -7,12 +7,12 @@ using Xunit;
 
 namespace MiroviaTune.Tests.UI.Xem;
 
-/// <summary>Jobs 110–116: overview, preview, Tri-View, window arrangement, visualizer, output
+/// <summary>Overview, preview, Tri-View, window arrangement, visualizer, output
 /// calculator and calculator.</summary>
 [Collection("CuaSoThu")]
 public class CuaSoTests
 {
-    // Job 110: Window ▸ Overview… shows the blocks the maps cover by cell width, and with "Show
+    // Window ▸ Overview… shows the blocks the maps cover by cell width, and with "Show
     // differences" the changed runs; clicking the chart moves the hexdump cursor there.
     [Fact]
     public void TongQuan_MapVaKhacBiet()
@@ -36,7 +36,7 @@ public class CuaSoTests
         Assert.Equal(dich, k.Hex.CursorOffset);
     }
 
-    // Job 111: Window ▸ Preview… shows the pane with the map at the cursor, then the hexdump
+    // Window ▸ Preview… shows the pane with the map at the cursor, then the hexdump
     // selection; again hides it.
     [Fact]
     public void XemTruoc_MapVaVungChon()
@@ -59,7 +59,7 @@ public class CuaSoTests
         Assert.Equal("Preview hidden.", k.TrangThai);
     }
 
-    // Job 112: Window ▸ Tri-View splits the hexdump window into Text and 2d panes stacked, and the
+    // Window ▸ Tri-View splits the hexdump window into Text and 2d panes stacked, and the
     // map window follows the hexdump cursor from map to map.
     [Fact]
     public void TriView_TheoConTro()
@@ -78,7 +78,7 @@ public class CuaSoTests
         Assert.Equal(0, k.Doc<int>("_page"));
     }
 
-    // Job 113: the Window menu arranges the hexdump and map windows: tile vertically / horizontally
+    // The Window menu arranges the hexdump and map windows: tile vertically / horizontally
     // (side by side / one above the other), maximize, cascade (active window on top, offset frames),
     // tab mode with a split into two tab groups and back; the menu checks the mode.
     [Fact]
@@ -120,7 +120,7 @@ public class CuaSoTests
         Assert.Equal("Toggle floating windows — no floating window is open.", k.TrangThai);
     }
 
-    // Job 114: Window ▸ Visualizer… over the open map: a log's channels put on the axes give the
+    // Window ▸ Visualizer… over the open map: a log's channels put on the axes give the
     // working point and the interpolated value; moving the time bar follows the log.
     [Fact]
     public void Visualizer_DiemLamViec()
@@ -148,7 +148,7 @@ public class CuaSoTests
         Assert.EndsWith(" → Tbl = 45 (row 3, column 4)", v.DongGiaTri.Text);
     }
 
-    // Job 115: Window ▸ Calculate output… turns torque and rpm into kW, PS and in-lbs; a wrong
+    // Window ▸ Calculate output… turns torque and rpm into kW, PS and in-lbs; a wrong
     // number is reported and leaves the results empty; the menu brings the open window back.
     [Fact]
     public void TinhCongSuat()
@@ -170,7 +170,7 @@ public class CuaSoTests
         Assert.NotNull(h);
     }
 
-    // Job 116: Miscellaneous ▸ Calculator… starts calc.exe; where it is not installed (this
+    // Miscellaneous ▸ Calculator… starts calc.exe; where it is not installed (this
     // machine) the status line says so.
     [Fact]
     public void MayTinh_KhongCo()

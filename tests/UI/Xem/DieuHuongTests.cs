@@ -7,12 +7,12 @@ using TaoOls = MiroviaTune.Tests.DuAn.TaoOls;
 
 namespace MiroviaTune.Tests.UI.Xem;
 
-/// <summary>Jobs 100–105: differences, refreshing the comparison, going to addresses and maps,
+/// <summary>Differences, refreshing the comparison, going to addresses and maps,
 /// syncing the map list with the hexdump, marking the map and the bars.</summary>
 [Collection("CuaSoThu")]
 public class DieuHuongTests
 {
-    // Job 100: Window ▸ Differences… lists every byte that differs from the Original; a row moves
+    // Window ▸ Differences… lists every byte that differs from the Original; a row moves
     // the hexdump there and the cursor selects its row; View ▸ Differences jumps first/next/last.
     [Fact]
     public void KhacBiet_DanhSachVaNhay()
@@ -42,7 +42,7 @@ public class DieuHuongTests
         Assert.Equal("No more differences from the Original in that direction.", k.TrangThai);
     }
 
-    // Job 101: Refresh comparison recalculates the colours and the map list from the open data and
+    // Refresh comparison recalculates the colours and the map list from the open data and
     // keeps the chosen reference version and the map list's selection.
     [Fact]
     public void LamMoiSoSanh_GiuMoc()
@@ -70,7 +70,7 @@ public class DieuHuongTests
         Assert.NotSame(nut, cay.SelectedNode);
     }
 
-    // Job 102: Go to address (dialog, relative "+", clipboard) and Jump to address from hexdump,
+    // Go to address (dialog, relative "+", clipboard) and Jump to address from hexdump,
     // which reads the cell as an address in either byte order.
     [Fact]
     public void DiToi_HopClipboardVaConTro()
@@ -96,7 +96,7 @@ public class DieuHuongTests
         Assert.Equal(0x40, k.Hex.CursorOffset);
     }
 
-    // Job 103: Find ▸ Next map / Previous map step through the maps by address and wrap around.
+    // Find ▸ Next map / Previous map step through the maps by address and wrap around.
     [Fact]
     public void BuocMap_TheoDiaChiVaVongLai()
     {
@@ -115,7 +115,7 @@ public class DieuHuongTests
         Assert.Contains(k.NhatKy, l => l.StartsWith("Previous map: Value @ "));
     }
 
-    // Job 104: View ▸ Sync cursors… "For all maps" is kept in the configuration; then moving the
+    // View ▸ Sync cursors… "For all maps" is kept in the configuration; then moving the
     // hexdump cursor selects the map there in the list, and clicking a map moves the cursor.
     [Fact]
     public void DongBo_CayVaHex()
@@ -133,7 +133,7 @@ public class DieuHuongTests
         Assert.Equal(0x40, k.Hex.CursorOffset);
     }
 
-    // Job 105: Mark current map turns the red border of the map at the cursor off and on again in
+    // Mark current map turns the red border of the map at the cursor off and on again in
     // every open project (the item's check follows); Status bar hides and shows the status bar.
     [Fact]
     public void DanhDauMap_VaThanhTrangThai()

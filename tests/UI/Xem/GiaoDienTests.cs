@@ -8,7 +8,7 @@ using Xunit;
 
 namespace MiroviaTune.Tests.UI.Xem;
 
-/// <summary>Job 117: the look buttons of the MIROVIA frame, as the program's start turns it on.</summary>
+/// <summary>The look buttons of the MIROVIA frame, as the program's start turns it on.</summary>
 [Collection("CuaSoThu")]
 public class GiaoDienTests
 {
@@ -39,7 +39,7 @@ public class GiaoDienTests
         }
     }
 
-    /// <summary>Job 117: in the dark look the title strip, menu bar, tool bar and status bar are dark
+    /// <summary>In the dark look the title strip, menu bar, tool bar and status bar are dark
     /// with light text, and the selected map-list row shows the theme's selection colour while the
     /// list is not focused.</summary>
     [Fact]

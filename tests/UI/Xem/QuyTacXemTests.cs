@@ -9,7 +9,7 @@ namespace MiroviaTune.Tests.UI.Xem;
 [Collection("CuaSoThu")]
 public class QuyTacXemTests
 {
-    // Jobs 98–100: a raw image has no Original: Percent, Delta and Original values are greyed, the
+    // A raw image has no Original: Percent, Delta and Original values are greyed, the
     // Differences list and the jumps say there is nothing to compare; in a project, Original
     // Original values waits for a reference version.
     [Fact]
@@ -39,7 +39,7 @@ public class QuyTacXemTests
         Assert.True(k.Muc("Original Original values").Enabled);
     }
 
-    // Job 100: the Differences list follows its scope: only the selection, then the whole
+    // The Differences list follows its scope: only the selection, then the whole
     // hexdump again; the first address box skips what lies before it.
     [Fact]
     public void KhacBiet_PhamVi()
@@ -60,7 +60,7 @@ public class QuyTacXemTests
         Assert.Equal(new[] { 0x81, 0x83 }, kb.Hang.Select(d => d.DiaChi));
     }
 
-    // Job 102: Go to refuses what is not a hex address and what lies outside the image (also a
+    // Go to refuses what is not a hex address and what lies outside the image (also a
     // step back past the start), and the cursor stays; an empty clipboard is reported.
     [Fact]
     public void DiToi_TuChoi()
@@ -80,7 +80,7 @@ public class QuyTacXemTests
         Assert.Equal(0x40, k.Hex.CursorOffset);
     }
 
-    // Jobs 103, 108: in an image without maps, Next map says so; a sequence that is not there is
+    // In an image without maps, Next map says so; a sequence that is not there is
     // reported and the cursor stays.
     [Fact]
     public void KhongMap_KhongThay()
@@ -107,7 +107,7 @@ public class QuyTacXemTests
         Assert.Equal(0xAA, k.Hex.CursorOffset);
     }
 
-    // Job 99: a reference at an offset compares address i with the reference's i + offset; a
+    // A reference at an offset compares address i with the reference's i + offset; a
     // tolerance hides smaller changes; a bad tolerance or offset, or one past the image, is
     // refused and the reference stays.
     [Fact]
@@ -145,7 +145,7 @@ public class QuyTacXemTests
         Assert.Equal((0, -1), (k.O(0x81).Doi, k.O(0x83).Doi));     // 6 → 9 is within 3; 8 → 1 is not
     }
 
-    // Job 104: Sync off leaves the map list alone; "For open windows" does not move the hexdump
+    // Sync off leaves the map list alone; "For open windows" does not move the hexdump
     // from a list click (only "For all maps" does, then adjusting the rows and origin to the map);
     // following the cell width gives the hexdump the map's cells when the cursor enters it.
     [Fact]
@@ -177,7 +177,7 @@ public class QuyTacXemTests
         Assert.Equal(0x40, k.Hex.CursorOffset);
     }
 
-    // Job 100 (licence): the Differences list's quick edits are "Edit data": without a licence
+    // The Differences list's quick edits are "Edit data": without a licence
     // the +1 on a chosen row is refused with the licence library's reason and no byte changes.
     [Fact]
     public void KhacBiet_SuaNhanhCanGiayPhep()
@@ -201,7 +201,7 @@ public class QuyTacXemTests
         Assert.Equal(3, kb.Hang.Count);
     }
 
-    // Job 96: Cursor position as origin starts the rows at the cursor; pressed again at once on a
+    // Cursor position as origin starts the rows at the cursor; pressed again at once on a
     // cell holding n it skips n cells and selects the next n, or says why not near the end.
     [Fact]
     public void GocTheoConTro_LanHaiChonN()
@@ -227,7 +227,7 @@ public class QuyTacXemTests
         Assert.Equal(new long[] { 0x25, 0x26, 0x27 }, k.Hex.CacOChon());
     }
 
-    // Job 97 (licence): in a map window, Optimize value range fits the map's range to its data;
+    // In a map window, Optimize value range fits the map's range to its data;
     // writing it into the map record is "Edit map properties", so without a licence it is kept
     // for this session only and the reason is reported.
     [Fact]
@@ -245,7 +245,7 @@ public class QuyTacXemTests
         Assert.Equal((-5.0, 16374.0), (cur.ValueRangeMin, cur.ValueRangeMax));
     }
 
-    // Job 102: in the Go to dialog, Accept moves at once and keeps the dialog; "AND (size−1)"
+    // In the Go to dialog, Accept moves at once and keeps the dialog; "AND (size−1)"
     // folds an address into the image; "+ offset" adds to the address and is remembered for the
     // next time.
     [Fact]

@@ -5,11 +5,11 @@ using Xunit;
 
 namespace MiroviaTune.Tests.UI.Xem;
 
-/// <summary>Jobs 108–109: finding byte sequences and maps, and areas like the selection.</summary>
+/// <summary>Finding byte sequences and maps, and areas like the selection.</summary>
 [Collection("CuaSoThu")]
 public class TimTests
 {
-    // Job 108: Find ▸ Byte sequence / Text… with the list open finds every place of a hex sequence
+    // Find ▸ Byte sequence / Text… with the list open finds every place of a hex sequence
     // with a wildcard; Continue search and Search backwards step the cursor through the hits; the
     // Map list tab finds maps by name.
     [Fact]
@@ -42,7 +42,7 @@ public class TimTests
         Assert.Empty(CuPhapTim.TimThapLuc(new byte[3], 0, 3, CuPhapTim.DocThapLuc("0000 0000", 2, out _)!, false, 10, 2, nguoc: true));
     }
 
-    // Job 109: Find ▸ Selection… searches the selected values elsewhere and moves the cursor to
+    // Find ▸ Selection… searches the selected values elsewhere and moves the cursor to
     // the next place holding them; without a selection it says what to do.
     [Fact]
     public void TimVungGiongVungChon()
@@ -60,7 +60,7 @@ public class TimTests
         Assert.Equal(0xE0, k.Hex.CursorOffset);
     }
 
-    // Job 108: Start search takes a range and a maximum difference, then continues from the
+    // Start search takes a range and a maximum difference, then continues from the
     // cursor: 5 6 7 with up to 3 more also finds 5 9 7, and the range's start skips what is
     // before it.
     [Fact]

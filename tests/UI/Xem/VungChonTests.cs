@@ -3,11 +3,11 @@ using Xunit;
 
 namespace MiroviaTune.Tests.UI.Xem;
 
-/// <summary>Jobs 106–107: making and changing selections, saving a selection to a block file.</summary>
+/// <summary>Making and changing selections, saving a selection to a block file.</summary>
 [Collection("CuaSoThu")]
 public class VungChonTests
 {
-    // Job 106: Select changes takes the changed cells (again: only the increased), Deselect ▸
+    // Select changes takes the changed cells (again: only the increased), Deselect ▸
     // Negative changed drops the decreased, Select nothing clears, Restore last selection brings
     // the last one back; Select all takes the whole hexdump. No byte changes.
     [Fact]
@@ -34,7 +34,7 @@ public class VungChonTests
         Assert.Equal(truoc, k.Pr.Image);
     }
 
-    // Job 106: Create selection… selects from a start to an end address (the cursor's address
+    // Create selection… selects from a start to an end address (the cursor's address
     // button fills the start; "+ cursor" takes the texts as offsets from the cursor, where one
     // before the file start is refused); Selection beginning / end select between two cursor
     // places; Invert screen selection keeps what was off it.
@@ -74,7 +74,7 @@ public class VungChonTests
         Assert.True(k.Hex.LaOChon(0x14));
     }
 
-    // Job 107: Selection ▸ Save… writes the selected bytes as a block file (count, then address,
+    // Selection ▸ Save… writes the selected bytes as a block file (count, then address,
     // length and bytes of each run); with nothing selected it writes nothing and says why; it
     // refuses the path of the open project, and
     // works on the hexdump only (not in a map window).

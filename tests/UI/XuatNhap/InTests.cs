@@ -16,7 +16,7 @@ public class InTests
         return DialogResult.OK;
     };
 
-    // Job 51: Print — the hexdump as text, only the rows of the chosen address range, the bytes
+    // Print — the hexdump as text, only the rows of the chosen address range, the bytes
     // as the hexdump shows them; the page draws.
     [Fact]
     public void In_HexdumpTheoDiaChi()
@@ -42,7 +42,7 @@ public class InTests
         Assert.StartsWith("000020 ", hang[1]);
     }
 
-    // Jobs 52, 53: Print preview gets the document, not the printer; the printer chosen by
+    // Print preview gets the document, not the printer; the printer chosen by
     // Configure printer is kept for the next time (Mono's PrinterSettings.Clone drops Copies, so
     // the document's copy cannot be compared). A bad address range prints nothing.
     [Fact]

@@ -9,7 +9,7 @@ namespace MiroviaTune.Tests.UI.XuatNhap;
 [Collection("CuaSoThu")]
 public class NhapTests
 {
-    // Job 35: Import file — a file, then its format (Intel-Hex forced); the file opens with that reader.
+    // Import file — a file, then its format (Intel-Hex forced); the file opens with that reader.
     [Fact]
     public void NhapFile_ChonDinhDang()
     {
@@ -25,7 +25,7 @@ public class NhapTests
         Assert.Contains("(reader forced)", log.Het);
     }
 
-    // Job 35, its refusals: a format without a reader keeps OK disabled with a note, and even an
+    // Refusals: a format without a reader keeps OK disabled with a note, and even an
     // OK does not open the file; an unreadable file under a forced reader is reported.
     [Fact]
     public void NhapFile_KhongCoBoDoc()
@@ -49,7 +49,7 @@ public class NhapTests
         Assert.Null(c.Doc<OlsProject?>("_pr"));
     }
 
-    // Job 43: Import maps from .OLS project copies the other project's definitions: a map with the
+    // Import maps from .OLS project copies the other project's definitions: a map with the
     // same address and size is kept once, one outside the image is skipped, its folder is carried
     // over by name; no byte changes.
     [Fact]
@@ -76,7 +76,7 @@ public class NhapTests
         Assert.Equal(anh, c.Anh());
     }
 
-    // Job 39: Update map list from CSV/JSON needs a MIROVIA project; in one, the table is read and
+    // Update map list from CSV/JSON needs a MIROVIA project; in one, the table is read and
     // confirmed, then the "Edit map properties" licence refuses it and no map changes.
     [Fact]
     public void CapNhatDanhSachMap_GiayPhepTuChoi()
@@ -103,7 +103,7 @@ public class NhapTests
         Assert.DoesNotContain(c.Doc<OlsProject>("_pr").Maps, m => m.Name == "Renamed");
     }
 
-    // Job 36: Import directory carries out the plan its preview shows: the .txt and .jpg are left
+    // Import directory carries out the plan its preview shows: the .txt and .jpg are left
     // out, the .mod becomes a version of the .ori's project, stored as Project ▸ New stores one
     // under the source name, so Project ▸ Open lists it; imported again, "Skip data already in
     // the store" finds it. The source files stay.
@@ -142,7 +142,7 @@ public class NhapTests
         Assert.Equal(ori, File.ReadAllBytes(Path.Combine(nguon, "ecu.ori")));
     }
 
-    // Job 49: Import Damos & ASAP2 reads the A2L in the Damos dialog; only the ticked maps are
+    // Import Damos & ASAP2 reads the A2L in the Damos dialog; only the ticked maps are
     // added, no byte changes. Imported again, the maps exist: only value ranges are taken over.
     [Fact]
     public void NhapA2l_ChiMapDaChon()
@@ -186,7 +186,7 @@ public class NhapTests
         Assert.Equal(soMap, pr.Maps.Count);
     }
 
-    // Job 48: Import XDF / E2M previews the definitions on the open calibration; the accepted
+    // Import XDF / E2M previews the definitions on the open calibration; the accepted
     // ones are added (the one outside the image is not offered), no byte changes.
     [Fact]
     public void NhapXdf_ThemDinhNghia()
@@ -215,7 +215,7 @@ public class NhapTests
         Assert.Equal(anh, c.Anh());
     }
 
-    // Job 42: Import map pack — with Map values the write is refused by the "Edit data" licence
+    // Import map pack — with Map values the write is refused by the "Edit data" licence
     // and nothing is imported; Map structure alone adds the pack's maps under the chosen parent
     // folder (the pack's own folders below it), the image unchanged.
     [Fact]
@@ -253,7 +253,7 @@ public class NhapTests
         Assert.Equal(anh, c.Anh());
     }
 
-    // Job 44: Import changes (automatic) finds the changed map of another open project and goes to
+    // Import changes (automatic) finds the changed map of another open project and goes to
     // write it into this image; the "Edit data" licence refuses it and no byte changes.
     [Fact]
     public void NhapThayDoi_GiayPhepTuChoi()
@@ -289,8 +289,8 @@ public class NhapTests
         Assert.Equal(anh, c.Anh());
     }
 
-    // Job 44, manual mode: the wizard only picks the source; this project is connected with it
-    // (the Connect bar shown in the workspace, job 118) and no byte changes.
+    // Manual mode: the wizard only picks the source; this project is connected with it
+    // (the Connect bar shown in the workspace) and no byte changes.
     [Fact]
     public void NhapThayDoi_BangTayNoiHaiDuAn()
     {
@@ -318,7 +318,7 @@ public class NhapTests
         Assert.Equal(anh, c.Anh());
     }
 
-    // Job 50: opening an .ecfg needs an open Cummins .xcal image; with an .ols open the user is
+    // Opening an .ecfg needs an open Cummins .xcal image; with an .ols open the user is
     // told so ("Import .ecfg" box) and the map list stays. Opening a script file shows the script
     // dialog with its planned changes; cancelled, no byte changes.
     [Fact]
@@ -344,7 +344,7 @@ public class NhapTests
         Assert.Equal(anh, c.Anh());
     }
 
-    // Jobs 42, 43, their refusals: a damaged map pack or source project is reported by name and
+    // Refusals: a damaged map pack or source project is reported by name and
     // nothing is added.
     [Fact]
     public void NguonHong_BaoVaKhongDoi()
@@ -366,7 +366,7 @@ public class NhapTests
         Assert.Equal(soMap, pr.Maps.Count);
     }
 
-    // Jobs 38, 42, 43, 46, 48, 51: without an open project each command says what to open first.
+    // Without an open project each command says what to open first.
     [Fact]
     public void KhongCoDuAn_BaoMoTruoc()
     {

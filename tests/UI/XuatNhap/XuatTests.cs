@@ -19,7 +19,7 @@ public class XuatTests
         return hop.ThietLap;
     };
 
-    // Job 33: Export file writes the open version as binary, Low/High pair, Intel-Hex, S-record
+    // Export file writes the open version as binary, Low/High pair, Intel-Hex, S-record
     // and a ZIP with the .ini; the project is not changed.
     [Fact]
     public void XuatFile_MoiDinhDang()
@@ -51,7 +51,7 @@ public class XuatTests
         Assert.Contains("b.zip written", c.TrangThai());
     }
 
-    // Job 34: Send project as mail writes the export into a temporary folder and hands it to MAPI;
+    // Send project as mail writes the export into a temporary folder and hands it to MAPI;
     // the stand-in mail library answers "not supported" (26), which is logged, and the folder goes.
     [Fact]
     public void GuiMail_KhongCoChuongTrinhThu()
@@ -65,7 +65,7 @@ public class XuatTests
         Assert.False(Directory.Exists(c.F.ThuMucMailCuoi));
     }
 
-    // Job 38: Export CSV/JSON map list writes one row per map of the project (values included).
+    // Export CSV/JSON map list writes one row per map of the project (values included).
     [Fact]
     public void XuatDanhSachMap_Csv()
     {
@@ -80,7 +80,7 @@ public class XuatTests
         Assert.Equal("Exported the map list to m.csv.", c.TrangThai());
     }
 
-    // Job 40: Export selected maps to CSV/JSON gives a table that Update map list (job 39) reads
+    // Export selected maps to CSV/JSON gives a table that Update map list reads
     // back, one row per map (the column names are hidden strings, placeholders here, so the rows
     // are not matched to maps).
     [Fact]
@@ -98,7 +98,7 @@ public class XuatTests
         Assert.Equal("Exported 2 maps to b.json.", c.TrangThai());
     }
 
-    // Job 46: Export project properties writes the .ini lines of the project's properties.
+    // Export project properties writes the .ini lines of the project's properties.
     [Fact]
     public void XuatThuocTinh_Ini()
     {
@@ -111,7 +111,7 @@ public class XuatTests
         Assert.Contains("mau.ini written", c.TrangThai());
     }
 
-    // Jobs 37, 41, 45, 47: the items the code builds as not available are disabled and say why.
+    // The items the code builds as not available are disabled and say why.
     [Fact]
     public void ChuaCo_BiXam()
     {
@@ -125,7 +125,7 @@ public class XuatTests
         }
     }
 
-    // Job 33, its refusals: the High file may not be the Low file (compared without case), the
+    // Refusals: the High file may not be the Low file (compared without case), the
     // name is asked again; an export onto the open project file is refused and the file kept.
     [Fact]
     public void XuatFile_TenBiTuChoi()

@@ -413,22 +413,21 @@ internal sealed partial class MapEditorForm
         var yVach = YVachNgang(t);
 
         var rcTruc = t.GetColumnDisplayRectangle(0, false);
-        var tuoiTrala = rcTruc.Right;
+        var phaiCotCuoi = rcTruc.Right;
         for (int thuTu = t.Columns.Count - 1; thuTu >= 1; thuTu--)
         {
             var rc = t.GetColumnDisplayRectangle(thuTu, false);
-            if (rc.Width > 0) { tuoiTrala = Math.Min(t.ClientSize.Width, rc.Right); break; }
+            if (rc.Width > 0) { phaiCotCuoi = Math.Min(t.ClientSize.Width, rc.Right); break; }
         }
         var tieuDe = TieuDeTrongMap(m);
         var rw = TextRenderer.MeasureText(g, tieuDe, CayChu, Size.Empty, TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine).Width;
         // The title is centred over the value columns and shifted right by one character width. It
         // is clamped at 0 so it never starts off-screen.
-        var xTenmap = Math.Max(0, (rcTruc.Right + tuoiTrala) / 2 + rong - rw / 2);
+        var xTenmap = Math.Max(0, (rcTruc.Right + phaiCotCuoi) / 2 + rong - rw / 2);
         TextRenderer.DrawText(g, tieuDe, CayChu, new Point(xTenmap, y0), WoMapTieuDe,
             TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine);
 
-        var rcDar = t.GetColumnDisplayRectangle(0, false);
-        var xMepPhai = rcDar.Right - CachVachDoc(t.DeviceDpi) - 2;
+        var xMepPhai = rcTruc.Right - CachVachDoc(t.DeviceDpi) - 2;
         var (donVi, donViGốc) = DonViOGoc(m);
         var kieu = KieuDauBang(m);
         if (kieu >= 2) // đơn vị trục X, canh phải sát vạch dọc
@@ -446,49 +445,49 @@ internal sealed partial class MapEditorForm
         var banSo = t as BangSoMap;
         var soO = banSo?.SoKyTuO ?? 0;
         var truongMa = soO > 0 ? TruongNhanX(m, soO) : 0;
-        var nhanTucGia = m.CotCoNhan;
-        var mauTructren = nhanTucGia ? null : ChieuTrucMoc(m, true);
-        int tuoiPhai = rcDar.Right;
+        var cotCoNhan = m.CotCoNhan;
+        var mauTrucTren = cotCoNhan ? null : ChieuTrucMoc(m, true);
+        int phaiBang = rcTruc.Right;
         for (int c = 1; c < t.Columns.Count; c++)
         {
             var rc = t.GetColumnDisplayRectangle(c, false);
             if (rc.Width == 0 || !t.Columns[c].Visible) continue;
-            tuoiPhai = Math.Max(tuoiPhai, rc.Right);
+            phaiBang = Math.Max(phaiBang, rc.Right);
             // Labels alternate between two lines so wide neighbouring labels do not overlap.
             var yChu = (c - 1) % 2 == 0 ? y1 : y2; // nhãn so le hai dòng
             var nhan = t.Columns[c].HeaderText;
-            if (truongMa > 0 && nhanTucGia)
+            if (truongMa > 0 && cotCoNhan)
             {
                 var rwN = TextRenderer.MeasureText(g, nhan, f, Size.Empty, TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine).Width;
                 TextRenderer.DrawText(g, nhan, f, new Point(XNhanChu(rc.X + truongMa * rong, soO * rong, rwN), yChu), WoMapChu, TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine);
             }
             else if (truongMa > 0)
                 TextRenderer.DrawText(g, nhan, f, new Rectangle(0, yChu, Math.Max(1, rc.X + truongMa * rong), dong1),
-                    MauNhanTruc(mauTructren, c - 1, WoMapChu), TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.Right);
+                    MauNhanTruc(mauTrucTren, c - 1, WoMapChu), TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.Right);
             else
                 TextRenderer.DrawText(g, t.Columns[c].HeaderText, f, new Rectangle(rc.X - rc.Width, yChu, rc.Width * 3, dong1),
-                    MauNhanTruc(mauTructren, c - 1, WoMapChu), TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.HorizontalCenter);
+                    MauNhanTruc(mauTrucTren, c - 1, WoMapChu), TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.HorizontalCenter);
         }
         g.Clip = gioiCu;
-        var dayMatdatp = t.ColumnHeadersHeight;
+        var dayBang = t.ColumnHeadersHeight;
         if (t.Rows.Count > 0)
         {
             var cuoiHien = t.Rows.GetLastRow(DataGridViewElementStates.Displayed);
             var rcDay = cuoiHien >= 0 ? t.GetRowDisplayRectangle(cuoiHien, false) : Rectangle.Empty;
-            dayMatdatp = rcDay.IsEmpty ? dayMatdatp : rcDay.Bottom;
+            dayBang = rcDay.IsEmpty ? dayBang : rcDay.Bottom;
         }
-        tuoiPhai = Math.Min(tuoiPhai, t.ClientSize.Width);
+        phaiBang = Math.Min(phaiBang, t.ClientSize.Width);
         // When the bar column is on, the rules are extended to cover it but never past the client
         // width.
-        if (host!.CotBar) tuoiPhai = Math.Min(t.ClientSize.Width, Math.Max(tuoiPhai, VeCotBar(g, t, host, tuoiTrala)));
+        if (host!.CotBar) phaiBang = Math.Min(t.ClientSize.Width, Math.Max(phaiBang, VeCotBar(g, t, host, phaiCotCuoi)));
         // Vạch đôi ngang dưới nhãn và vạch đôi dọc sau cột trục
         using var bút = new Pen(WoMapVach);
-        g.DrawLine(bút, 0, yVach, tuoiPhai, yVach);
-        g.DrawLine(bút, 0, yVach + 2, tuoiPhai, yVach + 2);
-        g.DrawLine(bút, xMepPhai, 0, xMepPhai, dayMatdatp);
-        g.DrawLine(bút, xMepPhai + 2, 0, xMepPhai + 2, dayMatdatp);
+        g.DrawLine(bút, 0, yVach, phaiBang, yVach);
+        g.DrawLine(bút, 0, yVach + 2, phaiBang, yVach + 2);
+        g.DrawLine(bút, xMepPhai, 0, xMepPhai, dayBang);
+        g.DrawLine(bút, xMepPhai + 2, 0, xMepPhai + 2, dayBang);
 
-        VeVienGhiChuBang(g, t, m, rcDar.Right);
+        VeVienGhiChuBang(g, t, m, rcTruc.Right);
         VeDauConTroBang(g, t, xMepPhai, yVach);
         VeNhanGhiChuBang(g, t, m);
     }

@@ -94,9 +94,9 @@ public static class KpPack
         if (!coAnh && (kq.CoAnh < 0 || kq.CoAnh > TranIntern)) { lyDo = LoiQuaTran(TranIntern); return null; }
         byte[] ganBase = anh ?? new byte[kq.CoAnh];
         long lechOffset = offset1 - offset2;
-        long chayXong = 0, chayTong = 0;
+        long soByteGiong = 0, soByteSoSanh = 0;
         int xong = 0, viTri = 0;
-        int vigtu = 0;
+        int viTriSoSanh = 0;
         foreach (var r in pack)
         {
             int nOwn = SoByteMap(r), nxWin = SoByteTruc(r.X, r.Cot), nyWin = SoByteTruc(r.Y, r.Hang);
@@ -112,15 +112,15 @@ public static class KpPack
             {
                 // Kind-2 maps are not compared, but their bytes still have to be stepped over so
                 // later maps read their own slice; each map starts comparing at its own slice.
-                vigtu = nv;
-                if (cha) { if (da >= 0) vigtu += nOwn + nxWin + nyWin; }
+                viTriSoSanh = nv;
+                if (cha) { if (da >= 0) viTriSoSanh += nOwn + nxWin + nyWin; }
                 else if (okO)
                 {
-                    // SoSanh advances vigtu itself. A map whose own address falls outside the
+                    // SoSanh advances viTriSoSanh itself. A map whose own address falls outside the
                     // image is not compared; the next map still starts at its own slice.
-                    SoSanh(kq.KhoiGiaTri, ref vigtu, anh!, da, nOwn, ref chayXong, ref chayTong, true);
-                    if (nxWin > 0 && okX) SoSanh(kq.KhoiGiaTri, ref vigtu, anh!, dax, nxWin, ref chayXong, ref chayTong, true);
-                    if (nyWin > 0 && okY) SoSanh(kq.KhoiGiaTri, ref vigtu, anh!, day, nyWin, ref chayXong, ref chayTong, true);
+                    SoSanh(kq.KhoiGiaTri, ref viTriSoSanh, anh!, da, nOwn, ref soByteGiong, ref soByteSoSanh, true);
+                    if (nxWin > 0 && okX) SoSanh(kq.KhoiGiaTri, ref viTriSoSanh, anh!, dax, nxWin, ref soByteGiong, ref soByteSoSanh, true);
+                    if (nyWin > 0 && okY) SoSanh(kq.KhoiGiaTri, ref viTriSoSanh, anh!, day, nyWin, ref soByteGiong, ref soByteSoSanh, true);
                 }
             }
             if (coAnh && !trong)
@@ -153,7 +153,7 @@ public static class KpPack
             kq.TiLeTrong = xong == 0 ? null : 100.0 * xong / coLuong;
             // Percent of compared bytes that match the image; bytes past the end of the image
             // count as matches.
-            kq.TiLeGiong = chayTong == 0 ? null : 100.0 * chayXong / chayTong;
+            kq.TiLeGiong = soByteSoSanh == 0 ? null : 100.0 * soByteGiong / soByteSoSanh;
             kq.TuKiem = TuKiemDinhNghia.Kiem(anh!, kq.Maps);
         }
         return kq;
@@ -242,10 +242,10 @@ public static class KpPack
     static bool TrongAnh(long d, int dai, int maxLeng) => d >= 0 && d + dai <= maxLeng;
 
     /// <summary>
-    /// So sánh <c>khoi[d, d+dai)</c> với <c>anh[de, de+dai)</c>, cộng số byte giống vào <paramref name="chayXong"/>
-    /// và tổng vào <paramref name="chayTong"/>; <paramref name="d"/> tiến thêm <paramref name="dai"/>.
+    /// So sánh <c>khoi[d, d+dai)</c> với <c>anh[de, de+dai)</c>, cộng số byte giống vào <paramref name="soByteGiong"/>
+    /// và tổng vào <paramref name="soByteSoSanh"/>; <paramref name="d"/> tiến thêm <paramref name="dai"/>.
     /// </summary>
-    static void SoSanh(byte[] khoi, ref int d, byte[] anh, long de, int dai, ref long chayXong, ref long chayTong, bool guiT)
+    static void SoSanh(byte[] khoi, ref int d, byte[] anh, long de, int dai, ref long soByteGiong, ref long soByteSoSanh, bool guiT)
     {
         for (int z = 0; z < dai && guiT; z++)
         {
@@ -253,8 +253,8 @@ public static class KpPack
             if (d + z >= khoi.Length) break;
             // An index past the end of the image counts as a match, so it is not counted as a
             // difference.
-            if (e >= anh.Length || khoi[d + z] == anh[e]) chayXong++;
-            chayTong++;
+            if (e >= anh.Length || khoi[d + z] == anh[e]) soByteGiong++;
+            soByteSoSanh++;
         }
         d += dai;
     }

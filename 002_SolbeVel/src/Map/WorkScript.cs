@@ -612,8 +612,8 @@ public static partial class WorkScript
                         if (bytes.Length == 0) throw new InvalidDataException("eKiemSoTung không được trống");
                         // elancan writes only at the offset nearest the search address; etatca
                         // writes at every surviving offset.
-                        IEnumerable<long> offprev = dir == "elancan" ? new[] { DoLechGanNhat(verified.Offsets) } : verified.Offsets;
-                        foreach (var off in offprev)
+                        IEnumerable<long> lechTungBit = dir == "elancan" ? new[] { DoLechGanNhat(verified.Offsets) } : verified.Offsets;
+                        foreach (var off in lechTungBit)
                         {
                             long pos = start + off;
                             // (bytes.Length + 7) / 8 bytes are touched, so 9 bit values need 2
@@ -639,8 +639,8 @@ public static partial class WorkScript
                     if (gf.Length == 0) throw new InvalidDataException("eKiemSoTung không được trống");
                     // 255 for 1 byte, 65,535 for 2 bytes, uint.MaxValue for 4 bytes.
                     long max = kieu.size == 4 ? uint.MaxValue : (1L << (8 * kieu.size)) - 1;
-                    IEnumerable<long> wrapBytes = dir == "elancan" ? new[] { DoLechGanNhat(verified.Offsets) } : verified.Offsets;
-                    foreach (var off in wrapBytes)
+                    IEnumerable<long> lechTungO = dir == "elancan" ? new[] { DoLechGanNhat(verified.Offsets) } : verified.Offsets;
+                    foreach (var off in lechTungO)
                     {
                         long pos = gan + off;
                         if (pos < 0 || pos + (long)gf.Length * kieu.size > working.Length) throw new InvalidDataException("Địa chỉ nằm ngoài file");
@@ -651,15 +651,15 @@ public static partial class WorkScript
                             // Only percent mode takes fractional values; set and add need whole
                             // numbers.
                             if (mode != "ethaythenhanban" && val != decimal.Truncate(val)) throw new InvalidDataException("Giá trị '" + gf[bPos] + "' phải là số nguyên");
-                            int bFix = checked((int)(pos + (long)bPos * kieu.size));
-                            var val2 = Raw.Get(working, bFix, kieu.size, kieu.doiDau, false);
+                            int viTriO = checked((int)(pos + (long)bPos * kieu.size));
+                            var val2 = Raw.Get(working, viTriO, kieu.size, kieu.doiDau, false);
                             // Percent mode for integers floors the scaled value. 200 with -5 gives
                             // floor(200 × 95 / 100) = 190. Set and add modes use the value as
                             // given.
                             long nv = mode == "ethaythenguyen" ? (long)val : mode == "ethaythetiemtien" ? val2 + (long)val : (long)Math.Floor(val2 * (100 + val) / 100);
                             // Every result is clamped to the range of its width and signedness.
                             nv = kieu.doiDau ? Math.Clamp(nv, -(1L << (8 * kieu.size - 1)), (1L << (8 * kieu.size - 1)) - 1) : Math.Clamp(nv, 0, max);
-                            Raw.Set(working, bFix, kieu.size, kieu.doiDau, nv);
+                            Raw.Set(working, viTriO, kieu.size, kieu.doiDau, nv);
                         }
                     }
                     bRepl++;

@@ -195,17 +195,17 @@ namespace SolbeVel.DinhDang
                 bool d2n = ct && e.DoiTruc2dNguoc;
                 for (int k = 0; k < 2; k++)
                 {
-                    // The off value picks which axis block the data comes from, and erot picks the
-                    // column names. With the 2D reverse on, at k=0 off is 45 and erot is 29, so Y
+                    // The off value picks which axis block the data comes from, and dauTenCot picks the
+                    // column names. With the 2D reverse on, at k=0 off is 45 and dauTenCot is 29, so Y
                     // data lands under the X headings.
-                    int off = (k == 0) != d2n ? O_TRUC_X : O_TRUC_Y, erot = k == 0 ? O_TRUC_X : O_TRUC_Y;
+                    int off = (k == 0) != d2n ? O_TRUC_X : O_TRUC_Y, dauTenCot = k == 0 ? O_TRUC_X : O_TRUC_Y;
                     for (int j = 0; j < SO_O_TRUC; j++)
                     {
                         // Slot 12 of each 16-column axis block holds that axis's address. It is
                         // recomputed here so it follows the same CPU/raw and hex options as the
                         // map address.
-                        if (j == O_DIA_CHI_TRUC) ThemDiaChi(CsvMaps.Cot[erot + j], b == null ? 0 : (off == O_TRUC_X ? b.X : b.Y).DiaChi, ref nc);
-                        else o.Add((CsvMaps.Cot[erot + j], hang[off + j]));
+                        if (j == O_DIA_CHI_TRUC) ThemDiaChi(CsvMaps.Cot[dauTenCot + j], b == null ? 0 : (off == O_TRUC_X ? b.X : b.Y).DiaChi, ref nc);
+                        else o.Add((CsvMaps.Cot[dauTenCot + j], hang[off + j]));
                     }
                 }
             }

@@ -528,7 +528,7 @@ namespace SolbeVel.Map
 			var anh = (byte[])_img.Image.Clone();
 			var nen = _img.BaseAddr;
 			this.ChayNenChoDuAn("Import .ecfg",
-				() => IndexMergedie(hdr, anh, nen, path),
+				() => GhepChiMucEcfg(hdr, anh, nen, path),
 				fertig =>
 				{
 					var (map, meta, added, ziel) = fertig;

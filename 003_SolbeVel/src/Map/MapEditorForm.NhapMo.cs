@@ -252,7 +252,7 @@ internal sealed partial class MapEditorForm
     /// <summary>The .ecfg import (background part): the cells of the .xcal index table, named and
     /// scaled from the .ecfg. Also gives the scale the named parameters share (0 when they differ),
     /// the count of cells the .ecfg does not name, and a DEFINITION.ols lying beside the .ecfg.</summary>
-    private static (OlsProject map, (double CalScale, int SoTen) meta, int added, string? ziel) IndexMergedie(string hdr, byte[] anh, uint nen, string path)
+    private static (OlsProject map, (double CalScale, int SoTen) meta, int added, string? ziel) GhepChiMucEcfg(string hdr, byte[] anh, uint nen, string path)
     {
         var chiMuc = XcalIndex.Read(anh, hdr, nen);
         var meta = EcfgMeta.Load(path);

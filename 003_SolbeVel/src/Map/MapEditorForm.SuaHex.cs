@@ -369,7 +369,7 @@ namespace SolbeVel.Map
             var chot = ChotNguonSua();
             // The range check passes only finite values within the float32 range. The hex view
             // shows the raw 4-byte word of a cell.
-            using var dlg = new HopDoiTuyetDoi(_hex.SoThucAt(s, false), v => double.IsFinite((double)v) && Math.Abs((double)v) <= float.MaxValue ? (long)(uint)BitConverter.SingleToInt32Bits((float)v) : null,
+            using var dlg = new HopDoiTuyetDoi(_hex.SoThucAt(s, false), v => double.IsFinite(v) && Math.Abs(v) <= float.MaxValue ? (long)(uint)BitConverter.SingleToInt32Bits((float)v) : null,
                 v => BitConverter.Int32BitsToSingle((int)v), v => HexView.InSoThuc((float)v, le), 4, false, _lichSuTuyetDoi, null,
                 v => v is long ov ? ((uint)ov).ToString("X", CultureInfo.InvariantCulture) : null, v => {
                     string t = (v ?? "").Trim();

@@ -2,9 +2,9 @@ using System.Windows.Forms;
 using SolbeVel.Map;
 using Xunit;
 
-namespace MiroviaTune.Tests.Dialogs2;
+namespace MiroviaTune.Tests.Dialogs;
 
-public class HopThoai2Tests
+public class HopThoaiTests
 {
     // Round/limit values: down cuts toward 0, up goes away from 0, halves round away from 0; the
     // decimal path keeps 1.15 at 1.15; Maximum/Minimum clamp and "within the limit" agrees.

@@ -1,7 +1,7 @@
 using SolbeVel.Map;
 using Xunit;
 
-namespace MiroviaTune.Tests.Dialogs1;
+namespace MiroviaTune.Tests.Dialogs;
 
 /// <summary>The computations the tool windows rest on: output from torque and speed, the visualizer's working point.</summary>
 public class CongCuTests

@@ -3,7 +3,7 @@ using BeltaNix.App;
 using SolbeVel.Map;
 using Xunit;
 
-namespace MiroviaTune.Tests.Dialogs1;
+namespace MiroviaTune.Tests.Dialogs;
 
 /// <summary>File identification (LoadedImage.Identification) and the settings dialog's OK.</summary>
 public class NhanDangTests

@@ -506,36 +506,14 @@ namespace SolbeVel.Map
         }
       }
       var sb = new StringBuilder();
-      // Namespace declarations and inherited xml:* attributes in scope at the
-      // apex, gathered from the root down so inner declarations win.
-      var rendered = new Dictionary<string, string>(StringComparer.Ordinal);
-      var inheritedXml = new Dictionary<string, XAttribute>(StringComparer.Ordinal);
-      var spine = new List<XElement>();
-      for (var node = apex; node != null; node = node.Parent) { spine.Add(node); }
-      for (int i = spine.Count - 1; i >= 0; i--)
-      {
-        foreach (var a in spine[i].Attributes())
-        {
-          if (a.IsNamespaceDeclaration)
-          {
-            string p = a.Name.Namespace == XNamespace.Xmlns ? a.Name.LocalName : "";
-            rendered[p] = a.Value;
-          }
-          else if (i > 0 && a.Name.Namespace == XNamespace.Xml)
-          {
-            inheritedXml[a.Name.LocalName] = a;
-          }
-        }
-      }
-      if (rendered.TryGetValue("", out var defaultNs) && defaultNs.Length == 0) { rendered.Remove(""); }
-      Walk(sb, apex, rendered, inheritedXml, initialOnly: true);
+      // The apex starts from an empty rendered axis.
+      Walk(sb, apex, new Dictionary<string, string>(StringComparer.Ordinal));
       // XMLDSIG mandates UTF-8.
       return new UTF8Encoding(false).GetBytes(sb.ToString());
     }
 
     private static void Walk(StringBuilder sb, XNode node,
-                             Dictionary<string, string> rendered,
-                             Dictionary<string, XAttribute> inheritedXml, bool initialOnly)
+                             Dictionary<string, string> rendered)
     {
       switch (node)
       {
@@ -543,11 +521,6 @@ namespace SolbeVel.Map
           {
             var nsDecls = new Dictionary<string, string>(rendered, StringComparer.Ordinal);
             var childNs = new List<KeyValuePair<string, string>>();
-            if (initialOnly)
-            {
-              // The apex starts from an empty rendered axis.
-              nsDecls.Clear();
-            }
             // Only visibly utilized prefixes are rendered; a declaration
             // redundant with the rendered axis is suppressed.
             var used = new List<(XNamespace ns, bool attr)> { (el.Name.Namespace, false) };
@@ -572,7 +545,6 @@ namespace SolbeVel.Map
             foreach (var a in el.Attributes())
             {
               if (a.IsNamespaceDeclaration) { continue; }
-              if (initialOnly && a.Name.Namespace == XNamespace.Xml) { attrs.RemoveAll(x => x.Name == a.Name); }
               attrs.Add(a);
             }
             attrs.Sort((x, y) =>
@@ -598,7 +570,7 @@ namespace SolbeVel.Map
               // Rendered axis = enclosing declarations + THIS element's effective ones
               var axis = new Dictionary<string, string>(nsDecls, StringComparer.Ordinal);
               foreach (var (k, v) in childNs) { axis[k] = v; }
-              foreach (var c in el.Nodes()) { Walk(sb, c, axis, null, false); }
+              foreach (var c in el.Nodes()) { Walk(sb, c, axis); }
             }
             sb.Append("</").Append(name).Append('>');
             break;

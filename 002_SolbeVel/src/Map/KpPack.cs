@@ -110,11 +110,9 @@ public static class KpPack
             if (coAnh && trong && !cha) xong++;
             if (coAnh && kq.KhoiGiaTri != null)
             {
-                // Kind-2 maps are not compared, but their bytes still have to be stepped over so
-                // later maps read their own slice; each map starts comparing at its own slice.
+                // Kind-2 maps are not compared; each map starts comparing at its own slice.
                 viTriSoSanh = nv;
-                if (cha) { if (da >= 0) viTriSoSanh += nOwn + nxWin + nyWin; }
-                else if (okO)
+                if (!cha && okO)
                 {
                     // SoSanh advances viTriSoSanh itself. A map whose own address falls outside the
                     // image is not compared; the next map still starts at its own slice.

@@ -1,5 +1,8 @@
 using System.Diagnostics;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Xml.Linq;
 using SolbeVel.Map;
 using Xunit;
 
@@ -123,5 +126,27 @@ public class NenTests
         Assert.Contains("is not a scenario blob itself", long2.Why);
         Assert.Contains("no .fl2 member", Fl2Package.Open(tam["rong.7z"]).Why);
         Assert.Equal("does not exist", Fl2Package.Open(tam["khong.7z"]).Why);
+
+        // Gói ký lại bằng chứng chỉ tự làm: digest và chữ ký RSA đều khớp, nhưng chứng chỉ không
+        // dẫn tới gốc tin cậy nên không được báo là đã ký.
+        var cc = new X509Certificate2(Convert.FromBase64String(ChungChiTuLam), "");
+        string Sha1(byte[] b) { using var h = SHA1.Create(); return Convert.ToBase64String(h.ComputeHash(b)); }
+        var man = new XElement("Manifest", new XAttribute("Id", "_I_AM_FIAT_A_1"),
+            new XElement("Reference", new XAttribute("URI", "scen.fl2"), new XElement("DigestValue", Sha1(File.ReadAllBytes(tam["scen.fl2"])))));
+        var si = new XElement("SignedInfo",
+            new XElement("CanonicalizationMethod", new XAttribute("Algorithm", "http://www.w3.org/2001/10/xml-exc-c14n#")),
+            new XElement("Reference", new XAttribute("URI", "_I_AM_FIAT_A_1"),
+                new XElement("DigestMethod", new XAttribute("Algorithm", "http://www.w3.org/2000/09/xmldsig#sha1")),
+                new XElement("DigestValue", Sha1(C14n.Bytes(man)))));
+        var ky = cc.GetRSAPrivateKey()!.SignData(C14n.Bytes(si), HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1);
+        new XElement("Signature", si, new XElement("SignatureValue", Convert.ToBase64String(ky)),
+            new XElement("KeyInfo", new XElement("X509Data", new XElement("X509Certificate", Convert.ToBase64String(cc.RawData)))),
+            new XElement("Object", man)).Save(tam["signature.xml"], SaveOptions.DisableFormatting);
+        CongCu.Chay("7z", "a -t7z ky.7z scen.fl2 signature.xml", tam.DuongDan);
+        Assert.Equal("digests only (1/1 digests verified); signature not verified (signing certificate CN=Tu Ky does not chain to a trusted root)",
+            Fl2Package.Open(tam["ky.7z"]).Seal);
     }
+
+    /// <summary>PKCS#12 (mật khẩu rỗng) của một chứng chỉ RSA tự ký "CN=Tu Ky" kèm khoá riêng.</summary>
+    const string ChungChiTuLam = "MIIFuwIBAzCCBYUGCSqGSIb3DQEHAaCCBXYEggVyMIIFbjCCAm0GCSqGSIb3DQEHAaCCAl4EggJaMIICVjCCAlIGCyqGSIb3DQEMCgEDoIICGjCCAhYGCiqGSIb3DQEJFgGgggIGBIICAjCCAf4wggFnoAMCAQICFDULh1EJXzjG1vuEZaCx/OvJ0GbfMA0GCSqGSIb3DQEBCwUAMBAxDjAMBgNVBAMMBVR1IEt5MCAXDTI2MTIxNzE2MDkyMFoYDzIxMjYxMTIzMTYwOTIwWjAQMQ4wDAYDVQQDDAVUdSBLeTCBnzANBgkqhkiG9w0BAQEFAAOBjQAwgYkCgYEAyzvU8GtlIU2pPHjhh0mTUmMl4Ilc2XBoEq9lwtZCzKWsjBfMrAQfE+5fPTJ8PsPieEeDx9u95cCnOWazpcNiS4czcA4srgtrju09gxMO3/pczVu/zEuGmHbDM1F/f8SXZuG6cPr/319LaZNn/vjde2ES1MD0B32f3DkHjDpKaaECAwEAAaNTMFEwHQYDVR0OBBYEFDzcByYanysOnh6VbhlD8uq6oD24MB8GA1UdIwQYMBaAFDzcByYanysOnh6VbhlD8uq6oD24MA8GA1UdEwEB/wQFMAMBAf8wDQYJKoZIhvcNAQELBQADgYEAf98D0USYRiBrG0s6VVhJSuIpDFsS4/vvOfY0wlMDuHNmYRuEs5aVAhbfceTXkDdmRHyTw1hUJUIlTr2B3H/k7A1KZw4oIw4znRDG3VDCuItwk1OwKEKl5ecHHXKabaZIDSV38mwc+oMWslfe1eqROJjONHNIm0pOPlXNhCmZBqIxJTAjBgkqhkiG9w0BCRUxFgQUo87vhYKXqa8ZSYcO0eBQGWqA900wggL5BgkqhkiG9w0BBwGgggLqBIIC5jCCAuIwggLeBgsqhkiG9w0BDAoBAqCCAqYwggKiMBwGCiqGSIb3DQEMAQMwDgQIml8GYOZtH6kCAggABIICgByHvaIQ2wN33KTER9/0Pr+0eN6CRhrC7yhuwtdyUboivHyOzedaRPt/3OtryVIBFrnm1r49A6nf9Ge6Ish/KjyLbQndIovCqKeUVw+Jn0HBnM17wxWC9tMmsSzBfTII1ste3AHwxK9/DZQK5PsLaG64tn77na8reUROugC3jychoN+X4NvGcEdOB4ghnReafSf4z9WPeF5QnK82XgTZGGiCM1OLuNaTA6W09/2NzG7AP4T4ESQ3nOo9JwcQ/YHn7CiARlA9MmPY9iQ5lTCNxxmaPhX3pnZHznzokkGiehEmL2y0PmbY57QldsehK7yEL8rxrz4gO0xXX9JwBzz8ehMY5JNupVQQZOm25OmxvfjUyZ5UGmRo/0DvHXKM+HIGo4gwP/AKuvG2YCtDj2iu/mTJUIcjwcn43nytGc7VwplYQROldT4QwFy7P2m9CtH8gh4LQkjPIV24KkRLH+UB4Cyve2BMN3AG+0+I7ZpCZcyD6KI4nOM3jds8BW2NnnLITbaqTemZadNIBGiwVhYTD2U51ZHlvOMmF0XSLDVlMqdl/NSP9z8bG8gPQ4ImGWsoD1qm6XlbYAzpzOGgks7uynKx81k5HiG/yqhA2fVYQbpRMvxcKlxmXLAw4nZJNcXqR3smXonMVRWIjAmxgSzuOxjEUMNWW4s0m48w0hSqfziMqOqs4xWxoD1aDEWoypi1gwJ10GGilhdBhrtypeE/k6S3GkDglAytnoXpCP2U359bGSWTr0v9lGMVM95OxJrlvYEWLW9DEfX4K91We/78TXRfRMNaLjmIYaJPeQHeECANpRAIktLiyX+rpDd4ii0+r5Czh7OJFzw3oEzNYZC6TCwxJTAjBgkqhkiG9w0BCRUxFgQUo87vhYKXqa8ZSYcO0eBQGWqA900wLTAhMAkGBSsOAwIaBQAEFMa7qPTqWfyr3P5UIkEF1xQkWdobBAglumYfalsQcQ==";
 }

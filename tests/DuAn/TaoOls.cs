@@ -29,10 +29,10 @@ sealed class TaoOls
     }
 
     /// <summary>Một trục: tên, đơn vị, biến vào, khối số 56 byte, giá trị nhúng, nhãn.</summary>
-    public byte[] Truc(string ten = "", uint nguon = 0, uint diaChi = 0, uint toChuc = 1, double heSo = 1, double doDoi = 0, byte[]? nhung = null)
+    public byte[] Truc(string ten = "", uint nguon = 0, uint diaChi = 0, uint toChuc = 1, double heSo = 1, double doDoi = 0, byte[]? nhung = null, string bienVao = "")
     {
         var ms = new MemoryStream();
-        ms.Viet(Chuoi(ten)); ms.Viet(Chuoi("")); if (PhienBan >= 250) ms.Viet(Chuoi(""));
+        ms.Viet(Chuoi(ten)); ms.Viet(Chuoi("")); if (PhienBan >= 250) ms.Viet(Chuoi(bienVao));
         var so = new byte[56];
         BitConverter.GetBytes(heSo).CopyTo(so, 0); BitConverter.GetBytes(doDoi).CopyTo(so, 8);
         BitConverter.GetBytes(nguon).CopyTo(so, 16); BitConverter.GetBytes(diaChi).CopyTo(so, 20);

@@ -382,7 +382,8 @@ namespace SolbeVel.Map
 
     /// <summary>Checks the XML signature itself: exclusive canonicalization
     /// of SignedInfo, SHA-1 digests of the same-document references and the
-    /// RSA-SHA1 signature against the first embedded certificate. Returns
+    /// RSA-SHA1 signature against the first embedded certificate, which must
+    /// chain to a trusted root. Returns
     /// null only when everything checks out; <paramref name="broken"/> is set
     /// when a referenced element's digest does not match.</summary>
     private static string CryptoCore(XDocument doc, out string who, out bool broken)
@@ -445,6 +446,10 @@ namespace SolbeVel.Map
       {
         var c = new X509Certificate2(Convert.FromBase64String(certText));
         who = ShortName(c.Subject);
+        using (var chain = new X509Chain { ChainPolicy = { RevocationMode = X509RevocationMode.NoCheck } })
+        {
+          if (!chain.Build(c)) { return "signing certificate " + who + " does not chain to a trusted root"; }
+        }
         using (var rsa = c.GetRSAPublicKey())
         {
           if (rsa == null) { return "signing certificate carries no RSA public key to check the claim against"; }

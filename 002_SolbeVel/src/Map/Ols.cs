@@ -164,7 +164,7 @@ internal static class Ols
         var (be, flt) = ToChuc(t.ToChuc);
         var a = new OlsAxis
         {
-            Addr = (uint)(t.DiaChi + lech), Count = count, Name = t.Ten, Unit = t.DonVi,
+            Addr = (uint)(t.DiaChi + lech), Count = count, Name = t.Ten, Unit = t.DonVi, BienVao = t.BienVao,
             Elem = t.CoO > 0 ? (int)t.CoO : OlsThuocTinhGhi.CoPhanTu(t.ToChuc), Be = be, Float = flt, Signed = t.CoDau,
             Factor = t.HeSo, Offset = t.DoDoi, DataSrc = t.Nguon, DataOrg = t.ToChuc, BoQua = t.BoQua,
             Guong = t.NguocChieu, Precision = t.Precision,
@@ -191,7 +191,7 @@ internal static class Ols
     {
         var a = new OlsAxis
         {
-            Count = count, Name = t.Ten, Unit = t.DonVi, Factor = t.HeSo, Offset = t.DoDoi,
+            Count = count, Name = t.Ten, Unit = t.DonVi, BienVao = t.BienVao, Factor = t.HeSo, Offset = t.DoDoi,
             Guong = t.NguocChieu, Precision = t.Precision, DataSrc = 0, Elem = 0,
         };
         FillOrdinalAxis(a);

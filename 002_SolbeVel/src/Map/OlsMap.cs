@@ -12,6 +12,8 @@ public sealed class OlsAxis
     public int Count;
     public string Name = " ";
     public string Unit = " ";
+    /// <summary>Biến vào của trục (axis id), như bản ghi .ols ghi.</summary>
+    public string BienVao = "";
 
     public int Elem = 2;       // cỡ phần tử trên trục, byte
     public bool Be, Float, Signed;

@@ -876,7 +876,7 @@ internal sealed class MapSearchForm : SolbeVel.MiroviaForm
             var khop = new List<string>();
             void Thu(int loai, string ten, params string[] truong)
             { if ((pv == THE_MATCH || pv == loai) && truong.Any(co) && !khop.Contains(ten)) khop.Add(ten); }
-            // name / description / unit / id / comment / axis description / axis unit
+            // name / description / unit / id / comment / axis description / axis unit / axis id
             Thu(P_TEN, "Map name", m.Name);
             Thu(P_MOTA, "Map description", m.Desc);
             Thu(P_DVI, "Map unit", m.Unit);
@@ -884,6 +884,7 @@ internal sealed class MapSearchForm : SolbeVel.MiroviaForm
             Thu(P_GHICHU, "Comment", m.Comment);
             Thu(P_TRUC, "Axis description", m.X?.Name, m.Y?.Name, m.TenTrucNhanCot, m.TenTrucNhanHang);
             Thu(P_DVITRUC, "Axis unit", m.X?.Unit, m.Y?.Unit, m.DonViTrucNhanCot, m.DonViTrucNhanHang);
+            Thu(P_IDTRUC, "Axis id", m.X?.BienVao, m.Y?.BienVao);
 
             if (khop.Count > 0)
                 kq.Add(new ChoKhop { Off = m.Addr, Map = m, ChiTiet = string.Join("; ", khop) });
@@ -1252,9 +1253,9 @@ internal sealed class MapSearchForm : SolbeVel.MiroviaForm
     internal static readonly string[] PHAM_VI = { "Everywhere:", "Map name:", "Map description:", "Map unit:",
         "Map id:", "Comment:", "Axis description:", "Axis unit:", "Axis id:" };
     /// <summary>
-    /// These indices match the PHAM_VI entries, Everywhere = 0 through Axis unit = 7.
+    /// These indices match the PHAM_VI entries, Everywhere = 0 through Axis id = 8.
     /// </summary>
-    private const int THE_MATCH = 0, P_TEN = 1, P_MOTA = 2, P_DVI = 3, P_ID = 4, P_GHICHU = 5, P_TRUC = 6, P_DVITRUC = 7;          // combo entries above
+    private const int THE_MATCH = 0, P_TEN = 1, P_MOTA = 2, P_DVI = 3, P_ID = 4, P_GHICHU = 5, P_TRUC = 6, P_DVITRUC = 7, P_IDTRUC = 8;          // combo entries above
 
     // Helpers: apply display scale.
     private Point P(int x, int y) => new(Ui.Dp(this, x), Ui.Dp(this, y));

@@ -11,12 +11,14 @@ public class TimTests
 {
     // Find ▸ Byte sequence / Text… with the list open finds every place of a hex sequence
     // with a wildcard; Continue search and Search backwards step the cursor through the hits; the
-    // Map list tab finds maps by name.
+    // Map list tab finds maps by name and by axis id.
     [Fact]
     public void TimChuoiByte_VaTenMap()
     {
         using var k = new KhungXem();
-        k.Mo(KhungXem.MauNhieuDoi());
+        var t = KhungXem.MauNhieuDoi();
+        t.BanGhi[1] = t.Map(4, "Curve", 1, 4, 1, 0x80, id: "CRV", x: t.Truc(bienVao: "rl_w"));
+        k.Mo(t);
         k.Bam("&Byte sequence / Text…");
         var f = k.Doc<MapSearchForm>("_search");
         Assert.True(f.Visible);
@@ -37,6 +39,11 @@ public class TimTests
         f.BamOk();
         CuaSoThu.Cho();
         Assert.Equal(new[] { "Curve" }, f.KetQua.Select(x => x.Map.Name));
+        f.PhamVi.SelectedIndex = 8;                            // Axis id:
+        f.OTim.Text = "rl_";
+        f.BamOk();
+        CuaSoThu.Cho();
+        Assert.Equal(new[] { ("Curve", "Axis id") }, f.KetQua.Select(x => (x.Map.Name, x.ChiTiet)));
         // Backwards over a range one byte shorter than the pattern finds nothing.
         Assert.Empty(CuPhapTim.TimThapPhan(new byte[3], 0, 3, CuPhapTim.DocThapPhan("0 0", out _)!, 0, 0, 2, false, false, false, 10, nguoc: true));
         Assert.Empty(CuPhapTim.TimThapLuc(new byte[3], 0, 3, CuPhapTim.DocThapLuc("0000 0000", 2, out _)!, false, 10, 2, nguoc: true));
